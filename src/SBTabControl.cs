@@ -1,0 +1,101 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+/// <summary>
+/// Tab i shows m_ContentList[i] and m_SubContentList[i] and hides every other index. The lists may
+/// differ in length, and indexes a list lacks are skipped.
+/// </summary>
+public class SBTabControl : MonoBehaviour
+{
+  public List<SBButton> m_tabButtonList = new List<SBButton>();
+  public List<GameObject> m_ContentList = new List<GameObject>();
+  public List<GameObject> m_SubContentList = new List<GameObject>();
+  public SBTabControl.IntDelegate onActived;
+  public bool m_disablePressedTab;
+
+  public int ActivedTabIndex { get; set; }
+
+  private void OnClickTab(SBButton _btn)
+  {
+    // A button not found in m_tabButtonList leaves the index at -1, which hides all content and
+    // still raises onActived with -1.
+    this.ActivedTabIndex = -1;
+    for (int index = 0; index < this.m_tabButtonList.Count; ++index)
+    {
+      if ((Object) _btn == (Object) this.m_tabButtonList[index])
+        this.ActivedTabIndex = index;
+    }
+    this.SetActiveTab(this.ActivedTabIndex, true);
+  }
+
+  public void ConfigTabControl()
+  {
+    foreach (SBButton tabButton in this.m_tabButtonList)
+    {
+      // NGUI resolves "OnClickTab" by name, so renaming that method silently breaks every tab.
+      // Calling this twice adds a second handler to each button.
+      EventDelegate tab = new EventDelegate((MonoBehaviour) this, "OnClickTab");
+      EventDelegate.Parameter parameter = new EventDelegate.Parameter();
+      parameter.obj = (UnityEngine.Object) tabButton;
+      parameter.expectedType = ((object) tabButton).GetType();
+      tab.parameters[0] = parameter;
+      EventDelegate.Add(tabButton.onClick, tab);
+    }
+  }
+
+  public void SetActiveTab(int index, bool NotifyEvent = true)
+  {
+    // The loop runs to the longer of the button and content lists. Sub-content beyond both lengths
+    // is never touched.
+    for (int index1 = 0; index1 < this.m_tabButtonList.Count || index1 < this.m_ContentList.Count; ++index1)
+    {
+      if (index1 == index)
+      {
+        if (index1 < this.m_ContentList.Count)
+          this.m_ContentList[index1].SetActive(true);
+        if (index1 < this.m_SubContentList.Count)
+          this.m_SubContentList[index1].SetActive(true);
+        if (index1 < this.m_tabButtonList.Count)
+        {
+          // With m_disablePressedTab the selected button is disabled so it can't be clicked again;
+          // otherwise only its colour marks it.
+          if (this.m_disablePressedTab)
+            this.m_tabButtonList[index1].isEnabled = false;
+          else
+            this.m_tabButtonList[index1].defaultColor = this.m_tabButtonList[index1].pressed;
+        }
+        this.ActivedTabIndex = index1;
+      }
+      else
+      {
+        if (index1 < this.m_ContentList.Count)
+          this.m_ContentList[index1].SetActive(false);
+        if (index1 < this.m_SubContentList.Count)
+          this.m_SubContentList[index1].SetActive(false);
+        if (index1 < this.m_tabButtonList.Count)
+        {
+          if (this.m_disablePressedTab)
+            this.m_tabButtonList[index1].isEnabled = true;
+          else
+            this.m_tabButtonList[index1].defaultColor = this.m_tabButtonList[index1].disabledColor;
+        }
+      }
+    }
+    // The non-short-circuit | evaluates both sides; the event is skipped when there is no handler
+    // or the caller asked for silence.
+    if (this.onActived == null | !NotifyEvent)
+      return;
+    this.onActived(this.ActivedTabIndex);
+  }
+
+  private void Awake()
+  {
+    // Starts at -1 so that when every list is empty no tab counts as active before SetActiveTab
+    // runs.
+    this.ActivedTabIndex = -1;
+    this.ConfigTabControl();
+    this.SetActiveTab(0, true);
+  }
+
+  public delegate void IntDelegate(int index);
+}
