@@ -38,7 +38,7 @@ public class AccessoryWindow : MonoBehaviour {
     public void OnHandleOkay() {
         if (Import_StudioGalleryItem.Selected != null) {
             string studioFileName = "";
-            if (ToolManager.Instance.Mode == ToolModeT.build) {
+            if (ToolManager.Instance.Mode == ToolModeT.Build) {
                 studioFileName = Import_StudioGalleryItem.SelectedBucketItem.ModelFileName;
             } else {
                 studioFileName = Import_StudioGalleryItem.SelectedBucketItem.ModelName;

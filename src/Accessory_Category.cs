@@ -26,7 +26,7 @@ public class Accessory_Category : MonoBehaviour
         // to select.
         Accessory_CategoryItem selectedCategoryItem = null, firstCategoryItem = null;
         List<Bucket> bucketList;
-        if (ToolManager.Instance.Mode == ToolModeT.build)
+        if (ToolManager.Instance.Mode == ToolModeT.Build)
         {
             bucketList = BucketLibrary.Instance.AccessoryBucketList;
         }

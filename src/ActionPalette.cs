@@ -516,12 +516,12 @@ public class ActionPalette : MonoBehaviour
             if(s_ScaleAxes[scaleIndex].Length == 1)
             {
                 if(MouseCursorManager.Current != null)
-                    MouseCursorManager.Current.UpdateDesiredCursor(Mathf.Abs(vecT.x) > Mathf.Abs(vecT.y) ? MouseCursorManager.MouseState.ResizeBrick_H : MouseCursorManager.MouseState.ResizeBrick_V);
+                    MouseCursorManager.Current.UpdateDesiredCursor(Mathf.Abs(vecT.x) > Mathf.Abs(vecT.y) ? MouseCursorManager.MouseState.Resize_Horizontal : MouseCursorManager.MouseState.Resize_Vertical);
             }
             else
             {
                 if(MouseCursorManager.Current != null)
-                    MouseCursorManager.Current.UpdateDesiredCursor(vecT.x * vecT.y < 0 ? MouseCursorManager.MouseState.ResizeBrick_Corner_TR : MouseCursorManager.MouseState.ResizeBrick_Corner_TL);
+                    MouseCursorManager.Current.UpdateDesiredCursor(vecT.x * vecT.y < 0 ? MouseCursorManager.MouseState.Resize_DiagonalRightTop : MouseCursorManager.MouseState.Resize_DiagonalLeftTop);
             }
             
         } else

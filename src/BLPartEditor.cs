@@ -314,7 +314,7 @@ public class BLPartEditor {
         }
     }
 
-    public string NewCustomFileName(string fileName, string suffix) {
+    public string NewCustomFileName(string fileName, string suffix = "") {
         return LoadedPEFile.NewCustomFileName(fileName, suffix, null);
     }
 
@@ -1451,7 +1451,7 @@ public class BLPartEditor {
         model.IsModified = true;
     }
 
-    public void ReplacePart(PEPart origPart, PEPart newPart, bool registerUndo, bool withPrevious=false) {
+    public void ReplacePart(PEPart origPart, PEPart newPart, bool registerUndo = true, bool withPrevious=false) {
         if (registerUndo) {
             ActionReplaceParts action = new ActionReplaceParts(origPart, newPart);
             action.WithPrevious = withPrevious;
@@ -1896,7 +1896,7 @@ public class BLPartEditor {
         }
     }
 
-    public void TranslateSelectingParts(PEPart pointingPart, Matrix4x4 newTransform, bool withoutChildren, bool registerUndo) {
+    public void TranslateSelectingParts(PEPart pointingPart, Matrix4x4 newTransform, bool withoutChildren, bool registerUndo = false) {
         // relative = new * inverse(old) is the world-space delta of the pointing part, applied to
         // every selected part.
         Matrix4x4 relativeTransform = newTransform * pointingPart.GlobalTransformMatrix.inverse;

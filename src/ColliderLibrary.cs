@@ -131,7 +131,7 @@ public class ColliderLibrary
             string path = StudioPathInfoManager.LDrawHomeDirectory + "collider";
             if (m_archiveManager.ExistsDirectory(path))
             {
-                string[] files = m_archiveManager.GetFiles(path);
+                ICollection<string> files = m_archiveManager.GetFiles(path);
                 string name;
                 foreach (string file in files)
                 {

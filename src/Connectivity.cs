@@ -16,7 +16,7 @@ public abstract class Connectivity : IConnectivity,IPhysics
 
 	protected IBLPart parentPart;
 
-    private int subType;
+    protected int subType;
 
 	private PhysicalT connType;
 

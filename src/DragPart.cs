@@ -128,7 +128,7 @@ public class DragPart : MonoBehaviour
             
                 Vector3 pos = ViewportsManager.Instance.CurrentViewport.GetComponent<Viewport_BrickControl>().LastHittedPos;
                 m_part.GlobalPosition = pos;
-                BLPartEditor.Instance.AddPart(m_part);
+                BLPartEditor.Instance.AddPart(m_part, false);
                 m_isPartAdded = true;
 
                 if (m_toolSubMode == ToolSubModeT.Brick)
@@ -171,7 +171,7 @@ public class DragPart : MonoBehaviour
     /// Ends any previous drag before creating the new drag icon. Handlers are subscribed last and
     /// removed in OnDestroy.
     /// </summary>
-    public static void StartMove(PEPart texturePart, PEPart draggingPart, bool withGameObject, ToolModeT toolMode, ToolSubModeT toolSubMode, bool isAutoMove, bool convertToStudioPart, VoidDelegate onMouseOut = null)
+    public static void StartMove(PEPart texturePart, PEPart draggingPart, bool withGameObject, ToolModeT toolMode, ToolSubModeT toolSubMode, bool isAutoMove, bool convertToStudioPart = false, VoidDelegate onMouseOut = null)
     {
         Clear();
 
@@ -224,7 +224,7 @@ public class DragPart : MonoBehaviour
     {
         if (m_partGO != null && m_isPartAdded)
         {
-            BLPartEditor.Instance.RemovePart(m_part);
+            BLPartEditor.Instance.RemovePart(m_part, false, false);
             m_isPartAdded = false;
         }
         m_partGO = null;
@@ -316,7 +316,7 @@ public class DragPart : MonoBehaviour
                 {
                     if (m_isPartAdded)
                     {
-                        BLPartEditor.Instance.RemovePart(m_part);
+                        BLPartEditor.Instance.RemovePart(m_part, false, false);
                         m_isPartAdded = false;
                     }
 

@@ -496,7 +496,7 @@ public class DrawBottomManager : ToolBase
 		if (this.m_bottomPart != this.m_defaultElement.Part)
 		{
 			bool flag = false;
-			using (List<PEPart>.Enumerator enumerator = pEPart.Model.ChildList.GetEnumerator())
+			using (IEnumerator<PEPart> enumerator = pEPart.Model.ChildList.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{

@@ -235,7 +235,7 @@ public class DrawBrickManager : ToolBase
 			Matrix4x4 transformMatrix = DragPart.DraggingDragPart.Part.TransformMatrix;
 			transformMatrix.SetColumn(3, DragPart.DraggingDragPart.Part.Position + vector);
 			transformMatrix[3, 3] = 1f;
-			BLPartEditor.Instance.UpdatePartTransform(DragPart.DraggingDragPart.Part, transformMatrix);
+			BLPartEditor.Instance.UpdatePartTransform(DragPart.DraggingDragPart.Part, transformMatrix, false);
 		}
 		else
 		{
@@ -530,7 +530,7 @@ public class DrawBrickManager : ToolBase
 		string text = DrawBrickFileName(elm, size, out Vector3 scale);
 		// If a model with this name is already in the library it is copied instead of scaling the
 		// template again.
-		PEModel model = PEModelLibrary.Instance.GetModel(text, checkAlias: false);
+		PEModel model = PEModelLibrary.Instance.GetModel(text, false);
 		if (model != null)
 		{
 			PEPart pEPart = new PEPart();
@@ -556,7 +556,7 @@ public class DrawBrickManager : ToolBase
 		PEStudHoleHandler.RemoveDuplicates(pEPart2);
 		// The library keeps a copy under the first generated name, and the returned part is
 		// renamed again so it does not share that name.
-		PEModelLibrary.Instance.AddModel(pEPart2.Model.Copy(), checkModelIsModified: false);
+		PEModelLibrary.Instance.AddModel(pEPart2.Model.Copy(), false);
 		text = BLPartEditor.Instance.NewCustomFileName(text);
 		pEPart2.FileName = text;
 		pEPart2.Model.FileName = text;

@@ -71,8 +71,8 @@ public class DrawConnManager : DrawEtcManager
 			{
 				string detail = ToolManager.Instance.GetDetail(ToolModeT.Conn, base.m_subMode);
 				Connectivity connectivity = PEModelConnectivity.CreateConn(detail);
-				pEPart = PEPart.CreateGroup(detail + "_group");
-				pEPart.AddConnectivity(connectivity);
+				pEPart = PEPart.CreateGroup(detail + "_group", null);
+				pEPart.AddConnectivity(connectivity, 0);
 				// A connectivity group built from the detail string has exactly one child, the
 				// connectivity added just above.
 				PhysicalT connType = (pEPart.Model.ChildAt(0).Model as PEModelConnectivity).Connectivity.ConnType;
@@ -162,7 +162,7 @@ public class DrawConnManager : DrawEtcManager
 	{
 		// The connectivity is removed from its group without an undo step so that it can be scaled
 		// on its own.
-		BLPartEditor.Instance.ChangeGroupWithNoUndo(connPart, null, checkIfEmpty: false);
+		BLPartEditor.Instance.ChangeGroupWithNoUndo(connPart, null, false);
 		m_scale.Set(connPart, 1);
 		// The minimum length is 4 in model units.
 		m_scale.minLength = 4f;
@@ -197,8 +197,8 @@ public class DrawConnManager : DrawEtcManager
 		}
 		PEPart part = CreateScaledConnPart(m_part, m_part.GlobalPosition, m_part.Scale.y);
 		// The temporary scaled part is swapped for a new one; only the add is recorded for undo.
-		BLPartEditor.Instance.RemovePart(m_part, undoMirror: false, error: false);
-		BLPartEditor.Instance.AddPart(null, part, record: true, transformToSetPartLocation: false);
+		BLPartEditor.Instance.RemovePart(m_part, false, false);
+		BLPartEditor.Instance.AddPart(null, part, true, false);
 		// The parent may have been removed while the user was scaling.
 		if (m_parentPart != null && !m_parentPart.IsRemoved)
 		{
@@ -223,7 +223,7 @@ public class DrawConnManager : DrawEtcManager
 		// further.
 		if (part != null && (UnityEngine.Object)part.Drawable != (UnityEngine.Object)null && !part.Drawable.IsDestroyed)
 		{
-			BLPartEditor.Instance.RemovePart(part, undoMirror: false, error: false);
+			BLPartEditor.Instance.RemovePart(part, false, false);
 		}
 	}
 }

@@ -1,4 +1,3 @@
-using Lost.BLPartEditor;
 using System.Collections.Generic;
 using UnityEngine;
 using Lost.CameraControl;
@@ -118,7 +117,7 @@ public class Drawable : MonoBehaviour {
         }
 
         // A negative layer means the body layer.
-        parentLayer = parentLayer < 0 ? Lost.BLPartEditor.BLPartEditor.LayerBody : parentLayer;
+        parentLayer = parentLayer < 0 ? BLPartEditor.LayerBody : parentLayer;
 
         // Connectivity models placed in the world get a DrawableConnectivity instead of the
         // prefab.
@@ -143,9 +142,9 @@ public class Drawable : MonoBehaviour {
             go.layer = parentLayer;
             // Attachable parts on the body layer go to the default layer instead, so they are
             // picked apart from bodies.
-            if (parentLayer == Lost.BLPartEditor.BLPartEditor.LayerBody) {
+            if (parentLayer == BLPartEditor.LayerBody) {
                 if (part != null && part.Model.IsAttachable) {
-                    go.layer = Lost.BLPartEditor.BLPartEditor.LayerDefault;
+                    go.layer = BLPartEditor.LayerDefault;
                 }
             }
 
@@ -441,7 +440,7 @@ public class Drawable : MonoBehaviour {
     }
 
     public bool GetIgnoreRayCast() {
-        return (gameObject.layer == Lost.BLPartEditor.BLPartEditor.LayerIgnoreRay);
+        return (gameObject.layer == BLPartEditor.LayerIgnoreRay);
     }
 
     public void SetIgnoreRayCast(bool value, bool recursively = true) {
@@ -455,12 +454,12 @@ public class Drawable : MonoBehaviour {
 
         // Punch parts are always kept off the pick layers.
         if (value || isPunch) {
-            aLayerMask = Lost.BLPartEditor.BLPartEditor.LayerIgnoreRay;
+            aLayerMask = BLPartEditor.LayerIgnoreRay;
         } else {
             if (part.Model.IsAttachable) {
-                aLayerMask = Lost.BLPartEditor.BLPartEditor.LayerDefault;
+                aLayerMask = BLPartEditor.LayerDefault;
             } else {
-                aLayerMask = Lost.BLPartEditor.BLPartEditor.LayerBody;
+                aLayerMask = BLPartEditor.LayerBody;
             }
         }
 
@@ -476,14 +475,14 @@ public class Drawable : MonoBehaviour {
     protected void ChangeLayersRecursively(Transform trans, int layer) {
         // When moving to the body layer, attachable descendants go to the default layer, and that
         // choice carries down to their own children.
-        if (layer == Lost.BLPartEditor.BLPartEditor.LayerBody) {
+        if (layer == BLPartEditor.LayerBody) {
             Drawable childDrawable = trans.GetComponent<Drawable>();
             if (childDrawable != null) {
                 PEPart childPart = childDrawable.m_part as PEPart;
 
                 if (childPart != null
                     && childPart.Model.IsAttachable) {
-                    layer = Lost.BLPartEditor.BLPartEditor.LayerDefault;
+                    layer = BLPartEditor.LayerDefault;
                 }
             }
         }
@@ -842,7 +841,7 @@ public class Drawable : MonoBehaviour {
         GameObject go = Instantiate(s_drawablePrefab);
         go.transform.name = parentTransform.name + "_sub";
         go.transform.SetParent(parentTransform);
-        go.layer = Lost.BLPartEditor.BLPartEditor.LayerDefault;
+        go.layer = BLPartEditor.LayerDefault;
 
         Drawable drawable = go.transform.GetComponent<Drawable>();
         drawable.DrawForRenderTexture(colorCode, combinedFaceList, combinedColorFaceList, edgeVertexList, edgeIndexList);

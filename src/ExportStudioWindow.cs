@@ -20,11 +20,11 @@ public class ExportStudioWindow : MonoBehaviour
 
         if (submit)
         {
-            exportStudio = Instantiate(Resources.Load("Prefabs/Windows/Export/SubmitWindow")) as GameObject;
+            exportStudio = UnityEngine.Object.Instantiate(Resources.Load("Prefabs/Windows/Export/SubmitWindow")) as GameObject;
         }
         else
         {
-            exportStudio = Instantiate(Resources.Load("Prefabs/Windows/Export/ExportStudioWindow")) as GameObject;
+            exportStudio = UnityEngine.Object.Instantiate(Resources.Load("Prefabs/Windows/Export/ExportStudioWindow")) as GameObject;
         }
 
         ExportStudioWindow exportStudioWindow = exportStudio.GetComponent<ExportStudioWindow>();

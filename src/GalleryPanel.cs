@@ -700,11 +700,11 @@ public class GalleryPanel : MonoBehaviour
 
             defaultBucket = BucketLibrary.Instance.CurrentBucket;
 
-            foreach (CameraControlInfo cameraInfo in cameraTransformMap.Values)
+            foreach (CameraControlInfo info in cameraTransformMap.Values)
             {
-                if (cameraInfo != null)
+                if (info != null)
                 {
-                    cameraInfo.isChanged = true;
+                    info.isChanged = true;
                 }
             }
 

@@ -232,7 +232,7 @@ public class GridManager
 			// division.
 			position = ((!((double)Mathf.Abs(cosine) > 0.4)) ? (position + touchThickness * neighborSurfaceVector) : (position + touchThickness / cosine * rayDirection));
 		}
-		globalMatrix = globalMatrix.SetPosition(position);
+		globalMatrix = Matrix4x4Util.SetPosition(globalMatrix, position);
 		AdjustedInfo adjustedInfo = null;
 		if (!ignoreGuide)
 		{
@@ -423,7 +423,7 @@ public class GridManager
 		if (diff != Vector3.zero)
 		{
 			Vector3 position = globalMatrix.GetColumn(3);
-			globalMatrix = globalMatrix.SetPosition(position + diff);
+			globalMatrix = Matrix4x4Util.SetPosition(globalMatrix, position + diff);
 		}
 		return globalMatrix;
 	}

@@ -58,7 +58,7 @@ public class Ground : UnityEngine.MonoBehaviour {
 	void UpdateCullAndMode(){
 		bool cull = Preferences.Instance.BasePlate.Cull;
 		UnityEngine.Material mat = null;
-		if(ToolManager.Instance.Mode == ToolMode.build){
+		if(ToolManager.Instance.Mode == ToolModeT.Build){
 			if(cull){ mat = this.mMaterialCull; }
 			else { mat = this.mMaterialCullOff; }
 		}else{

@@ -194,7 +194,7 @@ public class ImportScaleManager : ToolBase
 		{
 			// During Scaling, m_part is the part added by StartScale, so it has to be removed
 			// again.
-			SelteRo.Instance.RemovePart(this.m_part, false, false);
+			BLPartEditor.Instance.RemovePart(this.m_part, false, false);
 		}
 		else if (this.m_phase == ImportScaleManager.PhaseT.Positioning && DragPart.DraggingDragPart != null && DragPart.DraggingDragPart.ToolSubMode == ToolSubModeT.Scale)
 		{
@@ -212,7 +212,7 @@ public class ImportScaleManager : ToolBase
 		roundUnit.y = Extenstions.UnitValue(GridType.Medium).y;
 		// The anchor corner snaps to the grid: coarse steps in X and Z, medium steps in Y.
 		this.m_nearPoint = Vector3Util.Round(point, roundUnit);
-		SelteRo.Instance.AddPart(this.m_part, false);
+		BLPartEditor.Instance.AddPart(this.m_part, false);
 		this.UpdateDrawBox(point);
 	}
 
@@ -238,8 +238,8 @@ public class ImportScaleManager : ToolBase
 		}
 		// The temporary scaled part is swapped for the final part. Only the final AddPart passes
 		// true.
-		SelteRo.Instance.RemovePart(this.m_part, false, false);
-		SelteRo.Instance.AddPart(newPart, true);
+		BLPartEditor.Instance.RemovePart(this.m_part, false, false);
+		BLPartEditor.Instance.AddPart(newPart, true);
 		this.m_part = null;
 		this.m_phase = ImportScaleManager.PhaseT.Idle;
 		BoundBoxes_drawLines.ClearGlobalBoxes(0);
@@ -408,7 +408,7 @@ public class ImportScaleManager : ToolBase
 		bool hasYStudSize;
 		// The snapped scale replaces the raw scale. If snapping fails, the raw scale is kept.
 		this.SnapSize(scale, out scale, out x, out z, out y, out hasYStudSize);
-		LengthUnitT lengthUnit = Preferences.Instance.SelteRoConfig.LengthUnit;
+		LengthUnitT lengthUnit = Preferences.Instance.BLPartEditorConfig.LengthUnit;
 		size = scale * this.m_origSize;
 		Vector3 unitFromLDU = LengthExtenstions.GetUnitFromLDU(lengthUnit, size);
 		// Whole units such as LDU show one decimal place. Centimetres and inches show three.

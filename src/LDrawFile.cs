@@ -402,7 +402,7 @@ public class LDrawFile {
         models.Remove(model);
         modelFileNameMap.Remove(model.FileName.ToLower());
         if (removeFromModelLibrary)
-            LDrawModelLibrary.Instance.LoadedCustomModels.Remove(model.FileName.ToLower());
+            LDrawModelLibrary.Instance.LoadedCustomModels.TryRemove(model.FileName.ToLower(), out _);
     }
 
     public bool isNewSubModel(LDrawModel model) {

@@ -367,7 +367,7 @@ public class LDrawPart : LDrawPrimitive , IBLPart
     {
         if (line == null)
             return false;
-        string[] strArray = line.Split(' ', StringSplitOptions.None);
+        string[] strArray = line.Split(new char[] { ' ' }, StringSplitOptions.None);
         this.colorCode = StudioColor.parseColorCodeFromString(strArray[1]);
         Matrix4x4 zero = Matrix4x4.zero;
         // Only the position is rounded to 0.00001; the rotation terms are parsed as given.

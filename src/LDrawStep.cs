@@ -265,7 +265,7 @@ public class LDrawStep
 		public static Range getRangeOfStep(string[] lines, Range modelRange, bool isForFirstStep = false) {
 			// The scan starts after the first line, so the step runs up to and including the next
 			// STEP or ROTSTEP, or to the end of the model.
-			if (modelRange.Length == 0) { return null; }
+			if (modelRange.Length == 0) { return default(Range); }
 			int startIndex = modelRange.StartIndex;
 			int endIndex = modelRange.EndIndex;
 			// For the first step, a terminator on its own first line becomes a one-line step.

@@ -82,8 +82,8 @@ public class ObjFromPEFile : ExporterOfPEFile
         foreach (PEPart childPart in model.ChildList) {
           CollectVerticesAndFaces(
             childPart, 
-            vertices: verticesCol, triangles: trianglesCol, uvs: uvCol, uvIndices: uvIndices, 
-            ancestorMatrix: NormalizeMatrix(model, hasOneSelectedPart, preserveOrigin), isInverted: false
+            vertexList: verticesCol, indexList: trianglesCol, uvList: uvCol, uvIndexList: uvIndices, 
+            ancestor: NormalizeMatrix(model, hasOneSelectedPart, preserveOrigin), isInverted: false
           );
         }
 

@@ -36,7 +36,7 @@ public class PEBrickEraser : PEBooleanOperator
 
         // Splits the source parts into body and non-body lists and fills atlasToIndex, which the
         // helpers below index directly.
-        CollectSrcParts(srcPartList, outBounds, restList, srcBodyPartList, srcNonBodyPartList,
+        CollectSrcParts(srcPartList, outBounds, srcBodyPartList, srcNonBodyPartList,
             srcPartToReservedParts, atlasToIndex, false);
         if (srcBodyPartList.Count == 0 && srcNonBodyPartList.Count == 0)
         {

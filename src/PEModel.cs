@@ -2788,7 +2788,7 @@ public class PEModel : IBLModel
 						_recursiveElements.Add(childPart);
 						ThreadPump.Instance.QueueAction(delegate
 						{
-							OkayWindow.Instantiate("Part file is self-recursive. This is not allowed. Only once sub-instance of the part will be loaded", "Error", isTwoButton: false);
+							OkayWindow.Instantiate("Part file is self-recursive. This is not allowed. Only once sub-instance of the part will be loaded", "Error", false);
 						});
 					}
 					else
@@ -2829,7 +2829,7 @@ public class PEModel : IBLModel
 		}
 		if (texture != null && m_modelType == ModelTypeT.Texture)
 		{
-			m_atlas = PETextureAtlas.CreateWithTex(texture);
+			m_atlas = PETextureAtlas.CreateWithTex(texture, false);
 		}
 		if (attachingOffsets.Count > 0)
 		{
@@ -3023,11 +3023,11 @@ public class PEModel : IBLModel
 		WriteHeaderToBuilder(stringBuilder);
 		if (withAtlas)
 		{
-			PETextureAtlas.WriteToBuilder(this, m, includeAncestorAtlas: true, stringBuilder);
+			PETextureAtlas.WriteToBuilder(this, m, toPEFile: true, stringBuilder);
 		}
 		// Colour code 16 is passed for this model's own geometry, and the same code is used for
 		// sub-part lines below.
-		LDrawFromPEFile.WriteLDrawGeometryToBuilder(stringBuilder, this, m, isParent: false, 16);
+		LDrawFromPEFile.WriteLDrawGeometryToBuilder(stringBuilder, this, m, isInverted: false, 16);
 		foreach (PEPart child in m_childList)
 		{
 			if (child.Model.IsConnectivity)
@@ -3036,11 +3036,11 @@ public class PEModel : IBLModel
 			}
 			else if (child.IsBelongToParent)
 			{
-				LDrawFromPEFile.WriteLDrawGeometryToBuilder(stringBuilder, child.Model, m * child.TransformMatrix, isParent: false, child.ColorCode);
+				LDrawFromPEFile.WriteLDrawGeometryToBuilder(stringBuilder, child.Model, m * child.TransformMatrix, isInverted: false, child.ColorCode);
 			}
 			else
 			{
-				LDrawFromPEFile.WriteLDrawPartToBuilder(stringBuilder, child, m, isStickerPartMatrix: false, isStudAndConnector: true, 16);
+				LDrawFromPEFile.WriteLDrawPartToBuilder(stringBuilder, child, m, isInverted: false, toPEFile: true, 16);
 			}
 		}
 		stringBuilder.AppendFormat("0 NOFILE\r\n");

@@ -84,7 +84,7 @@ public class PEModelFromLDraw : PEModelFromList
             // When adding a primitive would pass MaxNumOfVertices, the current lists are flushed
             // into a split piece first.
             if ((edgeVertexList.Count + 2) > MaxNumOfVertices) {
-                CreateDividedModel(model, dividedModelCount, faceVertexList, faceList, colorVertexList, colorFaceList, edgeVertexList, edgeList, complete: false, modelHasUV);
+                CreateDividedModel(model, dividedModelCount, faceVertexList, faceList, colorVertexList, colorFaceList, edgeVertexList, edgeList, useNormal: false, modelHasUV);
                 hasUV = false;
                 dividedModelCount = dividedModelCount + 1;
             }
@@ -108,7 +108,7 @@ public class PEModelFromLDraw : PEModelFromList
 
             // The colour check counts faces in colorFaceList, not vertices.
             if ((faceVertexList.Count + 3) > MaxNumOfVertices || ((colorFaceList.Count + 3) > MaxNumOfVertices)) {
-                CreateDividedModel(model, dividedModelCount, faceVertexList, faceList, colorVertexList, colorFaceList, edgeVertexList, edgeList, complete: false, modelHasUV);
+                CreateDividedModel(model, dividedModelCount, faceVertexList, faceList, colorVertexList, colorFaceList, edgeVertexList, edgeList, useNormal: false, modelHasUV);
                 hasUV = false;
                 dividedModelCount = dividedModelCount + 1;
             }
@@ -163,7 +163,7 @@ public class PEModelFromLDraw : PEModelFromList
         }
         else if (primitive is LDrawQuad) {
             if ((faceVertexList.Count + 4) > MaxNumOfVertices || ((colorFaceList.Count + 4) > MaxNumOfVertices)) {
-                CreateDividedModel(model, dividedModelCount, faceVertexList, faceList, colorVertexList, colorFaceList, edgeVertexList, edgeList, complete: false, modelHasUV);
+                CreateDividedModel(model, dividedModelCount, faceVertexList, faceList, colorVertexList, colorFaceList, edgeVertexList, edgeList, useNormal: false, modelHasUV);
                 hasUV = false;
                 dividedModelCount = dividedModelCount + 1;
             }

@@ -325,7 +325,7 @@ public class PENormalizer
         var m = part.Model;
 
         List<Connectivity> cs1 = null;
-        if (oldModel.SourceType == PEModel.ModelSourceType.BuildIn)
+        if (oldModel.SourceType == PEModel.SourceTypeT.LDrawPart)
         {
             if (ConnectivityLibrary.Instance.isConnectivityForModelLoaded(part.FileName))
             {

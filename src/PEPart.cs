@@ -1488,7 +1488,7 @@ public static int IndexCompare(PEPart x, PEPart y)
     }
 
 
-    public static PEPart CreateConnPart(Connectivity conn, int index){
+    public static PEPart CreateConnPart(Connectivity conn, int index = 0){
             PEPart connPart = new PEPart();
         connPart.FileName = PEModelConnectivity.GetConnName(conn) + "_" + index;
 

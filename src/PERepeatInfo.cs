@@ -723,7 +723,7 @@ public class PERepeatInfo
 
         // 新しいFileModelを生成
         part.FileName = BLPartEditor.Instance.NewCustomFileName(part.FileName, "_repeatingGroup");
-        part.Model = PEModel.CreateGroup(part.FileName);
+        part.Model = PEModel.CreateGroup(part.FileName, null);
         part.Model.RepeatInfo = info;
         part.Model.ModelType = info.m_basePart.Model.ModelType;
 

@@ -427,7 +427,7 @@ public class PETextureAtlas
 
         // Only the first info is used. UV-mapped atlases are built with exactly one info, as in
         // AddTextureForUVMappedModel.
-        m_infoList[0].ApplyUVMapsForMakingUVMappedModel(this, targetPart.Model);
+        m_infoList[0].ApplyUVMapsForMakingUVMappedModel(this, targetPart.Model, true);
 
         return true;
     }
@@ -1938,7 +1938,7 @@ public class PETextureAtlas
 
         foreach (PETextureInfo info in m_infoList)
         {
-            info.ApplyUVMapsForUVMappedModel(this, model);
+            info.ApplyUVMapsForUVMappedModel(this, model, false);
         }
     }
 

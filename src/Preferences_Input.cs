@@ -170,8 +170,8 @@ public class Preferences_Input : MonoBehaviour {
 
 			foreach(var itemT in pair.Value) {
 				KeyboardShortcutItem itemT2 = familyItem.AddItem(
-					item: itemT,
-					keyString: m_shortcutItemToKeyStringDic.ContainsKey(itemT) ? m_shortcutItemToKeyStringDic[itemT] : "");
+					keyItem: itemT,
+					key: m_shortcutItemToKeyStringDic.ContainsKey(itemT) ? m_shortcutItemToKeyStringDic[itemT] : "");
 
 				m_shortcutItemTypeToItem.Add(itemT, itemT2);
 				itemList.Add(itemT2);

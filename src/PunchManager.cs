@@ -232,7 +232,7 @@ public class PunchManager : ToolBase
 		this.m_part.Position = this.m_part.Position + planeBottom - partBottom;
 		this.m_scale.Set(this.m_planePart, 1);
 		DragPart.Clear();
-		SelteRo.Instance.AddPart(this.m_part, false);
+		BLPartEditor.Instance.AddPart(this.m_part, false);
 		this.SetMinLength();
 		SelectionManager.Instance.ClearSelection();
 		SelectionManager.Instance.AddToSelection(this.m_part);
@@ -245,7 +245,7 @@ public class PunchManager : ToolBase
 
 	protected void Punch()
 	{
-		if (SelteRo.Instance.LoadedModel == null)
+		if (BLPartEditor.Instance.LoadedModel == null)
 		{
 			return;
 		}
@@ -256,7 +256,7 @@ public class PunchManager : ToolBase
 		List<PEPart> targets = new List<PEPart>();
 		// Only the first non-punch child that roughly intersects is cut, because the loop breaks
 		// after adding it.
-		foreach (PEPart child in SelteRo.Instance.LoadedModel.ChildList)
+		foreach (PEPart child in BLPartEditor.Instance.LoadedModel.ChildList)
 		{
 			if (!child.Model.IsPunch && PEPart.RoughIntersect(child, this.m_part))
 			{
@@ -266,8 +266,8 @@ public class PunchManager : ToolBase
 		}
 		List<PEPart> punches = new List<PEPart>();
 		punches.Add(this.m_part);
-		SelteRo.Instance.Punch(punches, targets, true, false, this.m_part.Model.Description, true);
-		SelteRo.Instance.RemovePart(this.m_part, false, false);
+		BLPartEditor.Instance.Punch(punches, targets, true, false, this.m_part.Model.Description, true);
+		BLPartEditor.Instance.RemovePart(this.m_part, false, false);
 		this.SwitchToPositioningMode();
 	}
 
@@ -284,7 +284,7 @@ public class PunchManager : ToolBase
 		element.PlanePart.Instantiate();
 		this.m_part = element.Part.Copy(null);
 		this.m_planePart = element.PlanePart.Copy(null);
-		SelteRo.Instance.RemovePart(this.m_part, false, false);
+		BLPartEditor.Instance.RemovePart(this.m_part, false, false);
 		this.m_part.TransformMatrix = Matrix4x4.identity;
 		this.m_planePart.TransformMatrix = this.m_prevMatrix;
 		DragPart.StartMove(this.m_part, this.m_planePart, true, this.m_mode, ToolSubModeT.Hole, true, false, null);
@@ -302,11 +302,11 @@ public class PunchManager : ToolBase
 		this.m_planePart = null;
 		if (part != null && part.Drawable != null && !part.Drawable.IsDestroyed)
 		{
-			SelteRo.Instance.RemovePart(part, false, false);
+			BLPartEditor.Instance.RemovePart(part, false, false);
 		}
 		if (planePart != null && planePart.Drawable != null && !planePart.Drawable.IsDestroyed)
 		{
-			SelteRo.Instance.RemovePart(planePart, false, false);
+			BLPartEditor.Instance.RemovePart(planePart, false, false);
 		}
 		this.m_phase = PunchManager.PhaseT.Idle;
 		this.m_prevMatrix = Matrix4x4.identity;

@@ -151,7 +151,7 @@ public class RenderTextureWorld : MonoBehaviour
 			return;
 		}
 		
-		m_drawable = Drawable.CreateDrawableForRenderTexture(this.transform);
+		m_drawable = Drawable.CreateDrawableForRenderTexture(this.transform, null);
 		partGameObject = m_drawable.gameObject;
 		partGameObject.name = "Part for texture";
 		partGameObject.transform.localScale = Vector3.one;

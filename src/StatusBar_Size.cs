@@ -162,9 +162,9 @@ public class StatusBar_Size : VectorInput
         }
         // The new local transform is turned into a global one with the ancestor matrix before it
         // is applied.
-        BLPartEditor.Instance.UpdatePartTransform(part, part.AncestorMatrix * newTRS);
+        BLPartEditor.Instance.UpdatePartTransform(part, part.AncestorMatrix * newTRS, true);
 
-        BLPartEditor.Instance.AdjustConnectivityScale(part);
+        BLPartEditor.Instance.AdjustConnectivityScale(part, true, true);
     }
 
     /// <summary>
@@ -259,9 +259,9 @@ public class StatusBar_Size : VectorInput
         // Tool models may lock some axes; ordinary parts can be resized on all three.
         if (m_part.Model.IsTool)
         {
-            m_enabledByAxis[0] = m_part.Model.CanBeScaledInAxis(0);
-            m_enabledByAxis[1] = m_part.Model.CanBeScaledInAxis(1);
-            m_enabledByAxis[2] = m_part.Model.CanBeScaledInAxis(2);
+            m_enabledByAxis[0] = m_part.Model.CanBeScaledInAxis(0, true);
+            m_enabledByAxis[1] = m_part.Model.CanBeScaledInAxis(1, true);
+            m_enabledByAxis[2] = m_part.Model.CanBeScaledInAxis(2, true);
         }
         else
         {

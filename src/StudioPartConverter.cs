@@ -720,7 +720,7 @@ public class StudioPartConverter : ToolBase {
 
 		var compList = CollectComponentParts( componentCandidateMap, target, removeIndexList );
 
-		var subPart = PEPart.CreateGroup( SelteRo.Instance.NewCustomFileName( target.FileName, "_sub" ), null );
+		var subPart = PEPart.CreateGroup( BLPartEditor.Instance.NewCustomFileName( target.FileName, "_sub" ), null );
 		subPart.Model.ModelType = elm.Part.Model.ModelType;
 		subPart.TransformMatrix = globalInverse * parent.GlobalTransformMatrix;
 
@@ -840,7 +840,7 @@ public class StudioPartConverter : ToolBase {
 	private static PEPart CreateBodyParts( PEPart newPart ) {
 		newPart.Model.ModelType = PEModel.ModelTypeT.Body;
 
-		PEPart bodyPart = newPart.CreateGroupLayer( SelteRo.Instance.NewCustomFileName( newPart.FileName, "_body" ), newPart.FileName );
+		PEPart bodyPart = newPart.CreateGroupLayer( BLPartEditor.Instance.NewCustomFileName( newPart.FileName, "_body" ), newPart.FileName );
 		bodyPart.Model.SourceType = PEModel.SourceTypeT.LDrawCustom;
 		return bodyPart;
 	}

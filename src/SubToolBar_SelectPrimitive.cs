@@ -54,7 +54,7 @@ public class SubToolBar_SelectPrimitive : MonoBehaviour
 		textInputDialog.onSubmit += delegate (string newFileName) {
 			// An unknown file name is rejected before any part is built, and the selection stays
 			// as it was.
-			if (LDrawPathLibrary.Instance.getPathType(newFileName) == PathTypeT.NONE) {
+			if (LDrawPathLibrary.Instance.getPathType(newFileName) == LDrawPathLibrary.PathType.None) {
 				OkayWindow.Instantiate("Wrong primitive name: " + newFileName, "No File", false);
 				return;
 			}

@@ -41,7 +41,7 @@ public class ToolBar_Main : MonoBehaviour
 	private void UpdateChild()
 	{
 		// Any mode other than shape shows the connection group.
-		if (ToolManager.Instance.Mode == ToolModeT.shape) {
+		if (ToolManager.Instance.Mode == ToolModeT.Shape) {
 			m_shapeGO.SetActive(true);
 			m_connGO.SetActive(false);
 		} else {

@@ -96,7 +96,7 @@ public class WizardMinifigWindow : WizardBase
                 partList.Add(part);
             }
 
-            BLPartEditor.Instance.AddParts(partList);
+            BLPartEditor.Instance.AddParts(partList, true);
 
             Close();
         });
@@ -381,7 +381,7 @@ public class WizardMinifigWindow : WizardBase
                     continue;
                 }
 
-                if (!PEModelLibrary.Instance.IsModelLoaded(origFileName))
+                if (!PEModelLibrary.Instance.IsModelLoaded(origFileName, false))
                 {
                     isAllOrigPartLoaded = false;
                 }
@@ -404,7 +404,7 @@ public class WizardMinifigWindow : WizardBase
                 {
                     PEPart origPart = new PEPart();
                     origPart.FileName = origFileName;
-                    origPart.Model = PEModelLibrary.Instance.GetModel(origFileName);
+                    origPart.Model = PEModelLibrary.Instance.GetModel(origFileName, false);
                     origPart.TransformMatrix = childPart.TransformMatrix;
                     origPart.Instantiate();
                     StudioPartConverter.ConvertStudioPart(origPart);

@@ -75,7 +75,7 @@ public class WizardPartWindow : WizardBaseForOnePart
     private void FinishAddPart(PEPart part)
     {
         StudioPartConverter.ConvertStudioPart(part);
-        BLPartEditor.Instance.AddPartAtEmptySpace(part);
+        BLPartEditor.Instance.AddPartAtEmptySpace(part, true);
         if (onFinishAddPart != null)
             onFinishAddPart();
     }

@@ -1,0 +1,102 @@
+using UnityEngine;
+
+namespace PartEditor.Player
+{
+	/// <summary>
+	/// The objects the editor's scene would hold: those the code finds by name, and the project's scene
+	/// behaviours on them. They are placeholders, as the engine stand-in makes an object the editor would
+	/// have built: a child or component the code asks for is made then. Only the roots, the objects that
+	/// carry a behaviour and the lights are named here; the layout follows the code's own paths.
+	/// </summary>
+	public static class Scene
+	{
+		static readonly string[] s_lightNames =
+		{
+			"Point light_Top_1", "Point light_Top_2", "Point light_Top_3", "Point light_Top_4", "Point light_Bottom_2"
+		};
+
+		/// <summary>
+		/// Builds the scene. Each behaviour gets Awake as it is added, so the objects a behaviour's Awake
+		/// looks up are built before it; every Start runs on the first frame, in the order added.
+		/// </summary>
+		public static void Build()
+		{
+			// The 3D world: the lights GameWorld dims, the baseplate it moves, the world that renders parts
+			// into textures with its own camera.
+			foreach (string name in s_lightNames)
+			{
+				GameObject.CreatePlaceholder(name).AddComponent<Light>();
+			}
+			// Ground tiles the baseplate's own material, which the scene would give its renderer.
+			GameObject basePlate = GameObject.CreatePlaceholder("BasePlatePlane");
+			basePlate.AddComponent<MeshRenderer>().sharedMaterial = Resources.Load("Materials/BasePlatePlane") as Material;
+			basePlate.AddComponent<Ground>();
+			GameObject renderTextureWorld = GameObject.CreatePlaceholder("RenderTextureWorld");
+			Child(renderTextureWorld, "RenderTextureCamera").AddComponent<Camera>();
+			renderTextureWorld.AddComponent<RenderTextureWorld>();
+
+			// The widget kit's root: its camera, the bars from top to bottom (MenubarForWindow reads MainBar,
+			// ToolBar and SubToolBar beside itself, ViewportsPanel reads Camera_UI beside itself), and the
+			// overlay panels the windows open in.
+			GameObject uiRoot = GameObject.CreatePlaceholder("UI Root");
+			uiRoot.AddComponent<UIRoot>();
+			GameObject uiCamera = Child(uiRoot, "Camera_UI");
+			uiCamera.AddComponent<Camera>();
+			uiCamera.AddComponent<UICamera>();
+
+			Child(uiRoot, "MenuBar").AddComponent<MenubarForWindow>();
+
+			GameObject mainBar = Child(uiRoot, "MainBar");
+			Child(mainBar, "Import").AddComponent<MainBar_Import>();
+			Child(mainBar, "Export").AddComponent<MainBar_Export>();
+			// Shown by MainBar_Export only when there are new internal parts.
+			GameObject exportInternal = Child(mainBar, "ExportInternal");
+			exportInternal.SetActive(false);
+			exportInternal.AddComponent<MainBar_ExportInternal>();
+			Child(mainBar, "Upload").AddComponent<MainBar_Upload>();
+			Child(mainBar, "ModeTab").AddComponent<MainBar_ModeTab>();
+
+			Child(uiRoot, "ToolBar").AddComponent<ToolBar_Main>();
+
+			// SubToolBar_Main shows the bar that fits the tool mode, by these children's names.
+			GameObject subToolBar = Child(uiRoot, "SubToolBar");
+			subToolBar.AddComponent<SubToolBar_Main>();
+			Child(subToolBar, "Size").AddComponent<SubToolBar_EraserSize>();
+			Child(subToolBar, "EraseOption").AddComponent<SubToolBar_EraseOption>();
+			Child(subToolBar, "Position").AddComponent<SubToolBar_Position>();
+			Child(subToolBar, "Select").AddComponent<SubToolBar_Select>();
+			Child(subToolBar, "Primitive").AddComponent<SubToolBar_SelectPrimitive>();
+			Child(subToolBar, "Triangle").AddComponent<SubToolBar_SelectTriangle>();
+			Child(subToolBar, "Capped").AddComponent<SubToolBar_Capped>();
+			Child(subToolBar, "BrickHeight").AddComponent<SubToolBar_BrickHeight>();
+
+			// ViewportsPanel makes its viewports from the Viewport prefab.
+			Child(uiRoot, "Viewports").AddComponent<ViewportsPanel>();
+
+			GameObject statusBar = Child(uiRoot, "StatusBar");
+			statusBar.AddComponent<StatusBar>();
+			Child(statusBar, "Container/Size").AddComponent<StatusBar_Size>();
+
+			Child(uiRoot, "PanelForOverlay").AddComponent<PanelForOverlay>();
+			Child(uiRoot, "PanelForOverlayDepth1");
+
+			// The editor's world: its children are the parts' drawables the code makes, so it is a plain
+			// object, not a placeholder that would make children for the fields the editor leaves unset.
+			new GameObject("GameWorld").AddComponent<GameWorld>();
+
+			// The editor's managers.
+			GameObject managers = GameObject.CreatePlaceholder("Managers");
+			managers.AddComponent<MenuHandler>();
+			managers.AddComponent<KeyboardShortCutManager>();
+			managers.AddComponent<MouseCursorManager>();
+			managers.AddComponent<PEMeshGenerator>();
+			managers.AddComponent<LDrawMeshGenerator>();
+		}
+
+		// A placeholder's child by name or path, made as the engine stand-in makes a missing one.
+		static GameObject Child(GameObject parent, string path)
+		{
+			return parent.transform.Find(path).gameObject;
+		}
+	}
+}

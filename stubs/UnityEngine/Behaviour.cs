@@ -1,0 +1,22 @@
+// Stand-in for the Unity engine's Behaviour (UnityEngine); plain: a component that can be enabled and disabled.
+namespace UnityEngine
+{
+	public class Behaviour : Component
+	{
+		internal bool m_enabled = true;
+
+		public bool enabled
+		{
+			get { return m_enabled; }
+			set
+			{
+				if (m_enabled == value)
+					return;
+				m_enabled = value;
+				MonoBehaviour mb = this as MonoBehaviour;
+				if ((object)mb != null)
+					SceneRegistry.Refresh(mb);
+			}
+		}
+	}
+}
