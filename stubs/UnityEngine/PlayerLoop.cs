@@ -64,10 +64,19 @@ namespace UnityEngine
 			RunFrame(null);
 		}
 
+		// A frame lasts at least this long on the wall clock, as a real frame does, so the work the code hands
+		// to its own threads (file loading) moves on between frames.
+		const int MinFrameMilliseconds = 5;
+		static readonly System.Diagnostics.Stopwatch s_frameClock = System.Diagnostics.Stopwatch.StartNew();
+
 		static void RunFrame(Action deliver)
 		{
 			if (Application.hasQuit)
 				return;
+			int rest = MinFrameMilliseconds - (int)s_frameClock.ElapsedMilliseconds;
+			if (rest > 0)
+				System.Threading.Thread.Sleep(rest);
+			s_frameClock.Restart();
 			Time.Advance();
 			Input.BeginFrame();
 			// The window has the focus from the start, as the engine tells the behaviours on the first frame.

@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Text;
+using PartEditor.Player;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// The program as the player starts it: its scene built by the player's code, started once for the
+/// whole test run (the editor's singletons live as long as the process), and driven with the
+/// player's own input words.
+/// </summary>
+public class Editor
+{
+	public static readonly string RepoRoot = FindRepoRoot();
+	public static readonly string HostFolder = Path.Combine(RepoRoot, "stubs", "host-app");
+	public static readonly string WorkFolder = Path.Combine(Path.GetTempPath(), "PartEditor.Tests." + Guid.NewGuid().ToString("N"));
+
+	static Editor s_started;
+
+	/// <summary>
+	/// What the first start printed, before any test ran.
+	/// </summary>
+	public readonly string FirstScreen;
+
+	Editor()
+	{
+		Directory.CreateDirectory(WorkFolder);
+		Program.Configure(Path.Combine(WorkFolder, "data"));
+		Scene.Build();
+		MenuCommand.Register();
+		for (int i = 0; i < Program.StartFrames; i++)
+		{
+			PlayerLoop.Frame();
+		}
+		FirstScreen = Screen();
+		// On a first start the editor asks for the host program's folder.
+		Run("click UI Root/PanelForOverlay/OkayWindow(Clone)/Panel/Okay", "answer " + HostFolder, "frames 5");
+	}
+
+	public static Editor Started
+	{
+		get
+		{
+			if (s_started == null)
+			{
+				s_started = new Editor();
+			}
+			return s_started;
+		}
+	}
+
+	/// <summary>
+	/// Runs input lines as the player reads them from its standard input.
+	/// </summary>
+	public void Run(params string[] lines)
+	{
+		PlayerLoop.Run(new StringReader(string.Join("\n", lines) + "\n"));
+	}
+
+	/// <summary>
+	/// The player's screen: the active hierarchy with the visible labels.
+	/// </summary>
+	public string Screen()
+	{
+		var text = new StringWriter();
+		PlayerLoop.Print(text);
+		return text.ToString();
+	}
+
+	/// <summary>
+	/// Closes every window on the overlay and starts a new, empty model.
+	/// </summary>
+	public void Reset()
+	{
+		foreach (string panel in new[] { "PanelForOverlay", "PanelForOverlayDepth1" })
+		{
+			Transform overlay = GameObject.Find(panel).transform;
+			for (int i = 0; i < overlay.childCount; i++)
+			{
+				UnityEngine.Object.Destroy(overlay.GetChild(i).gameObject);
+			}
+		}
+		Run("frames 1");
+		BLPartEditor.Instance.newEmptyModel();
+		UndoRedoManager.Instance.Clear();
+		Run("frames 2");
+	}
+
+	/// <summary>
+	/// Runs frames until the condition holds (background loaders finish on their own threads).
+	/// </summary>
+	public void WaitFor(Func<bool> condition, int maxFrames = 600)
+	{
+		for (int i = 0; i < maxFrames && !condition(); i++)
+		{
+			PlayerLoop.Frame();
+		}
+		Assert.True(condition(), "the editor did not get there in " + maxFrames + " frames");
+	}
+
+	static string FindRepoRoot()
+	{
+		string dir = AppDomain.CurrentDomain.BaseDirectory;
+		while (dir != null && !File.Exists(Path.Combine(dir, "PartEditor.sln")))
+		{
+			dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
+		}
+		return dir;
+	}
+}
