@@ -12,10 +12,11 @@ namespace PartEditor.Player
 	public static class Program
 	{
 		/// <summary>
-		/// Frames run before the input is read, so the program is up (its first window shown) when the
-		/// first line comes: GameWorld starts the editor on its second Update.
+		/// Frames run before the input is read (two seconds at the stand-in's 30 frames a second), so the
+		/// program is up when the first line comes: GameWorld starts the editor on its second Update, and
+		/// the start's progress box goes 1.5 seconds after it opened.
 		/// </summary>
-		public const int StartFrames = 3;
+		public const int StartFrames = 60;
 
 		public static int Main(string[] args)
 		{

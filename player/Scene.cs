@@ -54,7 +54,15 @@ namespace PartEditor.Player
 			exportInternal.SetActive(false);
 			exportInternal.AddComponent<MainBar_ExportInternal>();
 			Child(mainBar, "Upload").AddComponent<MainBar_Upload>();
-			Child(mainBar, "ModeTab").AddComponent<MainBar_ModeTab>();
+			// The mode tab's control lists its two tab buttons, as the scene holds them; it is set up while
+			// inactive, so its Awake sees the list.
+			GameObject modeTab = Child(mainBar, "ModeTab");
+			modeTab.SetActive(false);
+			SBTabControl modeTabs = modeTab.AddComponent<SBTabControl>();
+			modeTabs.m_tabButtonList.Add(Child(modeTab, "Shape").AddComponent<SBButton>());
+			modeTabs.m_tabButtonList.Add(Child(modeTab, "Connectivity").AddComponent<SBButton>());
+			modeTab.AddComponent<MainBar_ModeTab>();
+			modeTab.SetActive(true);
 
 			Child(uiRoot, "ToolBar").AddComponent<ToolBar_Main>();
 

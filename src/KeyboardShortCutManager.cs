@@ -251,17 +251,21 @@ public class KeyboardShortCutManager : MonoBehaviour {
         if(keyStringToShortcutItemDic == null)
             keyStringToShortcutItemDic = m_keyStringToShortcutItemDic;
 
-        // NOT NECESSARY to initStatic, if already init..
-        if (keyStringToShortcutItemDic.ContainsKey(KeyCode.Escape.ToString().ToLower()))
+        // NOT NECESSARY to initStatic, if already init.. The saved preferences keep Escape, Alt and
+        // Shift (user-assignable) but never a static binding, so a static one marks it.
+        if (keyStringToShortcutItemDic.ContainsKey(("Ctrl+" + KeyCode.N.ToString()).ToLower()))
             return;
 
         // Dictionary.Add throws on a key that is already bound. The catch logs it, but every entry
         // after the failing one is skipped.
         try {
-            keyStringToShortcutItemDic.Add(KeyCode.Escape.ToString().ToLower(), KeyboardShortcutItemT.Escape);
+            if (!keyStringToShortcutItemDic.ContainsKey(KeyCode.Escape.ToString().ToLower()))
+                keyStringToShortcutItemDic.Add(KeyCode.Escape.ToString().ToLower(), KeyboardShortcutItemT.Escape);
 
-            keyStringToShortcutItemDic.Add("Alt".ToLower(), KeyboardShortcutItemT.MoveFine);
-            keyStringToShortcutItemDic.Add("shift".ToLower(), KeyboardShortcutItemT.UniformScale);
+            if (!keyStringToShortcutItemDic.ContainsKey("Alt".ToLower()))
+                keyStringToShortcutItemDic.Add("Alt".ToLower(), KeyboardShortcutItemT.MoveFine);
+            if (!keyStringToShortcutItemDic.ContainsKey("shift".ToLower()))
+                keyStringToShortcutItemDic.Add("shift".ToLower(), KeyboardShortcutItemT.UniformScale);
 
 
             //File
@@ -291,22 +295,26 @@ public class KeyboardShortCutManager : MonoBehaviour {
     }
 
     /// <summary>
-    /// Mac version of the fixed bindings, using Cmd where Windows uses Ctrl. The same Escape guard
+    /// Mac version of the fixed bindings, using Cmd where Windows uses Ctrl. The same guard
     /// and partial-add-on-error behaviour apply.
     /// </summary>
     void initStaticShortcut_Mac(Dictionary<string, KeyboardShortcutItemT> keyStringToShortcutItemDic = null) {
         if(keyStringToShortcutItemDic == null)
             keyStringToShortcutItemDic = m_keyStringToShortcutItemDic;
 
-        // NOT NECESSARY to initStatic, if already init..
-        if (keyStringToShortcutItemDic.ContainsKey(KeyCode.Escape.ToString().ToLower()))
+        // NOT NECESSARY to initStatic, if already init.. The saved preferences keep Escape, Alt and
+        // Shift (user-assignable) but never a static binding, so a static one marks it.
+        if (keyStringToShortcutItemDic.ContainsKey(("Cmd+" + KeyCode.N.ToString()).ToLower()))
             return;
 
         try {
-            keyStringToShortcutItemDic.Add(KeyCode.Escape.ToString().ToLower(), KeyboardShortcutItemT.Escape);
+            if (!keyStringToShortcutItemDic.ContainsKey(KeyCode.Escape.ToString().ToLower()))
+                keyStringToShortcutItemDic.Add(KeyCode.Escape.ToString().ToLower(), KeyboardShortcutItemT.Escape);
 
-            keyStringToShortcutItemDic.Add("Alt".ToLower(), KeyboardShortcutItemT.MoveFine);
-            keyStringToShortcutItemDic.Add("shift".ToLower(), KeyboardShortcutItemT.UniformScale);
+            if (!keyStringToShortcutItemDic.ContainsKey("Alt".ToLower()))
+                keyStringToShortcutItemDic.Add("Alt".ToLower(), KeyboardShortcutItemT.MoveFine);
+            if (!keyStringToShortcutItemDic.ContainsKey("shift".ToLower()))
+                keyStringToShortcutItemDic.Add("shift".ToLower(), KeyboardShortcutItemT.UniformScale);
 
 
             //File
