@@ -3,40 +3,8 @@ using UnityEngine;
 /// <summary>
 /// A table cell showing its text as a link: a click opens the data's LinkUrl.
 /// </summary>
-public class SBTable_Cell_Link : MonoBehaviour, SBTable_ICell
+public class SBTable_Cell_Link : SBTable_Cell_Text
 {
-	private SBTable_CellData mCellData;
-
-	/// <summary>
-	/// Setting the data shows it at once, sized to the column.
-	/// </summary>
-	public SBTable_CellData CellData
-	{
-		get
-		{
-			return mCellData;
-		}
-		set
-		{
-			mCellData = value;
-			Show();
-		}
-	}
-
-	private void Show()
-	{
-		if (mCellData == null)
-		{
-			return;
-		}
-		UIWidget widget = GetComponent<UIWidget>();
-		widget.width = mCellData.Width;
-		widget.height = mCellData.Height;
-		UILabel label = transform.Find("Label").GetComponent<UILabel>();
-		label.text = mCellData.Text;
-		label.alignment = mCellData.Alignment;
-	}
-
 	private void OnClick()
 	{
 		if (mCellData != null && !string.IsNullOrEmpty(mCellData.LinkUrl))

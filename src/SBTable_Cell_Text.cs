@@ -5,7 +5,7 @@ using UnityEngine;
 /// </summary>
 public class SBTable_Cell_Text : MonoBehaviour, SBTable_ICell
 {
-	private SBTable_CellData mCellData;
+	protected SBTable_CellData mCellData;
 
 	/// <summary>
 	/// Setting the data shows it at once, sized to the column.
@@ -23,7 +23,7 @@ public class SBTable_Cell_Text : MonoBehaviour, SBTable_ICell
 		}
 	}
 
-	private void Show()
+	protected virtual void Show()
 	{
 		if (mCellData == null)
 		{

@@ -4,38 +4,15 @@ using UnityEngine;
 /// A table cell showing its text beside an icon sprite named by the data; without a sprite
 /// name the icon is hidden.
 /// </summary>
-public class SBTable_Cell_TextWithIcon : MonoBehaviour, SBTable_ICell
+public class SBTable_Cell_TextWithIcon : SBTable_Cell_Text
 {
-	private SBTable_CellData mCellData;
-
-	/// <summary>
-	/// Setting the data shows it at once, sized to the column.
-	/// </summary>
-	public SBTable_CellData CellData
+	protected override void Show()
 	{
-		get
-		{
-			return mCellData;
-		}
-		set
-		{
-			mCellData = value;
-			Show();
-		}
-	}
-
-	private void Show()
-	{
+		base.Show();
 		if (mCellData == null)
 		{
 			return;
 		}
-		UIWidget widget = GetComponent<UIWidget>();
-		widget.width = mCellData.Width;
-		widget.height = mCellData.Height;
-		UILabel label = transform.Find("Label").GetComponent<UILabel>();
-		label.text = mCellData.Text;
-		label.alignment = mCellData.Alignment;
 		UISprite icon = transform.Find("Icon").GetComponent<UISprite>();
 		icon.spriteName = mCellData.SpriteName;
 		icon.gameObject.SetActive(!string.IsNullOrEmpty(mCellData.SpriteName));
