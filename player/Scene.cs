@@ -99,6 +99,26 @@ namespace PartEditor.Player
 			managers.AddComponent<MouseCursorManager>();
 			managers.AddComponent<PEMeshGenerator>();
 			managers.AddComponent<LDrawMeshGenerator>();
+
+			WindowContents();
+		}
+
+		/// <summary>
+		/// What two window prefabs hold that no line of the code names, so it can't fill in on demand:
+		/// the import window's tab bar lists its three tabs, and the preferences window has its general
+		/// page. Set on the loaded placeholder prefabs, which every copy then carries.
+		/// </summary>
+		static void WindowContents()
+		{
+			GameObject importWindow = (GameObject)Resources.Load("Prefabs/Windows/Import/Import_Main");
+			GameObject tabBar = Child(importWindow, "TabBar");
+			SBTabControl tabs = tabBar.GetComponent<SBTabControl>();
+			foreach (string tab in new[] { "3dObject", "StudioPart", "Deco" })
+			{
+				tabs.m_tabButtonList.Add(Child(tabBar, tab).GetComponent<SBButton>());
+			}
+			GameObject preferencesWindow = (GameObject)Resources.Load("Prefabs/Windows/Preferences/PreferencesWindow");
+			Child(preferencesWindow, "Contents/General").AddComponent<Preference_General>();
 		}
 
 		// A placeholder's child by name or path, made as the engine stand-in makes a missing one.

@@ -221,6 +221,9 @@ public class DecalManager
 		SelectionManager.Instance.AddToSelection(m_part);
 		SelectionManager.Instance.UpdateInitialTransform();
 		m_phase = PhaseT.Placed;
+		// The palette turns and confirms the image; the viewport's click, which opens it for a
+		// selection, goes to this tool instead.
+		ViewportsManager.Instance.CurrentViewport.ViewportBrickControl.ActivateActionPalette();
 	}
 
 	private bool IsOwnDrag()

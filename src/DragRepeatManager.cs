@@ -187,6 +187,8 @@ public class DragRepeatManager
 		{
 			return;
 		}
+		// The tool's preview part becomes a part of the model: selectable and drawn as one.
+		part.IsForTool = false;
 		if (registerUndo)
 		{
 			BLPartEditor.Instance.RegisterAddPartAction(part.ParentPart, part);

@@ -29,6 +29,7 @@ public class PEModelFromObj : PEModelFromList
         List<Vector3> tempFaceNormalList = new List<Vector3>();
         List<Vector2> tempFaceUVList = new List<Vector2>();
         List<int> faceIndexList = new List<int>();
+        List<Vector3> faceDataVector3List = new List<Vector3>();
         bool hasNormal = false;
         bool hasUV = false;
 
@@ -80,6 +81,7 @@ public class PEModelFromObj : PEModelFromList
                         }
                         tempVector3Indexes[i] = faceDataList.Count;
                         faceDataList.Add(new FaceData(tempVIndex, tempUVIndex, tempNormalIndex, faceIndexList.Count));
+                        faceDataVector3List.Add(tempFaceVector3List[tempVIndex]);
                         if (tempUVIndex >= 0)
                         {
                             hasUV = true;
@@ -91,12 +93,8 @@ public class PEModelFromObj : PEModelFromList
                     }
                     if (!hasParseError)
                     {
-                        for (int i = 1; i + 1 < num; i++)
-                        {
-                            faceIndexList.Add(tempVector3Indexes[0]);
-                            faceIndexList.Add(tempVector3Indexes[i + 1]);
-                            faceIndexList.Add(tempVector3Indexes[i]);
-                        }
+                        // Triangulated in the face's plane, so a concave face is covered right.
+                        AssignFaceIndex(faceIndexList, faceDataVector3List, tempVector3Indexes);
                     }
                 }
             }

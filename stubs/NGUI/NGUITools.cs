@@ -4,14 +4,18 @@ using UnityEngine;
 
 public static class NGUITools
 {
-	// A destroyed object leaves its parent at once (the engine removes it at the frame's end).
+	// A destroyed object is hidden and leaves its parent at once (the engine removes it at the frame's end), so its
+	// behaviours get OnDisable now, not after what the caller does next.
 	public static void Destroy(Object obj)
 	{
 		if (obj == null)
 			return;
 		GameObject go = obj as GameObject;
 		if (go != null)
+		{
+			go.SetActive(false);
 			go.transform.SetParent(null);
+		}
 		Object.Destroy(obj);
 	}
 

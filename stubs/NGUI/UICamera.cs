@@ -339,6 +339,14 @@ public class UICamera : MonoBehaviour, IPointerDelivery
 		ReleaseAt(screenPos);
 	}
 
+	public void Hover(GameObject target)
+	{
+		if (ignoreAllEvents)
+			return;
+		Begin();
+		SetHover(target);
+	}
+
 	// The input at the target takes the focus, gets the text as its value and submits it.
 	public void Type(GameObject target, string text)
 	{

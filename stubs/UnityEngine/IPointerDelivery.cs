@@ -12,6 +12,9 @@ namespace UnityEngine
 
 		void Release(Vector2 screenPos);
 
+		// The pointer comes over target with no button held (OnHover), as the kit's camera finds it under the pointer.
+		void Hover(GameObject target);
+
 		// Text typed into the input at target (then submitted).
 		void Type(GameObject target, string text);
 

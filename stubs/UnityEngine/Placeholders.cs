@@ -17,9 +17,19 @@ namespace UnityEngine
 				&& !type.ContainsGenericParameters && type != typeof(Transform);
 		}
 
-		// A missing child of a placeholder: a blank placeholder too.
+		// A numbered child ("Scale0", "Scale1", ...) belongs to a series the editor built with a few members;
+		// code that looks for the next number until one is missing finds none from this number on.
+		const int SeriesLength = 16;
+
+		// A missing child of a placeholder: a blank placeholder too (none past a series' length: null).
 		internal static Transform MakeChild(Transform parent, string name)
 		{
+			int digits = 0;
+			while (digits < name.Length && char.IsDigit(name[name.Length - 1 - digits]))
+				digits++;
+			int number;
+			if (digits > 0 && digits < name.Length && int.TryParse(name.Substring(name.Length - digits), out number) && number >= SeriesLength)
+				return null;
 			GameObject go = new GameObject(name);
 			go.m_isPlaceholder = true;
 			go.m_transform.SetParent(parent, false);
@@ -66,9 +76,13 @@ namespace UnityEngine
 		}
 
 		// A component added on a placeholder: its GameObject and component fields that the editor would have
-		// set get blank placeholder objects (children of the component's object, named after the field).
+		// set get blank placeholder objects (children of the component's object, named after the field); a
+		// renderer gets a blank material.
 		internal static void FillFields(Component c)
 		{
+			Renderer renderer = c as Renderer;
+			if ((object)renderer != null && (object)renderer.sharedMaterial == null)
+				renderer.sharedMaterial = new Material();
 			if (s_fillDepth >= MaxFillDepth)
 				return;
 			s_fillDepth++;

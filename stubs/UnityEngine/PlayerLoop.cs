@@ -7,14 +7,14 @@
 //   press X Y PATH        the left mouse button goes down at screen position X Y (pixels from the bottom left) over the object at PATH.
 //   drag X Y              the pressed mouse moves to X Y.
 //   release X Y           the mouse button comes up at X Y.
-//   move X Y              the mouse moves to X Y with no button held.
+//   move X Y [PATH]       the mouse moves to X Y with no button held; with PATH, onto the object at PATH (it gets the hover).
 //   type PATH = TEXT      TEXT typed into the input at PATH, then submitted.
 //   answer TEXT           the answer to the next open/save file or folder dialog ("answer" alone cancels it).
 //   print                 prints the active hierarchy: each object's name indented by depth, with the quoted text of
 //                         each enabled component that has a non-empty public string "text".
 //   frames N              runs N frames.
 //   quit                  Application.Quit, as the window's close button would.
-// Each of key, click, press, drag, release, move and type runs its frame and one more, so what it started can settle.
+// Each of key, click, press, drag, release, move, type and quit runs its frame and one more, so what it started can settle.
 // The player adds its own words through PlayerLoop.Commands.
 using System;
 using System.Collections.Generic;
@@ -54,6 +54,8 @@ namespace UnityEngine
 			Commands["quit"] = rest =>
 			{
 				Application.Quit();
+				// The quit is asked at the frame's end; a cancelled one may have opened a window, which starts next frame.
+				Frame();
 				Frame();
 			};
 		}
@@ -344,10 +346,16 @@ namespace UnityEngine
 
 		static void MoveCommand(string rest)
 		{
-			Vector2 pos = ParsePoint(rest.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
+			string[] parts = rest.Split(new char[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+			Vector2 pos = ParsePoint(parts);
+			GameObject target = parts.Length > 2 ? Target(parts[2].Trim()) : null;
 			s_lastPointer = pos;
 			Input.SetMousePosition(new Vector3(pos.x, pos.y, 0f));
-			Frame();
+			RunFrame(() =>
+			{
+				if (Pointer != null && (object)target != null)
+					Pointer.Hover(target);
+			});
 			Frame();
 		}
 

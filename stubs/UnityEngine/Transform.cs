@@ -42,6 +42,9 @@ namespace UnityEngine
 
 		public Transform GetChild(int index)
 		{
+			// A placeholder's children fill in on demand, as Find makes a named one.
+			while (m_gameObject.m_isPlaceholder && index >= m_children.Count && index >= 0)
+				Placeholders.MakeChild(this, "Child " + m_children.Count);
 			return m_children[index];
 		}
 

@@ -1,0 +1,299 @@
+using System.Globalization;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class DrawJobsTests
+{
+	const string Viewport = "UI Root/Viewports/Viewport";
+
+	static PEPart[] Parts { get { return BLPartEditor.Instance.LoadedModel.ChildList.Where(p => !p.IsRemoved && !p.IsForTool).ToArray(); } }
+
+	static Camera ViewCamera { get { return ViewportsManager.Instance.CurrentViewport.OrbitControl.GetComponent<Camera>(); } }
+
+	static string At(Vector3 world, float up = 0f)
+	{
+		Vector3 s = ViewCamera.WorldToScreenPoint(world);
+		return s.x.ToString("F1", CultureInfo.InvariantCulture) + " " + (s.y + up).ToString("F1", CultureInfo.InvariantCulture);
+	}
+
+	// A new empty model, once no pop-up holds the keys any more.
+	static Editor Start()
+	{
+		Editor editor = Editor.Started;
+		editor.Reset();
+		editor.WaitFor(() => UICamera.filterEventNotifyByTag.Count == 0);
+		return editor;
+	}
+
+	// The pointer goes to the tool bar, then the tool is chosen there: by its shortcut key, or as its button does
+	// (the scene, not the code, ties the tool bar's tool buttons to the tool manager).
+	static void Choose(Editor editor, string key, ToolModeT mode = ToolModeT.Shape, ToolSubModeT subMode = ToolSubModeT.None)
+	{
+		editor.Run("move 5 795 UI Root/ToolBar");
+		if (key != null)
+		{
+			editor.Run("key " + key);
+		}
+		else
+		{
+			ToolManager.Instance.SubMode = subMode;
+			editor.Run("frames 1");
+		}
+		Assert.Equal(mode, ToolManager.Instance.Mode);
+	}
+
+	// The pointer comes over the viewport to a point, presses there, drags along the screen points and lets go.
+	static void Draw(Editor editor, Vector3 from, params string[] path)
+	{
+		editor.Run("move " + At(from + new Vector3(6f, 0f, 6f)) + " " + Viewport, "move " + At(from + new Vector3(3f, 0f, 3f)) + " " + Viewport,
+			"move " + At(from) + " " + Viewport, "press " + At(from) + " " + Viewport);
+		editor.Run(path.Select(p => "drag " + p).Concat(new[] { "release " + path.Last() }).ToArray());
+	}
+
+	static PEPart DrawBrick(Editor editor)
+	{
+		Choose(editor, "m");
+		editor.Run("click UI Root/SubToolBar/Container/Brick");
+		Draw(editor, Vector3.zero, At(new Vector3(25f, 0f, 25f)));
+		editor.Run("key v");
+		return Parts.Single();
+	}
+
+	// The volume the part's own faces enclose.
+	static float Volume(PEPart part)
+	{
+		float volume = 0f;
+		Mesh mesh = part.Model.MeshFace;
+		Vector3[] v = mesh.vertices.Select(x => part.GlobalTransformMatrix.MultiplyPoint3x4(x)).ToArray();
+		int[] t = mesh.triangles;
+		for (int i = 0; i + 2 < t.Length; i += 3)
+		{
+			volume += Vector3.Dot(v[t[i]], Vector3.Cross(v[t[i + 1]], v[t[i + 2]])) / 6f;
+		}
+		return Mathf.Abs(volume);
+	}
+
+	[Fact]
+	public void TheBrickToolDrawsBricksPlatesAndTilesOfTheDraggedSize()
+	{
+		Editor editor = Start();
+		Choose(editor, "m");
+		Assert.Equal(ToolSubModeT.Brick, ToolManager.Instance.SubMode);
+		editor.Run("click UI Root/SubToolBar/Container/Brick");
+		editor.Run("move " + At(Vector3.zero) + " " + Viewport, "press " + At(Vector3.zero) + " " + Viewport, "drag " + At(new Vector3(45f, 0f, 65f)));
+		Assert.Contains("Draw Brick    Size: 3 x 4 x 1.2 studs", editor.Screen());
+		editor.Run("release " + At(new Vector3(45f, 0f, 65f)));
+
+		editor.Run("click UI Root/SubToolBar/Container/Plate");
+		Draw(editor, new Vector3(100f, 0f, 0f), At(new Vector3(125f, 0f, -25f)));
+		editor.Run("click UI Root/SubToolBar/Container/Tile with groove");
+		Draw(editor, new Vector3(-100f, 0f, 0f), At(new Vector3(-100f, 0f, 0f)));
+
+		var expected = new[] { (DrawModeTypeT.Brick, new Vector3(60f, 24f, 80f), "Brick 3 x 4"), (DrawModeTypeT.Plate, new Vector3(40f, 8f, 40f), "Plate 2 x 2"), (DrawModeTypeT.Tile, new Vector3(20f, 8f, 20f), "Tile 1 x 1") };
+		Assert.Equal(3, Parts.Length);
+		for (int i = 0; i < 3; i++)
+		{
+			DrawModeTypeT kind;
+			int index;
+			Assert.True(DrawBrickManager.Instance.IsDrawBrickPart(Parts[i], out kind, out index), Parts[i].FileName);
+			Assert.Equal(expected[i].Item1, kind);
+			Assert.Equal(expected[i].Item2, Parts[i].Size);
+			Assert.Equal(expected[i].Item3, Parts[i].Model.Description);
+		}
+		Assert.Equal(-24f, Parts[0].MinPoint.y);
+
+		editor.Run("key ctrl+z");
+		Assert.Equal(new[] { "Brick 3 x 4", "Plate 2 x 2" }, Parts.Select(p => p.Model.Description));
+	}
+
+	[Fact]
+	public void TheStudAndAccessoryToolsRepeatTheChosenElementOverTheDraggedArea()
+	{
+		Editor editor = Start();
+		Choose(editor, "o");
+		editor.Run("click UI Root/SubToolBar/Container/Stud");
+		Draw(editor, Vector3.zero, At(new Vector3(45f, 0f, 65f)));
+		editor.Run("click UI Root/SubToolBar/Container/Stud Hollow");
+		Draw(editor, new Vector3(100f, 0f, 0f), At(new Vector3(100f, 0f, -45f)));
+
+		Choose(editor, null, ToolModeT.Shape, ToolSubModeT.Acc);
+		string[] accessories = { "Axle", "Clip Horizontal", "Handle", "Pin" };
+		for (int i = 0; i < accessories.Length; i++)
+		{
+			editor.Run("click UI Root/SubToolBar/Container/" + accessories[i]);
+			Draw(editor, new Vector3(0f, 0f, 200f + 60f * i), At(new Vector3(45f, 0f, 200f + 60f * i)));
+		}
+
+		string[] names = { "_stud.part", "_studhollow.part", "_axleopen.part", "_cliphorizontal.part", "_handle.part", "_pin.part" };
+		int[] counts = { 12, 3, 3, 3, 3, 3 };
+		Assert.Equal(names.Select(n => n + "_repeatingGroup"), Parts.Select(p => p.FileName));
+		for (int i = 0; i < names.Length; i++)
+		{
+			PEPart group = Parts[i];
+			Assert.Equal(counts[i], group.Model.ChildList.Count(c => c.FileName == names[i]));
+			Assert.Equal(i < 2 ? PEModel.ModelTypeT.Stud : PEModel.ModelTypeT.Accessory, group.Model.ModelType);
+			// What was drawn is the model's own, not the tool's preview.
+			Assert.True(SelectionManager.Instance.IsSelectable(group), group.FileName);
+		}
+		// The hollow studs grew the way the pointer went (towards -z), from the pressed stud.
+		Assert.True(Parts[1].MaxPoint.z < 10f && Parts[1].MinPoint.z < -40f);
+
+		editor.Run("key ctrl+z");
+		Assert.Equal(5, Parts.Length);
+		Assert.DoesNotContain(Parts, p => p.FileName.StartsWith("_pin"));
+	}
+
+	[Fact]
+	public void TheBottomToolAddsTubesPostsAndTeethUnderABrick()
+	{
+		Editor editor = Start();
+		PEPart brick = DrawBrick(editor);
+		editor.Run("menu Bottom");
+		Vector3 bottom = brick.Center;
+		bottom.y = brick.MaxPoint.y;
+		try
+		{
+			Choose(editor, null, ToolModeT.Shape, ToolSubModeT.Bottom);
+			foreach (var (button, name, count) in new[] { ("Tube", "_bottom_tube.part", 4), ("Post", "_bottom_post.part", 2), ("Tooth", "_bottom_tooth.part", 2) })
+			{
+				editor.Run("click UI Root/SubToolBar/Container/" + button);
+				Draw(editor, bottom, At(brick.MaxPoint));
+				Assert.Same(brick, Parts.Single());
+				Assert.Equal(count, brick.Model.ChildList.Count());
+				Assert.All(brick.Model.ChildList, c => Assert.Equal(name, c.FileName));
+				Assert.All(brick.Model.ChildList, c => Assert.Equal(PEModel.ModelTypeT.BottomTube, c.Model.ModelType));
+
+				editor.Run("key ctrl+z");
+				Assert.Empty(brick.Model.ChildList);
+			}
+		}
+		finally
+		{
+			editor.Run("menu Perspective", "frames 2");
+		}
+	}
+
+	[Fact]
+	public void TheHoleToolCutsAHoleThroughTheBrickUnderThePointer()
+	{
+		Editor editor = Start();
+		PEPart brick = DrawBrick(editor);
+		Assert.Equal(40f * 24f * 40f, Volume(brick), 1);
+		Choose(editor, "h");
+		Assert.Equal(ToolSubModeT.Hole, ToolManager.Instance.SubMode);
+		Vector3 top = brick.Center;
+		top.y = brick.MinPoint.y;
+		// Dragging down the screen takes the hole down into the brick, here through all of it.
+		Draw(editor, top, At(top, -40f));
+
+		// (The tool's next hole waits at the pointer.)
+		PEPart punched = Parts.Single(p => !p.Model.IsPunch);
+		Assert.Equal(brick.FileName + "_punched_Part", punched.FileName);
+		Assert.Equal("Brick 2 x 2 with Axle Hole", punched.Model.Description);
+		Assert.Equal(brick.MinPoint, punched.MinPoint);
+		Assert.Equal(brick.MaxPoint, punched.MaxPoint);
+		// The axle hole's cross-section (80) all the way down the brick's height (24).
+		Assert.Equal(40f * 24f * 40f - 80f * 24f, Volume(punched), 1);
+
+		editor.Run("key ctrl+z");
+		Assert.Same(brick, Parts.Single(p => !p.Model.IsPunch));
+		Assert.Equal(40f * 24f * 40f, Volume(brick), 1);
+	}
+
+	[Fact]
+	public void TheConnectivityModeDrawsStudsOnAPartAndStretchesAnAxle()
+	{
+		Editor editor = Start();
+		PEPart brick = DrawBrick(editor);
+		Vector3 top = brick.Center;
+		top.y = brick.MinPoint.y;
+
+		editor.Run("click UI Root/MainBar/ModeTab/Connectivity");
+		Assert.Equal(ToolModeT.Conn, ToolManager.Instance.Mode);
+		string screen = editor.Screen();
+		Assert.Contains("  ToolBar\n    Conn\n      Custom\n", screen);
+
+		Choose(editor, "o", ToolModeT.Conn);
+		editor.Run("click UI Root/SubToolBar/Container/Stud");
+		Draw(editor, top, At(brick.MinPoint));
+		// The studs go into a group with the part they were drawn on.
+		PEPart group = Parts.Single();
+		Assert.Equal(new[] { brick.FileName, "_conn_part_stud.part_repeatingGroup" }, group.Model.ChildList.Select(c => c.FileName));
+		PEPart[] studs = group.Model.ChildAt(1).Model.ChildList.ToArray();
+		Assert.Equal(4, studs.Length);
+		Assert.All(studs, s => Assert.Equal(PhysicalT.Stud, ((PEModelConnectivity)s.Model.ChildAt(0).Model).Connectivity.ConnType));
+		// A 2 x 2 grid, one stud (20) apart, over the brick's top.
+		Assert.Equal(new[] { 20f, 20f }, new[] { studs.Max(x => x.Center.x) - studs.Min(x => x.Center.x), studs.Max(x => x.Center.z) - studs.Min(x => x.Center.z) });
+		Assert.All(studs, x => Assert.InRange(x.Center.y, brick.MinPoint.y - 4f, brick.MinPoint.y + 4f));
+		editor.Run("key ctrl+z");
+		Assert.Same(brick, Parts.Single());
+
+		// An axle is stretched to the length dragged, not repeated.
+		Choose(editor, null, ToolModeT.Conn, ToolSubModeT.Acc);
+		editor.Run("click UI Root/SubToolBar/Container/Axle");
+		Draw(editor, top, At(top, -60f));
+		group = Parts.Single();
+		Connectivity axle = ((PEModelConnectivity)group.Model.ChildAt(1).Model).Connectivity;
+		Assert.Equal(PhysicalT.Axle, axle.ConnType);
+		Assert.True(axle.Length > 24f, axle.Length.ToString());
+		editor.Run("key ctrl+z");
+		Assert.Same(brick, Parts.Single());
+
+		editor.Run("click UI Root/MainBar/ModeTab/Shape");
+		Assert.Equal(ToolModeT.Shape, ToolManager.Instance.Mode);
+	}
+
+	[Fact]
+	public void TheCustomConnectivityWindowAddsAConnectivityTheStatusBarDescribes()
+	{
+		Editor editor = Start();
+		editor.Run("click UI Root/MainBar/ModeTab/Connectivity", "click UI Root/ToolBar/Conn/Custom");
+		editor.Run("click UI Root/PanelForOverlay/CustomConn_Main(Clone)/Bottom/Create");
+		Assert.DoesNotContain("CustomConn_Main", editor.Screen());
+
+		PEPart part = Parts.Single();
+		Connectivity conn = ((PEModelConnectivity)part.Model).Connectivity;
+		Assert.Equal(PhysicalT.Fixed, conn.ConnType);
+		// Custom connectivities take ids of their own, below zero.
+		Assert.True(conn.SubType < 0);
+
+		editor.Run("move " + At(part.Center) + " " + Viewport, "press " + At(part.Center) + " " + Viewport, "release " + At(part.Center));
+		Assert.True(part.IsSelected);
+		string screen = editor.Screen();
+		Assert.Contains("Label \"Connectivity: Fixed\"", screen);
+		Assert.Contains("ConnId\n        label \"" + conn.SubType + "\"", screen);
+
+		editor.Run("key ctrl+z");
+		Assert.Empty(Parts);
+		editor.Run("click UI Root/MainBar/ModeTab/Shape");
+	}
+
+	[Fact]
+	public void RepeatsFollowThePointerBackPastTheStartAndRedrawnBrickSizesGetNamesOfTheirOwn()
+	{
+		Editor editor = Start();
+		// The studs grow towards the pointer, and shrink and grow the other way when it crosses back.
+		Choose(editor, "o");
+		editor.Run("click UI Root/SubToolBar/Container/Stud");
+		Draw(editor, Vector3.zero, At(new Vector3(45f, 0f, 0f)), At(new Vector3(10f, 0f, 0f)), At(new Vector3(-10f, 0f, 0f)), At(new Vector3(-45f, 0f, 0f)));
+		PEPart row = Parts.Single();
+		Assert.Equal(3, row.Model.ChildList.Count());
+		Assert.Equal(-46f, row.MinPoint.x, 1);
+		Assert.Equal(6f, row.MaxPoint.x, 1);
+
+		// A brick of a size drawn before is made again from the library's model, under a name of its own.
+		Choose(editor, "m");
+		editor.Run("click UI Root/SubToolBar/Container/Brick");
+		Draw(editor, new Vector3(0f, 0f, 100f), At(new Vector3(25f, 0f, 125f)));
+		Draw(editor, new Vector3(100f, 0f, 100f), At(new Vector3(125f, 0f, 125f)));
+		PEPart[] bricks = Parts.Skip(1).ToArray();
+		Assert.Equal(2, bricks.Length);
+		Assert.NotEqual(bricks[0].FileName, bricks[1].FileName);
+		Assert.All(bricks, b => Assert.Equal(new Vector3(40f, 24f, 40f), b.Size));
+		Assert.All(bricks, b => Assert.Equal("Brick 2 x 2", b.Model.Description));
+		DrawModeTypeT kind;
+		int index;
+		Assert.True(DrawBrickManager.Instance.IsDrawBrickPart(bricks[1], out kind, out index), bricks[1].FileName);
+	}
+}

@@ -1,0 +1,83 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The managers the jobs rest on: the host folder, its part list and version, and the sign-in.
+/// </summary>
+public class ManagerRulesTests
+{
+	const string LogIn = "UI Root/PanelForOverlay/LogInDialog(Clone)/Panel/";
+
+	static PEPart[] TopParts { get { return BLPartEditor.Instance.LoadedModel.ChildList.Where(p => !p.IsRemoved).ToArray(); } }
+
+	[Fact]
+	public void TheFirstStartAskedForTheHostFolderAndRemembersItForTheNextStart()
+	{
+		Editor editor = Editor.Started;
+		Assert.Contains("Please specify Studio app folder.", editor.FirstScreen);
+		string host = Path.GetFullPath(Editor.HostFolder) + "/";
+		Assert.Equal(host, StudioPathInfoManager.StudioAppPath);
+		Assert.Contains("s\tStudioAppPath\t" + host, File.ReadAllText(Path.Combine(Editor.WorkFolder, "data", "PlayerPrefs.txt")));
+		Assert.True(StudioPathInfoManager.InitStudioAppPath());
+
+		// A host folder holds version.txt and the LDraw library.
+		string empty = Directory.CreateDirectory(Path.Combine(Editor.WorkFolder, "not-a-host")).FullName;
+		Assert.False(StudioPathInfoManager.IsStudioAppPath(empty));
+		File.WriteAllText(Path.Combine(empty, "version.txt"), "2.1.5_22\n");
+		Assert.False(StudioPathInfoManager.IsStudioAppPath(empty));
+		Directory.CreateDirectory(Path.Combine(empty, "ldraw"));
+		Assert.True(StudioPathInfoManager.IsStudioAppPath(empty));
+		Assert.Equal(host, StudioPathInfoManager.StudioAppPath);
+	}
+
+	[Fact]
+	public void TheStatusBarNamesASelectedPartByItsItemNumberFromTheHostsPartList()
+	{
+		Editor editor = Editor.Started;
+		editor.Reset();
+		MenuHandler.Current.ImportFile(Path.Combine(Editor.HostFolder, "Sample", "sample1.part"));
+		editor.WaitFor(() => TopParts.Length == 1);
+		SelectionManager.Instance.AddToSelection(TopParts[0]);
+		editor.Run("frames 2");
+		Assert.Contains("Label \"Sample 1: Bricks\"", editor.Screen());
+
+		editor.Run("menu Ungroup");
+		SelectionManager.Instance.ClearSelection();
+		SelectionManager.Instance.AddToSelection(TopParts.First(p => p.FileName == "3005.dat"));
+		editor.Run("frames 2");
+		Assert.Contains("Label \"3005 Brick 1 x 1\"", editor.Screen());
+	}
+
+	[Fact]
+	public void TheAboutDialogShowsTheHostFoldersVersion()
+	{
+		Editor editor = Editor.Started;
+		editor.Reset();
+		editor.Run("menu About");
+		Assert.Contains("Version \"Version 2.1.5 (22)\"", editor.Screen());
+		editor.Run("click UI Root/PanelForOverlay/AboutDialog(Clone)/Panel/Title/Close");
+		Assert.DoesNotContain("AboutDialog", editor.Screen());
+	}
+
+	[Fact]
+	public void ASignInThroughTheLogInDialogIsRefusedAndNothingIsKept()
+	{
+		Editor editor = Editor.Started;
+		editor.Reset();
+		editor.Run("click UI Root/MainBar/Upload", "type " + LogIn + "UsernameInputField = someone", "type " + LogIn + "PasswordInputField = secret");
+		string screen = editor.Screen();
+		Assert.DoesNotContain("LogInDialog", screen);
+		Assert.Contains("Login to Privinex is temporary unavailable", screen);
+		Assert.DoesNotContain("ExportStudioWindow", screen);
+		Assert.False(PriviNexManager.Instance.IsLoggedIn);
+		Assert.Equal("", SecurityPlayerPrefs.GetString("password", ""));
+		Assert.NotEqual("someone", Preferences.Instance.PriviNexConfig.UserId);
+
+		// Asked again, the editor asks for the sign-in again.
+		editor.Run("click UI Root/PanelForOverlay/OkayWindow(Clone)/Panel/Okay", "click UI Root/MainBar/Upload");
+		Assert.Contains("LogInDialog(Clone)", editor.Screen());
+		Assert.DoesNotContain("ExportStudioWindow", editor.Screen());
+	}
+}

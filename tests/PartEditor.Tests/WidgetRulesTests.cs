@@ -1,0 +1,163 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The widget rules the jobs rest on, driven where a person would click or type.
+/// </summary>
+public class WidgetRulesTests
+{
+	const string SizeField = "UI Root/StatusBar/Container/Size/";
+
+	static PEPart[] TopParts { get { return BLPartEditor.Instance.LoadedModel.ChildList.Where(p => !p.IsRemoved).ToArray(); } }
+
+	// Sample 1 ungrouped: a 2 x 4 brick at the origin and two 1 x 1 bricks.
+	static PEPart ImportSampleAndSelectTheBigBrick(Editor editor)
+	{
+		editor.Reset();
+		MenuHandler.Current.UngroupNextImportedFile = true;
+		MenuHandler.Current.ImportFile(Path.Combine(Editor.HostFolder, "Sample", "sample1.part"));
+		editor.WaitFor(() => TopParts.Length == 3);
+		PEPart brick = TopParts.Single(p => p.FileName == "3001.dat");
+		SelectionManager.Instance.AddToSelection(brick);
+		editor.Run("frames 2");
+		return brick;
+	}
+
+	static void AssertSize(Vector3 expected, PEPart part)
+	{
+		Vector3 size = Vector3.Scale(part.Model.Size, part.GlobalScale);
+		Assert.True((size - expected).magnitude < 0.01f, "size " + size.ToString("F3") + " expected " + expected.ToString("F3"));
+	}
+
+	[Fact]
+	public void TheSizeFieldResizesTheSelectedPartInStudsAndEscapeTakesBackAnUnsubmittedValue()
+	{
+		Editor editor = Editor.Started;
+		PEPart brick = ImportSampleAndSelectTheBigBrick(editor);
+		Assert.Contains("X\n          label \"4\"", editor.Screen());
+
+		// A zero size would make the part flat: that axis keeps its size.
+		editor.Run("type " + SizeField + "Z = 0");
+		AssertSize(new Vector3(80f, 28f, 40f), brick);
+
+		editor.Run("type " + SizeField + "X = 6");
+		AssertSize(new Vector3(120f, 28f, 40f), brick);
+		Assert.True(brick.Position.magnitude < 0.01f, brick.Position.ToString("F3"));
+
+		// Typed but not entered: Escape puts the part's size back in the field, and the part keeps it.
+		editor.Run("click " + SizeField + "Y");
+		GameObject.Find(SizeField + "Y").GetComponent<UIInput>().value = "3";
+		editor.Run("key esc");
+		Assert.Equal("1.4", GameObject.Find(SizeField + "Y").GetComponent<UIInput>().value);
+		AssertSize(new Vector3(120f, 28f, 40f), brick);
+
+		editor.Run("menu Undo");
+		AssertSize(new Vector3(80f, 28f, 40f), brick);
+	}
+
+	[Fact]
+	public void TheSnapButtonIsGreyedUntilAPartIsSelectedThenSnapsItAndShowsItsTooltip()
+	{
+		Editor editor = Editor.Started;
+		editor.Reset();
+		const string snap = "UI Root/SubToolBar/Select/Snap";
+		SBButton button = GameObject.Find(snap).GetComponent<SBButton>();
+		Assert.Equal(SBButtonColor.State.Disabled, button.state);
+		Assert.Equal(button.disabledColor, button.GetComponent<UISprite>().color);
+		editor.Run("click " + snap);
+		Assert.True(UndoRedoManager.Instance.IsEmpty_Undo);
+
+		string path = Path.Combine(Editor.WorkFolder, "off-grid.ldr");
+		File.WriteAllText(path, "0 Off the grid\n1 4 3 -5 7 1 0 0 0 1 0 0 0 1 3005.dat\n");
+		MenuHandler.Current.UngroupNextImportedFile = true;
+		MenuHandler.Current.ImportFile(path);
+		editor.WaitFor(() => TopParts.Length == 1);
+		PEPart part = TopParts[0];
+		SelectionManager.Instance.AddToSelection(part);
+		editor.Run("frames 2");
+		Assert.Equal(SBButtonColor.State.Normal, button.state);
+
+		editor.Run("click " + snap);
+		Assert.True((part.Position - new Vector3(0f, -8f, -10f)).magnitude < 0.01f, part.Position.ToString("F3"));
+		// The pointer rests on the button after the click: it shows hover, then its tooltip.
+		Assert.Equal(SBButtonColor.State.Hover, button.ShownState);
+		editor.Run("frames 40");
+		Assert.Contains("Tooltip \"Snap to grid\"", editor.Screen());
+	}
+
+	[Fact]
+	public void TheKeepMeLoggedInCheckBoxIsCheckedByOneClickAndClearedByTheNext()
+	{
+		Editor editor = Editor.Started;
+		editor.Reset();
+		editor.Run("click UI Root/MainBar/Upload");
+		const string box = "UI Root/PanelForOverlay/LogInDialog(Clone)/Panel/KeepMeLoggedInCheckBox";
+		SBButton checkBox = GameObject.Find(box).GetComponent<SBButton>();
+		Assert.False(checkBox.IsChecked);
+
+		editor.Run("click " + box);
+		Assert.Equal(SBButtonColor.State.Pressed, checkBox.ShownState);
+		Assert.True(checkBox.IsChecked);
+		Assert.True(Preferences.Instance.PriviNexConfig.IsKeepLoggedIn);
+
+		editor.Run("click " + box);
+		Assert.Equal(SBButtonColor.State.Normal, checkBox.state);
+		Assert.False(checkBox.IsChecked);
+		Assert.False(Preferences.Instance.PriviNexConfig.IsKeepLoggedIn);
+
+		editor.Run("click UI Root/PanelForOverlay/LogInDialog(Clone)/Panel/Title/Close");
+		Assert.DoesNotContain("LogInDialog", editor.Screen());
+	}
+
+	[Fact]
+	public void AnOperationChosenFromTheCsgDropDownSetsTheCsgButtonAndTheListLaysOutItsItems()
+	{
+		Editor editor = Editor.Started;
+		editor.Reset();
+		const string dropDown = "UI Root/SubToolBar/Select/CSG/DropDown";
+		const string items = dropDown + "/ParentPanelGo/PopUpList(Clone)/Scroll View/FlowLayout/";
+		// The items the drop-down's prefab lists; the scene that holds them is not written.
+		SBPopupListRoot root = GameObject.Find(dropDown).GetComponent<SBPopupListRoot>();
+		root.subItems = new List<string> { "Union", "Subtract", "Intersect", "Difference" };
+		root.menuItemPrefabName = "Prefabs/PopUpList/MenuItem";
+
+		editor.Run("click " + dropDown);
+		// A column: each item's top at the bottom of the one before; the list's border is as tall as all four.
+		Assert.Equal(new[] { 0f, -100f, -200f, -300f }, root.subItems.Select(n => GameObject.Find(items + n).transform.localPosition.y).ToArray());
+		Assert.Equal(400, GameObject.Find(dropDown + "/ParentPanelGo/PopUpList(Clone)/border").GetComponent<UISprite>().height);
+
+		// A disabled item takes no click: the list stays open and nothing is chosen.
+		GameObject.Find(items + "Difference").GetComponent<SBMenuItem>().IsDisable = true;
+		editor.Run("click " + items + "Difference");
+		Assert.Contains("PopUpList(Clone)", editor.Screen());
+
+		editor.Run("click " + items + "Intersect");
+		Assert.DoesNotContain("PopUpList(Clone)", editor.Screen());
+		GameObject csg = GameObject.Find("UI Root/SubToolBar/Select/CSG");
+		Assert.Equal("sel-intersect", csg.GetComponent<UISprite>().spriteName);
+		Assert.Equal("Click to intersect", csg.GetComponent<ToolBar_TooltipOnly>().TooltipStr);
+
+		// A list prefab laid out two to a row: a 2 x 2 grid, and the list as wide as a row.
+		UIFlow flow = ((GameObject)Resources.Load("Prefabs/PopUpList/PopUpList")).transform.Find("Scroll View/FlowLayout").GetComponent<UIFlow>();
+		flow.arrangement = UIFlow.Arrangement.Horizontal;
+		flow.maxPerLine = 2;
+		try
+		{
+			editor.Run("click " + dropDown);
+		}
+		finally
+		{
+			flow.arrangement = UIFlow.Arrangement.Vertical;
+			flow.maxPerLine = 0;
+		}
+		Assert.Equal(new[] { "0,0", "100,0", "0,-100", "100,-100" }, root.subItems.Select(n => GameObject.Find(items + n).transform.localPosition).Select(p => p.x + "," + p.y).ToArray());
+		UISprite border = GameObject.Find(dropDown + "/ParentPanelGo/PopUpList(Clone)/border").GetComponent<UISprite>();
+		Assert.Equal(200, border.width);
+		Assert.Equal(200, border.height);
+		editor.Run("click " + items + "Union");
+		Assert.Equal("sel-union", csg.GetComponent<UISprite>().spriteName);
+	}
+}
