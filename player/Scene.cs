@@ -21,6 +21,8 @@ namespace PartEditor.Player
 		/// </summary>
 		public static void Build()
 		{
+			PrefabContents();
+
 			// The 3D world: the lights GameWorld dims, the baseplate it moves, the world that renders parts
 			// into textures with its own camera.
 			foreach (string name in s_lightNames)
@@ -73,6 +75,10 @@ namespace PartEditor.Player
 			Child(subToolBar, "EraseOption").AddComponent<SubToolBar_EraseOption>();
 			Child(subToolBar, "Position").AddComponent<SubToolBar_Position>();
 			Child(subToolBar, "Select").AddComponent<SubToolBar_Select>();
+			// The boolean operations' drop-down lists its four operations, as the scene holds them.
+			SBPopupListRoot operations = Child(subToolBar, "Select/CSG/DropDown").GetComponent<SBPopupListRoot>();
+			operations.subItems.AddRange(new[] { "Union", "Subtract", "Intersect", "Difference" });
+			operations.menuItemPrefabName = "Prefabs/PopUpList/MenuItem";
 			Child(subToolBar, "Primitive").AddComponent<SubToolBar_SelectPrimitive>();
 			Child(subToolBar, "Triangle").AddComponent<SubToolBar_SelectTriangle>();
 			Child(subToolBar, "Capped").AddComponent<SubToolBar_Capped>();
@@ -99,17 +105,17 @@ namespace PartEditor.Player
 			managers.AddComponent<MouseCursorManager>();
 			managers.AddComponent<PEMeshGenerator>();
 			managers.AddComponent<LDrawMeshGenerator>();
-
-			WindowContents();
 		}
 
 		/// <summary>
-		/// What two window prefabs hold that no line of the code names, so it can't fill in on demand:
-		/// the import window's tab bar lists its three tabs, and the preferences window has its general
-		/// page. Set on the loaded placeholder prefabs, which every copy then carries.
+		/// What three prefabs hold that the code reaches only later or never names, so it can't fill in
+		/// on demand: the viewport's brick control (it takes the viewport's hovers and presses, which the
+		/// tools work through), the import window's tab bar lists its three tabs, and the preferences
+		/// window has its general page. Set on the loaded placeholder prefabs, which every copy carries.
 		/// </summary>
-		static void WindowContents()
+		static void PrefabContents()
 		{
+			((GameObject)Resources.Load("Prefabs/Viewport/Viewport")).AddComponent<Viewport_BrickControl>();
 			GameObject importWindow = (GameObject)Resources.Load("Prefabs/Windows/Import/Import_Main");
 			GameObject tabBar = Child(importWindow, "TabBar");
 			SBTabControl tabs = tabBar.GetComponent<SBTabControl>();

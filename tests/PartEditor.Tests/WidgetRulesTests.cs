@@ -119,10 +119,7 @@ public class WidgetRulesTests
 		editor.Reset();
 		const string dropDown = "UI Root/SubToolBar/Select/CSG/DropDown";
 		const string items = dropDown + "/ParentPanelGo/PopUpList(Clone)/Scroll View/FlowLayout/";
-		// The items the drop-down's prefab lists; the scene that holds them is not written.
 		SBPopupListRoot root = GameObject.Find(dropDown).GetComponent<SBPopupListRoot>();
-		root.subItems = new List<string> { "Union", "Subtract", "Intersect", "Difference" };
-		root.menuItemPrefabName = "Prefabs/PopUpList/MenuItem";
 
 		editor.Run("click " + dropDown);
 		// A column: each item's top at the bottom of the one before; the list's border is as tall as all four.
