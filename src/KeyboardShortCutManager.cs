@@ -1457,9 +1457,10 @@ public class KeyboardShortCutManager : MonoBehaviour {
 
             bool needKeepJoints = ToolManager.Instance.SubMode == ToolSubModeT.Primitive;
             // Translation is expressed as a new position for the reference part. The other
-            // selected parts follow by the same offset through TranslateSelectingParts.
+            // selected parts follow by the same offset through TranslateSelectingParts. Only the
+            // merged action records it (a step of its own came back on redo without later turns).
             BLPartEditor.Instance.TranslateSelectingParts(p, p.GlobalPosition + v,
-                needKeepJoints, true);
+                needKeepJoints, false);
 
 
         if (m_lastTransformAction != null)

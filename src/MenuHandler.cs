@@ -186,8 +186,8 @@ public class MenuHandler : MonoBehaviour
 		case "Put in Near Group":
 		{
 			List<PEPart> parts = new List<PEPart>(SelectionManager.Instance.SelectingList);
-			PEPart neighbor = editor.GetNeighborPartForConnectivities(parts);
-			if (neighbor != null && !parts.Contains(neighbor))
+			PEPart neighbor = GetNearestOtherPart(parts);
+			if (neighbor != null)
 			{
 				editor.ChangeGroup(parts, neighbor, true, false);
 			}
@@ -381,6 +381,32 @@ public class MenuHandler : MonoBehaviour
 		{
 			IsSaving = false;
 		});
+	}
+
+	/// <summary>
+	/// The top-level part, other than these, whose box is the least far from theirs (0 when touching).
+	/// </summary>
+	private static PEPart GetNearestOtherPart(List<PEPart> parts)
+	{
+		PEPart nearest = null;
+		float nearestGap = float.PositiveInfinity;
+		foreach (PEPart other in BLPartEditor.Instance.LoadedModel.ChildList)
+		{
+			if (other.IsRemoved || other.Model.IsTool || parts.Contains(other))
+			{
+				continue;
+			}
+			foreach (PEPart part in parts)
+			{
+				Vector3 gap = Vector3.Max(Vector3.zero, Vector3.Max(other.MinPoint - part.MaxPoint, part.MinPoint - other.MaxPoint));
+				if (gap.magnitude < nearestGap)
+				{
+					nearestGap = gap.magnitude;
+					nearest = other;
+				}
+			}
+		}
+		return nearest;
 	}
 
 	private void ExportLoadedFile(string path)

@@ -1,11 +1,10 @@
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
 
 public class CsgTests
 {
+	// A 20 x 24 x 20 box as the brick tool makes it from its template, with its least corner at min.
 	static PEPart Box(Vector3 min)
 	{
 		PEPart part = DrawBrickManager.Instance.CreatePart(0, new Vector3(20f, 24f, 20f));
@@ -13,78 +12,78 @@ public class CsgTests
 		return part;
 	}
 
+	// The volume the part's own faces enclose.
 	static float Volume(PEPart part)
 	{
+		float volume = 0f;
 		Mesh mesh = part.Model.MeshFace;
-		Matrix4x4 m = part.GlobalTransformMatrix;
-		Vector3[] v = mesh.vertices;
+		Vector3[] v = mesh.vertices.Select(x => part.GlobalTransformMatrix.MultiplyPoint3x4(x)).ToArray();
 		int[] t = mesh.triangles;
-		float sum = 0f;
 		for (int i = 0; i + 2 < t.Length; i += 3)
 		{
-			Vector3 a = m.MultiplyPoint3x4(v[t[i]]), b = m.MultiplyPoint3x4(v[t[i + 1]]), c = m.MultiplyPoint3x4(v[t[i + 2]]);
-			sum += Vector3.Dot(a, Vector3.Cross(b, c)) / 6f;
+			volume += Vector3.Dot(v[t[i]], Vector3.Cross(v[t[i + 1]], v[t[i + 2]])) / 6f;
 		}
-		return Mathf.Abs(sum);
+		return Mathf.Abs(volume);
 	}
 
-	static string Click(PEPart part)
+	static PEPart Run(PEBooleanOperator.OpsTypeT op, PEPart a, PEPart b)
 	{
-		Camera cam = ViewportsManager.Instance.CurrentViewport.ViewportCamera_go.GetComponent<Camera>();
-		Vector3 s = cam.WorldToScreenPoint(part.Center);
-		return "press " + s.x + " " + s.y + " UI Root/Viewports/Viewport\nrelease " + s.x + " " + s.y;
+		PEPart result = null;
+		bool finished = false;
+		PEBooleanOperator.BooleanOperation(op, a, b, p => { finished = true; result = p; });
+		Assert.True(finished);
+		return result;
 	}
 
-	static string Draw(Vector3 world)
+	static void Solid(Vector3 min, Vector3 max, float volume, PEPart part)
 	{
-		Camera cam = ViewportsManager.Instance.CurrentViewport.ViewportCamera_go.GetComponent<Camera>();
-		Vector3 s = cam.WorldToScreenPoint(world);
-		return "press " + s.x + " " + s.y + " UI Root/Viewports/Viewport\nrelease " + s.x + " " + s.y;
-	}
-
-	[Fact]
-	public void Explore2()
-	{
-		var log = new StringWriter();
-		Editor editor = Editor.Started;
-		editor.Reset();
-		var bc = ViewportsManager.Instance.CurrentViewport.ViewportBrickControl;
-		editor.Run("frames 2");
-		System.Console.SetOut(log); System.Console.SetError(log);
-		editor.Run("key m", Draw(Vector3.zero), Draw(new Vector3(40f, 0f, 0f)), "key escape");
-		foreach (var p in BLPartEditor.Instance.LoadedModel.ChildList) log.WriteLine(p.FileName + " " + p.MinPoint + p.MaxPoint);
-		PEPart second = BLPartEditor.Instance.LoadedModel.ChildList.Last();
-		editor.Run(Click(second), "key w", "key w", "key w", "key a", "key ctrl+a", "frames 2");
-		log.WriteLine("moved " + second.MinPoint + " sel " + SelectionManager.Instance.SelectingCount);
-		editor.Run("click UI Root/SubToolBar/Select/CSG");
-		foreach (var p in BLPartEditor.Instance.LoadedModel.ChildList) log.WriteLine(p.FileName + " " + p.MinPoint + p.MaxPoint + " removed " + p.IsRemoved + (p.IsRemoved ? "" : " vol " + Volume(p)));
-		editor.Run("key ctrl+z");
-		foreach (var p in BLPartEditor.Instance.LoadedModel.ChildList) log.WriteLine(p.FileName + " " + p.MinPoint + p.MaxPoint + " removed " + p.IsRemoved);
-		log.WriteLine(editor.Screen());
-		File.WriteAllText("/tmp/tests-edit/log2.txt", log.ToString());
+		EditJobsTests.Near(min, part.MinPoint);
+		EditJobsTests.Near(max, part.MaxPoint);
+		Assert.Equal(volume, Volume(part), 1);
 	}
 
 	[Fact]
-	public void Explore()
+	public void UnionSubtractAndIntersectOfTwoOverlappingBoxesGiveTheirSolids()
 	{
-		var log = new StringWriter();
-		Editor editor = Editor.Started;
-		editor.Reset();
-		System.Console.SetOut(log); System.Console.SetError(log);
+		EditJobsTests.Start();
 		PEPart a = Box(Vector3.zero);
 		PEPart b = Box(new Vector3(10f, 12f, 10f));
-		log.WriteLine("a " + a.MinPoint + a.MaxPoint + " vol " + Volume(a) + " b " + b.MinPoint + b.MaxPoint + " " + a.FileName);
-		foreach (var op in new[] { PEBooleanOperator.OpsTypeT.Union, PEBooleanOperator.OpsTypeT.Subtract, PEBooleanOperator.OpsTypeT.Intersect })
-		{
-			PEPart result = null;
-			bool called = false;
-			PEBooleanOperator.BooleanOperation(op, a, b, p => { called = true; result = p; });
-			log.WriteLine(op + " called " + called + (result == null ? " null" : " " + result.MinPoint + result.MaxPoint + " vol " + Volume(result)));
-		}
-		PEPart c = Box(new Vector3(20f, 0f, 0f));
-		PEPart r2 = null; bool called2 = false;
-		PEBooleanOperator.BooleanOperation(PEBooleanOperator.OpsTypeT.Intersect, a, c, p => { called2 = true; r2 = p; });
-		log.WriteLine("touch called " + called2 + " " + (r2 == null));
-		File.WriteAllText("/tmp/tests-edit/log2.txt", log.ToString());
+
+		Solid(Vector3.zero, new Vector3(30f, 36f, 30f), 18000f, Run(PEBooleanOperator.OpsTypeT.Union, a, b));
+		Solid(Vector3.zero, new Vector3(20f, 24f, 20f), 8400f, Run(PEBooleanOperator.OpsTypeT.Subtract, a, b));
+		Solid(new Vector3(10f, 12f, 10f), new Vector3(20f, 24f, 20f), 1200f, Run(PEBooleanOperator.OpsTypeT.Intersect, a, b));
+		// The operands are left as they were.
+		Solid(Vector3.zero, new Vector3(20f, 24f, 20f), 9600f, a);
+
+		// Boxes that only touch have nothing in common.
+		Assert.Null(Run(PEBooleanOperator.OpsTypeT.Intersect, a, Box(new Vector3(20f, 0f, 0f))));
+	}
+
+	[Fact]
+	public void TheCsgButtonUnitesTwoSelectedBricksAndUndoSeparatesThem()
+	{
+		Editor editor = EditJobsTests.Start();
+		editor.Run(EditJobsTests.DrawBrick(Vector3.zero), EditJobsTests.DrawBrick(new Vector3(40f, 0f, 0f)));
+		PEPart first = EditJobsTests.Top[0], second = EditJobsTests.Top[1];
+
+		// Moved beside the first one, the second brick only touches it: intersecting gives nothing.
+		editor.Run(EditJobsTests.Click(second.Center), "key w", "key w", "key ctrl+a");
+		Assert.Equal(2, SelectionManager.Instance.SelectingCount);
+		MenuHandler.Current.HandleCSG(PEBooleanOperator.OpsTypeT.Intersect);
+		editor.Run("frames 2");
+		Assert.Contains("\"No results\"", editor.Screen());
+		Assert.Equal(new[] { first, second }, EditJobsTests.Top);
+		editor.Run("click UI Root/PanelForOverlay/OkayWindow(Clone)/Panel/Okay");
+
+		// Moved into it, the two become one solid.
+		editor.Run(EditJobsTests.Click(second.Center), "key w", "key a", "key ctrl+a", "click UI Root/SubToolBar/Select/CSG");
+		PEPart union = EditJobsTests.Top.Single();
+		Solid(new Vector3(-10f, -24f, -10f), new Vector3(20f, 0f, 20f), 16800f, union);
+		Assert.True(first.IsRemoved && second.IsRemoved);
+
+		editor.Run("key ctrl+z");
+		Assert.Equal(new[] { first, second }, EditJobsTests.Top);
+		Assert.True(union.IsRemoved);
+		EditJobsTests.Near(new Vector3(0f, -24f, 0f), second.MinPoint);
 	}
 }

@@ -71,7 +71,8 @@ public class Editor
 	}
 
 	/// <summary>
-	/// Closes every window on the overlay and starts a new, empty model.
+	/// Closes every window on the overlay, starts a new, empty model, and goes back to the shape
+	/// tool's selection and the default view.
 	/// </summary>
 	public void Reset()
 	{
@@ -86,6 +87,10 @@ public class Editor
 		Run("frames 1");
 		BLPartEditor.Instance.newEmptyModel();
 		UndoRedoManager.Instance.Clear();
+		ToolManager.Instance.Mode = ToolModeT.Shape;
+		ToolManager.Instance.SubMode = ToolSubModeT.Select;
+		ViewportsManager.Instance.CurrentViewport.SetCameraOrientation(CameraOrientationT.Free);
+		ViewportsManager.Instance.CurrentViewport.OrbitControl.reset();
 		Run("frames 2");
 	}
 
