@@ -12,20 +12,6 @@ public class CsgTests
 		return part;
 	}
 
-	// The volume the part's own faces enclose.
-	static float Volume(PEPart part)
-	{
-		float volume = 0f;
-		Mesh mesh = part.Model.MeshFace;
-		Vector3[] v = mesh.vertices.Select(x => part.GlobalTransformMatrix.MultiplyPoint3x4(x)).ToArray();
-		int[] t = mesh.triangles;
-		for (int i = 0; i + 2 < t.Length; i += 3)
-		{
-			volume += Vector3.Dot(v[t[i]], Vector3.Cross(v[t[i + 1]], v[t[i + 2]])) / 6f;
-		}
-		return Mathf.Abs(volume);
-	}
-
 	static PEPart Run(PEBooleanOperator.OpsTypeT op, PEPart a, PEPart b)
 	{
 		PEPart result = null;
@@ -39,7 +25,7 @@ public class CsgTests
 	{
 		EditJobsTests.Near(min, part.MinPoint);
 		EditJobsTests.Near(max, part.MaxPoint);
-		Assert.Equal(volume, Volume(part), 1);
+		Assert.Equal(volume, Editor.Volume(part), 1);
 	}
 
 	[Fact]

@@ -60,20 +60,6 @@ public class DrawJobsTests
 		return Parts.Single();
 	}
 
-	// The volume the part's own faces enclose.
-	static float Volume(PEPart part)
-	{
-		float volume = 0f;
-		Mesh mesh = part.Model.MeshFace;
-		Vector3[] v = mesh.vertices.Select(x => part.GlobalTransformMatrix.MultiplyPoint3x4(x)).ToArray();
-		int[] t = mesh.triangles;
-		for (int i = 0; i + 2 < t.Length; i += 3)
-		{
-			volume += Vector3.Dot(v[t[i]], Vector3.Cross(v[t[i + 1]], v[t[i + 2]])) / 6f;
-		}
-		return Mathf.Abs(volume);
-	}
-
 	[Fact]
 	public void TheBrickToolDrawsBricksPlatesAndTilesOfTheDraggedSize()
 	{
@@ -179,7 +165,7 @@ public class DrawJobsTests
 	{
 		Editor editor = Start();
 		PEPart brick = DrawBrick(editor);
-		Assert.Equal(40f * 24f * 40f, Volume(brick), 1);
+		Assert.Equal(40f * 24f * 40f, Editor.Volume(brick), 1);
 		Choose(editor, "h");
 		Assert.Equal(ToolSubModeT.Hole, ToolManager.Instance.SubMode);
 		Vector3 top = brick.Center;
@@ -194,11 +180,11 @@ public class DrawJobsTests
 		Assert.Equal(brick.MinPoint, punched.MinPoint);
 		Assert.Equal(brick.MaxPoint, punched.MaxPoint);
 		// The axle hole's cross-section (80) all the way down the brick's height (24).
-		Assert.Equal(40f * 24f * 40f - 80f * 24f, Volume(punched), 1);
+		Assert.Equal(40f * 24f * 40f - 80f * 24f, Editor.Volume(punched), 1);
 
 		editor.Run("key ctrl+z");
 		Assert.Same(brick, Parts.Single(p => !p.Model.IsPunch));
-		Assert.Equal(40f * 24f * 40f, Volume(brick), 1);
+		Assert.Equal(40f * 24f * 40f, Editor.Volume(brick), 1);
 	}
 
 	[Fact]

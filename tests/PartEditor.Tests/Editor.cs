@@ -106,6 +106,30 @@ public class Editor
 		Assert.True(condition(), "the editor did not get there in " + maxFrames + " frames");
 	}
 
+	/// <summary>
+	/// The volume a part's faces enclose, summed over the part and its descendants.
+	/// </summary>
+	public static float Volume(PEPart part)
+	{
+		float volume = 0f;
+		Mesh mesh = part.Model.MeshFace;
+		if (mesh != null)
+		{
+			Matrix4x4 m = part.GlobalTransformMatrix;
+			Vector3[] v = mesh.vertices;
+			int[] t = mesh.triangles;
+			for (int i = 0; i + 2 < t.Length; i += 3)
+			{
+				volume += Vector3.Dot(m.MultiplyPoint3x4(v[t[i]]), Vector3.Cross(m.MultiplyPoint3x4(v[t[i + 1]]), m.MultiplyPoint3x4(v[t[i + 2]]))) / 6f;
+			}
+		}
+		foreach (PEPart child in part.Model.ChildList)
+		{
+			volume += Volume(child);
+		}
+		return volume;
+	}
+
 	static string FindRepoRoot()
 	{
 		string dir = AppDomain.CurrentDomain.BaseDirectory;

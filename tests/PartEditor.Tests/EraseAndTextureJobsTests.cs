@@ -66,29 +66,7 @@ public class EraseAndTextureJobsTests
 		return s.x.ToString("F1", CultureInfo.InvariantCulture) + " " + s.y.ToString("F1", CultureInfo.InvariantCulture);
 	}
 
-	// The volume the part's faces enclose, summed over the part and its descendants.
-	static float Volume(PEPart part)
-	{
-		float volume = 0f;
-		Mesh mesh = part.Model.MeshFace;
-		if (mesh != null)
-		{
-			Matrix4x4 m = part.GlobalTransformMatrix;
-			Vector3[] v = mesh.vertices;
-			int[] t = mesh.triangles;
-			for (int i = 0; i + 2 < t.Length; i += 3)
-			{
-				volume += Vector3.Dot(m.MultiplyPoint3x4(v[t[i]]), Vector3.Cross(m.MultiplyPoint3x4(v[t[i + 1]]), m.MultiplyPoint3x4(v[t[i + 2]]))) / 6f;
-			}
-		}
-		foreach (PEPart child in part.Model.ChildList)
-		{
-			volume += Volume(child);
-		}
-		return volume;
-	}
-
-	static float ModelVolume { get { return TopParts.Sum(p => Volume(p)); } }
+	static float ModelVolume { get { return TopParts.Sum(p => Editor.Volume(p)); } }
 
 	static int EdgeIndices(PEPart part)
 	{
