@@ -110,12 +110,28 @@ namespace PartEditor.Player
 		/// <summary>
 		/// What three prefabs hold that the code reaches only later or never names, so it can't fill in
 		/// on demand: the viewport's brick control (it takes the viewport's hovers and presses, which the
-		/// tools work through), the import window's tab bar lists its three tabs, and the preferences
-		/// window has its general page. Set on the loaded placeholder prefabs, which every copy carries.
+		/// tools work through) and its pane's corners (a zoom to fit measures the pane by them), the
+		/// import window's tab bar lists its three tabs, and the preferences window has its general
+		/// page. Set on the loaded placeholder prefabs, which every copy carries.
 		/// </summary>
 		static void PrefabContents()
 		{
-			((GameObject)Resources.Load("Prefabs/Viewport/Viewport")).AddComponent<Viewport_BrickControl>();
+			GameObject viewport = (GameObject)Resources.Load("Prefabs/Viewport/Viewport");
+			viewport.AddComponent<Viewport_BrickControl>();
+			// The pane's corners, widgets the kit anchors to the pane, at the whole screen's corners as the
+			// UI camera (at the origin, looking along z with its field of view) sees them one unit away.
+			float halfHeight = (float)System.Math.Tan(30f * Mathf.Deg2Rad);
+			float halfWidth = halfHeight * Screen.width / Screen.height;
+			Transform topLeft = Child(viewport, "topLeft").transform;
+			Transform bottomRight = Child(viewport, "bottomRight").transform;
+			topLeft.localPosition = new Vector3(-halfWidth, halfHeight, 1f);
+			bottomRight.localPosition = new Vector3(halfWidth, -halfHeight, 1f);
+			foreach (string cameraName in new[] { "ViewportCamera", "ViewportCameraForActionPalette" })
+			{
+				UIViewport pane = Child(viewport, cameraName).GetComponent<UIViewport>();
+				pane.topLeft = topLeft;
+				pane.bottomRight = bottomRight;
+			}
 			GameObject importWindow = (GameObject)Resources.Load("Prefabs/Windows/Import/Import_Main");
 			GameObject tabBar = Child(importWindow, "TabBar");
 			SBTabControl tabs = tabBar.GetComponent<SBTabControl>();

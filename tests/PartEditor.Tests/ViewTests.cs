@@ -1,3 +1,5 @@
+using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -27,5 +29,22 @@ public class ViewTests
 		float after = Vector3.Distance(camera.position, orbit.TargetPos);
 		Assert.True(after < before);
 		Assert.True((camera.forward - Vector3.up).magnitude < 0.001f);
+	}
+
+	[Fact]
+	public void ZoomToFitFramesTheWholeModelInThePane()
+	{
+		Editor editor = Editor.Started;
+		editor.Reset();
+		MenuHandler.Current.ImportFile(Path.Combine(Editor.HostFolder, "Sample", "sample1.part"));
+		editor.WaitFor(() => BLPartEditor.Instance.LoadedModel.ChildList.Any());
+		editor.Run("menu Zoom to Fit");
+
+		Camera camera = ViewportsManager.Instance.CurrentViewport.OrbitControl.GetComponent<Camera>();
+		Vector3[] corners = BLPartEditor.Instance.LoadedModel.BoundsVertices.Select(v => camera.WorldToScreenPoint(v)).ToArray();
+		Assert.All(corners, p => Assert.True(p.x >= 0f && p.x <= Screen.width && p.y >= 0f && p.y <= Screen.height, p.ToString()));
+		float width = corners.Max(p => p.x) - corners.Min(p => p.x);
+		float height = corners.Max(p => p.y) - corners.Min(p => p.y);
+		Assert.True(width > 0.8f * 0.9f * Screen.width || height > 0.8f * 0.9f * Screen.height, width + " x " + height);
 	}
 }
