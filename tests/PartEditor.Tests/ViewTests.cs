@@ -37,7 +37,9 @@ public class ViewTests
 		Editor editor = Editor.Started;
 		editor.Reset();
 		MenuHandler.Current.ImportFile(Path.Combine(Editor.HostFolder, "Sample", "sample1.part"));
-		editor.WaitFor(() => BLPartEditor.Instance.LoadedModel.ChildList.Any());
+		// Loaded when the model's box has a size.
+		editor.WaitFor(() => BLPartEditor.Instance.LoadedModel.ChildList.Any()
+			&& BLPartEditor.Instance.LoadedModel.BoundsVertices.Any(v => v != BLPartEditor.Instance.LoadedModel.BoundsVertices[0]));
 		editor.Run("menu Zoom to Fit");
 
 		Camera camera = ViewportsManager.Instance.CurrentViewport.OrbitControl.GetComponent<Camera>();
