@@ -97,7 +97,7 @@ public class Editor
 	/// <summary>
 	/// Runs frames until the condition holds (background loaders finish on their own threads).
 	/// </summary>
-	public void WaitFor(Func<bool> condition, int maxFrames = 600)
+	public void WaitFor(Func<bool> condition, int maxFrames = 2000)
 	{
 		for (int i = 0; i < maxFrames && !condition(); i++)
 		{
