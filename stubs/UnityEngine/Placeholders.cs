@@ -83,7 +83,9 @@ namespace UnityEngine
 			Renderer renderer = c as Renderer;
 			if ((object)renderer != null && (object)renderer.sharedMaterial == null)
 				renderer.sharedMaterial = new Material();
-			if (s_fillDepth >= MaxFillDepth)
+			// The engine's own components keep their defaults: the editor leaves their object fields
+			// (a renderer's probe anchor) unset.
+			if (s_fillDepth >= MaxFillDepth || c.GetType().Namespace == typeof(Object).Namespace)
 				return;
 			s_fillDepth++;
 			try
