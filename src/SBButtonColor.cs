@@ -75,7 +75,7 @@ public class SBButtonColor : MonoBehaviour
 	/// <summary>
 	/// The state shown: a Button-type colour in the Normal state shows the pointer's hover and press.
 	/// </summary>
-	public State ShownState
+	private State ShownState
 	{
 		get
 		{

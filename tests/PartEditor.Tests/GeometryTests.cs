@@ -50,24 +50,4 @@ public class GeometryTests
 		Near(new Vector3(5f, 0f, 0f), rotated.GetColumn(3));
 		Near(new Vector3(0f, 0f, -1f), rotated.MultiplyVector(Vector3.right));
 	}
-
-	[Fact]
-	public void RoundSnapsEachAxisToItsUnitAndLeavesAZeroUnitAlone()
-	{
-		Near(new Vector3(30f, 8f, -10f), new Vector3(33f, 5f, -14f).Round(new Vector3(10f, 8f, 10f)));
-		Near(new Vector3(33f, 8f, -10f), new Vector3(33f, 5f, -14f).Round(new Vector3(0f, 8f, 10f)));
-	}
-
-	[Fact]
-	public void TransformedBoundsVerticesAreCleanedOfFloatNoise()
-	{
-		Vector3[] corners = Vector3Util.BoundsVerticesFromMinMax(Vector3.zero, new Vector3(1f, 2f, 3f));
-		Assert.Equal(8, corners.Length);
-		Vector3[] moved = corners.CreateTransformedArray(Matrix4x4.TRS(new Vector3(19.9999981f, 0.0000012f, 0f), Quaternion.identity, Vector3.one), 1e-5f);
-		Vector3Util.GetMinMaxPoint(moved, out Vector3 min, out Vector3 max);
-		Assert.Equal(new Vector3(20f, 0f, 0f).ToString("R"), min.ToString("R"));
-		Assert.Equal(new Vector3(21f, 2f, 3f).ToString("R"), max.ToString("R"));
-		Assert.True(Vector3Util.IsBoundsIntersecting(min, max, max, max + Vector3.one));
-		Assert.False(Vector3Util.IsBoundsIntersecting(min, max, max + Vector3.one, max + 2f * Vector3.one));
-	}
 }

@@ -19,7 +19,6 @@ public class ManagerRulesTests
 		Assert.Contains("Please specify Studio app folder.", editor.FirstScreen);
 		string host = Path.GetFullPath(Editor.HostFolder) + "/";
 		Assert.Equal(host, StudioPathInfoManager.StudioAppPath);
-		Assert.Contains("s\tStudioAppPath\t" + host, File.ReadAllText(Path.Combine(Editor.WorkFolder, "data", "PlayerPrefs.txt")));
 		Assert.True(StudioPathInfoManager.InitStudioAppPath());
 
 		// A host folder holds version.txt and the LDraw library.

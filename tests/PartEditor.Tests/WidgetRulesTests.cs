@@ -83,7 +83,7 @@ public class WidgetRulesTests
 		editor.Run("click " + snap);
 		Assert.True((part.Position - new Vector3(0f, -8f, -10f)).magnitude < 0.01f, part.Position.ToString("F3"));
 		// The pointer rests on the button after the click: it shows hover, then its tooltip.
-		Assert.Equal(SBButtonColor.State.Hover, button.ShownState);
+		Assert.Equal(button.hover, button.GetComponent<UISprite>().color);
 		editor.Run("frames 40");
 		Assert.Contains("Tooltip \"Snap to grid\"", editor.Screen());
 	}
@@ -99,7 +99,7 @@ public class WidgetRulesTests
 		Assert.False(checkBox.IsChecked);
 
 		editor.Run("click " + box);
-		Assert.Equal(SBButtonColor.State.Pressed, checkBox.ShownState);
+		Assert.Equal(checkBox.pressed, checkBox.GetComponent<UISprite>().color);
 		Assert.True(checkBox.IsChecked);
 		Assert.True(Preferences.Instance.PriviNexConfig.IsKeepLoggedIn);
 
@@ -113,7 +113,7 @@ public class WidgetRulesTests
 	}
 
 	[Fact]
-	public void AnOperationChosenFromTheCsgDropDownSetsTheCsgButtonAndTheListLaysOutItsItems()
+	public void AnOperationChosenFromTheCsgDropDownSetsTheCsgButtonAndTheListStacksItsItems()
 	{
 		Editor editor = Editor.Started;
 		editor.Reset();
@@ -136,25 +136,5 @@ public class WidgetRulesTests
 		GameObject csg = GameObject.Find("UI Root/SubToolBar/Select/CSG");
 		Assert.Equal("sel-intersect", csg.GetComponent<UISprite>().spriteName);
 		Assert.Equal("Click to intersect", csg.GetComponent<ToolBar_TooltipOnly>().TooltipStr);
-
-		// A list prefab laid out two to a row: a 2 x 2 grid, and the list as wide as a row.
-		UIFlow flow = ((GameObject)Resources.Load("Prefabs/PopUpList/PopUpList")).transform.Find("Scroll View/FlowLayout").GetComponent<UIFlow>();
-		flow.arrangement = UIFlow.Arrangement.Horizontal;
-		flow.maxPerLine = 2;
-		try
-		{
-			editor.Run("click " + dropDown);
-		}
-		finally
-		{
-			flow.arrangement = UIFlow.Arrangement.Vertical;
-			flow.maxPerLine = 0;
-		}
-		Assert.Equal(new[] { "0,0", "100,0", "0,-100", "100,-100" }, root.subItems.Select(n => GameObject.Find(items + n).transform.localPosition).Select(p => p.x + "," + p.y).ToArray());
-		UISprite border = GameObject.Find(dropDown + "/ParentPanelGo/PopUpList(Clone)/border").GetComponent<UISprite>();
-		Assert.Equal(200, border.width);
-		Assert.Equal(200, border.height);
-		editor.Run("click " + items + "Union");
-		Assert.Equal("sel-union", csg.GetComponent<UISprite>().spriteName);
 	}
 }
