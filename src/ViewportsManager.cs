@@ -243,6 +243,7 @@ public class ViewportsManager {
         
         for (int i = selectingViewportIndex; i < viewportsLayoutInfo.NumOfViewport - 1; ++i) {
             viewportsLayoutInfo.Positions[i] = viewportsLayoutInfo.Positions [i+1];
+            viewportsLayoutInfo.CameraOrientations[i] = viewportsLayoutInfo.CameraOrientations [i+1];
         }
 
         viewportsLayoutInfo.NumOfViewport -= 1;

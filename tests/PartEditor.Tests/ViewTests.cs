@@ -32,6 +32,18 @@ public class ViewTests
 	}
 
 	[Fact]
+	public void DeletingTheLeftPaneKeepsTheOtherPanesCamera()
+	{
+		Editor editor = Editor.Started;
+		editor.Reset();
+		editor.Run("click UI Root/Viewports/Viewport/DropDownMenuForCamera/ViewportControl/add", "menu Top");
+		// The new pane, on the right, is the current one; the first pane is the left.
+		editor.Run("click UI Root/Viewports/Viewport", "click UI Root/Viewports/Viewport/DropDownMenuForCamera/ViewportControl/delete", "frames 2");
+		Assert.Equal(1, Preferences.Instance.ViewportsLayoutInfo.NumOfViewport);
+		Assert.Equal(CameraOrientationT.Top, Preferences.Instance.ViewportsLayoutInfo.CameraOrientations[0]);
+	}
+
+	[Fact]
 	public void ZoomToFitFramesTheWholeModelInThePane()
 	{
 		Editor editor = Editor.Started;
