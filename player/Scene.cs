@@ -67,6 +67,7 @@ namespace PartEditor.Player
 			modeTab.SetActive(true);
 
 			Child(uiRoot, "ToolBar").AddComponent<ToolBar_Main>();
+			LogInButton(Child(uiRoot, "ToolBar"));
 
 			// SubToolBar_Main shows the bar that fits the tool mode, by these children's names.
 			GameObject subToolBar = Child(uiRoot, "SubToolBar");
@@ -108,6 +109,18 @@ namespace PartEditor.Player
 		}
 
 		/// <summary>
+		/// The tool bar's log-in button: its fields are the blank objects named after them, with each
+		/// button in the part of the bar that shows it (sign-in while signed out, sign-out beside the
+		/// user's name).
+		/// </summary>
+		static void LogInButton(GameObject toolBar)
+		{
+			ToolBar_LogIntoPriviNex logIn = Child(toolBar, "LogIntoPriviNex").AddComponent<ToolBar_LogIntoPriviNex>();
+			logIn.m_Button_SignIn.transform.SetParent(logIn.logIntoPriviNexTr, false);
+			logIn.m_Button_SignOut.transform.SetParent(logIn.userNameTr, false);
+		}
+
+		/// <summary>
 		/// What three prefabs hold that the code reaches only later or never names, so it can't fill in
 		/// on demand: the viewport's brick control (it takes the viewport's hovers and presses, which the
 		/// tools work through) and its pane's corners (a zoom to fit measures the pane by them), the
@@ -141,6 +154,36 @@ namespace PartEditor.Player
 			}
 			GameObject preferencesWindow = (GameObject)Resources.Load("Prefabs/Windows/Preferences/PreferencesWindow");
 			Child(preferencesWindow, "Contents/General").AddComponent<Preference_General>();
+			CatalogueAndAccessoryGalleries();
+			SearchBoxes();
+		}
+
+		/// <summary>
+		/// The import window's catalogue tab holds its category tree and its gallery, each beside its
+		/// scroll bar, and the accessory window holds the same pair for its buckets. A gallery tile
+		/// shows its selection by its colour.
+		/// </summary>
+		static void CatalogueAndAccessoryGalleries()
+		{
+			((GameObject)Resources.Load("Prefabs/Windows/Import/Import_StudioGalleryItem")).AddComponent<SBButtonColor>();
+			GameObject studio = Child((GameObject)Resources.Load("Prefabs/Windows/Import/Import_Main"), "Studio");
+			Child(studio, "Category").AddComponent<Import_StudioCategory>();
+			Child(studio, "Gallery").AddComponent<UIWidget>();
+			Child(studio, "Gallery/Panel").AddComponent<GalleryPanel>();
+			GameObject contents = Child((GameObject)Resources.Load("Prefabs/Windows/Accessory/AccessoryWindow"), "Contents");
+			Child(contents, "Category/Panel").AddComponent<Accessory_Category>();
+			Child(contents, "Gallery").AddComponent<UIWidget>();
+			Child(contents, "Gallery/Panel").AddComponent<Accessory_Gallery>();
+		}
+
+		/// <summary>
+		/// The catalogue tab of the import window and the custom parts window each hold a search box
+		/// over their gallery.
+		/// </summary>
+		static void SearchBoxes()
+		{
+			Child((GameObject)Resources.Load("Prefabs/Windows/Import/Import_Main"), "Studio/SearchBox").AddComponent<SearchBox>();
+			Child((GameObject)Resources.Load("Prefabs/Windows/OpenCustomParts_Main"), "SearchBox").AddComponent<SearchBox>();
 		}
 
 		// A placeholder's child by name or path, made as the engine stand-in makes a missing one.

@@ -198,7 +198,7 @@ public class DrawJobsTests
 		editor.Run("click UI Root/MainBar/ModeTab/Connectivity");
 		Assert.Equal(ToolModeT.Conn, ToolManager.Instance.Mode);
 		string screen = editor.Screen();
-		Assert.Contains("  ToolBar\n    Conn\n      Custom\n", screen);
+		Assert.Contains("\n    Conn\n      Custom\n", screen);
 
 		Choose(editor, "o", ToolModeT.Conn);
 		editor.Run("click UI Root/SubToolBar/Container/Stud");

@@ -1,0 +1,61 @@
+using System.Linq;
+using Xunit;
+
+public class CatalogueJobsTests
+{
+	const string Import = "UI Root/PanelForOverlay/Import_Main(Clone)";
+	const string Accessory = "UI Root/PanelForOverlay/AccessoryWindow(Clone)";
+
+	static PEPart[] Parts { get { return BLPartEditor.Instance.LoadedModel.ChildList.Where(p => !p.IsRemoved && !p.IsForTool).ToArray(); } }
+
+	// The import window on its catalogue tab, once its gallery shows the host folder's parts.
+	static Editor OpenCatalogue()
+	{
+		Editor editor = Editor.Started;
+		editor.Reset();
+		editor.Run("menu Import Studio", "click " + Import + "/TabBar/StudioPart");
+		editor.WaitFor(() => editor.Screen().Contains("Label \"Tile (1)\""));
+		return editor;
+	}
+
+	[Fact]
+	public void APartChosenInTheCatalogueIsInserted()
+	{
+		Editor editor = OpenCatalogue();
+		Assert.Contains("Label \"By BL Category\"", editor.Screen());
+		editor.Run("press 100 100 " + Import + "/Studio/Gallery/Panel/Grid/1", "release 100 100", "click " + Import + "/Bottom/Insert");
+		editor.WaitFor(() => Parts.Length == 1);
+		Assert.Equal("3001.dat", Parts[0].FileName);
+	}
+
+	[Fact]
+	public void TheSearchBoxNarrowsTheGalleryAndClearingItBringsAllBack()
+	{
+		Editor editor = OpenCatalogue();
+		editor.Run("type " + Import + "/Studio/SearchBox/text = brick");
+		editor.WaitFor(() => !editor.Screen().Contains("Label \"Tile (1)\""));
+		Assert.Contains("Label \"Brick (2)\"", editor.Screen());
+		Assert.DoesNotContain("Desc \"Plate 1 x 1\"", editor.Screen());
+
+		editor.Run("click " + Import + "/Studio/SearchBox/Delete");
+		editor.WaitFor(() => editor.Screen().Contains("Label \"Tile (1)\""));
+		Assert.Contains("Desc \"Plate 1 x 1\"", editor.Screen());
+	}
+
+	[Fact]
+	public void AnAccessoryChosenInItsWindowIsDrawn()
+	{
+		Editor editor = Editor.Started;
+		editor.Reset();
+		// The accessory tool has no key; the sub-mode is set as its tool bar button does.
+		ToolManager.Instance.SubMode = ToolSubModeT.Acc;
+		editor.Run("click UI Root/SubToolBar/Container/More");
+		editor.WaitFor(() => editor.Screen().Contains("Title \"Bricks (2)\""));
+		editor.Run("press 100 100 " + Accessory + "/Contents/Gallery/Panel/Grid/0", "release 100 100", "click " + Accessory + "/Contents/Insert");
+		Assert.Equal(ToolSubModeT.Acc, ToolManager.Instance.SubMode);
+
+		editor.Run("move 640 400 UI Root/Viewports/Viewport", "press 640 400 UI Root/Viewports/Viewport", "drag 620 344", "release 620 344");
+		editor.WaitFor(() => Parts.Length == 1);
+		Assert.StartsWith("3005.dat", Parts[0].FileName);
+	}
+}
