@@ -49,8 +49,8 @@ public class LDDToLDrawConverter {
     }
 
     /// <summary>
-    /// Returns "" for a path not ending in ".lxf", null when cancelled mid-way, and otherwise the
-    /// LDraw text with one type-1 line per part.
+    /// Reads a zipped ".lxf" or a plain ".lxfml". Returns "" for any other path, null when cancelled
+    /// mid-way, and otherwise the LDraw text with one type-1 line per part.
     /// </summary>
     public string convertLxfToLdr(string filePath) {
         // Cleared at the start so a cancel from an earlier run does not stop this one.
@@ -67,6 +67,8 @@ public class LDDToLDrawConverter {
             }
             zip.Dispose();
         }
+        else if (filePath.EndsWith(".lxfml"))
+            outStream = new MemoryStream(File.ReadAllBytes(filePath));
         else
             return "";
 
