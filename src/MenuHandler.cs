@@ -622,12 +622,13 @@ public class MenuHandler : MonoBehaviour
 	}
 
 	/// <summary>
-	/// The sole selected shape that is not a group, whose decal image can be edited; null otherwise.
+	/// The sole selected shape that has a textured version, whose decal image can be edited; null
+	/// otherwise.
 	/// </summary>
 	public static PEPart GetTexEditPossiblePart()
 	{
 		PEPart part = SelectionManager.Instance.GetSolePartSelected();
-		if (!IsShape(part) || part.Model.IsGrouped)
+		if (!IsShape(part) || UVMapManager.Instance.GetTexFileName(part) == null)
 		{
 			return null;
 		}
