@@ -116,8 +116,11 @@ namespace UnityEngine
 			}
 		}
 
+		// Draws nothing; a target texture is made by the render, as the engine makes it on first use.
 		public void Render()
 		{
+			if ((object)m_targetTexture != null)
+				m_targetTexture.MarkCreated();
 		}
 
 		// Whether a world point is in front of the camera and on its part of the screen.

@@ -28,6 +28,11 @@ namespace UnityEngine
 			return m_created;
 		}
 
+		internal void MarkCreated()
+		{
+			m_created = true;
+		}
+
 		public void Release()
 		{
 			m_created = false;
