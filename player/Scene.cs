@@ -141,6 +141,28 @@ namespace PartEditor.Player
 			}
 			GameObject preferencesWindow = (GameObject)Resources.Load("Prefabs/Windows/Preferences/PreferencesWindow");
 			Child(preferencesWindow, "Contents/General").AddComponent<Preference_General>();
+			WizardImageItems();
+		}
+
+		/// <summary>
+		/// The texture wizards' image items, each anchored to the frame it sits in: the one generic item
+		/// of the Deco tab and of the texture-edit window, and the item sets of the host folder's
+		/// textured parts (one item each), which the wizards load by the part's name.
+		/// </summary>
+		static void WizardImageItems()
+		{
+			GameObject importWindow = (GameObject)Resources.Load("Prefabs/Windows/Import/Import_Main");
+			GameObject editTexWindow = (GameObject)Resources.Load("Prefabs/Windows/TexWizard/EditTexWindow");
+			GameObject[] items =
+			{
+				Child(importWindow, "Deco/Body/Images/Item"), Child(editTexWindow, "Body/Images/Item"),
+				Child((GameObject)Resources.Load("Prefabs/Windows/WizardItems/3005tex"), "Item"),
+				Child((GameObject)Resources.Load("Prefabs/Windows/WizardItems/3070btex"), "Item"),
+			};
+			foreach (GameObject item in items)
+			{
+				item.GetComponent<UIWidget>().SetAnchor(item.transform.parent);
+			}
 		}
 
 		// A placeholder's child by name or path, made as the engine stand-in makes a missing one.

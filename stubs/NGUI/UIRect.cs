@@ -3,6 +3,7 @@ using UnityEngine;
 
 public class UIRect : MonoBehaviour
 {
+	[System.Serializable]
 	public class AnchorPoint
 	{
 		public Transform target;
