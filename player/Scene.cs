@@ -67,6 +67,7 @@ namespace PartEditor.Player
 			modeTab.SetActive(true);
 
 			Child(uiRoot, "ToolBar").AddComponent<ToolBar_Main>();
+			ToolBarButtons(Child(uiRoot, "ToolBar"));
 
 			// SubToolBar_Main shows the bar that fits the tool mode, by these children's names.
 			GameObject subToolBar = Child(uiRoot, "SubToolBar");
@@ -141,6 +142,54 @@ namespace PartEditor.Player
 			}
 			GameObject preferencesWindow = (GameObject)Resources.Load("Prefabs/Windows/Preferences/PreferencesWindow");
 			Child(preferencesWindow, "Contents/General").AddComponent<Preference_General>();
+		}
+
+		/// <summary>
+		/// The tool bar's tool buttons, one for each tool of the shape group and of the connection group (the
+		/// connection mode has no primitive, triangle or eraser tool). A press picks the tool's sub-mode with its
+		/// first element as the detail, the one its sub-tool bar shows as pressed by default.
+		/// </summary>
+		static void ToolBarButtons(GameObject toolBar)
+		{
+			ToolSubModeT[] shapeModes =
+			{
+				ToolSubModeT.Select, ToolSubModeT.Element, ToolSubModeT.Primitive, ToolSubModeT.Triangle, ToolSubModeT.Brick,
+				ToolSubModeT.Stud, ToolSubModeT.Bottom, ToolSubModeT.Acc, ToolSubModeT.Hole, ToolSubModeT.Eraser
+			};
+			string[] shapeDetails =
+			{
+				"select", "stud", "primitive", "TriangleSelection", "_drawBrick.part", "_stud.part", "_draw_bottom_tube.part",
+				"_axleOpen.part", "_axle_punch.part", "shape"
+			};
+			string[] shapeNames = { "Select", "Element", "Primitive", "Triangle", "Brick", "Stud", "Bottom", "Accessory", "Hole", "Eraser" };
+			string[] shapeDescs =
+			{
+				"Select parts", "Select studs, bottoms or accessories", "Select primitives", "Select triangles", "Draw bricks",
+				"Draw studs", "Draw bottoms", "Draw accessories", "Cut holes", "Erase shapes"
+			};
+			ToolSubModeT[] connModes =
+			{
+				ToolSubModeT.Select, ToolSubModeT.Element, ToolSubModeT.Stud, ToolSubModeT.Bottom, ToolSubModeT.Acc, ToolSubModeT.Hole
+			};
+			string[] connDetails = { "select", "stud", "_conn_part_stud.part", "_bottom_base.part", "_conn_part_axle.part", "_conn_hole_axle.part" };
+			string[] connNames = { "Select", "Element", "Stud", "Bottom", "Accessory", "Hole" };
+			string[] connDescs =
+			{
+				"Select connectivities", "Select stud, bottom or accessory connectivities", "Draw stud connectivity",
+				"Draw bottom connectivity", "Draw accessory connectivity", "Draw hole connectivity"
+			};
+			Transform shape = Child(toolBar, "Shape").transform;
+			int left = 0;
+			for (int i = 0; i < shapeModes.Length; i++)
+			{
+				left = SubToolBar_Button.Instantiate(ToolModeT.Shape, shapeModes[i], shapeDetails[i], shapeNames[i], shapeDescs[i], null).SetParent(shape, left);
+			}
+			Transform conn = Child(toolBar, "Conn").transform;
+			left = 0;
+			for (int i = 0; i < connModes.Length; i++)
+			{
+				left = SubToolBar_Button.Instantiate(ToolModeT.Conn, connModes[i], connDetails[i], connNames[i], connDescs[i], null).SetParent(conn, left);
+			}
 		}
 
 		// A placeholder's child by name or path, made as the engine stand-in makes a missing one.

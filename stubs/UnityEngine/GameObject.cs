@@ -381,7 +381,8 @@ namespace UnityEngine
 			GameObject go = new GameObject(type.ToString());
 			Mesh mesh = PrimitiveMeshes.Create(type);
 			go.AddComponent<MeshFilter>().sharedMesh = mesh;
-			go.AddComponent<MeshRenderer>();
+			// The engine's primitive comes with its default material.
+			go.AddComponent<MeshRenderer>().sharedMaterial = new Material();
 			switch (type)
 			{
 				case PrimitiveType.Cube:
