@@ -142,6 +142,7 @@ namespace PartEditor.Player
 			}
 			GameObject preferencesWindow = (GameObject)Resources.Load("Prefabs/Windows/Preferences/PreferencesWindow");
 			Child(preferencesWindow, "Contents/General").AddComponent<Preference_General>();
+			PreferencesInputPage(preferencesWindow);
 		}
 
 		/// <summary>
@@ -190,6 +191,17 @@ namespace PartEditor.Player
 			{
 				left = SubToolBar_Button.Instantiate(ToolModeT.Conn, connModes[i], connDetails[i], connNames[i], connDescs[i], null).SetParent(conn, left);
 			}
+		}
+
+		/// <summary>
+		/// The preferences window's keyboard-shortcut page: its behaviour, which fills the page with a row for
+		/// each shortcut the user may set, and the rows' lock, hidden until a row of a fixed shortcut shows it.
+		/// </summary>
+		static void PreferencesInputPage(GameObject preferencesWindow)
+		{
+			Child(preferencesWindow, "Contents/Input").AddComponent<Preferences_Input>();
+			GameObject row = (GameObject)Resources.Load("Prefabs/Windows/Preferences/KeyboardShortcutItem");
+			Child(row, "m_LockSprite").SetActive(false);
 		}
 
 		// A placeholder's child by name or path, made as the engine stand-in makes a missing one.

@@ -24,6 +24,7 @@ public class KeyboardShortCutFamilyItem : UnityEngine.MonoBehaviour
 		// Loads and instantiates the family prefab; it assumes the prefab's root holds this
 		// component.
 		var obj = UnityEngine.Object.Instantiate(UnityEngine.Resources.Load("Prefabs/Windows/Preferences/KeyboardShortcutFamilyItem") as UnityEngine.GameObject).GetComponent<KeyboardShortCutFamilyItem>();
+		obj.name = familyName;
 		obj.m_Title.text = familyName;
 		return obj;
 	}

@@ -64,6 +64,7 @@ public class KeyboardShortcutItem : MonoBehaviour
 			stringDesc = keyItem.ToString();
 		}
 		
+		newObj.name = keyItem.ToString();
 		newObj.m_ItemNameLabel.text = stringDesc ?? "";
 		newObj.UpdateLabelForKeyString(keyString);
 		// m_shortCutItem is only set after Instantiate, so Start, not Awake, must read it to
@@ -85,6 +86,8 @@ public class KeyboardShortcutItem : MonoBehaviour
 		set
 		{
 			m_isEditingKeys = value;
+			// The editor's shortcuts stay off while a row records a key.
+			KeyboardShortCutManager.Current.IgnoreEvent = value;
 			if (m_isEditingKeys)
 			{
 				m_KeysSprite.color = m_EditingSpriteColor;
@@ -326,6 +329,9 @@ public class KeyboardShortcutItem : MonoBehaviour
 		// Unsubscribing is needed because UICamera.onKey is static and would keep calling a
 		// destroyed row.
 		UICamera.onKey -= HandleOnKey;
+		// A row closed while recording ends the recording, so the editor's shortcuts come back.
+		if (m_CurrentEditingItem == this)
+			CurrentEditingItem = null;
 	}
 }
 	
