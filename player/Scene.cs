@@ -133,6 +133,7 @@ namespace PartEditor.Player
 				pane.topLeft = topLeft;
 				pane.bottomRight = bottomRight;
 			}
+			CameraDropDownItems(viewport);
 			GameObject importWindow = (GameObject)Resources.Load("Prefabs/Windows/Import/Import_Main");
 			GameObject tabBar = Child(importWindow, "TabBar");
 			SBTabControl tabs = tabBar.GetComponent<SBTabControl>();
@@ -202,6 +203,16 @@ namespace PartEditor.Player
 			Child(preferencesWindow, "Contents/Input").AddComponent<Preferences_Input>();
 			GameObject row = (GameObject)Resources.Load("Prefabs/Windows/Preferences/KeyboardShortcutItem");
 			Child(row, "m_LockSprite").SetActive(false);
+		}
+
+		/// <summary>
+		/// The viewport's camera drop-down lists the views its handler switches on.
+		/// </summary>
+		static void CameraDropDownItems(GameObject viewport)
+		{
+			SBPopupListRoot views = Child(viewport, "DropDownMenuForCamera").GetComponent<SBPopupListRoot>();
+			views.subItems.AddRange(new[] { "Free", "Front", "Back", "Left", "Right", "Top", "Bottom", "Orthogonal" });
+			views.menuItemPrefabName = "Prefabs/PopUpList/MenuItem";
 		}
 
 		// A placeholder's child by name or path, made as the engine stand-in makes a missing one.
