@@ -26,8 +26,7 @@ public class DrawJobsTests
 		return editor;
 	}
 
-	// The pointer goes to the tool bar, then the tool is chosen there: by its shortcut key, or as its button does
-	// (the scene, not the code, ties the tool bar's tool buttons to the tool manager).
+	// The pointer goes to the tool bar, then the tool is chosen there: by its shortcut key, or by its button.
 	static void Choose(Editor editor, string key, ToolModeT mode = ToolModeT.Shape, ToolSubModeT subMode = ToolSubModeT.None)
 	{
 		editor.Run("move 5 795 UI Root/ToolBar");
@@ -37,8 +36,7 @@ public class DrawJobsTests
 		}
 		else
 		{
-			ToolManager.Instance.SubMode = subMode;
-			editor.Run("frames 1");
+			editor.Run("click UI Root/ToolBar/" + (mode == ToolModeT.Conn ? "Conn/" : "Shape/") + (subMode == ToolSubModeT.Acc ? "Accessory" : subMode.ToString()));
 		}
 		Assert.Equal(mode, ToolManager.Instance.Mode);
 	}
@@ -198,7 +196,7 @@ public class DrawJobsTests
 		editor.Run("click UI Root/MainBar/ModeTab/Connectivity");
 		Assert.Equal(ToolModeT.Conn, ToolManager.Instance.Mode);
 		string screen = editor.Screen();
-		Assert.Contains("  ToolBar\n    Conn\n      Custom\n", screen);
+		Assert.Contains("  ToolBar\n    Conn\n      Select\n", screen);
 
 		Choose(editor, "o", ToolModeT.Conn);
 		editor.Run("click UI Root/SubToolBar/Container/Stud");

@@ -30,12 +30,9 @@ public class EraseAndTextureJobsTests
 		return editor;
 	}
 
-	// The tool bar's eraser button (its scene object isn't written) sets the sub-mode, in a frame of
-	// its own as a click would.
 	static void ChooseEraser(Editor editor)
 	{
-		ToolManager.Instance.SubMode = ToolSubModeT.Eraser;
-		editor.Run("frames 1");
+		editor.Run("click UI Root/ToolBar/Shape/Eraser");
 	}
 
 	// The pointer comes over the viewport, goes to the first point, presses there, drags along the

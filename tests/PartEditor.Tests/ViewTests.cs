@@ -32,6 +32,20 @@ public class ViewTests
 	}
 
 	[Fact]
+	public void AViewChosenFromTheViewportsCameraDropDownTurnsItsCamera()
+	{
+		Editor editor = Editor.Started;
+		editor.Reset();
+		const string dropDown = "UI Root/Viewports/Viewport/DropDownMenuForCamera";
+		editor.Run("click " + dropDown, "click " + dropDown + "/ParentPanelGo/PopUpList(Clone)/Scroll View/FlowLayout/Top");
+
+		Assert.Equal(CameraOrientationT.Top, Preferences.Instance.ViewportsLayoutInfo.CameraOrientations[0]);
+		Transform camera = ViewportsManager.Instance.CurrentViewport.OrbitControl.transform;
+		Assert.True((camera.forward - Vector3.up).magnitude < 0.001f);
+		Assert.Contains("targetLabel \"Top\"", editor.Screen());
+	}
+
+	[Fact]
 	public void ZoomToFitFramesTheWholeModelInThePane()
 	{
 		Editor editor = Editor.Started;

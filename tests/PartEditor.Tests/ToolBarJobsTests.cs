@@ -1,0 +1,96 @@
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class ToolBarJobsTests
+{
+	const string Viewport = "UI Root/Viewports/Viewport";
+
+	static PEPart[] Parts { get { return BLPartEditor.Instance.LoadedModel.ChildList.Where(p => !p.IsRemoved && !p.IsForTool).ToArray(); } }
+
+	static string At(Vector3 world)
+	{
+		Vector3 s = ViewportsManager.Instance.CurrentViewport.OrbitControl.GetComponent<Camera>().WorldToScreenPoint(world);
+		return s.x.ToString("F1", CultureInfo.InvariantCulture) + " " + s.y.ToString("F1", CultureInfo.InvariantCulture);
+	}
+
+	// The model holds a 2 x 2 brick whose body (x and z -20..20, 24 high) and four studs on its top are its children.
+	static Editor StartWithBrick()
+	{
+		Editor editor = Editor.Started;
+		editor.Reset();
+		editor.WaitFor(() => UICamera.filterEventNotifyByTag.Count == 0);
+		MenuHandler.Current.ImportFile(Path.Combine(Editor.HostFolder, "Sample", "sample3.part"));
+		editor.WaitFor(() => Parts.Length == 1 && BLPartEditor.Instance.LoadedModel.IsFullyLoaded);
+		editor.Run("frames 3");
+		return editor;
+	}
+
+	static void Click(Editor editor, Vector3 world)
+	{
+		editor.Run("move 0 0 " + Viewport, "move " + At(world) + " " + Viewport, "press " + At(world) + " " + Viewport, "release " + At(world));
+	}
+
+	[Fact]
+	public void EachToolBarButtonPicksItsTool()
+	{
+		Editor editor = Editor.Started;
+		editor.Reset();
+		string[] names = { "Select", "Element", "Primitive", "Triangle", "Brick", "Stud", "Bottom", "Accessory", "Hole", "Eraser" };
+		ToolSubModeT[] tools =
+		{
+			ToolSubModeT.Select, ToolSubModeT.Element, ToolSubModeT.Primitive, ToolSubModeT.Triangle, ToolSubModeT.Brick,
+			ToolSubModeT.Stud, ToolSubModeT.Bottom, ToolSubModeT.Acc, ToolSubModeT.Hole, ToolSubModeT.Eraser
+		};
+		for (int i = 0; i < names.Length; i++)
+		{
+			editor.Run("click UI Root/ToolBar/Shape/" + names[i]);
+			Assert.Equal(tools[i], ToolManager.Instance.SubMode);
+		}
+		// The eraser's sub-tool bar offers the line and texture erasers.
+		Assert.Contains("Container\n      Shape\n", editor.Screen());
+
+		editor.Run("click UI Root/MainBar/ModeTab/Connectivity", "click UI Root/ToolBar/Conn/Accessory");
+		Assert.Equal(ToolModeT.Conn, ToolManager.Instance.Mode);
+		Assert.Equal(ToolSubModeT.Acc, ToolManager.Instance.SubMode);
+		editor.Run("click UI Root/MainBar/ModeTab/Shape");
+	}
+
+	[Fact]
+	public void TheElementToolSelectsAStudOfThePart()
+	{
+		Editor editor = StartWithBrick();
+		editor.Run("click UI Root/ToolBar/Shape/Element");
+		Click(editor, new Vector3(-10f, Parts.Single().MinPoint.y, -10f));
+		PEPart stud = SelectionManager.Instance.GetSolePartSelected();
+		Assert.Equal("_stud.part", stud.FileName);
+		Assert.Same(Parts.Single(), stud.ParentPart);
+	}
+
+	[Fact]
+	public void ThePositionBarMovesThePrimitiveSelectedWithThePrimitiveTool()
+	{
+		Editor editor = StartWithBrick();
+		editor.Run("click UI Root/ToolBar/Shape/Primitive");
+		Click(editor, new Vector3(0f, Parts.Single().MaxPoint.y - 12f, -20f));
+		PEPart body = SelectionManager.Instance.GetSolePartSelected();
+		Assert.Equal("sample3_body.part", body.FileName);
+
+		// Two studs (40) along x; the part's studs stay where they were.
+		editor.Run("type UI Root/SubToolBar/Position/X = 2");
+		Assert.Equal(40f, body.GlobalPosition.x);
+		Assert.Equal(-16f, Parts.Single().MinPoint.x);
+	}
+
+	[Fact]
+	public void TheTriangleToolSelectsTheTriangleUnderThePointer()
+	{
+		Editor editor = StartWithBrick();
+		editor.Run("click UI Root/ToolBar/Shape/Triangle");
+		Click(editor, new Vector3(0f, Parts.Single().MaxPoint.y - 12f, -20f));
+		// Three lines outline the triangle under the pointer and three the one selected.
+		Assert.Equal(6, GameWorld.Current.GetComponentsInChildren<LineRenderer>().Count(l => l.gameObject.activeInHierarchy));
+	}
+}
