@@ -68,6 +68,7 @@ namespace PartEditor.Player
 
 			Child(uiRoot, "ToolBar").AddComponent<ToolBar_Main>();
 			LogInButton(Child(uiRoot, "ToolBar"));
+			ToolBarButtons(Child(uiRoot, "ToolBar"));
 
 			// SubToolBar_Main shows the bar that fits the tool mode, by these children's names.
 			GameObject subToolBar = Child(uiRoot, "SubToolBar");
@@ -145,6 +146,7 @@ namespace PartEditor.Player
 				pane.topLeft = topLeft;
 				pane.bottomRight = bottomRight;
 			}
+			CameraDropDownItems(viewport);
 			GameObject importWindow = (GameObject)Resources.Load("Prefabs/Windows/Import/Import_Main");
 			GameObject tabBar = Child(importWindow, "TabBar");
 			SBTabControl tabs = tabBar.GetComponent<SBTabControl>();
@@ -157,6 +159,7 @@ namespace PartEditor.Player
 			CatalogueAndAccessoryGalleries();
 			SearchBoxes();
 			WizardImageItems();
+			PreferencesInputPage(preferencesWindow);
 		}
 
 		/// <summary>
@@ -206,6 +209,75 @@ namespace PartEditor.Player
 			{
 				item.GetComponent<UIWidget>().SetAnchor(item.transform.parent);
 			}
+		}
+
+		/// <summary>
+		/// The tool bar's tool buttons, one for each tool of the shape group and of the connection group (the
+		/// connection mode has no primitive, triangle or eraser tool). A press picks the tool's sub-mode with its
+		/// first element as the detail, the one its sub-tool bar shows as pressed by default.
+		/// </summary>
+		static void ToolBarButtons(GameObject toolBar)
+		{
+			ToolSubModeT[] shapeModes =
+			{
+				ToolSubModeT.Select, ToolSubModeT.Element, ToolSubModeT.Primitive, ToolSubModeT.Triangle, ToolSubModeT.Brick,
+				ToolSubModeT.Stud, ToolSubModeT.Bottom, ToolSubModeT.Acc, ToolSubModeT.Hole, ToolSubModeT.Eraser
+			};
+			string[] shapeDetails =
+			{
+				"select", "stud", "primitive", "TriangleSelection", "_drawBrick.part", "_stud.part", "_draw_bottom_tube.part",
+				"_axleOpen.part", "_axle_punch.part", "shape"
+			};
+			string[] shapeNames = { "Select", "Element", "Primitive", "Triangle", "Brick", "Stud", "Bottom", "Accessory", "Hole", "Eraser" };
+			string[] shapeDescs =
+			{
+				"Select parts", "Select studs, bottoms or accessories", "Select primitives", "Select triangles", "Draw bricks",
+				"Draw studs", "Draw bottoms", "Draw accessories", "Cut holes", "Erase shapes"
+			};
+			ToolSubModeT[] connModes =
+			{
+				ToolSubModeT.Select, ToolSubModeT.Element, ToolSubModeT.Stud, ToolSubModeT.Bottom, ToolSubModeT.Acc, ToolSubModeT.Hole
+			};
+			string[] connDetails = { "select", "stud", "_conn_part_stud.part", "_bottom_base.part", "_conn_part_axle.part", "_conn_hole_axle.part" };
+			string[] connNames = { "Select", "Element", "Stud", "Bottom", "Accessory", "Hole" };
+			string[] connDescs =
+			{
+				"Select connectivities", "Select stud, bottom or accessory connectivities", "Draw stud connectivity",
+				"Draw bottom connectivity", "Draw accessory connectivity", "Draw hole connectivity"
+			};
+			Transform shape = Child(toolBar, "Shape").transform;
+			int left = 0;
+			for (int i = 0; i < shapeModes.Length; i++)
+			{
+				left = SubToolBar_Button.Instantiate(ToolModeT.Shape, shapeModes[i], shapeDetails[i], shapeNames[i], shapeDescs[i], null).SetParent(shape, left);
+			}
+			Transform conn = Child(toolBar, "Conn").transform;
+			left = 0;
+			for (int i = 0; i < connModes.Length; i++)
+			{
+				left = SubToolBar_Button.Instantiate(ToolModeT.Conn, connModes[i], connDetails[i], connNames[i], connDescs[i], null).SetParent(conn, left);
+			}
+		}
+
+		/// <summary>
+		/// The preferences window's keyboard-shortcut page: its behaviour, which fills the page with a row for
+		/// each shortcut the user may set, and the rows' lock, hidden until a row of a fixed shortcut shows it.
+		/// </summary>
+		static void PreferencesInputPage(GameObject preferencesWindow)
+		{
+			Child(preferencesWindow, "Contents/Input").AddComponent<Preferences_Input>();
+			GameObject row = (GameObject)Resources.Load("Prefabs/Windows/Preferences/KeyboardShortcutItem");
+			Child(row, "m_LockSprite").SetActive(false);
+		}
+
+		/// <summary>
+		/// The viewport's camera drop-down lists the views its handler switches on.
+		/// </summary>
+		static void CameraDropDownItems(GameObject viewport)
+		{
+			SBPopupListRoot views = Child(viewport, "DropDownMenuForCamera").GetComponent<SBPopupListRoot>();
+			views.subItems.AddRange(new[] { "Free", "Front", "Back", "Left", "Right", "Top", "Bottom", "Orthogonal" });
+			views.menuItemPrefabName = "Prefabs/PopUpList/MenuItem";
 		}
 
 		// A placeholder's child by name or path, made as the engine stand-in makes a missing one.

@@ -47,9 +47,7 @@ public class CatalogueJobsTests
 	{
 		Editor editor = Editor.Started;
 		editor.Reset();
-		// The accessory tool has no key; the sub-mode is set as its tool bar button does.
-		ToolManager.Instance.SubMode = ToolSubModeT.Acc;
-		editor.Run("click UI Root/SubToolBar/Container/More");
+		editor.Run("click UI Root/ToolBar/Shape/Accessory", "click UI Root/SubToolBar/Container/More");
 		editor.WaitFor(() => editor.Screen().Contains("Title \"Bricks (2)\""));
 		editor.Run("press 100 100 " + Accessory + "/Contents/Gallery/Panel/Grid/0", "release 100 100", "click " + Accessory + "/Contents/Insert");
 		Assert.Equal(ToolSubModeT.Acc, ToolManager.Instance.SubMode);
