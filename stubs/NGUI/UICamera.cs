@@ -361,11 +361,12 @@ public class UICamera : MonoBehaviour, IPointerDelivery
 		input.Submit();
 	}
 
-	// A key goes down: onKey and OnKey to the selected object.
+	// A key goes down: onKey and OnKey to the selected object, with this camera current.
 	public void Key(KeyCode key)
 	{
 		if (ignoreAllEvents)
 			return;
+		currentCamera = mainCamera;
 		GameObject selected = s_selected;
 		if (onKey != null)
 			onKey(selected, key);

@@ -1,4 +1,4 @@
-// Stand-in for the NGUI widget kit's UIViewport; plain: the corners and size keep their values; onViewportUpdated runs when the corners' place on the screen changes (no camera rectangle is set).
+// Stand-in for the NGUI widget kit's UIViewport; plain: the camera's orthographic size is fullSize times the corners' share of the screen's height, set each frame and at once when fullSize changes (the code measures the picture right after a zoom); onViewportUpdated runs when the corners' place on the screen changes (no camera rectangle is set).
 using UnityEngine;
 
 public class UIViewport : MonoBehaviour
@@ -8,7 +8,8 @@ public class UIViewport : MonoBehaviour
 	public Camera sourceCamera;
 	public Transform topLeft;
 	public Transform bottomRight;
-	public float fullSize = 1f;
+	[SerializeField]
+	float mFullSize = 1f;
 	// The project's own addition to the kit's viewport.
 	public OnViewportUpdated onViewportUpdated;
 
@@ -16,12 +17,32 @@ public class UIViewport : MonoBehaviour
 	Vector3 mLastBottomRight;
 	bool mUpdated;
 
+	public float fullSize
+	{
+		get { return mFullSize; }
+		set
+		{
+			mFullSize = value;
+			if (sourceCamera != null && topLeft != null && bottomRight != null)
+				SetSize(sourceCamera.WorldToScreenPoint(topLeft.position), sourceCamera.WorldToScreenPoint(bottomRight.position));
+		}
+	}
+
+	void SetSize(Vector3 tl, Vector3 br)
+	{
+		Camera cam = GetComponent<Camera>();
+		float size = mFullSize * (tl.y - br.y) / Screen.height;
+		if (cam.orthographicSize != size)
+			cam.orthographicSize = size;
+	}
+
 	void LateUpdate()
 	{
 		if (sourceCamera == null || topLeft == null || bottomRight == null)
 			return;
 		Vector3 tl = sourceCamera.WorldToScreenPoint(topLeft.position);
 		Vector3 br = sourceCamera.WorldToScreenPoint(bottomRight.position);
+		SetSize(tl, br);
 		if (mUpdated && tl == mLastTopLeft && br == mLastBottomRight)
 			return;
 		mUpdated = true;
