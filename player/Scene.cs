@@ -141,6 +141,21 @@ namespace PartEditor.Player
 			}
 			GameObject preferencesWindow = (GameObject)Resources.Load("Prefabs/Windows/Preferences/PreferencesWindow");
 			Child(preferencesWindow, "Contents/General").AddComponent<Preference_General>();
+			ViewportRightClickMenu(viewport);
+		}
+
+		/// <summary>
+		/// The viewport's right-click menu lists the items its handler (Viewport's
+		/// OnPopUpMenuItemWithHistorySelected) takes; the brick control shows it at the pointer on a
+		/// right click, so the list does not open on a click of its own.
+		/// </summary>
+		static void ViewportRightClickMenu(GameObject viewport)
+		{
+			SBPopupListRoot menu = viewport.GetComponent<SBPopupListRoot>();
+			menu.subItems.AddRange(new[] { "Front", "Back", "Left", "Right", "Top", "Bottom", "Add Viewport", "Delete Viewport", "Copy", "Cut", "Paste", "Delete", "Reset origin" });
+			menu.menuItemPrefabName = "Prefabs/PopUpList/MenuItem";
+			menu.openOn = SBPopupListRoot.OpenOn.Manual;
+			menu.position = SBPopupListRoot.Position.Mouse;
 		}
 
 		// A placeholder's child by name or path, made as the engine stand-in makes a missing one.

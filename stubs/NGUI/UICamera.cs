@@ -53,6 +53,8 @@ public class UICamera : MonoBehaviour, IPointerDelivery
 	public float mouseClickThreshold = 10f;
 
 	static MouseOrTouch s_mouse = new MouseOrTouch();
+	// The mouse button held down (0 left, 1 right, 2 middle); one at a time here.
+	static int s_button;
 	static GameObject s_hovered;
 	static GameObject s_selected;
 	static float s_hoverTime;
@@ -176,7 +178,7 @@ public class UICamera : MonoBehaviour, IPointerDelivery
 
 	static void Begin()
 	{
-		currentTouchID = -1;
+		currentTouchID = s_mouse.pressed != null ? -1 - s_button : -1;
 		currentTouch = s_mouse;
 		currentCamera = mainCamera;
 	}
@@ -248,14 +250,16 @@ public class UICamera : MonoBehaviour, IPointerDelivery
 			Notify(s_mouse.dragged, "OnDrag", delta);
 	}
 
-	void PressAt(GameObject target, Vector2 pos, Vector3 worldPos)
+	void PressAt(GameObject target, Vector2 pos, Vector3 worldPos, int button)
 	{
 		Begin();
 		MoveTo(pos);
 		SetHover(target);
 		HideTooltip();
+		s_button = button;
 		s_mouse.current = target;
 		s_mouse.pressed = target;
+		currentTouchID = -1 - button;
 		s_mouse.dragged = null;
 		s_mouse.dragStarted = false;
 		s_mouse.totalDelta = Vector2.zero;
@@ -304,17 +308,17 @@ public class UICamera : MonoBehaviour, IPointerDelivery
 			Vector3 sp = cam.WorldToScreenPoint(target.transform.position);
 			pos = new Vector2(sp.x, sp.y);
 		}
-		PressAt(target, pos, target.transform.position);
+		PressAt(target, pos, target.transform.position, 0);
 		ReleaseAt(pos);
 	}
 
-	public void Press(GameObject target, Vector2 screenPos)
+	public void Press(GameObject target, Vector2 screenPos, int button)
 	{
 		s_polled = screenPos;
 		if (ignoreAllEvents || target == null)
 			return;
 		Camera cam = mainCamera;
-		PressAt(target, screenPos, cam != null ? cam.ScreenToWorldPoint(new Vector3(screenPos.x, screenPos.y, 0f)) : target.transform.position);
+		PressAt(target, screenPos, cam != null ? cam.ScreenToWorldPoint(new Vector3(screenPos.x, screenPos.y, 0f)) : target.transform.position, button);
 	}
 
 	public void Drag(Vector2 screenPos)

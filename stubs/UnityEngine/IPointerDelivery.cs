@@ -6,7 +6,8 @@ namespace UnityEngine
 		// OnPress(true), OnPress(false), OnClick, as the kit's camera sends them.
 		void Click(GameObject target);
 
-		void Press(GameObject target, Vector2 screenPos);
+		// A mouse button (0 left, 1 right, 2 middle) goes down over target.
+		void Press(GameObject target, Vector2 screenPos, int button);
 
 		void Drag(Vector2 screenPos);
 

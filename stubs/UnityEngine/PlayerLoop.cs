@@ -4,7 +4,8 @@
 //   key CHORD             a key chord held for one frame, then released: e.g. "key ctrl+s", "key shift+ctrl+z", "key delete".
 //                         Modifiers: shift, ctrl, alt, cmd. A key is a KeyCode name (any case), a letter or a digit.
 //   click PATH            a click on the active object at PATH (e.g. "click UI Root/Panel/Button").
-//   press X Y PATH        the left mouse button goes down at screen position X Y (pixels from the bottom left) over the object at PATH.
+//   press [BUTTON] X Y PATH  a mouse button (left, right or middle; left when not given) goes down at screen position X Y
+//                         (pixels from the bottom left) over the object at PATH.
 //   drag X Y              the pressed mouse moves to X Y.
 //   release X Y           the mouse button comes up at X Y.
 //   move X Y [PATH]       the mouse moves to X Y with no button held; with PATH, onto the object at PATH (it gets the hover).
@@ -37,6 +38,7 @@ namespace UnityEngine
 		static readonly Queue<string> s_answers = new Queue<string>();
 		static Vector2 s_lastPointer;
 		static GameObject s_pressed;
+		static int s_button;
 		static bool s_focusSent;
 
 		static PlayerLoop()
@@ -283,12 +285,18 @@ namespace UnityEngine
 			Frame();
 		}
 
+		static readonly string[] s_buttonNames = { "left", "right", "middle" };
+
 		static void PressCommand(string rest)
 		{
+			int button = Array.IndexOf(s_buttonNames, rest.Split(' ')[0]);
+			if (button >= 0)
+				rest = rest.Substring(s_buttonNames[button].Length).Trim();
+			button = Math.Max(button, 0);
 			string[] parts = rest.Split(new char[] { ' ' }, 3);
 			if (parts.Length < 3)
 			{
-				Debug.LogError("press X Y PATH");
+				Debug.LogError("press [left|right|middle] X Y PATH");
 				return;
 			}
 			Vector2 pos = ParsePoint(parts);
@@ -296,13 +304,14 @@ namespace UnityEngine
 			if ((object)target == null)
 				return;
 			s_pressed = target;
+			s_button = button;
 			s_lastPointer = pos;
 			Input.SetMousePosition(new Vector3(pos.x, pos.y, 0f));
-			Input.HoldButton(0, true);
+			Input.HoldButton(button, true);
 			RunFrame(() =>
 			{
 				if (Pointer != null)
-					Pointer.Press(target, pos);
+					Pointer.Press(target, pos, button);
 				else
 					target.SendMessage("OnPress", true, SendMessageOptions.DontRequireReceiver);
 			});
@@ -331,7 +340,7 @@ namespace UnityEngine
 			Vector2 pos = ParsePoint(rest.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
 			s_lastPointer = pos;
 			Input.SetMousePosition(new Vector3(pos.x, pos.y, 0f));
-			Input.HoldButton(0, false);
+			Input.HoldButton(s_button, false);
 			GameObject pressed = s_pressed;
 			s_pressed = null;
 			RunFrame(() =>
