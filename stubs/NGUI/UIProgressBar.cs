@@ -1,4 +1,4 @@
-// Stand-in for the NGUI widget kit's UIProgressBar; plain: the value (0 to 1) is kept and a change runs the onChange delegates; nothing is drawn.
+// Stand-in for the NGUI widget kit's UIProgressBar; plain: the value (0 to 1) is kept and, once the bar has started, a change runs the onChange delegates; nothing is drawn.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -7,6 +7,7 @@ public class UIProgressBar : UIWidgetContainer
 	public List<EventDelegate> onChange = new List<EventDelegate>();
 
 	float mValue = 1f;
+	bool mStarted;
 
 	public float value
 	{
@@ -20,7 +21,12 @@ public class UIProgressBar : UIWidgetContainer
 		if (mValue == val)
 			return;
 		mValue = val;
-		if (notify)
+		if (notify && mStarted)
 			EventDelegate.Execute(onChange);
+	}
+
+	protected void Start()
+	{
+		mStarted = true;
 	}
 }
