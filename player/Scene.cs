@@ -160,6 +160,7 @@ namespace PartEditor.Player
 			SearchBoxes();
 			WizardImageItems();
 			PreferencesInputPage(preferencesWindow);
+			ViewportRightClickMenu(viewport);
 		}
 
 		/// <summary>
@@ -278,6 +279,20 @@ namespace PartEditor.Player
 			SBPopupListRoot views = Child(viewport, "DropDownMenuForCamera").GetComponent<SBPopupListRoot>();
 			views.subItems.AddRange(new[] { "Free", "Front", "Back", "Left", "Right", "Top", "Bottom", "Orthogonal" });
 			views.menuItemPrefabName = "Prefabs/PopUpList/MenuItem";
+		}
+
+		/// <summary>
+		/// The viewport's right-click menu lists the items its handler (Viewport's
+		/// OnPopUpMenuItemWithHistorySelected) takes; the brick control shows it at the pointer on a
+		/// right click, so the list does not open on a click of its own.
+		/// </summary>
+		static void ViewportRightClickMenu(GameObject viewport)
+		{
+			SBPopupListRoot menu = viewport.GetComponent<SBPopupListRoot>();
+			menu.subItems.AddRange(new[] { "Front", "Back", "Left", "Right", "Top", "Bottom", "Add Viewport", "Delete Viewport", "Copy", "Cut", "Paste", "Delete", "Reset origin" });
+			menu.menuItemPrefabName = "Prefabs/PopUpList/MenuItem";
+			menu.openOn = SBPopupListRoot.OpenOn.Manual;
+			menu.position = SBPopupListRoot.Position.Mouse;
 		}
 
 		// A placeholder's child by name or path, made as the engine stand-in makes a missing one.
