@@ -83,6 +83,9 @@ public class DragRepeatManager
 		m_neighborPart = neighborPart;
 
 		BLPartEditor.Instance.MakeRepeatingPart(part, Vector3.zero);
+		// The repeating group's size (one tile with its margins) is the size its scale is taken from,
+		// as when the group is read back from a file.
+		part.OriginalModelSize = part.Model.Size;
 		part.CollectRepeatInfo(out m_fixedAxis, out m_unitSize);
 
 		m_startSize = part.Model.Size;

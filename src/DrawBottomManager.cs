@@ -338,10 +338,10 @@ public class DrawBottomManager : ToolBase
 			}
 		}
 		// If the snapped top lies within 1 of the original hit height it is pushed one preview
-		// height along the face normal.
+		// height into the face, against its normal.
 		if (Mathf.Abs(centerWithoutTop[normalAxis] - num) < 1f)
 		{
-			centerWithoutTop[normalAxis] += this.m_bottomPart.Model.Size.y * normalAxis2[normalAxis];
+			centerWithoutTop[normalAxis] -= this.m_bottomPart.Model.Size.y * normalAxis2[normalAxis];
 		}
 		return centerWithoutTop;
 	}

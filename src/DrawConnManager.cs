@@ -28,7 +28,7 @@ public class DrawConnManager : DrawEtcManager
 			AddElement(new ToolElement("Tube", "_conn_part_tube_repeat.part", "Drag to draw bottom tube connectivity", "bot-tube", "stud4.dat"));
 			AddElement(new ToolElement("Post", "_conn_part_post_repeat.part", "Drag to draw post connectivity", "bot-post", "stud3.dat"));
 		}
-		else if (subMode == ToolSubModeT.Acc)
+		else if (subMode == ToolSubModeT.Acc || subMode == ToolSubModeT.Brick)
 		{
 			AddElement(new ToolElement("Axle", "_conn_part_axle.part", "Drag to draw axle connectivity", "acc-axle"));
 			AddElement(new ToolElement("Clip Horizontal", "_conn_part_axle_clip.part", "Drag to draw horizontal clip connectivity", "acc-clip"));

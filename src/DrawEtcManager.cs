@@ -75,6 +75,8 @@ public class DrawEtcManager : ToolBase
 		s_instanceDics[(int)mainMode].Add(subMode, new DrawConnManager(mainMode, subMode) as DrawEtcManager);
 		subMode = ToolSubModeT.Hole;
 		s_instanceDics[(int)mainMode].Add(subMode, new DrawConnManager(mainMode, subMode) as DrawEtcManager);
+		subMode = ToolSubModeT.Brick;
+		s_instanceDics[(int)mainMode].Add(subMode, new DrawConnManager(mainMode, subMode) as DrawEtcManager);
 	}
 
 	public static void CancelAll()

@@ -357,7 +357,9 @@ public class MenuHandler : MonoBehaviour
 		}
 		if (file.IsFastSavePossible)
 		{
+			SetSaving(true);
 			BLPartEditor.Instance.SaveModelToLocalFileSystem();
+			SetSaving(false);
 			if (callback != null) callback();
 		}
 		else
@@ -372,15 +374,28 @@ public class MenuHandler : MonoBehaviour
 		{
 			return;
 		}
-		IsSaving = true;
+		SetSaving(true);
 		FileBrowserHelper.SaveModelAsync(delegate()
 		{
-			IsSaving = false;
+			SetSaving(false);
 			if (callback != null) callback();
 		}, delegate
 		{
-			IsSaving = false;
+			SetSaving(false);
 		});
+	}
+
+	/// <summary>
+	/// While a save is in progress the tool's preview part is out of the model (DragPart takes it
+	/// out while IsSaving), so it is not saved; it comes back when the save ends.
+	/// </summary>
+	private void SetSaving(bool saving)
+	{
+		IsSaving = saving;
+		if (DragPart.DraggingDragPart != null)
+		{
+			DragPart.DraggingDragPart.OnDragDropMove();
+		}
 	}
 
 	/// <summary>
