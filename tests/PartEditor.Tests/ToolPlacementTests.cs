@@ -59,10 +59,7 @@ public class ToolPlacementTests
 		editor.Run("menu Bottom");
 		try
 		{
-			// The tool bar's bottom tool button has no class in the code; the tool is chosen as it does.
-			editor.Run("move 5 795 UI Root/ToolBar");
-			ToolManager.Instance.SubMode = ToolSubModeT.Bottom;
-			editor.Run("click UI Root/SubToolBar/Container/Tube");
+			editor.Run("click UI Root/ToolBar/Shape/Bottom", "click UI Root/SubToolBar/Container/Tube");
 			Draw(editor, new Vector3(10f, 0f, 10f), At(new Vector3(10f, 0f, 10f)));
 			Assert.Equal(4, brick.Model.ChildList.Count(c => c.FileName == "_bottom_tube.part"));
 			// Each tube is inside the brick: under its top, over its bottom face, within its sides.
