@@ -107,6 +107,16 @@ namespace PartEditor.Player
 			managers.AddComponent<MouseCursorManager>();
 			managers.AddComponent<PEMeshGenerator>();
 			managers.AddComponent<LDrawMeshGenerator>();
+			MainLoopPump();
+		}
+
+		/// <summary>
+		/// The pump the loaders' and parsers' threads hand their results to, on its own object, so it
+		/// is made here on the main loop and not by the first thread that asks for it.
+		/// </summary>
+		static void MainLoopPump()
+		{
+			new GameObject("ThreadPump").AddComponent<ThreadPump>();
 		}
 
 		/// <summary>

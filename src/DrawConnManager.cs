@@ -105,8 +105,7 @@ public class DrawConnManager : DrawEtcManager
 	protected override void OnPress(bool isDown, PEPart neighborPart, Camera camera)
 	{
 		// The press that places the connectivity starts the next phase only on mouse down; a mouse
-		// up here is ignored. StartTool leaves the tool positioning (mended: this tested Idle, which
-		// a started tool never is, so no connectivity could be placed).
+		// up here is ignored. StartTool leaves the tool positioning.
 		if (base.m_phase == PhaseT.Positioning && DragPart.DraggingDragPart != null)
 		{
 			if (!isDown)

@@ -1271,11 +1271,13 @@ public class GameWorld : MonoBehaviour
 	void SaveFile()
 	{
 		// When a quick save is not possible the user picks a path asynchronously, so the save
-		// completes later, not within this call.
+		// completes later, not within this call; cancelling the dialog ends the exit routine.
 		if (BLPartEditor.Instance.LoadedPEFile.IsFastSavePossible == false)
 		{
 			FileBrowserHelper.SaveModelAsync (delegate(string filePath) {
 				BLPartEditor.Instance.SaveModelToLocalFileSystem (filePath);
+			}, delegate {
+				Current.IsOnExitRoutine = false;
 			});
 		}
 		else

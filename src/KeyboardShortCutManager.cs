@@ -1457,8 +1457,8 @@ public class KeyboardShortCutManager : MonoBehaviour {
 
             bool needKeepJoints = ToolManager.Instance.SubMode == ToolSubModeT.Primitive;
             // Translation is expressed as a new position for the reference part. The other
-            // selected parts follow by the same offset through TranslateSelectingParts. Only the
-            // merged action records it (a step of its own came back on redo without later turns).
+            // selected parts follow by the same offset through TranslateSelectingParts. No undo
+            // step of its own is recorded: the merged action above holds the move.
             BLPartEditor.Instance.TranslateSelectingParts(p, p.GlobalPosition + v,
                 needKeepJoints, false);
 

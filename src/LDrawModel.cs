@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Text;
 using UnityEngine;
 
@@ -81,6 +82,10 @@ public class LDrawModel : IBLModel
 	private static HashSet<LDrawModel> s_visiting;
 	[ThreadStatic]
 	private static HashSet<LDrawModel> s_counting;
+
+	// The models of each document whose headers were read, by lower-case file name, kept while
+	// the document's lines are.
+	private static readonly ConditionalWeakTable<string[], Dictionary<string, LDrawModel>> s_documentModels = new ConditionalWeakTable<string[], Dictionary<string, LDrawModel>>();
 
 	public LDrawModel()
 	{
@@ -477,6 +482,7 @@ public class LDrawModel : IBLModel
 	public bool initHeaderWithLines(string[] lines, Range range)
 	{
 		ScanHeader(lines, range, true);
+		s_documentModels.GetOrCreateValue(lines)[m_fileName.ToLower()] = this;
 		return true;
 	}
 
@@ -545,7 +551,7 @@ public class LDrawModel : IBLModel
 
 		if (withCache)
 		{
-			BindSubModelParts();
+			BindSubModelParts(lines);
 		}
 
 		m_isParsed = true;
@@ -554,17 +560,23 @@ public class LDrawModel : IBLModel
 
 	/// <summary>
 	/// Parts naming a sub-model of the same document find no file in the library; they take the
-	/// sub-model the library holds under that name.
+	/// document's own sub-model of that name, or else the sub-model the library holds under it.
 	/// </summary>
-	private void BindSubModelParts()
+	private void BindSubModelParts(string[] lines)
 	{
+		Dictionary<string, LDrawModel> documentModels;
+		s_documentModels.TryGetValue(lines, out documentModels);
 		foreach (LDrawPart part in SubLDrawPartsList)
 		{
 			if (part.Model != null || string.IsNullOrEmpty(part.PartName))
 			{
 				continue;
 			}
-			LDrawModel subModel = LDrawModelLibrary.Instance.getModelForFileName(part.PartName);
+			LDrawModel subModel;
+			if (documentModels == null || !documentModels.TryGetValue(part.PartName.ToLower(), out subModel))
+			{
+				subModel = LDrawModelLibrary.Instance.getModelForFileName(part.PartName);
+			}
 			if (subModel != null && subModel.IsSubModel)
 			{
 				part.Model = subModel;

@@ -79,6 +79,7 @@ public class MenuHandler : MonoBehaviour
 			break;
 		case "NewFromWelcome":
 			editor.newEmptyModel();
+			if (Preferences.Instance.BLPartEditorConfig.OpenCreateNew) WizardStartWindow.Instantiate();
 			if (callback != null) callback();
 			break;
 		case "Open":

@@ -260,10 +260,10 @@ public class PEFile
                 // that same name is renamed below so the two never collide.
                 ldrawFile.SubModels[i].FileName = fileName;
             }
-            else if (ldrawFile.SubModels[i].FileName == fileName)
+            else if (ldrawFile.SubModels[i].FileName == fileName || !PEModelLibrary.Instance.IsNewFileName(ldrawFile.SubModels[i].FileName))
             {
-                /// Change the submodel's name because it has a same name with the root.
-                ldrawFile.SubModels[i].FileName = PEModelLibrary.Instance.NewFileName(fileName);
+                /// Change the submodel's name because it has a same name with the root or a model already loaded.
+                ldrawFile.SubModels[i].FileName = PEModelLibrary.Instance.NewFileName(ldrawFile.SubModels[i].FileName);
             }
 
             PEModel peModel = PEModelLibrary.Instance.AddLDrawModel(ldrawFile.SubModels[i]);

@@ -5,8 +5,8 @@ using UnityEngine;
 
 /// <summary>
 /// A named background reader: readAllLines queues a file, and doWork, run on its own thread, reads
-/// the files in order and hands each text (null when the read fails) to its callback on that
-/// thread.
+/// the files in order and hands each text (null when the read fails) to its callback, which the
+/// scene's ThreadPump runs on the main loop.
 /// </summary>
 public class StringLoader
 {
@@ -90,20 +90,9 @@ public class StringLoader
 				data = null;
 			}
 
-			try
+			if (request.callback != null)
 			{
-				if (request.callback != null)
-				{
-					request.callback(data);
-				}
-			}
-			catch (ThreadAbortException)
-			{
-				throw;
-			}
-			catch (Exception e)
-			{
-				Debug.LogException(e);
+				ThreadPump.Instance.QueueAction(delegate { request.callback(data); });
 			}
 		}
 	}

@@ -53,12 +53,12 @@ public class SubToolBar_SelectTriangle : MonoBehaviour
 
 	private void FlipTriangle()
 	{
-		m_invertButton.IsEnabled();
+		TriangleSelectManager.Instance.FlipSelectedTriangle();
 	}
 
 	private void Delete()
 	{
-		
+		TriangleSelectManager.Instance.DeleteSelectedTriangle();
 	}
 		
 	private void InitEventHandlers()

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 public class TriangleSelectManager : ToolBase
@@ -412,6 +413,42 @@ public class TriangleSelectManager : ToolBase
 
 	public void DeleteSelectedTriangle()
 	{
+		if (m_selectedTr == null || m_selectedTriangleIndex < 0)
+		{
+			return;
+		}
+		Drawable selectedDrawable = m_selectedTr.GetComponent<Drawable>();
+		if (selectedDrawable == null || selectedDrawable.Part == null)
+		{
+			return;
+		}
+		PEPart part = selectedDrawable.Part;
+		// As in FlipSelectedTriangle, the edit goes on a copy with its own mesh, swapped in by
+		// ReplacePart as one undo step.
+		PEPart newPart = part.Copy(null);
+		newPart.Model.CreateIndependentMesh();
+		Mesh face;
+		Mesh backFace;
+		int meshTriangleIndex;
+		if (!FindMeshAndTriangle(newPart, m_selectedTriangleIndex, out face, out backFace, out meshTriangleIndex))
+		{
+			return;
+		}
+
+		// The back mesh holds the same triangle at Length - t - 3, as FlipSelectedTriangle finds it.
+		RemoveTriangle(backFace, backFace.triangles.Length - meshTriangleIndex - 3);
+		RemoveTriangle(face, meshTriangleIndex);
+
+		newPart.ModelModified();
+		BLPartEditor.Instance.ReplacePart(part, newPart, true, false);
+	}
+
+	// Takes the three index entries from start on out of the mesh's triangles.
+	static void RemoveTriangle(Mesh mesh, int start)
+	{
+		List<int> triangles = new List<int>(mesh.triangles);
+		triangles.RemoveRange(start, 3);
+		mesh.triangles = triangles.ToArray();
 	}
 
 	bool FindMeshAndTriangle(PEPart part, int triangleIndex, out Mesh face, out Mesh backFace, out int meshTriangleIndex)
