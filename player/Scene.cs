@@ -169,6 +169,7 @@ namespace PartEditor.Player
 			CatalogueAndAccessoryGalleries();
 			SearchBoxes();
 			WizardImageItems();
+			PartWizardImageItem();
 			PreferencesInputPage(preferencesWindow);
 			ViewportRightClickMenu(viewport);
 		}
@@ -220,6 +221,15 @@ namespace PartEditor.Player
 			{
 				item.GetComponent<UIWidget>().SetAnchor(item.transform.parent);
 			}
+		}
+
+		/// <summary>
+		/// The part wizard's generic image item, anchored to the frame it sits in, as the other wizards' are.
+		/// </summary>
+		static void PartWizardImageItem()
+		{
+			GameObject item = Child((GameObject)Resources.Load("Prefabs/Windows/TexWizard/WizardPartWindow"), "Body/Images/Item");
+			item.GetComponent<UIWidget>().SetAnchor(item.transform.parent);
 		}
 
 		/// <summary>

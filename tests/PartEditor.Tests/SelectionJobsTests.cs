@@ -46,11 +46,7 @@ public class SelectionJobsTests
 	{
 		Editor editor = StartWithABrick();
 		string[] drawn = SavedTriangles(editor, "triangles-drawn.part");
-		// The tool bar's triangle button chooses the tool so.
-		editor.Run("move 5 795 UI Root/ToolBar");
-		ToolManager.Instance.SubMode = ToolSubModeT.Triangle;
-
-		editor.Run("move " + At(new Vector3(20f, 24f, 30f)) + " " + Viewport, "click " + Viewport, "click UI Root/SubToolBar/Triangle/Invert");
+		editor.Run("click UI Root/ToolBar/Shape/Triangle", "move " + At(new Vector3(20f, 24f, 30f)) + " " + Viewport, "click " + Viewport, "click UI Root/SubToolBar/Triangle/Invert");
 		string[] flipped = SavedTriangles(editor, "triangles-flipped.part");
 		string turned = drawn.Except(flipped).Single();
 		string[] corners = turned.Split(' ');
