@@ -107,6 +107,16 @@ namespace PartEditor.Player
 			managers.AddComponent<MouseCursorManager>();
 			managers.AddComponent<PEMeshGenerator>();
 			managers.AddComponent<LDrawMeshGenerator>();
+			MainLoopPump();
+		}
+
+		/// <summary>
+		/// The pump the loaders' and parsers' threads hand their results to, on its own object, so it
+		/// is made here on the main loop and not by the first thread that asks for it.
+		/// </summary>
+		static void MainLoopPump()
+		{
+			new GameObject("ThreadPump").AddComponent<ThreadPump>();
 		}
 
 		/// <summary>
@@ -159,6 +169,7 @@ namespace PartEditor.Player
 			CatalogueAndAccessoryGalleries();
 			SearchBoxes();
 			WizardImageItems();
+			PartWizardImageItem();
 			PreferencesInputPage(preferencesWindow);
 			ViewportRightClickMenu(viewport);
 		}
@@ -210,6 +221,15 @@ namespace PartEditor.Player
 			{
 				item.GetComponent<UIWidget>().SetAnchor(item.transform.parent);
 			}
+		}
+
+		/// <summary>
+		/// The part wizard's generic image item, anchored to the frame it sits in, as the other wizards' are.
+		/// </summary>
+		static void PartWizardImageItem()
+		{
+			GameObject item = Child((GameObject)Resources.Load("Prefabs/Windows/TexWizard/WizardPartWindow"), "Body/Images/Item");
+			item.GetComponent<UIWidget>().SetAnchor(item.transform.parent);
 		}
 
 		/// <summary>
