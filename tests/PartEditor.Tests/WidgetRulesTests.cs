@@ -136,5 +136,7 @@ public class WidgetRulesTests
 		GameObject csg = GameObject.Find("UI Root/SubToolBar/Select/CSG");
 		Assert.Equal("sel-intersect", csg.GetComponent<UISprite>().spriteName);
 		Assert.Equal("Click to intersect", csg.GetComponent<ToolBar_TooltipOnly>().TooltipStr);
+		// The CSG button keeps its operation: the union again for the tests after this one.
+		editor.Run("click " + dropDown, "click " + items + "Union");
 	}
 }
