@@ -87,6 +87,12 @@ namespace UnityEngine
 			s_held = new HashSet<KeyCode>(s_next);
 		}
 
+		// A click presses and lets go in one frame: the button reads as gone up in it, as on a click's release.
+		internal static void Clicked(int button)
+		{
+			s_up.Add(KeyCode.Mouse0 + button);
+		}
+
 		internal static bool WentDown(KeyCode key)
 		{
 			return s_down.Contains(key);

@@ -273,6 +273,7 @@ namespace UnityEngine
 				return;
 			RunFrame(() =>
 			{
+				Input.Clicked(0);
 				if (Pointer != null)
 					Pointer.Click(target);
 				else

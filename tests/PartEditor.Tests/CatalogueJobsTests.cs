@@ -23,7 +23,7 @@ public class CatalogueJobsTests
 	{
 		Editor editor = OpenCatalogue();
 		Assert.Contains("Label \"By BL Category\"", editor.Screen());
-		editor.Run("press 100 100 " + Import + "/Studio/Gallery/Panel/Grid/3001.dat", "release 100 100", "click " + Import + "/Bottom/Insert");
+		editor.Run("click " + Import + "/Studio/Gallery/Panel/Grid/3001.dat", "click " + Import + "/Bottom/Insert");
 		editor.WaitFor(() => Parts.Length == 1);
 		Assert.Equal("3001.dat", Parts[0].FileName);
 	}
