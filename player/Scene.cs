@@ -47,6 +47,7 @@ namespace PartEditor.Player
 			uiCamera.AddComponent<UICamera>();
 
 			Child(uiRoot, "MenuBar").AddComponent<MenubarForWindow>();
+			MenuBarMenus(Child(uiRoot, "MenuBar"));
 
 			GameObject mainBar = Child(uiRoot, "MainBar");
 			Child(mainBar, "Import").AddComponent<MainBar_Import>();
@@ -141,6 +142,85 @@ namespace PartEditor.Player
 			}
 			GameObject preferencesWindow = (GameObject)Resources.Load("Prefabs/Windows/Preferences/PreferencesWindow");
 			Child(preferencesWindow, "Contents/General").AddComponent<Preference_General>();
+			OpenCustomPartsGallery();
+		}
+
+		// The menu bar's menus from left to right: each its title, then its items' texts.
+		static readonly string[][] s_menus =
+		{
+			new[] { "File", "New", "Open", "Open Recent", "Open Custom Parts", "Save", "Save As", "Import", "Export", "Exit" },
+			new[] { "Edit", "Undo", "Redo", "Cut", "Copy", "Paste", "Duplicate", "Delete", "Preferences" },
+			new[] { "Model", "Group", "Ungroup", "Ungroup All", "Put in Near Group", "Remove from Group", "Generate Outlines", "Remove All Outlines" },
+			new[] { "View", "Zoom In", "Zoom Out", "Zoom to Fit", "Hide Ground" },
+			new[] { "Help", "Help", "User Forum", "Terms of Service", "LDraw", "About" },
+		};
+
+		/// <summary>
+		/// The menu bar's menus, as the scene and the lists' prefabs hold them. Each title is a pop-up
+		/// list root that MenubarForWindow opens and closes (opened on Manual, so the title's own click
+		/// doesn't open it again) on the overlay, its list prefab names its items and carries the
+		/// component that disables those that can't run. File's Export entry opens its sub-list, and
+		/// its Open Recent entry builds one of the recent files on the kit's pop-up list prefab.
+		/// </summary>
+		static void MenuBarMenus(GameObject menuBar)
+		{
+			System.Type[] states = { typeof(Menubar_File), typeof(Menubar_Edit), typeof(Menubar_Model), typeof(MenuBar_View), null };
+			for (int i = 0; i < s_menus.Length; i++)
+			{
+				SBPopupListRoot title = Child(menuBar, s_menus[i][0]).GetComponent<SBPopupListRoot>();
+				title.openOn = SBPopupListRoot.OpenOn.Manual;
+				title.ParentPanelGo = null;
+				title.popUpListPrefabName = "Prefabs/MenuBar/" + s_menus[i][0];
+				GameObject items = MenuList(title.popUpListPrefabName, states[i]);
+				for (int j = 1; j < s_menus[i].Length; j++)
+				{
+					MenuItem<SBMenuItem_Style6>(items, s_menus[i][j]);
+				}
+			}
+			GameObject fileItems = MenuList("Prefabs/MenuBar/File", null);
+			Child(fileItems, "Export").GetComponent<SBMenuItem_Style6>().subPopUpListPreFabName = "Prefabs/MenuBar/Export";
+			GameObject exportItems = MenuList("Prefabs/MenuBar/Export", typeof(Menubar_File_Export));
+			foreach (string text in new[] { "Export As LDraw", "Export As Obj", "Export As Conn", "Export to Studio" })
+			{
+				MenuItem<SBMenuItem_Style3>(exportItems, text);
+			}
+			Child(fileItems, "Open Recent").AddComponent<OpenRecentMenuItem>();
+			// A sub-list built from an entry's sub-items goes into the first FlowLayout of the kit's list.
+			Child((GameObject)Resources.Load("Prefabs/PopUpList/PopUpList"), "Scroll View/FlowLayout");
+		}
+
+		// A menu's list prefab and the FlowLayout of its items. On a placeholder the list's SBPopUpList
+		// finds its items under Scroll View/FlowLayout, so the component that finds them under
+		// FlowLayout sits on Scroll View.
+		static GameObject MenuList(string prefabName, System.Type states)
+		{
+			GameObject list = (GameObject)Resources.Load(prefabName);
+			list.GetComponent<SBPopUpList>();
+			GameObject scrollView = Child(list, "Scroll View");
+			if (states != null)
+			{
+				scrollView.AddComponent(states);
+			}
+			return Child(scrollView, "FlowLayout");
+		}
+
+		// A menu item named by its text, which its label shows.
+		static void MenuItem<T>(GameObject items, string text) where T : SBMenuItem
+		{
+			GameObject item = Child(items, text);
+			Child(item, "Text").GetComponent<UILabel>().text = text;
+			item.AddComponent<T>();
+		}
+
+		/// <summary>
+		/// The custom parts window's gallery, on a child no code names, with the children GalleryPanel
+		/// looks up around it, and the gallery's tile with the colour its selection is read from.
+		/// </summary>
+		static void OpenCustomPartsGallery()
+		{
+			GameObject window = (GameObject)Resources.Load("Prefabs/Windows/OpenCustomParts_Main");
+			Child(window, "Gallery/ScrollView").AddComponent<OpenCustomParts_GalleryPanel>();
+			((GameObject)Resources.Load("Prefabs/Windows/Import/Import_StudioGalleryItem")).GetComponent<SBButtonColor>();
 		}
 
 		// A placeholder's child by name or path, made as the engine stand-in makes a missing one.

@@ -87,6 +87,9 @@ public class MenuHandler : MonoBehaviour
 				FileBrowserHelper.OpenModelAsync(delegate { if (callback != null) callback(); });
 			});
 			break;
+		case "Open Custom Parts":
+			OpenCustomParts_Main.Instantiate();
+			break;
 		case "Save":
 			Save(callback);
 			break;

@@ -84,7 +84,6 @@ public class Menubar_Edit : MonoBehaviour
     void Update()
     {
         OnUpdateSelectionOrCopyPaste();
-        OnUpdateUndoRedo();
     }
 
     void OnUpdateSelectionOrCopyPaste()
@@ -145,23 +144,6 @@ public class Menubar_Edit : MonoBehaviour
         {
             if (pasteMenu.IsDisable)
                 pasteMenu.enable();
-        }
-    }
-
-    /// <summary>
-    /// Runs after OnUpdateSelectionOrCopyPaste in each Update, so undo and redo end every frame
-    /// disabled whatever that method set.
-    /// </summary>
-    void OnUpdateUndoRedo()
-    {
-        if (!undoMenu.IsDisable)
-        {
-            undoMenu.disable();
-        }
-
-        if (!redoMenu.IsDisable)
-        {
-            redoMenu.disable();
         }
     }
 }

@@ -6,7 +6,8 @@ public class UILabel : UIWidget
 	// A label marked as a link (the project's own flag on the kit's label).
 	public bool mIsALink;
 
-	string mText = "";
+	// The text is kept with the widget, as the kit serializes it, so a copy shows it too.
+	[SerializeField] string mText = "";
 	Object mFont;
 	int mFontSize = 16;	// no fonts here: the kit's default size
 	NGUIText.Alignment mAlignment = NGUIText.Alignment.Automatic;

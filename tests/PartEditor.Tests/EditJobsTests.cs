@@ -143,10 +143,11 @@ public class EditJobsTests
 		editor.Run("key ctrl+z");
 		Assert.Equal(new[] { part }, Top);
 
+		// Chosen on the menu bar, away from the viewport, the duplicate stays where it is made.
 		editor.Run(Click(part.Center), "menu Duplicate");
 		Assert.Equal(2, Top.Count);
-		// Escape while the duplicate still follows the pointer takes it back.
-		editor.Run("key escape");
+		Assert.False(Selection.IsOnDraggingPart);
+		editor.Run("key ctrl+z");
 		Assert.Equal(new[] { part }, Top);
 	}
 

@@ -28,7 +28,7 @@ public class MenuJobsTests
 		Assert.Equal(0, TopParts);
 
 		editor.Run("answer " + path, "menu Open");
-		editor.WaitFor(() => Loaded.LoadedPEFile.Path == path && TopParts == parts);
+		editor.WaitFor(() => Loaded.LoadedPEFile.Path == path && TopParts == parts && !GameWorld.Current.IsOnOpenOrLoadingModel);
 
 		SelectionManager.Instance.AddToSelection(Loaded.LoadedModel.ChildList.Take(2).ToList());
 		editor.Run("menu Group", "type UI Root/PanelForOverlay/TextInputWindow(Clone)/Panel/textInputField = pair");
