@@ -1,0 +1,74 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class MenuBarTests
+{
+	const string CustomParts = "UI Root/PanelForOverlay/OpenCustomParts_Main(Clone)/";
+
+	static BLPartEditor Loaded { get { return BLPartEditor.Instance; } }
+
+	// A new model, then the host folder's 3001.dat opened from the File menu: one brick with faces and no connectivity.
+	static Editor OpenBrick()
+	{
+		Editor editor = EditJobsTests.Start();
+		string dat = Path.Combine(Editor.HostFolder, "ldraw", "parts", "3001.dat");
+		editor.Run("menu Open", "answer " + dat);
+		PEModelLibrary library = PEModelLibrary.Instance;
+		editor.WaitFor(() => Loaded.LoadedPEFile.Path == dat && library.IsModelLoaded(Loaded.LoadedModel.FileName, false)
+			&& Loaded.LoadedModel.ChildList.All(library.IsPartLoaded) && !GameWorld.Current.IsOnOpenOrLoadingModel);
+		return editor;
+	}
+
+	[Fact]
+	public void MenusRunTheirItemsAndADisabledItemDoesNothing()
+	{
+		Editor editor = OpenBrick();
+		string conn = Path.Combine(Editor.WorkFolder, "menu-bar.conn");
+		string obj = Path.Combine(Editor.WorkFolder, "menu-bar.obj");
+
+		// Save with nothing changed and Export As Conn with no connectivity ask for no file; Group with one part asks for no name.
+		editor.Run("menu Save", "menu Export As Conn", "answer " + conn);
+		Assert.Equal(conn, PlayerLoop.NextAnswer());
+		editor.Run(EditJobsTests.Click(Loaded.LoadedModel.ChildList.First().Center), "menu Group");
+		Assert.Equal(1, SelectionManager.Instance.SelectingCount);
+		Assert.False(File.Exists(conn));
+		Assert.DoesNotContain("TextInputWindow", editor.Screen());
+
+		editor.Run("menu Export As Obj", "answer " + obj, "menu Hide Ground");
+		Assert.True(File.Exists(obj));
+		Assert.True(GameWorld.Current.IsHidedGround);
+		editor.Run("menu Show Ground", "menu About");
+		Assert.False(GameWorld.Current.IsHidedGround);
+		Assert.Contains("AboutDialog(Clone)", editor.Screen());
+	}
+
+	[Fact]
+	public void ARecentFileOpensFromOpenRecent()
+	{
+		Editor editor = OpenBrick();
+		string path = Path.Combine(Editor.WorkFolder, "recent-brick.part");
+		editor.Run("key ctrl+s", "answer " + path, "key ctrl+n");
+		Assert.Empty(Loaded.LoadedModel.ChildList);
+
+		editor.Run("menu recent-brick.part");
+		editor.WaitFor(() => Loaded.LoadedPEFile.Path == path && Loaded.LoadedModel.ChildList.Count() == 1);
+	}
+
+	[Fact]
+	public void APartExportedToStudioOpensFromOpenCustomPartsOnceChosen()
+	{
+		Editor editor = OpenBrick();
+		string export = "UI Root/PanelForOverlay/ExportStudioWindow(Clone)/Panel/";
+		editor.Run("key ctrl+a", "menu Export to Studio", "type " + export + "PartName = Custom brick", "type " + export + "FileName = custombrick",
+			"click " + export + "Okay", "click UI Root/PanelForOverlay/ExportSuccessWindow(Clone)/Panel/Okay", "key ctrl+n", "menu Open Custom Parts", "frames 5", "click " + CustomParts + "Bottom/Open");
+		Assert.Contains("Msg \"No selected part\"", editor.Screen());
+
+		string tile = GameObject.Find(CustomParts).GetComponentsInChildren<Import_StudioGalleryItem>()
+			.Single(t => t.BucketItem != null && t.BucketItem.ModelFileName == "custombrick.dat").name;
+		editor.Run("click UI Root/PanelForOverlay/OkayWindow(Clone)/Panel/Okay", "press 640 400 " + CustomParts + "Gallery/ScrollView/Grid/" + tile,
+			"release 640 400", "click " + CustomParts + "Bottom/Open");
+		editor.WaitFor(() => Path.GetFileName(Loaded.LoadedPEFile.Path) == "custombrick.dat" && Loaded.LoadedModel.ChildList.Count() == 1);
+	}
+}
