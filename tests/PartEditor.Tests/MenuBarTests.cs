@@ -31,9 +31,9 @@ public class MenuBarTests
 		// Save with nothing changed and Export As Conn with no connectivity ask for no file; Group with one part asks for no name.
 		editor.Run("menu Save", "menu Export As Conn", "answer " + conn);
 		Assert.Equal(conn, PlayerLoop.NextAnswer());
+		Assert.False(File.Exists(conn));
 		editor.Run(EditJobsTests.Click(Loaded.LoadedModel.ChildList.First().Center), "menu Group");
 		Assert.Equal(1, SelectionManager.Instance.SelectingCount);
-		Assert.False(File.Exists(conn));
 		Assert.DoesNotContain("TextInputWindow", editor.Screen());
 
 		editor.Run("menu Export As Obj", "answer " + obj, "menu Hide Ground");
@@ -62,7 +62,11 @@ public class MenuBarTests
 		Editor editor = OpenBrick();
 		string export = "UI Root/PanelForOverlay/ExportStudioWindow(Clone)/Panel/";
 		editor.Run("key ctrl+a", "menu Export to Studio", "type " + export + "PartName = Custom brick", "type " + export + "FileName = custombrick",
-			"click " + export + "Okay", "click UI Root/PanelForOverlay/ExportSuccessWindow(Clone)/Panel/Okay", "key ctrl+n", "menu Open Custom Parts", "frames 5", "click " + CustomParts + "Bottom/Open");
+			"click " + export + "Okay");
+		editor.WaitFor(() => editor.Screen().Contains("ExportSuccessWindow(Clone)"));
+		editor.Run("frames 1", "click UI Root/PanelForOverlay/ExportSuccessWindow(Clone)/Panel/Okay", "key ctrl+n", "menu Open Custom Parts", "frames 5",
+			"click " + CustomParts + "Bottom/Open");
+		Assert.Empty(Loaded.LoadedModel.ChildList);
 		Assert.Contains("Msg \"No selected part\"", editor.Screen());
 
 		string tile = GameObject.Find(CustomParts).GetComponentsInChildren<Import_StudioGalleryItem>()
