@@ -157,10 +157,11 @@ namespace PartEditor.Player
 
 		/// <summary>
 		/// The menu bar's menus, as the scene and the lists' prefabs hold them. Each title is a pop-up
-		/// list root that MenubarForWindow opens and closes (opened on Manual, so the title's own click
-		/// doesn't open it again) on the overlay, its list prefab names its items and carries the
-		/// component that disables those that can't run. File's Export entry opens its sub-list, and
-		/// its Open Recent entry builds one of the recent files on the kit's pop-up list prefab.
+		/// list root that only MenubarForWindow opens and closes (Manual, so the title's own click
+		/// doesn't open it again), with no parent panel set, so its list opens on the overlay; the list
+		/// prefab names its items and carries the component that disables those that can't run. File's
+		/// Export entry opens its sub-list, and its Open Recent entry builds one of the recent files on
+		/// the kit's pop-up list prefab.
 		/// </summary>
 		static void MenuBarMenus(GameObject menuBar)
 		{
@@ -213,8 +214,8 @@ namespace PartEditor.Player
 		}
 
 		/// <summary>
-		/// The custom parts window's gallery, on a child no code names, with the children GalleryPanel
-		/// looks up around it, and the gallery's tile with the colour its selection is read from.
+		/// The custom parts window's gallery, on a child no code names (the children GalleryPanel looks
+		/// up around it fill in), and the gallery tile's button colour, which its selection is read from.
 		/// </summary>
 		static void OpenCustomPartsGallery()
 		{
