@@ -20,7 +20,7 @@ public class EraseAndTextureJobsTests
 	{
 		Editor editor = Editor.Started;
 		editor.Reset();
-		editor.Run("menu Perspective", "click UI Root/MainBar/ModeTab/Shape");
+		editor.Run("click UI Root/MainBar/ModeTab/Shape");
 		MenuHandler.Current.UngroupNextImportedFile = ungroup;
 		MenuHandler.Current.ImportFile(Path.Combine(Editor.HostFolder, "Sample", sample));
 		editor.WaitFor(() => TopParts.Length == parts && Loaded.LoadedModel.IsFullyLoaded);
