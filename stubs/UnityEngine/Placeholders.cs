@@ -21,9 +21,14 @@ namespace UnityEngine
 		// code that looks for the next number until one is missing finds none from this number on.
 		const int SeriesLength = 16;
 
-		// A missing child of a placeholder: a blank placeholder too (none past a series' length: null).
+		// Set while the player looks up the object its input names: the input reaches only what exists.
+		internal static bool MakeNone;
+
+		// A missing child of a placeholder: a blank placeholder too (none past a series' length, or while MakeNone: null).
 		internal static Transform MakeChild(Transform parent, string name)
 		{
+			if (MakeNone)
+				return null;
 			int digits = 0;
 			while (digits < name.Length && char.IsDigit(name[name.Length - 1 - digits]))
 				digits++;

@@ -256,27 +256,9 @@ namespace UnityEngine
 		// The object the player names is looked up among those that exist; a placeholder's children are not filled in for it.
 		static GameObject Target(string path)
 		{
-			string[] names = path.Split('/');
-			GameObject go = null;
-			foreach (GameObject root in SceneRegistry.Roots())
-			{
-				go = root.m_name == names[0] && root.activeInHierarchy ? root : null;
-				for (int i = 1; i < names.Length && (object)go != null; i++)
-				{
-					GameObject next = null;
-					foreach (Transform child in go.m_transform.m_children)
-					{
-						if (child.m_gameObject.m_name == names[i] && child.m_gameObject.activeInHierarchy)
-						{
-							next = child.m_gameObject;
-							break;
-						}
-					}
-					go = next;
-				}
-				if ((object)go != null)
-					break;
-			}
+			Placeholders.MakeNone = true;
+			GameObject go = GameObject.Find(path);
+			Placeholders.MakeNone = false;
 			if ((object)go == null)
 				Debug.LogError("No active object at " + path);
 			return go;
