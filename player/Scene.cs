@@ -259,13 +259,14 @@ namespace PartEditor.Player
 			};
 			ToolSubModeT[] connModes =
 			{
-				ToolSubModeT.Select, ToolSubModeT.Element, ToolSubModeT.Stud, ToolSubModeT.Bottom, ToolSubModeT.Acc, ToolSubModeT.Hole
+				ToolSubModeT.Select, ToolSubModeT.Element, ToolSubModeT.Brick, ToolSubModeT.Stud, ToolSubModeT.Bottom, ToolSubModeT.Acc,
+				ToolSubModeT.Hole
 			};
-			string[] connDetails = { "select", "stud", "_conn_part_stud.part", "_bottom_base.part", "_conn_part_axle.part", "_conn_hole_axle.part" };
-			string[] connNames = { "Select", "Element", "Stud", "Bottom", "Accessory", "Hole" };
+			string[] connDetails = { "select", "stud", "_conn_part_axle.part", "_conn_part_stud.part", "_bottom_base.part", "_conn_part_axle.part", "_conn_hole_axle.part" };
+			string[] connNames = { "Select", "Element", "Brick", "Stud", "Bottom", "Accessory", "Hole" };
 			string[] connDescs =
 			{
-				"Select connectivities", "Select stud, bottom or accessory connectivities", "Draw stud connectivity",
+				"Select connectivities", "Select stud, bottom or accessory connectivities", "Draw axle connectivity", "Draw stud connectivity",
 				"Draw bottom connectivity", "Draw accessory connectivity", "Draw hole connectivity"
 			};
 			Transform shape = Child(toolBar, "Shape").transform;

@@ -55,6 +55,9 @@ public class ToolBarJobsTests
 		editor.Run("click UI Root/MainBar/ModeTab/Connectivity", "click UI Root/ToolBar/Conn/Accessory");
 		Assert.Equal(ToolModeT.Conn, ToolManager.Instance.Mode);
 		Assert.Equal(ToolSubModeT.Acc, ToolManager.Instance.SubMode);
+		editor.Run("click UI Root/ToolBar/Conn/Brick");
+		Assert.Equal(ToolSubModeT.Brick, ToolManager.Instance.SubMode);
+		Assert.Contains("Label \"Draw Axle\"", editor.Screen());
 		editor.Run("click UI Root/MainBar/ModeTab/Shape");
 	}
 
