@@ -391,12 +391,13 @@ public class MenuHandler : MonoBehaviour
 
 	/// <summary>
 	/// While a save is in progress the tool's preview part is out of the model (DragPart takes it
-	/// out while IsSaving), so it is not saved; it comes back when the save ends.
+	/// out while IsSaving), so it is not saved; it comes back with the pointer's next move, once the
+	/// part's old drawable is gone.
 	/// </summary>
 	private void SetSaving(bool saving)
 	{
 		IsSaving = saving;
-		if (DragPart.DraggingDragPart != null)
+		if (saving && DragPart.DraggingDragPart != null)
 		{
 			DragPart.DraggingDragPart.OnDragDropMove();
 		}

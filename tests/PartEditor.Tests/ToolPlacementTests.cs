@@ -83,8 +83,12 @@ public class ToolPlacementTests
 
 		string saved = Save(editor, "preview.part");
 		Assert.DoesNotContain("_stud.part", saved);
+		editor.Run("move " + At(new Vector3(0f, -24f, 0f)) + " " + Viewport, "frames 2");
 		Assert.Contains(preview, BLPartEditor.Instance.LoadedModel.ChildList);
-		editor.Run("key v");
+
+		// A save to the file's known name, then the tool put away: no preview part is left in the model.
+		editor.Run("key ctrl+s", "frames 2", "key v", "frames 2");
+		Assert.DoesNotContain(preview, BLPartEditor.Instance.LoadedModel.ChildList);
 	}
 
 	[Fact]
