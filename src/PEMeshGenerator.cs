@@ -39,19 +39,26 @@ public class PEMeshGenerator : MonoBehaviour {
 	void Update()
 	{
 		int countModel = 0;
-		if (m_modelQueue.Count == 0 && m_modelDic.Count != 0)
+		lock(s_lockRoot)
 		{
-			foreach(PEModel model in m_modelDic.Keys)
+			if (m_modelQueue.Count == 0 && m_modelDic.Count != 0)
 			{
-				m_modelQueue.Enqueue(model);
+				foreach(PEModel model in m_modelDic.Keys)
+				{
+					m_modelQueue.Enqueue(model);
+				}
 			}
 		}
 		
 		while(m_modelQueue.Count != 0 && countModel < 100)
 		{
 			countModel++;
-			PEModel model =  m_modelQueue.Dequeue();
-			m_modelDic.Remove(model);
+			PEModel model;
+			lock(s_lockRoot)
+			{
+				model = m_modelQueue.Dequeue();
+				m_modelDic.Remove(model);
+			}
 			model.CreateMeshes();
 		}
 	}
