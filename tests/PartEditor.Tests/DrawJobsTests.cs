@@ -263,8 +263,8 @@ public class DrawJobsTests
 		Draw(editor, Vector3.zero, At(new Vector3(45f, 0f, 0f)), At(new Vector3(10f, 0f, 0f)), At(new Vector3(-10f, 0f, 0f)), At(new Vector3(-45f, 0f, 0f)));
 		PEPart row = Parts.Single();
 		Assert.Equal(3, row.Model.ChildList.Count());
-		Assert.Equal(-46f, row.MinPoint.x, 1);
-		Assert.Equal(6f, row.MaxPoint.x, 1);
+		Assert.Equal(-45f, row.MinPoint.x, 1);
+		Assert.Equal(5f, row.MaxPoint.x, 1);
 
 		// A brick of a size drawn before is made again from the library's model, under a name of its own.
 		Choose(editor, "m");

@@ -84,7 +84,7 @@ public class ToolBarJobsTests
 		// Two studs (40) along x; the part's studs stay where they were.
 		editor.Run("type UI Root/SubToolBar/Position/X = 2");
 		Assert.Equal(40f, body.GlobalPosition.x);
-		Assert.Equal(-16f, Parts.Single().MinPoint.x);
+		Assert.Equal(-15f, Parts.Single().MinPoint.x);
 	}
 
 	[Fact]

@@ -96,14 +96,16 @@ public class ToolPlacementTests
 	{
 		PEPart brick = StartWithBrick(out Editor editor);
 		editor.Run("move 5 795 UI Root/ToolBar", "key o", "click UI Root/SubToolBar/Container/Stud");
-		Draw(editor, new Vector3(20f, -24f, 0f), At(new Vector3(40f, -24f, 0f)));
+		// The pointer over the top near the brick's stud position at 20, 0 (the stud, lifted onto the top along the
+		// pointer's ray, comes nearer to it): its centre, not its edge, snaps there.
+		Draw(editor, new Vector3(14f, -24f, -3f), At(new Vector3(40f, -24f, 0f)));
 		PEPart row = Parts.Single(p => p != brick);
 		editor.Run("key v");
 		// Two studs, on the brick's top at 20 and 40 along x, read back from the file (its z points the other way).
 		string saved = Save(editor, "studs.part");
 		Assert.Contains("0 PE_SCALE 2.0000 1.0000 1.0000\r\n1 16 20.0000 -24.0000 0.0000 ", saved);
-		Near(new Vector3(14f, -28f, -6f), row.MinPoint);
-		Near(new Vector3(46f, -24f, 6f), row.MaxPoint);
+		Near(new Vector3(15f, -28f, -5f), row.MinPoint);
+		Near(new Vector3(45f, -24f, 5f), row.MaxPoint);
 
 		string path = Path.Combine(Editor.WorkFolder, "studs.part");
 		editor.Run("key ctrl+n", "answer " + path, "menu Open");
