@@ -23,6 +23,9 @@ public class CatalogueJobsTests
 	{
 		Editor editor = OpenCatalogue();
 		Assert.Contains("Label \"By BL Category\"", editor.Screen());
+		// A tile takes its part's name once the part has loaded and its picture is rendered.
+		UnityEngine.Transform grid = UnityEngine.GameObject.Find(Import + "/Studio/Gallery/Panel/Grid").transform;
+		editor.WaitFor(() => grid.Cast<UnityEngine.Transform>().Any(tile => tile.name == "3001.dat"));
 		editor.Run("click " + Import + "/Studio/Gallery/Panel/Grid/3001.dat", "click " + Import + "/Bottom/Insert");
 		editor.WaitFor(() => Parts.Length == 1);
 		Assert.Equal("3001.dat", Parts[0].FileName);
