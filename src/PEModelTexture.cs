@@ -150,6 +150,7 @@ public class PEModelTexture : PEModel
         // The copy shares the same PETexture instance but rebuilds its own bounds vertices.
         PEModelTexture model = new PEModelTexture();
         CopyToOther(model, replacingChildDic);
+        model.m_path = m_path;
         model.m_tex = m_tex;
         model.m_cachedMinPoint = m_cachedMinPoint;
         model.m_cachedMaxPoint = m_cachedMaxPoint;
