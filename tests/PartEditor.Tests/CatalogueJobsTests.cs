@@ -52,7 +52,9 @@ public class CatalogueJobsTests
 		editor.Reset();
 		editor.Run("click UI Root/ToolBar/Shape/Accessory", "click UI Root/SubToolBar/Container/More");
 		editor.WaitFor(() => editor.Screen().Contains("Title \"Bricks (2)\""));
-		editor.Run("press 100 100 " + Accessory + "/Contents/Gallery/Panel/Grid/0", "release 100 100", "click " + Accessory + "/Contents/Insert");
+		UnityEngine.Transform grid = UnityEngine.GameObject.Find(Accessory + "/Contents/Gallery/Panel/Grid").transform;
+		editor.WaitFor(() => grid.Cast<UnityEngine.Transform>().Any(tile => tile.name == "3005.dat"));
+		editor.Run("click " + Accessory + "/Contents/Gallery/Panel/Grid/3005.dat", "click " + Accessory + "/Contents/Insert");
 		Assert.Equal(ToolSubModeT.Acc, ToolManager.Instance.SubMode);
 
 		editor.Run("move 640 400 UI Root/Viewports/Viewport", "press 640 400 UI Root/Viewports/Viewport", "drag 620 344", "release 620 344");
