@@ -133,11 +133,12 @@ namespace PartEditor.Player
 		}
 
 		/// <summary>
-		/// What three prefabs hold that the code reaches only later or never names, so it can't fill in
-		/// on demand: the viewport's brick control (it takes the viewport's hovers and presses, which the
-		/// tools work through) and its pane's corners (a zoom to fit measures the pane by them), the
-		/// import window's tab bar lists its three tabs, and the preferences window has its general
-		/// page. Set on the loaded placeholder prefabs, which every copy carries.
+		/// What the prefabs hold that the code reaches only later or never names, so it can't fill in on
+		/// demand: the viewport's brick control (it takes the viewport's hovers and presses, which the
+		/// tools work through), its pane's corners (a zoom to fit measures the pane by them) and its
+		/// menus, the import window's tab bar lists its three tabs, the preferences window has its
+		/// general and shortcut pages, and the windows' galleries, search boxes and image items. Set on
+		/// the loaded placeholder prefabs, which every copy carries.
 		/// </summary>
 		static void PrefabContents()
 		{
@@ -170,7 +171,6 @@ namespace PartEditor.Player
 			CatalogueAndAccessoryGalleries();
 			SearchBoxes();
 			WizardImageItems();
-			PartWizardImageItem();
 			PreferencesInputPage(preferencesWindow);
 			ViewportRightClickMenu(viewport);
 			OpenCustomPartsGallery();
@@ -206,7 +206,7 @@ namespace PartEditor.Player
 
 		/// <summary>
 		/// The texture wizards' image items, each anchored to the frame it sits in: the one generic item
-		/// of the Deco tab and of the texture-edit window, and the item sets of the host folder's
+		/// of the Deco tab, of the texture-edit window and of the part wizard, and the item sets of the host folder's
 		/// textured parts (one item each), which the wizards load by the part's name.
 		/// </summary>
 		static void WizardImageItems()
@@ -216,6 +216,7 @@ namespace PartEditor.Player
 			GameObject[] items =
 			{
 				Child(importWindow, "Deco/Body/Images/Item"), Child(editTexWindow, "Body/Images/Item"),
+				Child((GameObject)Resources.Load("Prefabs/Windows/TexWizard/WizardPartWindow"), "Body/Images/Item"),
 				Child((GameObject)Resources.Load("Prefabs/Windows/WizardItems/3005tex"), "Item"),
 				Child((GameObject)Resources.Load("Prefabs/Windows/WizardItems/3070btex"), "Item"),
 			};
@@ -223,15 +224,6 @@ namespace PartEditor.Player
 			{
 				item.GetComponent<UIWidget>().SetAnchor(item.transform.parent);
 			}
-		}
-
-		/// <summary>
-		/// The part wizard's generic image item, anchored to the frame it sits in, as the other wizards' are.
-		/// </summary>
-		static void PartWizardImageItem()
-		{
-			GameObject item = Child((GameObject)Resources.Load("Prefabs/Windows/TexWizard/WizardPartWindow"), "Body/Images/Item");
-			item.GetComponent<UIWidget>().SetAnchor(item.transform.parent);
 		}
 
 		/// <summary>
