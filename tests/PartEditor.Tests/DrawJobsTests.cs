@@ -1,21 +1,13 @@
-using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static Editor;
 
 public class DrawJobsTests
 {
 	const string Viewport = "UI Root/Viewports/Viewport";
 
 	static PEPart[] Parts { get { return BLPartEditor.Instance.LoadedModel.ChildList.Where(p => !p.IsRemoved && !p.IsForTool).ToArray(); } }
-
-	static Camera ViewCamera { get { return ViewportsManager.Instance.CurrentViewport.OrbitControl.GetComponent<Camera>(); } }
-
-	static string At(Vector3 world, float up = 0f)
-	{
-		Vector3 s = ViewCamera.WorldToScreenPoint(world);
-		return s.x.ToString("F1", CultureInfo.InvariantCulture) + " " + (s.y + up).ToString("F1", CultureInfo.InvariantCulture);
-	}
 
 	// A new empty model, once no pop-up holds the keys any more.
 	static Editor Start()

@@ -1,9 +1,9 @@
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static Editor;
 
 public class EditJobsTests
 {
@@ -20,12 +20,6 @@ public class EditJobsTests
 		editor.Reset();
 		editor.WaitFor(() => UICamera.filterEventNotifyByTag.Count == 0);
 		return editor;
-	}
-
-	internal static string At(Vector3 world)
-	{
-		Vector3 s = ViewportsManager.Instance.CurrentViewport.OrbitControl.GetComponent<Camera>().WorldToScreenPoint(world);
-		return s.x.ToString("F1", CultureInfo.InvariantCulture) + " " + s.y.ToString("F1", CultureInfo.InvariantCulture);
 	}
 
 	// A press and release over the viewport where the world point shows.

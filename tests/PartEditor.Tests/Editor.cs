@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using PartEditor.Player;
 using UnityEngine;
@@ -92,6 +94,26 @@ public class Editor
 		ViewportsManager.Instance.CurrentViewport.SetCameraOrientation(CameraOrientationT.Free);
 		ViewportsManager.Instance.CurrentViewport.OrbitControl.reset();
 		Run("frames 2");
+	}
+
+	/// <summary>
+	/// Where a world point shows in the current viewport, up pixels higher, as the pointer words take it ("X Y").
+	/// </summary>
+	public static string At(Vector3 world, float up = 0f)
+	{
+		Vector3 s = ViewportsManager.Instance.CurrentViewport.OrbitControl.GetComponent<Camera>().WorldToScreenPoint(world);
+		return s.x.ToString("F1", CultureInfo.InvariantCulture) + " " + (s.y + up).ToString("F1", CultureInfo.InvariantCulture);
+	}
+
+	/// <summary>
+	/// Runs frames until the file at the path is the open model, loaded with all its parts.
+	/// </summary>
+	public void WaitForOpened(string path)
+	{
+		PEModelLibrary library = PEModelLibrary.Instance;
+		BLPartEditor loaded = BLPartEditor.Instance;
+		WaitFor(() => loaded.LoadedPEFile.Path == path && library.IsModelLoaded(loaded.LoadedModel.FileName, false)
+			&& loaded.LoadedModel.ChildList.All(library.IsPartLoaded) && !GameWorld.Current.IsOnOpenOrLoadingModel);
 	}
 
 	/// <summary>

@@ -1,8 +1,8 @@
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static Editor;
 
 public class EraseAndTextureJobsTests
 {
@@ -11,8 +11,6 @@ public class EraseAndTextureJobsTests
 	static BLPartEditor Loaded { get { return BLPartEditor.Instance; } }
 
 	static PEPart[] TopParts { get { return Loaded.LoadedModel.ChildList.Where(p => !p.IsRemoved).ToArray(); } }
-
-	static Camera ViewCamera { get { return ViewportsManager.Instance.CurrentViewport.OrbitControl.GetComponent<Camera>(); } }
 
 	// The model holds just the sample, imported as the menu's Import does, seen in perspective, in the
 	// shape mode (the mode tab's first tab), whose tool bar holds the erasers and the decal button.
@@ -55,12 +53,6 @@ public class EraseAndTextureJobsTests
 		editor.WaitFor(() => TopParts.Any(p => p.FileName == fileName && p.Drawable != null && p.IsSelected));
 		editor.Run("move " + At(point));
 		return TopParts.Single(p => p.FileName == fileName);
-	}
-
-	static string At(Vector3 world)
-	{
-		Vector3 s = ViewCamera.WorldToScreenPoint(world);
-		return s.x.ToString("F1", CultureInfo.InvariantCulture) + " " + s.y.ToString("F1", CultureInfo.InvariantCulture);
 	}
 
 	static float ModelVolume { get { return TopParts.Sum(p => Editor.Volume(p)); } }

@@ -15,9 +15,7 @@ public class MenuBarTests
 		Editor editor = EditJobsTests.Start();
 		string dat = Path.Combine(Editor.HostFolder, "ldraw", "parts", "3001.dat");
 		editor.Run("menu Open", "answer " + dat);
-		PEModelLibrary library = PEModelLibrary.Instance;
-		editor.WaitFor(() => Loaded.LoadedPEFile.Path == dat && library.IsModelLoaded(Loaded.LoadedModel.FileName, false)
-			&& Loaded.LoadedModel.ChildList.All(library.IsPartLoaded) && !GameWorld.Current.IsOnOpenOrLoadingModel);
+		editor.WaitForOpened(dat);
 		return editor;
 	}
 

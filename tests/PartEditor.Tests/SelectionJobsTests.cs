@@ -1,18 +1,12 @@
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static Editor;
 
 public class SelectionJobsTests
 {
 	const string Viewport = "UI Root/Viewports/Viewport";
-
-	static string At(Vector3 world)
-	{
-		Vector3 s = ViewportsManager.Instance.CurrentViewport.OrbitControl.GetComponent<Camera>().WorldToScreenPoint(world);
-		return s.x.ToString("F1", CultureInfo.InvariantCulture) + " " + s.y.ToString("F1", CultureInfo.InvariantCulture);
-	}
 
 	// A new model with a 3 x 4 brick drawn by the brick tool, chosen by its key with the pointer on the tool bar.
 	static Editor StartWithABrick()

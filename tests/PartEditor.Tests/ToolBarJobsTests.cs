@@ -1,20 +1,14 @@
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static Editor;
 
 public class ToolBarJobsTests
 {
 	const string Viewport = "UI Root/Viewports/Viewport";
 
 	static PEPart[] Parts { get { return BLPartEditor.Instance.LoadedModel.ChildList.Where(p => !p.IsRemoved && !p.IsForTool).ToArray(); } }
-
-	static string At(Vector3 world)
-	{
-		Vector3 s = ViewportsManager.Instance.CurrentViewport.OrbitControl.GetComponent<Camera>().WorldToScreenPoint(world);
-		return s.x.ToString("F1", CultureInfo.InvariantCulture) + " " + s.y.ToString("F1", CultureInfo.InvariantCulture);
-	}
 
 	// The model holds a 2 x 2 brick whose body (x and z -20..20, 24 high) and four studs on its top are its children.
 	static Editor StartWithBrick()

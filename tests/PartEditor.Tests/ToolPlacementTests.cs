@@ -1,8 +1,8 @@
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static Editor;
 
 /// <summary>
 /// Where the shape and connectivity tools put their parts on a drawn brick, read back from the model and the saved
@@ -13,12 +13,6 @@ public class ToolPlacementTests
 	const string Viewport = "UI Root/Viewports/Viewport";
 
 	static PEPart[] Parts { get { return BLPartEditor.Instance.LoadedModel.ChildList.Where(p => !p.IsRemoved && !p.IsForTool).ToArray(); } }
-
-	static string At(Vector3 world, float up = 0f)
-	{
-		Vector3 s = ViewportsManager.Instance.CurrentViewport.OrbitControl.GetComponent<Camera>().WorldToScreenPoint(world);
-		return s.x.ToString("F1", CultureInfo.InvariantCulture) + " " + (s.y + up).ToString("F1", CultureInfo.InvariantCulture);
-	}
 
 	// The pointer comes over the viewport to a point, presses there, drags along the screen points and lets go.
 	static void Draw(Editor editor, Vector3 from, params string[] path)

@@ -66,9 +66,7 @@ public class ViewTests
 		string path = Path.Combine(Editor.WorkFolder, "zoom-fit.part");
 		File.Copy(Path.Combine(Editor.HostFolder, "Sample", "sample1.part"), path, true);
 		editor.Run("answer " + path, "menu Open");
-		PEModelLibrary library = PEModelLibrary.Instance;
-		editor.WaitFor(() => BLPartEditor.Instance.LoadedPEFile.Path == path && library.IsModelLoaded(BLPartEditor.Instance.LoadedModel.FileName, false)
-			&& BLPartEditor.Instance.LoadedModel.ChildList.All(library.IsPartLoaded) && !GameWorld.Current.IsOnOpenOrLoadingModel);
+		editor.WaitForOpened(path);
 		ViewportsManager.Instance.CurrentViewport.OrbitControl.reset();
 		editor.Run("menu Zoom to Fit");
 

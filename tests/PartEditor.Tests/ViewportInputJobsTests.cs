@@ -48,9 +48,7 @@ public class ViewportInputJobsTests
 		string path = Path.Combine(Editor.WorkFolder, "zoom-side.part");
 		File.Copy(Path.Combine(Editor.HostFolder, "Sample", "sample1.part"), path, true);
 		editor.Run("answer " + path, "menu Open");
-		PEModelLibrary library = PEModelLibrary.Instance;
-		editor.WaitFor(() => BLPartEditor.Instance.LoadedPEFile.Path == path && library.IsModelLoaded(BLPartEditor.Instance.LoadedModel.FileName, false)
-			&& BLPartEditor.Instance.LoadedModel.ChildList.All(library.IsPartLoaded) && !GameWorld.Current.IsOnOpenOrLoadingModel);
+		editor.WaitForOpened(path);
 		Camera camera = Orbit.GetComponent<Camera>();
 
 		editor.Run("menu Front");
