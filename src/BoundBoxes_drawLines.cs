@@ -5,8 +5,7 @@ using UnityEngine;
 /// Outlines drawn over a camera's view: the selection boxes each viewport camera adds every frame,
 /// and the guide boxes the tools share through the static "global" lists. Lines are kept in
 /// numbered lists (0 selection and tool boxes, 1 and 3 guides, 2 punch and eraser boxes) so
-/// that each can be cleared on its own. The lines are what the renderer would draw; the engine
-/// stand-in draws nothing, so they are only kept.
+/// that each can be cleared on its own.
 /// </summary>
 public class BoundBoxes_drawLines : MonoBehaviour
 {

@@ -118,20 +118,13 @@ public class Bucket
 
 		if (!string.IsNullOrEmpty(path) && File.Exists(path))
 		{
-			try
+			foreach (string line in File.ReadAllLines(path))
 			{
-				foreach (string line in File.ReadAllLines(path))
+				BucketItem item = ParseItemLine(line);
+				if (item != null)
 				{
-					BucketItem item = ParseItemLine(line);
-					if (item != null)
-					{
-						AddIfNew(item, m_items.Count);
-					}
+					AddIfNew(item, m_items.Count);
 				}
-			}
-			catch (Exception e)
-			{
-				Debug.LogException(e);
 			}
 		}
 		m_isSortDirty = m_isSorted;

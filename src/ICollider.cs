@@ -7,6 +7,4 @@ using UnityEngine;
 public interface ICollider : IPhysics
 {
 	PhysicalT ColliderType { get; }
-
-	Matrix4x4 TransformMatrix { get; }
 }

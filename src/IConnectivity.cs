@@ -26,7 +26,5 @@ public interface IConnectivity
 
 	IBLPart OriginalParentPart { get; set; }
 
-	void updateConnectivityOrientationInfo();
-
 	void updateConnectivityOrientationInfo(Matrix4x4 newTransformMatrix);
 }

@@ -256,8 +256,6 @@ public class KeyboardShortCutManager : MonoBehaviour {
         if (keyStringToShortcutItemDic.ContainsKey(("Ctrl+" + KeyCode.N.ToString()).ToLower()))
             return;
 
-        // Dictionary.Add throws on a key that is already bound. The catch logs it, but every entry
-        // after the failing one is skipped.
         try {
             if (!keyStringToShortcutItemDic.ContainsKey(KeyCode.Escape.ToString().ToLower()))
                 keyStringToShortcutItemDic.Add(KeyCode.Escape.ToString().ToLower(), KeyboardShortcutItemT.Escape);
@@ -295,8 +293,7 @@ public class KeyboardShortCutManager : MonoBehaviour {
     }
 
     /// <summary>
-    /// Mac version of the fixed bindings, using Cmd where Windows uses Ctrl. The same guard
-    /// and partial-add-on-error behaviour apply.
+    /// Mac version of the fixed bindings, using Cmd where Windows uses Ctrl, with the same guards.
     /// </summary>
     void initStaticShortcut_Mac(Dictionary<string, KeyboardShortcutItemT> keyStringToShortcutItemDic = null) {
         if(keyStringToShortcutItemDic == null)

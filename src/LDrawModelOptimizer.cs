@@ -80,27 +80,16 @@ public class LDrawModelOptimizer
 			}
 
 			bool done = true;
-			try
+			if (!model.IsOptimized)
 			{
-				if (!model.IsOptimized)
+				if (model.IsFullyLoaded)
 				{
-					if (model.IsFullyLoaded)
-					{
-						model.optimize();
-					}
-					else
-					{
-						done = false;
-					}
+					model.optimize();
 				}
-			}
-			catch (ThreadAbortException)
-			{
-				throw;
-			}
-			catch (Exception e)
-			{
-				Debug.LogException(e);
+				else
+				{
+					done = false;
+				}
 			}
 
 			lock (m_lock)

@@ -293,9 +293,6 @@ public class MenuHandler : MonoBehaviour
 		case "About":
 			AboutDialog.Instantiate();
 			break;
-		default:
-			Debug.Log("Menu item without a job: " + itemName);
-			break;
 		}
 	}
 

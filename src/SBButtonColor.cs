@@ -129,8 +129,7 @@ public class SBButtonColor : MonoBehaviour
 	}
 
 	/// <summary>
-	/// The tinted widget is the one on this object; a placeholder object gets a sprite, as a button
-	/// prefab carries.
+	/// The tinted widget is the one on this object, a sprite when it has no other.
 	/// </summary>
 	private void Init()
 	{

@@ -21,8 +21,6 @@ public class SBMenuItem : MonoBehaviour
 		LeftBottom,
 		// At the bottom-right corner.
 		RightBottom,
-		// Where the list's prefab puts it.
-		None,
 	}
 
 	public delegate void SBMenuItemDelegate(SBMenuItem item);

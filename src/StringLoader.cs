@@ -21,11 +21,6 @@ public class StringLoader
 	private readonly object m_lock = new object();
 	private volatile bool m_isTerminated = false;
 
-	public string Name
-	{
-		get { return m_name; }
-	}
-
 	public StringLoader(string name)
 	{
 		m_name = name;
@@ -84,9 +79,8 @@ public class StringLoader
 					data = StudioArchiveManager.Instance.ReadAllText(request.path);
 				}
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
-				Debug.Log(m_name + ": cannot read " + request.path + ": " + e.Message);
 				data = null;
 			}
 

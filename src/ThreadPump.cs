@@ -15,8 +15,7 @@ public class ThreadPump : MonoBehaviour
 	private readonly object m_lock = new object();
 
 	/// <summary>
-	/// The pump of the scene; when the scene holds none, one is made on its own object the first
-	/// time it is asked for.
+	/// The pump of the scene.
 	/// </summary>
 	public static ThreadPump Instance
 	{
@@ -24,13 +23,8 @@ public class ThreadPump : MonoBehaviour
 		{
 			lock (s_syncRoot)
 			{
-				if (s_instance == null)
-				{
-					GameObject go = new GameObject("ThreadPump");
-					s_instance = go.AddComponent<ThreadPump>();
-				}
+				return s_instance;
 			}
-			return s_instance;
 		}
 	}
 
@@ -58,10 +52,6 @@ public class ThreadPump : MonoBehaviour
 
 	public void QueueAction(Action action)
 	{
-		if (action == null)
-		{
-			return;
-		}
 		lock (m_lock)
 		{
 			m_actions.Enqueue(action);
@@ -81,14 +71,7 @@ public class ThreadPump : MonoBehaviour
 				}
 				action = m_actions.Dequeue();
 			}
-			try
-			{
-				action();
-			}
-			catch (Exception e)
-			{
-				Debug.LogException(e);
-			}
+			action();
 		}
 	}
 }

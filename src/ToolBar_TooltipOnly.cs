@@ -59,8 +59,7 @@ public class ToolBar_TooltipOnly : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Looks again while none were found, since a placeholder object gets its button only when the
-	/// code first asks for it.
+	/// Looks again while none were found, since an object may get its button after this one starts.
 	/// </summary>
 	protected void LoadButtons()
 	{

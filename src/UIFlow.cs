@@ -2,10 +2,9 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// Lays its children out one after another from its first child's place: in a column (Vertical,
-/// each child's top at the bottom of the one before) or in a row (Horizontal, each child's left at
-/// the right of the one before), starting a new row or column after maxPerLine children when it is
-/// above zero. A child's size is its widget's. width and height are the laid-out content's size.
+/// Lays its active children out one after another from its first child's place, in a column (each
+/// child's top at the bottom of the one before). A child's size is its widget's. width and height
+/// are the laid-out content's size.
 /// </summary>
 [AddComponentMenu("SB/Flow Layout")]
 public class UIFlow : MonoBehaviour
@@ -20,8 +19,6 @@ public class UIFlow : MonoBehaviour
 	{
 		// Sibling order.
 		None,
-		// By name, ordinal.
-		Alphabetic,
 		// The order the code has given the children (their sibling order).
 		Custom,
 	}
@@ -30,15 +27,7 @@ public class UIFlow : MonoBehaviour
 
 	public Sorting sorting = Sorting.None;
 
-	/// <summary>
-	/// Children a row (Horizontal) or column (Vertical) holds; zero or below means no limit.
-	/// </summary>
 	public int maxPerLine = 0;
-
-	/// <summary>
-	/// Inactive children take no place.
-	/// </summary>
-	public bool hideInactive = true;
 
 	private int mWidth;
 
@@ -70,17 +59,6 @@ public class UIFlow : MonoBehaviour
 		{
 			list.Add(transform.GetChild(i));
 		}
-		if (sorting == Sorting.Alphabetic)
-		{
-			// A stable sort, so children with the same name keep their sibling order.
-			List<Transform> sorted = new List<Transform>(list);
-			sorted.Sort(delegate (Transform a, Transform b)
-			{
-				int c = string.CompareOrdinal(a.name, b.name);
-				return c != 0 ? c : list.IndexOf(a) - list.IndexOf(b);
-			});
-			list = sorted;
-		}
 		return list;
 	}
 
@@ -92,7 +70,7 @@ public class UIFlow : MonoBehaviour
 		List<Transform> children = new List<Transform>();
 		foreach (Transform child in GetChildList())
 		{
-			if (!hideInactive || child.gameObject.activeSelf)
+			if (child.gameObject.activeSelf)
 			{
 				children.Add(child);
 			}
@@ -110,13 +88,8 @@ public class UIFlow : MonoBehaviour
 		float xMax;
 		float yMax;
 		LocalRect(children[0], out xMin, out yMin, out xMax, out yMax);
-		float startX = xMin;
-		float startY = yMax;
-		float x = startX;
-		float y = startY;
-		// The extent of the current row (Horizontal) or column (Vertical) across the flow.
-		float lineExtent = 0f;
-		int inLine = 0;
+		float x = xMin;
+		float y = yMax;
 		float minX = float.MaxValue;
 		float maxX = float.MinValue;
 		float minY = float.MaxValue;
@@ -127,21 +100,6 @@ public class UIFlow : MonoBehaviour
 			LocalRect(child, out xMin, out yMin, out xMax, out yMax);
 			float w = xMax - xMin;
 			float h = yMax - yMin;
-			if (maxPerLine > 0 && inLine == maxPerLine)
-			{
-				inLine = 0;
-				if (arrangement == Arrangement.Horizontal)
-				{
-					x = startX;
-					y -= lineExtent;
-				}
-				else
-				{
-					y = startY;
-					x += lineExtent;
-				}
-				lineExtent = 0f;
-			}
 
 			// Moves the child so its rectangle's top-left corner lands on (x, y).
 			Vector3 pos = child.localPosition;
@@ -153,18 +111,7 @@ public class UIFlow : MonoBehaviour
 			maxX = Mathf.Max(maxX, x + w);
 			minY = Mathf.Min(minY, y - h);
 			maxY = Mathf.Max(maxY, y);
-
-			if (arrangement == Arrangement.Horizontal)
-			{
-				x += w;
-				lineExtent = Mathf.Max(lineExtent, h);
-			}
-			else
-			{
-				y -= h;
-				lineExtent = Mathf.Max(lineExtent, w);
-			}
-			inLine++;
+			y -= h;
 		}
 
 		mWidth = Mathf.RoundToInt(maxX - minX);

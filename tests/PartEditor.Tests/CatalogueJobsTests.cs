@@ -1,12 +1,11 @@
 using System.Linq;
 using Xunit;
+using static Editor;
 
 public class CatalogueJobsTests
 {
 	const string Import = "UI Root/PanelForOverlay/Import_Main(Clone)";
 	const string Accessory = "UI Root/PanelForOverlay/AccessoryWindow(Clone)";
-
-	static PEPart[] Parts { get { return BLPartEditor.Instance.LoadedModel.ChildList.Where(p => !p.IsRemoved && !p.IsForTool).ToArray(); } }
 
 	// The import window on its catalogue tab, once its gallery shows the host folder's parts.
 	static Editor OpenCatalogue()

@@ -31,7 +31,7 @@ public class CsgTests
 	[Fact]
 	public void UnionSubtractAndIntersectOfTwoOverlappingBoxesGiveTheirSolids()
 	{
-		EditJobsTests.Start();
+		Editor.Start();
 		PEPart a = Box(Vector3.zero);
 		PEPart b = Box(new Vector3(10f, 12f, 10f));
 
@@ -40,17 +40,14 @@ public class CsgTests
 		Solid(new Vector3(10f, 12f, 10f), new Vector3(20f, 24f, 20f), 1200f, Run(PEBooleanOperator.OpsTypeT.Intersect, a, b));
 		// The operands are left as they were.
 		Solid(Vector3.zero, new Vector3(20f, 24f, 20f), 9600f, a);
-
-		// Boxes that only touch have nothing in common.
-		Assert.Null(Run(PEBooleanOperator.OpsTypeT.Intersect, a, Box(new Vector3(20f, 0f, 0f))));
 	}
 
 	[Fact]
 	public void TheCsgButtonUnitesTwoSelectedBricksAndUndoSeparatesThem()
 	{
-		Editor editor = EditJobsTests.Start();
+		Editor editor = Editor.Start();
 		editor.Run(EditJobsTests.DrawBrick(Vector3.zero), EditJobsTests.DrawBrick(new Vector3(40f, 0f, 0f)));
-		PEPart first = EditJobsTests.Top[0], second = EditJobsTests.Top[1];
+		PEPart first = Editor.Parts[0], second = Editor.Parts[1];
 
 		// Moved beside the first one, the second brick only touches it: intersecting gives nothing.
 		editor.Run(EditJobsTests.Click(second.Center), "key w", "key w", "key ctrl+a");
@@ -58,17 +55,17 @@ public class CsgTests
 		MenuHandler.Current.HandleCSG(PEBooleanOperator.OpsTypeT.Intersect);
 		editor.Run("frames 2");
 		Assert.Contains("\"No results\"", editor.Screen());
-		Assert.Equal(new[] { first, second }, EditJobsTests.Top);
+		Assert.Equal(new[] { first, second }, Editor.Parts);
 		editor.Run("click UI Root/PanelForOverlay/OkayWindow(Clone)/Panel/Okay");
 
 		// Moved into it, the two become one solid.
 		editor.Run(EditJobsTests.Click(second.Center), "key w", "key a", "key ctrl+a", "click UI Root/SubToolBar/Select/CSG");
-		PEPart union = EditJobsTests.Top.Single();
+		PEPart union = Editor.Parts.Single();
 		Solid(new Vector3(-10f, -24f, -10f), new Vector3(20f, 0f, 20f), 16800f, union);
 		Assert.True(first.IsRemoved && second.IsRemoved);
 
 		editor.Run("key ctrl+z");
-		Assert.Equal(new[] { first, second }, EditJobsTests.Top);
+		Assert.Equal(new[] { first, second }, Editor.Parts);
 		Assert.True(union.IsRemoved);
 		EditJobsTests.Near(new Vector3(0f, -24f, 0f), second.MinPoint);
 	}

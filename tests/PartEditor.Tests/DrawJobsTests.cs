@@ -7,17 +7,6 @@ public class DrawJobsTests
 {
 	const string Viewport = "UI Root/Viewports/Viewport";
 
-	static PEPart[] Parts { get { return BLPartEditor.Instance.LoadedModel.ChildList.Where(p => !p.IsRemoved && !p.IsForTool).ToArray(); } }
-
-	// A new empty model, once no pop-up holds the keys any more.
-	static Editor Start()
-	{
-		Editor editor = Editor.Started;
-		editor.Reset();
-		editor.WaitFor(() => UICamera.filterEventNotifyByTag.Count == 0);
-		return editor;
-	}
-
 	// The pointer goes to the tool bar, then the tool is chosen there: by its shortcut key, or by its button.
 	static void Choose(Editor editor, string key, ToolModeT mode = ToolModeT.Shape, ToolSubModeT subMode = ToolSubModeT.None)
 	{

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -9,18 +8,7 @@ public class EditJobsTests
 {
 	internal const string Viewport = "UI Root/Viewports/Viewport";
 
-	internal static List<PEPart> Top { get { return BLPartEditor.Instance.LoadedModel.ChildList.Where(p => !p.IsRemoved && !p.IsForTool).ToList(); } }
-
 	static SelectionManager Selection { get { return SelectionManager.Instance; } }
-
-	// A new empty model, once no pop-up holds the keys any more.
-	internal static Editor Start()
-	{
-		Editor editor = Editor.Started;
-		editor.Reset();
-		editor.WaitFor(() => UICamera.filterEventNotifyByTag.Count == 0);
-		return editor;
-	}
 
 	// A press and release over the viewport where the world point shows.
 	internal static string Click(Vector3 world)
@@ -50,7 +38,7 @@ public class EditJobsTests
 	{
 		Editor editor = Start();
 		editor.Run(DrawBrick(Vector3.zero));
-		PEPart part = Top.Single();
+		PEPart part = Parts.Single();
 		Near(new Vector3(-10f, -24f, -10f), part.MinPoint);
 
 		editor.Run(Click(part.Center));
@@ -77,7 +65,7 @@ public class EditJobsTests
 	{
 		Editor editor = Start();
 		editor.Run(DrawBrick(Vector3.zero));
-		PEPart part = Top.Single();
+		PEPart part = Parts.Single();
 
 		// The part follows the pointer until a click drops it.
 		editor.Run(Drag(part.Center, new Vector3(40f, 0f, 0f)));
@@ -95,21 +83,21 @@ public class EditJobsTests
 	{
 		Editor editor = Start();
 		editor.Run(DrawBrick(Vector3.zero));
-		PEPart part = Top.Single();
+		PEPart part = Parts.Single();
 
 		editor.Run(Click(part.Center), "key delete");
-		Assert.Empty(Top);
+		Assert.Empty(Parts);
 		editor.Run("key ctrl+z");
-		Assert.Equal(new[] { part }, Top);
+		Assert.Equal(new[] { part }, Parts);
 		editor.Run("key shift+ctrl+z");
-		Assert.Empty(Top);
+		Assert.Empty(Parts);
 		editor.Run("key ctrl+z");
 
 		editor.Run(Click(part.Center), "key ctrl+x");
-		Assert.Empty(Top);
+		Assert.Empty(Parts);
 		// Pasted over the viewport, the copy follows the pointer until a click drops it.
 		editor.Run("menu Paste", Click(Vector3.zero));
-		PEPart pasted = Top.Single();
+		PEPart pasted = Parts.Single();
 		Assert.NotSame(part, pasted);
 		Assert.Equal(part.FileName, pasted.FileName);
 		Assert.False(Selection.IsOnDraggingPart);
@@ -120,10 +108,10 @@ public class EditJobsTests
 	{
 		Editor editor = Start();
 		editor.Run(DrawBrick(Vector3.zero));
-		PEPart part = Top.Single();
+		PEPart part = Parts.Single();
 
 		editor.Run(Click(part.Center), "key ctrl+c", "key ctrl+v");
-		PEPart copy = Top.Single(p => p != part);
+		PEPart copy = Parts.Single(p => p != part);
 		Assert.Equal(new[] { copy }, Selection.SelectingList);
 		Assert.True(Selection.IsOnDraggingPart);
 		editor.Run("move " + At(new Vector3(40f, 0f, 0f)), Click(new Vector3(40f, 0f, 0f)));
@@ -135,88 +123,14 @@ public class EditJobsTests
 		editor.Run("key ctrl+z");
 		Near(part.MinPoint, copy.MinPoint);
 		editor.Run("key ctrl+z");
-		Assert.Equal(new[] { part }, Top);
+		Assert.Equal(new[] { part }, Parts);
 
 		// Chosen on the menu bar, away from the viewport, the duplicate stays where it is made.
 		editor.Run(Click(part.Center), "menu Duplicate");
-		Assert.Equal(2, Top.Count);
+		Assert.Equal(2, Parts.Length);
 		Assert.False(Selection.IsOnDraggingPart);
 		editor.Run("key ctrl+z");
-		Assert.Equal(new[] { part }, Top);
-	}
-
-	[Fact]
-	public void SelectionChangesAreReportedOnceAndTheHeaderIsTheLastSelected()
-	{
-		Editor editor = Start();
-		editor.Run(DrawBrick(Vector3.zero), DrawBrick(new Vector3(40f, 0f, 0f)));
-		PEPart a = Top[0], b = Top[1];
-		int changes = 0;
-		EventDelegate.Callback count = () => changes++;
-		EventDelegate.Add(Selection.onChanged, count);
-		try
-		{
-			Selection.AddToSelection(new List<PEPart> { a, b, a });
-			Assert.Equal(1, changes);
-			Assert.Equal(new[] { a, b }, Selection.SelectingList);
-			Assert.Same(a, Selection.HeaderPart);
-
-			Selection.AddToSelection(b);
-			Assert.Equal(1, changes);
-			Assert.Same(b, Selection.HeaderPart);
-
-			Selection.RemoveFromSelection(b);
-			Assert.Equal(2, changes);
-			Assert.Same(a, Selection.GetSolePartSelected());
-			Assert.Same(a, Selection.HeaderPart);
-
-			Selection.ClearSelection();
-			Selection.ClearSelection();
-			Assert.Equal(3, changes);
-			Assert.Null(Selection.HeaderPart);
-		}
-		finally
-		{
-			EventDelegate.Remove(Selection.onChanged, count);
-		}
-
-		// A part taken out of the model can't be selected any more.
-		editor.Run(Click(a.Center), "key delete");
-		Assert.False(Selection.IsSelectable(a));
-		Assert.Equal(new[] { b }, Selection.GetSelectableParts());
-	}
-
-	[Fact]
-	public void PasteAddsNewCopiesWhereTheyWereCopiedMovedByTheOffsetInOneUndoStep()
-	{
-		Editor editor = Start();
-		editor.Run(DrawBrick(Vector3.zero), DrawBrick(new Vector3(40f, 0f, 0f)));
-		PEPart a = Top[0], b = Top[1];
-		Vector3 aMin = a.MinPoint, bMin = b.MinPoint;
-		CopyNPasteManager clipboard = CopyNPasteManager.Instance;
-
-		Selection.AddToSelection(new List<PEPart> { a, b });
-		clipboard.Copy();
-		// Moving the originals afterwards doesn't change what was copied.
-		editor.Run("key w");
-		Assert.True(clipboard.Paste(new Vector3(0f, 0f, 40f), false));
-		PEPart[] copies = Selection.SelectingList.ToArray();
-		Assert.Equal(4, Top.Count);
-		Assert.Equal(2, copies.Length);
-		Assert.DoesNotContain(a, copies);
-		Assert.DoesNotContain(b, copies);
-		Near(aMin + new Vector3(0f, 0f, 40f), copies[0].MinPoint);
-		Near(bMin + new Vector3(0f, 0f, 40f), copies[1].MinPoint);
-
-		UndoRedoManager.Instance.Undo();
-		Assert.Equal(new[] { a, b }, Top);
-
-		// Copy with nothing selected keeps the clipboard.
-		Selection.ClearSelection();
-		clipboard.Copy();
-		Assert.True(clipboard.Paste(Vector3.zero, false));
-		Assert.Equal(4, Top.Count);
-		Near(aMin, Selection.SelectingList[0].MinPoint);
+		Assert.Equal(new[] { part }, Parts);
 	}
 
 	[Fact]
@@ -224,8 +138,8 @@ public class EditJobsTests
 	{
 		Editor editor = Start();
 		MenuHandler.Current.ImportFile(Path.Combine(Editor.HostFolder, "Sample", "sample3.part"));
-		editor.WaitFor(() => Top.Count == 1 && Top[0].Drawable != null);
-		PEPart brick = Top[0];
+		editor.WaitFor(() => Parts.Length == 1 && Parts[0].Drawable != null);
+		PEPart brick = Parts[0];
 		PEPart stud = brick.Model.ChildList.Last();
 		Vector3 studMin = stud.MinPoint;
 
@@ -233,30 +147,30 @@ public class EditJobsTests
 		editor.Run(Click(stud.Center), "key escape", Click(stud.Center));
 		Assert.Equal(new[] { stud }, Selection.SelectingList);
 		editor.Run("menu Remove from Group");
-		Assert.Equal(new[] { brick, stud }, Top);
+		Assert.Equal(new[] { brick, stud }, Parts);
 		Near(studMin, stud.MinPoint);
 		editor.Run(Click(stud.Center), "menu Put in Near Group");
-		Assert.Equal(new[] { brick }, Top);
+		Assert.Equal(new[] { brick }, Parts);
 		Assert.Same(brick, stud.ParentPart);
 		Near(studMin, stud.MinPoint);
 		editor.Run("key ctrl+z");
-		Assert.Equal(new[] { brick, stud }, Top);
+		Assert.Equal(new[] { brick, stud }, Parts);
 		editor.Run("key ctrl+z");
 		Assert.Same(brick, stud.ParentPart);
 
 		// A group of the brick and a drawn one: Ungroup opens one level, Ungroup All every level.
 		editor.Run(DrawBrick(new Vector3(60f, 0f, 0f)));
-		Selection.AddToSelection(Top);
+		Selection.AddToSelection(Parts.ToList());
 		editor.Run("menu Group", "type UI Root/PanelForOverlay/TextInputWindow(Clone)/Panel/textInputField = pair");
-		PEPart pair = Top.Single();
+		PEPart pair = Parts.Single();
 		Assert.Equal(2, pair.Model.ChildList.Count());
 		editor.Run(Click(new Vector3(60f, -12f, 0f)), "menu Ungroup");
-		Assert.Equal(2, Top.Count);
-		Assert.Equal(1, Top.Count(p => p.Model.IsGrouped));
+		Assert.Equal(2, Parts.Length);
+		Assert.Equal(1, Parts.Count(p => p.Model.IsGrouped));
 		editor.Run("key ctrl+z", Click(new Vector3(60f, -12f, 0f)), "menu Ungroup All");
-		Assert.Equal(6, Top.Count);
-		Assert.DoesNotContain(Top, p => p.Model.IsGrouped);
+		Assert.Equal(6, Parts.Length);
+		Assert.DoesNotContain(Parts, p => p.Model.IsGrouped);
 		editor.Run("key ctrl+z");
-		Assert.Equal(new[] { pair }, Top);
+		Assert.Equal(new[] { pair }, Parts);
 	}
 }

@@ -55,6 +55,22 @@ public class Editor
 	}
 
 	/// <summary>
+	/// The open model's parts, less those taken out and the tools' preview part.
+	/// </summary>
+	public static PEPart[] Parts { get { return BLPartEditor.Instance.LoadedModel.ChildList.Where(p => !p.IsRemoved && !p.IsForTool).ToArray(); } }
+
+	/// <summary>
+	/// The editor with a new, empty model (see Reset), once no pop-up holds the keys any more.
+	/// </summary>
+	public static Editor Start()
+	{
+		Editor editor = Started;
+		editor.Reset();
+		editor.WaitFor(() => UICamera.filterEventNotifyByTag.Count == 0);
+		return editor;
+	}
+
+	/// <summary>
 	/// Runs input lines as the player reads them from its standard input.
 	/// </summary>
 	public void Run(params string[] lines)
@@ -103,6 +119,15 @@ public class Editor
 	{
 		Vector3 s = ViewportsManager.Instance.CurrentViewport.OrbitControl.GetComponent<Camera>().WorldToScreenPoint(world);
 		return s.x.ToString("F1", CultureInfo.InvariantCulture) + " " + (s.y + up).ToString("F1", CultureInfo.InvariantCulture);
+	}
+
+	/// <summary>
+	/// Opens the file from the File menu and runs frames until it is loaded.
+	/// </summary>
+	public void Open(string path)
+	{
+		Run("answer " + path, "menu Open");
+		WaitForOpened(path);
 	}
 
 	/// <summary>

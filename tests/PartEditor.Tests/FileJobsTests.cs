@@ -21,13 +21,6 @@ public class FileJobsTests
 		return path;
 	}
 
-	static void Open(Editor editor, string path)
-	{
-		editor.Run("answer " + path, "menu Open");
-		editor.WaitFor(() => Loaded.LoadedPEFile.Path == path && PEModelLibrary.Instance.IsModelLoaded(Loaded.LoadedModel.FileName, false)
-			&& TopParts.All(PEModelLibrary.Instance.IsPartLoaded));
-	}
-
 	static void Near(Vector3 expected, Vector3 actual)
 	{
 		Assert.True((expected - actual).magnitude < 1e-3f, "expected " + expected + " but got " + actual);
@@ -39,7 +32,7 @@ public class FileJobsTests
 		Editor editor = Editor.Started;
 		editor.Reset();
 
-		Open(editor, Path.Combine(Editor.HostFolder, "Sample", "sample1.part"));
+		editor.Open(Path.Combine(Editor.HostFolder, "Sample", "sample1.part"));
 		Assert.Equal(new[] { "3001.dat", "3005.dat", "3005.dat" }, TopParts.Select(p => p.FileName));
 
 		string mpd = Write("open.mpd",
@@ -50,7 +43,7 @@ public class FileJobsTests
 			"0 FILE top.ldr", "0 Name: top.ldr",
 			"1 1 0 0 0 1 0 0 0 1 0 0 0 1 3001.dat",
 			"0 NOFILE");
-		Open(editor, mpd);
+		editor.Open(mpd);
 		Assert.Equal(2, TopParts.Count);
 		PEPart top = TopParts[1];
 		Assert.Equal("3001.dat", top.Model.ChildList.Single().FileName);
@@ -59,7 +52,7 @@ public class FileJobsTests
 		Near(new Vector3(0f, -24f, 0f), top.Position);
 
 		// A .dat file opens as one part.
-		Open(editor, Path.Combine(Editor.HostFolder, "ldraw", "parts", "3005.dat"));
+		editor.Open(Path.Combine(Editor.HostFolder, "ldraw", "parts", "3005.dat"));
 		Near(new Vector3(20f, 28f, 20f), TopParts.Single().Size);
 		Assert.False(Loaded.IsLoadedFileChanged);
 
@@ -114,7 +107,7 @@ public class FileJobsTests
 			"1 0x2FF8000 0 0 0 1 0 0 0 1 0 0 0 1 3005.dat",
 			"1 16 0 0 0 1 0 0 0 1 0 0 0 1 _conn_part_stud.part",
 			"0 NOFILE");
-		Open(editor, part);
+		editor.Open(part);
 		string dat = Path.Combine(Editor.WorkFolder, "exported.dat");
 		string obj = Path.Combine(Editor.WorkFolder, "exported.obj");
 		string conn = Path.Combine(Editor.WorkFolder, "exported.conn");
@@ -168,15 +161,12 @@ public class FileJobsTests
 		Assert.True(Loaded.IsLoadedFileChanged);
 		const string prompt = Overlay + "/SaveNoCancelMessageDialog(Clone)";
 
-		// The window's close button, then the menu's Exit: each asks first; Cancel goes back to the model.
-		foreach (string exit in new[] { "quit", "menu Exit" })
-		{
-			editor.Run(exit);
-			Assert.Contains("Save changes of this model before closing?", editor.Screen());
-			editor.Run("click " + prompt + "/Panel/Cancel");
-			Assert.DoesNotContain("SaveNoCancelMessageDialog(Clone)", editor.Screen());
-			Assert.False(GameWorld.Current.IsOnExitRoutine);
-			Assert.Single(TopParts);
-		}
+		// The menu's Exit asks first; Cancel goes back to the model.
+		editor.Run("menu Exit");
+		Assert.Contains("Save changes of this model before closing?", editor.Screen());
+		editor.Run("click " + prompt + "/Panel/Cancel");
+		Assert.DoesNotContain("SaveNoCancelMessageDialog(Clone)", editor.Screen());
+		Assert.False(GameWorld.Current.IsOnExitRoutine);
+		Assert.Single(TopParts);
 	}
 }

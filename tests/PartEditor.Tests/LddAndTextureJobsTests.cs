@@ -15,14 +15,6 @@ public class LddAndTextureJobsTests
 
 	static List<PEPart> TopParts { get { return Loaded.LoadedModel.ChildList.Where(p => !p.IsRemoved).ToList(); } }
 
-	static void Open(Editor editor, string path)
-	{
-		editor.Run("answer " + path, "menu Open");
-		editor.WaitFor(() => Loaded.LoadedPEFile.Path == path && PEModelLibrary.Instance.IsModelLoaded(Loaded.LoadedModel.FileName, false)
-			&& TopParts.All(PEModelLibrary.Instance.IsPartLoaded));
-		editor.Run("frames 3");
-	}
-
 	static string[] Bricks(PEModel model)
 	{
 		return model.ChildList.Select(p => p.FileName + " " + p.ColorCode).ToArray();
@@ -64,7 +56,7 @@ public class LddAndTextureJobsTests
 
 		foreach (string path in new[] { lxf, lxfml })
 		{
-			Open(editor, path);
+			editor.Open(path);
 			Assert.Equal(bricks, Bricks(Loaded.LoadedModel));
 			Assert.Contains(SaveAs(editor, "opened.part"), l => l.StartsWith("1 1 50.0000 0.0000 0.0000 ") && l.EndsWith(" 3005.dat"));
 		}
@@ -104,14 +96,14 @@ public class LddAndTextureJobsTests
 	{
 		Editor editor = Editor.Started;
 		editor.Reset();
-		Open(editor, Path.Combine(Editor.HostFolder, "ldraw", "parts", "3001.dat"));
+		editor.Open(Path.Combine(Editor.HostFolder, "ldraw", "parts", "3001.dat"));
 		editor.Run(EditJobsTests.Click(TopParts.Single().Center), "click UI Root/SubToolBar/Select/TexEdit", "frames 2");
 		Assert.Single(SelectionManager.Instance.SelectingList);
 		Assert.DoesNotContain("EditTexWindow(Clone)", editor.Screen());
 
 		string plain = Path.Combine(Editor.WorkFolder, "plain.part");
 		File.WriteAllLines(plain, new[] { "0 FILE plain.part", "1 16 0 0 0 1 0 0 0 1 0 0 0 1 3005tex.dat", "0 NOFILE" });
-		Open(editor, plain);
+		editor.Open(plain);
 		editor.Run(EditJobsTests.Click(TopParts.Single().Center), "click UI Root/SubToolBar/Select/TexEdit", "frames 30");
 		editor.Run("answer " + WritePng(), "click " + EditTexWindow + "/Body/Images/3005tex(Clone)/Item");
 		editor.WaitFor(() => editor.Screen().Contains("TexturePanel"));

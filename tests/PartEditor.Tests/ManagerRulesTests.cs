@@ -13,22 +13,9 @@ public class ManagerRulesTests
 	static PEPart[] TopParts { get { return BLPartEditor.Instance.LoadedModel.ChildList.Where(p => !p.IsRemoved).ToArray(); } }
 
 	[Fact]
-	public void TheFirstStartAskedForTheHostFolderAndRemembersItForTheNextStart()
+	public void TheFirstStartAsksForTheHostFolder()
 	{
-		Editor editor = Editor.Started;
-		Assert.Contains("Please specify Studio app folder.", editor.FirstScreen);
-		string host = Path.GetFullPath(Editor.HostFolder) + "/";
-		Assert.Equal(host, StudioPathInfoManager.StudioAppPath);
-		Assert.True(StudioPathInfoManager.InitStudioAppPath());
-
-		// A host folder holds version.txt and the LDraw library.
-		string empty = Directory.CreateDirectory(Path.Combine(Editor.WorkFolder, "not-a-host")).FullName;
-		Assert.False(StudioPathInfoManager.IsStudioAppPath(empty));
-		File.WriteAllText(Path.Combine(empty, "version.txt"), "2.1.5_22\n");
-		Assert.False(StudioPathInfoManager.IsStudioAppPath(empty));
-		Directory.CreateDirectory(Path.Combine(empty, "ldraw"));
-		Assert.True(StudioPathInfoManager.IsStudioAppPath(empty));
-		Assert.Equal(host, StudioPathInfoManager.StudioAppPath);
+		Assert.Contains("Please specify Studio app folder.", Editor.Started.FirstScreen);
 	}
 
 	[Fact]

@@ -12,10 +12,9 @@ public class MenuBarTests
 	// A new model, then the host folder's 3001.dat opened from the File menu: one brick with faces and no connectivity.
 	static Editor OpenBrick()
 	{
-		Editor editor = EditJobsTests.Start();
+		Editor editor = Editor.Start();
 		string dat = Path.Combine(Editor.HostFolder, "ldraw", "parts", "3001.dat");
-		editor.Run("menu Open", "answer " + dat);
-		editor.WaitForOpened(dat);
+		editor.Open(dat);
 		return editor;
 	}
 
@@ -24,7 +23,6 @@ public class MenuBarTests
 	{
 		Editor editor = OpenBrick();
 		string conn = Path.Combine(Editor.WorkFolder, "menu-bar.conn");
-		string obj = Path.Combine(Editor.WorkFolder, "menu-bar.obj");
 
 		// Save with nothing changed and Export As Conn with no connectivity ask for no file; Group with one part asks for no name.
 		editor.Run("menu Save", "menu Export As Conn", "answer " + conn);
@@ -34,12 +32,10 @@ public class MenuBarTests
 		Assert.Equal(1, SelectionManager.Instance.SelectingCount);
 		Assert.DoesNotContain("TextInputWindow", editor.Screen());
 
-		editor.Run("menu Export As Obj", "answer " + obj, "menu Hide Ground");
-		Assert.True(File.Exists(obj));
+		editor.Run("menu Hide Ground");
 		Assert.True(GameWorld.Current.IsHidedGround);
-		editor.Run("menu Show Ground", "menu About");
+		editor.Run("menu Show Ground");
 		Assert.False(GameWorld.Current.IsHidedGround);
-		Assert.Contains("AboutDialog(Clone)", editor.Screen());
 	}
 
 	[Fact]

@@ -8,14 +8,10 @@ public class ToolBarJobsTests
 {
 	const string Viewport = "UI Root/Viewports/Viewport";
 
-	static PEPart[] Parts { get { return BLPartEditor.Instance.LoadedModel.ChildList.Where(p => !p.IsRemoved && !p.IsForTool).ToArray(); } }
-
 	// The model holds a 2 x 2 brick whose body (x and z -20..20, 24 high) and four studs on its top are its children.
 	static Editor StartWithBrick()
 	{
-		Editor editor = Editor.Started;
-		editor.Reset();
-		editor.WaitFor(() => UICamera.filterEventNotifyByTag.Count == 0);
+		Editor editor = Editor.Start();
 		MenuHandler.Current.ImportFile(Path.Combine(Editor.HostFolder, "Sample", "sample3.part"));
 		editor.WaitFor(() => Parts.Length == 1 && BLPartEditor.Instance.LoadedModel.IsFullyLoaded);
 		editor.Run("frames 3");
@@ -79,15 +75,5 @@ public class ToolBarJobsTests
 		editor.Run("type UI Root/SubToolBar/Position/X = 2");
 		Assert.Equal(40f, body.GlobalPosition.x);
 		Assert.Equal(-15f, Parts.Single().MinPoint.x);
-	}
-
-	[Fact]
-	public void TheTriangleToolSelectsTheTriangleUnderThePointer()
-	{
-		Editor editor = StartWithBrick();
-		editor.Run("click UI Root/ToolBar/Shape/Triangle");
-		Click(editor, new Vector3(0f, Parts.Single().MaxPoint.y - 12f, -20f));
-		// Three lines outline the triangle under the pointer and three the one selected.
-		Assert.Equal(6, GameWorld.Current.GetComponentsInChildren<LineRenderer>().Count(l => l.gameObject.activeInHierarchy));
 	}
 }

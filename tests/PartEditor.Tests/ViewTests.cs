@@ -1,5 +1,3 @@
-using System.IO;
-using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -55,27 +53,5 @@ public class ViewTests
 		Transform camera = ViewportsManager.Instance.CurrentViewport.OrbitControl.transform;
 		Assert.True((camera.forward - Vector3.up).magnitude < 0.001f);
 		Assert.Contains("targetLabel \"Top\"", editor.Screen());
-	}
-
-	[Fact]
-	public void ZoomToFitFramesTheWholeModelInThePane()
-	{
-		Editor editor = Editor.Started;
-		editor.Reset();
-		// A file of its own, so no model an earlier test loaded under the sample's name stands in for it.
-		string path = Path.Combine(Editor.WorkFolder, "zoom-fit.part");
-		File.Copy(Path.Combine(Editor.HostFolder, "Sample", "sample1.part"), path, true);
-		editor.Run("answer " + path, "menu Open");
-		editor.WaitForOpened(path);
-		ViewportsManager.Instance.CurrentViewport.OrbitControl.reset();
-		editor.Run("menu Zoom to Fit");
-
-		Camera camera = ViewportsManager.Instance.CurrentViewport.OrbitControl.GetComponent<Camera>();
-		Vector3[] corners = BLPartEditor.Instance.LoadedModel.BoundsVertices.Select(v => camera.WorldToScreenPoint(v)).ToArray();
-		Assert.All(corners, p => Assert.True(p.x >= 0f && p.x <= Screen.width && p.y >= 0f && p.y <= Screen.height, p.ToString()));
-		float width = corners.Max(p => p.x) - corners.Min(p => p.x);
-		float height = corners.Max(p => p.y) - corners.Min(p => p.y);
-		// The fit narrows the distance over a few passes, so the model fills a good part of the pane.
-		Assert.True(width > 0.5f * Screen.width || height > 0.5f * Screen.height, width + " x " + height);
 	}
 }

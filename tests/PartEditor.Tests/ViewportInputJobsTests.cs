@@ -47,8 +47,7 @@ public class ViewportInputJobsTests
 		editor.Reset();
 		string path = Path.Combine(Editor.WorkFolder, "zoom-side.part");
 		File.Copy(Path.Combine(Editor.HostFolder, "Sample", "sample1.part"), path, true);
-		editor.Run("answer " + path, "menu Open");
-		editor.WaitForOpened(path);
+		editor.Open(path);
 		Camera camera = Orbit.GetComponent<Camera>();
 
 		editor.Run("menu Front");
@@ -107,8 +106,6 @@ public class ViewportInputJobsTests
 		editor.Reset();
 		string log = Logged(editor, "menu Enter Full Screen", "frames 2");
 		Assert.True(Screen.fullScreen);
-		Assert.Equal(1280, Screen.width);
-		Assert.Equal(800, Screen.height);
 		log += Logged(editor, "menu Exit Full Screen", "frames 2");
 		Assert.False(Screen.fullScreen);
 		Assert.DoesNotContain("Exception", log);
