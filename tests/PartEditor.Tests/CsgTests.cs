@@ -23,8 +23,8 @@ public class CsgTests
 
 	static void Solid(Vector3 min, Vector3 max, float volume, PEPart part)
 	{
-		EditJobsTests.Near(min, part.MinPoint);
-		EditJobsTests.Near(max, part.MaxPoint);
+		Editor.Near(min, part.MinPoint);
+		Editor.Near(max, part.MaxPoint);
 		Assert.Equal(volume, Editor.Volume(part), 1);
 	}
 
@@ -67,6 +67,6 @@ public class CsgTests
 		editor.Run("key ctrl+z");
 		Assert.Equal(new[] { first, second }, Editor.Parts);
 		Assert.True(union.IsRemoved);
-		EditJobsTests.Near(new Vector3(0f, -24f, 0f), second.MinPoint);
+		Editor.Near(new Vector3(0f, -24f, 0f), second.MinPoint);
 	}
 }

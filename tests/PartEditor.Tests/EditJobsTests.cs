@@ -28,11 +28,6 @@ public class EditJobsTests
 		return "key m\nclick UI Root/SubToolBar/Container/Brick\n" + Click(ground) + "\nkey v";
 	}
 
-	internal static void Near(Vector3 expected, Vector3 actual)
-	{
-		Assert.True((expected - actual).magnitude < 0.01f, "expected " + expected.ToString("F2") + " but got " + actual.ToString("F2"));
-	}
-
 	[Fact]
 	public void AClickedPartMovesAndTurnsWithTheKeysAndUndoRedoTakeItBackAndForth()
 	{

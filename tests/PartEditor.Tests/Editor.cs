@@ -154,6 +154,14 @@ public class Editor
 	}
 
 	/// <summary>
+	/// Asserts that two points are within the tolerance of each other.
+	/// </summary>
+	public static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.01f)
+	{
+		Assert.True((expected - actual).magnitude < tolerance, "expected " + expected.ToString("F4") + " but got " + actual.ToString("F4"));
+	}
+
+	/// <summary>
 	/// The volume a part's faces enclose, summed over the part and its descendants.
 	/// </summary>
 	public static float Volume(PEPart part)

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static Editor;
 
 public class FileJobsTests
 {
@@ -19,11 +20,6 @@ public class FileJobsTests
 		string path = Path.Combine(Editor.WorkFolder, name);
 		File.WriteAllLines(path, lines);
 		return path;
-	}
-
-	static void Near(Vector3 expected, Vector3 actual)
-	{
-		Assert.True((expected - actual).magnitude < 1e-3f, "expected " + expected + " but got " + actual);
 	}
 
 	[Fact]

@@ -1,14 +1,10 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
+using static Editor;
 
 public class GeometryTests
 {
-	static void Near(Vector3 expected, Vector3 actual, float eps = 1e-3f)
-	{
-		Assert.True((expected - actual).magnitude < eps, "expected " + expected.ToString("F4") + " but got " + actual.ToString("F4"));
-	}
-
 	[Fact]
 	public void Edge2dCrossingSegmentsIntersectButParallelAndCollinearOnesDoNot()
 	{
