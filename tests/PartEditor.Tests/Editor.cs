@@ -131,6 +131,16 @@ public class Editor
 	}
 
 	/// <summary>
+	/// Saves the model with Save As under the name in the work folder and reads the file back.
+	/// </summary>
+	public string[] SaveAs(string name)
+	{
+		string path = Path.Combine(WorkFolder, name);
+		Run("answer " + path, "menu Save As", "frames 2");
+		return File.ReadAllLines(path);
+	}
+
+	/// <summary>
 	/// Runs frames until the file at the path is the open model, loaded with all its parts.
 	/// </summary>
 	public void WaitForOpened(string path)

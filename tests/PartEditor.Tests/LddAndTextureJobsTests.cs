@@ -20,13 +20,6 @@ public class LddAndTextureJobsTests
 		return model.ChildList.Select(p => p.FileName + " " + p.ColorCode).ToArray();
 	}
 
-	static string[] SaveAs(Editor editor, string name)
-	{
-		string path = Path.Combine(Editor.WorkFolder, name);
-		editor.Run("answer " + path, "menu Save As");
-		return File.ReadAllLines(path);
-	}
-
 	static string WritePng()
 	{
 		Texture2D image = new Texture2D(8, 6);
@@ -58,7 +51,7 @@ public class LddAndTextureJobsTests
 		{
 			editor.Open(path);
 			Assert.Equal(bricks, Bricks(Loaded.LoadedModel));
-			Assert.Contains(SaveAs(editor, "opened.part"), l => l.StartsWith("1 1 50.0000 0.0000 0.0000 ") && l.EndsWith(" 3005.dat"));
+			Assert.Contains(editor.SaveAs("opened.part"), l => l.StartsWith("1 1 50.0000 0.0000 0.0000 ") && l.EndsWith(" 3005.dat"));
 		}
 
 		// Imported into the open model, the .lxf comes in as one part holding the two bricks.
@@ -88,7 +81,7 @@ public class LddAndTextureJobsTests
 		PEPart part = TopParts.Single();
 		Assert.Equal("3005tex.dat", part.FileName);
 		Assert.NotNull(part.Model.Atlas);
-		Assert.Contains(SaveAs(editor, "deco.part"), l => l.StartsWith("0 PE_TEX_INFO "));
+		Assert.Contains(editor.SaveAs("deco.part"), l => l.StartsWith("0 PE_TEX_INFO "));
 	}
 
 	[Fact]
@@ -110,6 +103,6 @@ public class LddAndTextureJobsTests
 		editor.Run("click " + EditTexWindow + "/Bottom/Main");
 		Assert.DoesNotContain("EditTexWindow(Clone)", editor.Screen());
 		Assert.NotNull(TopParts.Single().Model.Atlas);
-		Assert.Contains(SaveAs(editor, "edited.part"), l => l.StartsWith("0 PE_TEX_INFO "));
+		Assert.Contains(editor.SaveAs("edited.part"), l => l.StartsWith("0 PE_TEX_INFO "));
 	}
 }

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -21,9 +20,7 @@ public class SelectionJobsTests
 
 	static string[] SavedTriangles(Editor editor, string name)
 	{
-		string path = Path.Combine(Editor.WorkFolder, name);
-		editor.Run("answer " + path, "menu Save As", "frames 2");
-		return File.ReadAllLines(path).Where(l => l.StartsWith("3 ")).ToArray();
+		return editor.SaveAs(name).Where(l => l.StartsWith("3 ")).ToArray();
 	}
 
 	[Fact]
