@@ -174,6 +174,7 @@ namespace PartEditor.Player
 			PreferencesInputPage(preferencesWindow);
 			ViewportRightClickMenu(viewport);
 			OpenCustomPartsGallery();
+			CustomConnTypes();
 		}
 
 		/// <summary>
@@ -294,6 +295,17 @@ namespace PartEditor.Player
 			SBPopupListRoot views = Child(viewport, "DropDownMenuForCamera").GetComponent<SBPopupListRoot>();
 			views.subItems.AddRange(new[] { "Free", "Front", "Back", "Left", "Right", "Top", "Bottom", "Orthogonal" });
 			views.menuItemPrefabName = "Prefabs/PopUpList/MenuItem";
+		}
+
+		/// <summary>
+		/// The custom connectivity window's drop-down lists the joint types it matches its items on.
+		/// </summary>
+		static void CustomConnTypes()
+		{
+			GameObject dropDown = Child((GameObject)Resources.Load("Prefabs/Windows/CustomConn_Main"), "DropDownMenu");
+			SBPopupListRoot types = dropDown.GetComponent<CustomConn_DropDown>().m_popupListRoot;
+			types.subItems.AddRange(new[] { "Fixed", "Hinge", "Ball", "Slider" });
+			types.menuItemPrefabName = "Prefabs/PopUpList/MenuItem";
 		}
 
 		/// <summary>

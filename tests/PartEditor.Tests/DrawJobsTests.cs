@@ -246,6 +246,19 @@ public class DrawJobsTests
 	}
 
 	[Fact]
+	public void TheCustomConnectivityWindowsTypeListMakesACappedSlider()
+	{
+		Editor editor = Start();
+		const string window = "UI Root/PanelForOverlay/CustomConn_Main(Clone)";
+		editor.Run("click UI Root/MainBar/ModeTab/Connectivity", "click UI Root/ToolBar/Conn/Custom", "click " + window + "/DropDownMenu/m_popupListRoot",
+			"click " + window + "/DropDownMenu/m_popupListRoot/ParentPanelGo/PopUpList(Clone)/Scroll View/FlowLayout/Slider",
+			"click " + window + "/Caps/Start/Value", "click " + window + "/Bottom/Create");
+		Slider slider = (Slider)((PEModelConnectivity)Parts.Single().Model).Connectivity;
+		Assert.Equal(new[] { true, false }, new[] { slider.IsStartCapped, slider.IsEndCapped });
+		editor.Run("click UI Root/MainBar/ModeTab/Shape");
+	}
+
+	[Fact]
 	public void RepeatsFollowThePointerBackPastTheStartAndRedrawnBrickSizesGetNamesOfTheirOwn()
 	{
 		Editor editor = Start();
