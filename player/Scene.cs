@@ -175,6 +175,7 @@ namespace PartEditor.Player
 			ViewportRightClickMenu(viewport);
 			OpenCustomPartsGallery();
 			CustomConnTypes();
+			MinifigImageItems();
 		}
 
 		/// <summary>
@@ -224,6 +225,26 @@ namespace PartEditor.Player
 			foreach (GameObject item in items)
 			{
 				item.GetComponent<UIWidget>().SetAnchor(item.transform.parent);
+			}
+		}
+
+		/// <summary>
+		/// The minifig wizard's image items, one for each decorated piece it builds (the head's face, the
+		/// torso's front), anchored to the container they sit in: each draws its whole image over the whole
+		/// texture of its piece's textured file.
+		/// </summary>
+		static void MinifigImageItems()
+		{
+			GameObject container = Child((GameObject)Resources.Load("Prefabs/Windows/TexWizard/WizardMinifigWindow"), "Body/Images/Container");
+			string[] names = { "Face", "Torso" };
+			string[] files = { "3626tex.dat", "973tex.dat" };
+			for (int i = 0; i < names.Length; i++)
+			{
+				WizardMinifig_Item item = Child(container, names[i]).AddComponent<WizardMinifig_Item>();
+				item.m_targetFileList.Add(files[i]);
+				item.m_inPngXywhList.Add(new Vector4(0f, 0f, 1f, 1f));
+				item.m_inMapXywhList.Add(new Vector4(0f, 0f, 1f, 1f));
+				item.GetComponent<UIWidget>().SetAnchor(container.transform);
 			}
 		}
 

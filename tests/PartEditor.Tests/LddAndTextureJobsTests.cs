@@ -100,6 +100,25 @@ public class LddAndTextureJobsTests
 	}
 
 	[Fact]
+	public void TheMinifigWizardInsertsTheMinifigWithTheImagePlacedOnItsFace()
+	{
+		Editor editor = Editor.Started;
+		editor.Reset();
+		const string wizard = Overlay + "/WizardMinifigWindow(Clone)";
+		// The welcome window, as the start opens it, offers the wizards (the preference's default).
+		WelcomeWindow.Instantiate();
+		editor.Run("frames 1", "click " + Overlay + "/WelcomeWindow(Clone)/OK", "click " + Overlay + "/WizardStartWindow(Clone)/Body/Minifig");
+		// The wizard's progress box closes once the minifig is loaded and its preview rendered.
+		editor.WaitFor(() => !editor.Screen().Contains("ProgressBox(Clone)"));
+		editor.Run("answer " + WritePng(), "click " + wizard + "/Body/Images/Container/Face");
+		editor.WaitFor(() => editor.Screen().Contains("TexturePanel"));
+		editor.Run("click " + wizard + "/Bottom/Sub");
+		Assert.Equal(7, TopParts.Count);
+		Assert.NotNull(TopParts.Single(p => p.FileName == "3626tex.dat").Model.Atlas);
+		Assert.Contains(SaveAs(editor, "minifig.part"), l => l.StartsWith("0 PE_TEX_INFO "));
+	}
+
+	[Fact]
 	public void TexEditPlacesAnImageOnATexturedPartAndIsRefusedForAPlainBrick()
 	{
 		Editor editor = Editor.Started;
