@@ -1,8 +1,8 @@
-// Stand-in for the PriviNex sign-in server's API client; plain: the server is never reachable, nothing is sent.
+// Stand-in for the PriviNex sign-in server's API client; plain: the server is always reachable, nothing is sent.
 
 /// <summary>
-/// Answers the reachability check the sign-in paths make first. There is no server here, so it is
-/// always offline.
+/// Answers the reachability check the sign-in paths make first: the stand-in server is always
+/// online, and its sign-in (PriviNexManager.login) refuses every log-in.
 /// </summary>
 public class PriviNexAPIClient
 {
@@ -31,6 +31,6 @@ public class PriviNexAPIClient
 
 	public bool checkOnline()
 	{
-		return false;
+		return true;
 	}
 }

@@ -2,8 +2,8 @@
 using System;
 
 /// <summary>
-/// Keeps the sign-in state the callers read. There is no server here, so the state stays
-/// "signed out": login answers false with an error code, logOut has nothing to end, and an
+/// Keeps the sign-in state the callers read. The stand-in server refuses every log-in, so the state
+/// stays "signed out": login answers false with an error code, logOut has nothing to end, and an
 /// upload request is dropped.
 /// </summary>
 public class PriviNexManager
@@ -11,9 +11,9 @@ public class PriviNexManager
 	public delegate void VoidDelegate();
 
 	/// <summary>
-	/// Error code left by a refused log-in: no server to reach.
+	/// Error code left by a refused log-in.
 	/// </summary>
-	public const int ErrorNoServer = -1;
+	public const int ErrorRefused = -1;
 
 	private static PriviNexManager _instance = null;
 
@@ -22,7 +22,7 @@ public class PriviNexManager
 	private int m_lastErrorCode;
 
 	/// <summary>
-	/// Raised when the sign-in state changes; with no server it never does.
+	/// Raised when the sign-in state changes; as every log-in is refused, it never does.
 	/// </summary>
 	public event VoidDelegate onLogInStateChanged;
 
@@ -83,7 +83,7 @@ public class PriviNexManager
 	/// </summary>
 	public bool login(string userId, string password, string machineId)
 	{
-		m_lastErrorCode = ErrorNoServer;
+		m_lastErrorCode = ErrorRefused;
 		return false;
 	}
 

@@ -66,16 +66,17 @@ public class ManagerRulesTests
 		Editor editor = Editor.Started;
 		editor.Reset();
 		editor.Run("click UI Root/MainBar/Upload", "type " + LogIn + "UsernameInputField = someone", "type " + LogIn + "PasswordInputField = secret");
+		// The dialog stays open and shows its own error.
 		string screen = editor.Screen();
-		Assert.DoesNotContain("LogInDialog", screen);
-		Assert.Contains("Login to Privinex is temporary unavailable", screen);
+		Assert.Contains("LogInDialog(Clone)", screen);
+		Assert.Contains(screen.Split('\n'), l => l.Trim() == "ErrorMsg");
 		Assert.DoesNotContain("ExportStudioWindow", screen);
 		Assert.False(PriviNexManager.Instance.IsLoggedIn);
 		Assert.Equal("", SecurityPlayerPrefs.GetString("password", ""));
 		Assert.NotEqual("someone", Preferences.Instance.PriviNexConfig.UserId);
 
 		// Asked again, the editor asks for the sign-in again.
-		editor.Run("click UI Root/PanelForOverlay/OkayWindow(Clone)/Panel/Okay", "click UI Root/MainBar/Upload");
+		editor.Run("click " + LogIn + "Title/Close", "click UI Root/MainBar/Upload");
 		Assert.Contains("LogInDialog(Clone)", editor.Screen());
 		Assert.DoesNotContain("ExportStudioWindow", editor.Screen());
 	}
