@@ -48,11 +48,11 @@ public class LddAndTextureJobsTests
 	{
 		Editor editor = Editor.Started;
 		editor.Reset();
-		// A red 2 x 4 brick and a blue 1 x 1 brick, in the host colour list's project colour ids.
+		// A red 2 x 4 brick and a blue 1 x 1 brick, in the host's material ids.
 		string lxfml = Path.Combine(Editor.WorkFolder, "two.lxfml");
 		File.WriteAllText(lxfml, "<LXFML><Bricks>"
-			+ "<Brick refID=\"0\"><Part refID=\"0\" designID=\"3001\" materials=\"4\"><Bone refID=\"0\" transformation=\"1,0,0,0,1,0,0,0,1,0,0,0\"/></Part></Brick>"
-			+ "<Brick refID=\"1\"><Part refID=\"1\" designID=\"3005\" materials=\"2\"><Bone refID=\"1\" transformation=\"1,0,0,0,1,0,0,0,1,2,0,0\"/></Part></Brick>"
+			+ "<Brick refID=\"0\"><Part refID=\"0\" designID=\"3001\" materials=\"21\"><Bone refID=\"0\" transformation=\"1,0,0,0,1,0,0,0,1,0,0,0\"/></Part></Brick>"
+			+ "<Brick refID=\"1\"><Part refID=\"1\" designID=\"3005\" materials=\"23\"><Bone refID=\"1\" transformation=\"1,0,0,0,1,0,0,0,1,2,0,0\"/></Part></Brick>"
 			+ "</Bricks></LXFML>");
 		string lxf = Path.Combine(Editor.WorkFolder, "two.lxf");
 		using (ZipFile zip = new ZipFile())
