@@ -174,6 +174,8 @@ namespace PartEditor.Player
 			PreferencesInputPage(preferencesWindow);
 			ViewportRightClickMenu(viewport);
 			OpenCustomPartsGallery();
+			CustomConnTypes();
+			MinifigImageItems();
 		}
 
 		/// <summary>
@@ -223,6 +225,26 @@ namespace PartEditor.Player
 			foreach (GameObject item in items)
 			{
 				item.GetComponent<UIWidget>().SetAnchor(item.transform.parent);
+			}
+		}
+
+		/// <summary>
+		/// The minifig wizard's image items, one for each decorated piece it builds (the head's face, the
+		/// torso's front), anchored to the container they sit in: each draws its whole image over the whole
+		/// texture of its piece's textured file.
+		/// </summary>
+		static void MinifigImageItems()
+		{
+			GameObject container = Child((GameObject)Resources.Load("Prefabs/Windows/TexWizard/WizardMinifigWindow"), "Body/Images/Container");
+			string[] names = { "Face", "Torso" };
+			string[] files = { "3626tex.dat", "973tex.dat" };
+			for (int i = 0; i < names.Length; i++)
+			{
+				WizardMinifig_Item item = Child(container, names[i]).AddComponent<WizardMinifig_Item>();
+				item.m_targetFileList.Add(files[i]);
+				item.m_inPngXywhList.Add(new Vector4(0f, 0f, 1f, 1f));
+				item.m_inMapXywhList.Add(new Vector4(0f, 0f, 1f, 1f));
+				item.GetComponent<UIWidget>().SetAnchor(container.transform);
 			}
 		}
 
@@ -294,6 +316,17 @@ namespace PartEditor.Player
 			SBPopupListRoot views = Child(viewport, "DropDownMenuForCamera").GetComponent<SBPopupListRoot>();
 			views.subItems.AddRange(new[] { "Free", "Front", "Back", "Left", "Right", "Top", "Bottom", "Orthogonal" });
 			views.menuItemPrefabName = "Prefabs/PopUpList/MenuItem";
+		}
+
+		/// <summary>
+		/// The custom connectivity window's drop-down lists the joint types it matches its items on.
+		/// </summary>
+		static void CustomConnTypes()
+		{
+			GameObject dropDown = Child((GameObject)Resources.Load("Prefabs/Windows/CustomConn_Main"), "DropDownMenu");
+			SBPopupListRoot types = dropDown.GetComponent<CustomConn_DropDown>().m_popupListRoot;
+			types.subItems.AddRange(new[] { "Fixed", "Hinge", "Ball", "Slider" });
+			types.menuItemPrefabName = "Prefabs/PopUpList/MenuItem";
 		}
 
 		/// <summary>

@@ -33,11 +33,11 @@ public class LddAndTextureJobsTests
 	{
 		Editor editor = Editor.Started;
 		editor.Reset();
-		// A red 2 x 4 brick and a blue 1 x 1 brick, in the host colour list's project colour ids.
+		// A red 2 x 4 brick and a blue 1 x 1 brick, in the host's material ids.
 		string lxfml = Path.Combine(Editor.WorkFolder, "two.lxfml");
 		File.WriteAllText(lxfml, "<LXFML><Bricks>"
-			+ "<Brick refID=\"0\"><Part refID=\"0\" designID=\"3001\" materials=\"4\"><Bone refID=\"0\" transformation=\"1,0,0,0,1,0,0,0,1,0,0,0\"/></Part></Brick>"
-			+ "<Brick refID=\"1\"><Part refID=\"1\" designID=\"3005\" materials=\"2\"><Bone refID=\"1\" transformation=\"1,0,0,0,1,0,0,0,1,2,0,0\"/></Part></Brick>"
+			+ "<Brick refID=\"0\"><Part refID=\"0\" designID=\"3001\" materials=\"21\"><Bone refID=\"0\" transformation=\"1,0,0,0,1,0,0,0,1,0,0,0\"/></Part></Brick>"
+			+ "<Brick refID=\"1\"><Part refID=\"1\" designID=\"3005\" materials=\"23\"><Bone refID=\"1\" transformation=\"1,0,0,0,1,0,0,0,1,2,0,0\"/></Part></Brick>"
 			+ "</Bricks></LXFML>");
 		string lxf = Path.Combine(Editor.WorkFolder, "two.lxf");
 		using (ZipFile zip = new ZipFile())
@@ -82,6 +82,25 @@ public class LddAndTextureJobsTests
 		Assert.Equal("3005tex.dat", part.FileName);
 		Assert.NotNull(part.Model.Atlas);
 		Assert.Contains(editor.SaveAs("deco.part"), l => l.StartsWith("0 PE_TEX_INFO "));
+	}
+
+	[Fact]
+	public void TheMinifigWizardInsertsTheMinifigWithTheImagePlacedOnItsFace()
+	{
+		Editor editor = Editor.Started;
+		editor.Reset();
+		const string wizard = Overlay + "/WizardMinifigWindow(Clone)";
+		// The welcome window, as the start opens it, offers the wizards (the preference's default).
+		WelcomeWindow.Instantiate();
+		editor.Run("frames 1", "click " + Overlay + "/WelcomeWindow(Clone)/OK", "click " + Overlay + "/WizardStartWindow(Clone)/Body/Minifig");
+		// The wizard's progress box closes once the minifig is loaded and its preview rendered.
+		editor.WaitFor(() => !editor.Screen().Contains("ProgressBox(Clone)"));
+		editor.Run("answer " + WritePng(), "click " + wizard + "/Body/Images/Container/Face");
+		editor.WaitFor(() => editor.Screen().Contains("TexturePanel"));
+		editor.Run("click " + wizard + "/Bottom/Sub");
+		Assert.Equal(7, TopParts.Count);
+		Assert.NotNull(TopParts.Single(p => p.FileName == "3626tex.dat").Model.Atlas);
+		Assert.Contains(SaveAs(editor, "minifig.part"), l => l.StartsWith("0 PE_TEX_INFO "));
 	}
 
 	[Fact]
