@@ -319,14 +319,13 @@ namespace PartEditor.Player
 		}
 
 		/// <summary>
-		/// The custom connectivity window's drop-down lists the joint types it matches its items on.
+		/// The custom connectivity window's drop-down makes its items (the joint types its own list fills
+		/// in) from the pop-up list's item prefab.
 		/// </summary>
 		static void CustomConnTypes()
 		{
 			GameObject dropDown = Child((GameObject)Resources.Load("Prefabs/Windows/CustomConn_Main"), "DropDownMenu");
-			SBPopupListRoot types = dropDown.GetComponent<CustomConn_DropDown>().m_popupListRoot;
-			types.subItems.AddRange(new[] { "Fixed", "Hinge", "Ball", "Slider" });
-			types.menuItemPrefabName = "Prefabs/PopUpList/MenuItem";
+			dropDown.GetComponent<CustomConn_DropDown>().m_popupListRoot.menuItemPrefabName = "Prefabs/PopUpList/MenuItem";
 		}
 
 		/// <summary>

@@ -69,6 +69,7 @@ public class CustomConn_DropDown : MonoBehaviour
 	private void Start()
 	{
 		m_popupListRoot.onSelectMenuItem += this.OnSelectMenuItem;
+		InitList();
 		UpdateLabel();
 	}
 

@@ -100,7 +100,7 @@ public class LddAndTextureJobsTests
 		editor.Run("click " + wizard + "/Bottom/Sub");
 		Assert.Equal(7, TopParts.Count);
 		Assert.NotNull(TopParts.Single(p => p.FileName == "3626tex.dat").Model.Atlas);
-		Assert.Contains(SaveAs(editor, "minifig.part"), l => l.StartsWith("0 PE_TEX_INFO "));
+		Assert.Contains(editor.SaveAs("minifig.part"), l => l.StartsWith("0 PE_TEX_INFO "));
 	}
 
 	[Fact]
