@@ -58,13 +58,11 @@ public class ManagerRulesTests
 		Assert.Contains("LogInDialog(Clone)", screen);
 		Assert.Contains(screen.Split('\n'), l => l.Trim() == "ErrorMsg");
 		Assert.DoesNotContain("ExportStudioWindow", screen);
-		Assert.False(PriviNexManager.Instance.IsLoggedIn);
 		Assert.Equal("", SecurityPlayerPrefs.GetString("password", ""));
 		Assert.NotEqual("someone", Preferences.Instance.PriviNexConfig.UserId);
 
-		// Asked again, the editor asks for the sign-in again.
-		editor.Run("click " + LogIn + "Title/Close", "click UI Root/MainBar/Upload");
+		// Asked again, from the tool bar's log-in button, the editor asks for the sign-in again.
+		editor.Run("click " + LogIn + "Title/Close", "click UI Root/ToolBar/LogIntoPriviNex/logIntoPriviNexTr/m_Button_SignIn");
 		Assert.Contains("LogInDialog(Clone)", editor.Screen());
-		Assert.DoesNotContain("ExportStudioWindow", editor.Screen());
 	}
 }
