@@ -166,7 +166,7 @@ public class MenuHandler : MonoBehaviour
 		case "Group":
 			if (SelectionManager.Instance.SelectingCount >= 2)
 			{
-				editor.CreateGroup(new List<PEPart>(SelectionManager.Instance.SelectingList));
+				editor.CreateGroup(SelectionManager.Instance.SelectedPartsToTransform);
 			}
 			break;
 		case "Ungroup":
@@ -516,7 +516,7 @@ public class MenuHandler : MonoBehaviour
 		ResetTempSubtractPart();
 		bool unionPossible, otherPossible;
 		GetIsCSGPossible(out unionPossible, out otherPossible);
-		List<PEPart> parts = new List<PEPart>(SelectionManager.Instance.SelectingList);
+		List<PEPart> parts = SelectionManager.Instance.SelectedPartsToTransform;
 		BLPartEditor editor = BLPartEditor.Instance;
 		switch (opsType)
 		{
@@ -557,7 +557,7 @@ public class MenuHandler : MonoBehaviour
 	{
 		bool unionPossible, otherPossible;
 		GetIsCSGPossible(out unionPossible, out otherPossible);
-		PEPart part = otherPossible ? SelectionManager.Instance.SelectingList[1] : null;
+		PEPart part = otherPossible ? SelectionManager.Instance.SelectedPartsToTransform[1] : null;
 		if (part == m_tempSubtractPart)
 		{
 			return;
@@ -623,7 +623,7 @@ public class MenuHandler : MonoBehaviour
 
 	public static void GetIsCSGPossible(out bool isUnionPossible, out bool isOtherPossible)
 	{
-		List<PEPart> parts = SelectionManager.Instance.SelectingList;
+		List<PEPart> parts = SelectionManager.Instance.SelectedPartsToTransform;
 		bool allShapes = parts != null && parts.Count >= 2;
 		if (allShapes)
 		{
