@@ -186,6 +186,14 @@ public class SelectionManager
 		m_selectingSet.Remove(part);
 		m_initialTransformMap.Remove(part);
 		part.SetSelected(false);
+		if (part.IsRemoved)
+		{
+			// A part taken out of the model takes the selected parts inside it along.
+			foreach (PEPart inner in m_selectingList.FindAll(part.IsAncestorOf))
+			{
+				RemoveFromSelection(inner, false);
+			}
+		}
 		if (m_headerPart == part)
 		{
 			HeaderPart = m_selectingList.Count > 0 ? m_selectingList[m_selectingList.Count - 1] : null;
