@@ -196,7 +196,7 @@ public class UVMapManager
 
 	/// <summary>
 	/// Places a part swapped in for another (e.g. the textured clone for its original) where the
-	/// other one is: same parent and local transform, so the same world transform. The clone and
+	/// other one is, in its colour: same parent and local transform, so the same world transform. The clone and
 	/// its original share their origin. The parent is only referred to, as PEPart.Copy does; adding
 	/// the new part to it is the caller's replace.
 	/// </summary>
@@ -204,5 +204,6 @@ public class UVMapManager
 	{
 		newPart.ParentPart = origPart.ParentPart;
 		newPart.TransformMatrix = origPart.TransformMatrix;
+		newPart.ColorCode = origPart.ColorCode;
 	}
 }
