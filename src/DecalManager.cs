@@ -89,6 +89,8 @@ public class DecalManager
 			SelectionManager.Instance.ClearDraggingPart();
 			SelectionManager.Instance.ClearSelection();
 			RemovePartFromModel();
+			// Its drawable goes only at the frame's end: the drag restarted now waits for the new one.
+			m_part.Drawable = null;
 		}
 		StartPositioning();
 	}
