@@ -89,7 +89,7 @@ public class MenuHandler : MonoBehaviour
 			});
 			break;
 		case "Open Custom Parts":
-			OpenCustomParts_Main.Instantiate();
+			RunAfterSaveCheck(checkSave, delegate { OpenCustomParts_Main.Instantiate(); });
 			break;
 		case "Save":
 			Save(callback);
