@@ -211,6 +211,18 @@ public class EraseAndTextureJobsTests
 	}
 
 	[Fact]
+	public void EscapeTwiceWithoutAPointerMoveLeavesNoImageInTheModel()
+	{
+		Editor editor = StartWith("sample2.part", 1);
+		editor.Run("click UI Root/ToolBar/Shape/Decal", "answer " + WritePng("twice.png", 8, 8));
+		editor.WaitFor(() => DecalManager.Instance.IsOn);
+		FollowPointer(editor, "twice.png", new Vector3(0f, -8f, 0f));
+		editor.Run("press " + At(new Vector3(0f, -8f, 0f)) + " " + Viewport, "release " + At(new Vector3(0f, -8f, 0f)));
+		editor.Run("key escape", "key escape", "frames 2");
+		Assert.Equal(new[] { "sample2.part" }, TopParts.Select(p => p.FileName));
+	}
+
+	[Fact]
 	public void ATextureEraserStrokeThatErasesNothingLeavesThePartAndNoUndoStep()
 	{
 		Editor editor = StartWith("sample3.part", 1);

@@ -120,4 +120,19 @@ public class LddAndTextureJobsTests
 		Assert.NotNull(TopParts.Single().Model.Atlas);
 		Assert.Contains(SaveAs(editor, "edited.part"), l => l.StartsWith("0 PE_TEX_INFO "));
 	}
+
+	[Fact]
+	public void TexEditOfABrickSwapsInItsTexturedVersionInTheBricksColour()
+	{
+		Editor editor = Editor.Started;
+		editor.Reset();
+		string yellow = Path.Combine(Editor.WorkFolder, "yellow.part");
+		File.WriteAllLines(yellow, new[] { "0 FILE yellow.part", "1 14 0 0 0 1 0 0 0 1 0 0 0 1 3005.dat", "0 NOFILE" });
+		Open(editor, yellow);
+		editor.Run(EditJobsTests.Click(TopParts.Single().Center), "click UI Root/SubToolBar/Select/TexEdit", "frames 30");
+		editor.Run("answer " + WritePng(), "click " + EditTexWindow + "/Body/Images/3005tex(Clone)/Item");
+		editor.WaitFor(() => editor.Screen().Contains("TexturePanel"));
+		editor.Run("click " + EditTexWindow + "/Bottom/Main");
+		Assert.Equal(new[] { "3005tex.dat 14" }, Bricks(Loaded.LoadedModel));
+	}
 }

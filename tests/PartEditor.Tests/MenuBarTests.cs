@@ -73,4 +73,27 @@ public class MenuBarTests
 			"release 640 400", "click " + CustomParts + "Bottom/Open");
 		editor.WaitFor(() => Path.GetFileName(Loaded.LoadedPEFile.Path) == "custombrick.dat" && Loaded.LoadedModel.ChildList.Count() == 1);
 	}
+
+	[Fact]
+	public void SelectAllThenGroupTakesTheBricksWithoutCopyingTheirStuds()
+	{
+		Editor editor = OpenBrick();
+		editor.Run("key ctrl+a", "menu Duplicate", "key ctrl+a", "menu Group", "type UI Root/PanelForOverlay/TextInputWindow(Clone)/Panel/textInputField = pair");
+		PEPart pair = Loaded.LoadedModel.ChildList.Single(p => !p.IsRemoved);
+		Assert.Equal(new[] { 8, 8 }, pair.Model.ChildList.Select(brick => brick.Model.ChildList.Count(c => c.FileName == "stud.dat")));
+	}
+
+	[Fact]
+	public void SelectAllAndDeleteLeaveNothingSelectedAndOpenCustomPartsThenAsksToSave()
+	{
+		Editor editor = OpenBrick();
+		editor.Run("key ctrl+a", "key delete", "frames 2");
+		Assert.Contains("Label \"0 total components\"", editor.Screen());
+		editor.Run("menu Open Custom Parts");
+		Assert.Contains("descriptionLabel \"Save changes of this model?\"", editor.Screen());
+		Assert.DoesNotContain("OpenCustomParts_Main(Clone)", editor.Screen());
+		editor.Run("click UI Root/PanelForOverlay/SaveNoCancelMessageDialog(Clone)/Panel/Don't Save", "frames 2");
+		Assert.Contains("OpenCustomParts_Main(Clone)", editor.Screen());
+		editor.Run("click " + CustomParts + "Bottom/Cancel");
+	}
 }
