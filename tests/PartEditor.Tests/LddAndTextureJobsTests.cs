@@ -132,7 +132,7 @@ public class LddAndTextureJobsTests
 		editor.Reset();
 		string yellow = Path.Combine(Editor.WorkFolder, "yellow.part");
 		File.WriteAllLines(yellow, new[] { "0 FILE yellow.part", "1 14 0 0 0 1 0 0 0 1 0 0 0 1 3005.dat", "0 NOFILE" });
-		Open(editor, yellow);
+		editor.Open(yellow);
 		editor.Run(EditJobsTests.Click(TopParts.Single().Center), "click UI Root/SubToolBar/Select/TexEdit", "frames 30");
 		editor.Run("answer " + WritePng(), "click " + EditTexWindow + "/Body/Images/3005tex(Clone)/Item");
 		editor.WaitFor(() => editor.Screen().Contains("TexturePanel"));
