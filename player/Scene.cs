@@ -137,8 +137,8 @@ namespace PartEditor.Player
 		/// demand: the viewport's brick control (it takes the viewport's hovers and presses, which the
 		/// tools work through), its pane's corners (a zoom to fit measures the pane by them) and its
 		/// menus, the import window's tab bar lists its three tabs, the preferences window has its
-		/// general and shortcut pages, and the windows' galleries, search boxes and image items. Set on
-		/// the loaded placeholder prefabs, which every copy carries.
+		/// general and shortcut pages, the windows' galleries, search boxes and image items, and the
+		/// gizmo's handles. Set on the loaded placeholder prefabs, which every copy carries.
 		/// </summary>
 		static void PrefabContents()
 		{
@@ -174,6 +174,7 @@ namespace PartEditor.Player
 			PreferencesInputPage(preferencesWindow);
 			ViewportRightClickMenu(viewport);
 			OpenCustomPartsGallery();
+			ActionPaletteHandles();
 		}
 
 		/// <summary>
@@ -386,6 +387,42 @@ namespace PartEditor.Player
 		{
 			GameObject window = (GameObject)Resources.Load("Prefabs/Windows/OpenCustomParts_Main");
 			Child(window, "Gallery/ScrollView").AddComponent<OpenCustomParts_GalleryPanel>();
+		}
+
+		/// <summary>
+		/// The gizmo's handles, which ActionPalette hit-tests on its own layer: a box each, a slider's from its
+		/// base at its pivot outward, and the rotation's dragging regions flat in the circle's plane, the finer
+		/// step's region inside the coarser one's and a little nearer, so it is hit first.
+		/// </summary>
+		static void ActionPaletteHandles()
+		{
+			GameObject control = (GameObject)Resources.Load("Prefabs/ActionPalette/Action Palette Control");
+			foreach (string name in new[] { "CenterCube", "Rotate_X", "Rotate_Y", "Rotate_Z" })
+			{
+				Handle(control, name);
+			}
+			for (int i = 0; i < 9; i++)
+			{
+				Handle(control, "Scale" + i);
+			}
+			foreach (string name in new[] { "Slider_X", "Slider_Y", "Slider_Z" })
+			{
+				Handle(control, name).center = Vector3.up * 0.5f;
+			}
+			string region = "DraggingRegionForRotation";
+			string[] regions = { region, region + "/" + region + " 5", region + "/" + region + " 22.5" };
+			for (int i = 0; i < regions.Length; i++)
+			{
+				Handle(control, regions[i]).size = new Vector3(1f - i / 4f, i / 100f, 1f - i / 4f);
+			}
+		}
+
+		// A handle of the gizmo: its box, on the layer the gizmo hit-tests.
+		static BoxCollider Handle(GameObject control, string path)
+		{
+			GameObject handle = Child(control, path);
+			handle.layer = LayerMask.NameToLayer("ActionPalette");
+			return handle.AddComponent<BoxCollider>();
 		}
 
 		// A placeholder's child by name or path, made as the engine stand-in makes a missing one.
