@@ -298,15 +298,20 @@ namespace PartEditor.Player
 		}
 
 		/// <summary>
-		/// The viewport's right-click menu lists the items its handler (Viewport's
-		/// OnPopUpMenuItemWithHistorySelected) takes; the brick control shows it at the pointer on a
+		/// The viewport's right-click menu is its own list of the items its handler (Viewport's
+		/// OnPopUpMenuItemWithHistorySelected) takes, menu bar entries, with the component that disables
+		/// Delete Viewport while one viewport is left; the brick control shows it at the pointer on a
 		/// right click, so the list does not open on a click of its own.
 		/// </summary>
 		static void ViewportRightClickMenu(GameObject viewport)
 		{
 			SBPopupListRoot menu = viewport.GetComponent<SBPopupListRoot>();
-			menu.subItems.AddRange(new[] { "Front", "Back", "Left", "Right", "Top", "Bottom", "Add Viewport", "Delete Viewport", "Copy", "Cut", "Paste", "Delete", "Reset origin" });
-			menu.menuItemPrefabName = "Prefabs/PopUpList/MenuItem";
+			menu.popUpListPrefabName = "Prefabs/Viewport/PopUpList";
+			GameObject items = MenuList(menu.popUpListPrefabName, typeof(PopUpListForViewportViewport));
+			foreach (string text in new[] { "Front", "Back", "Left", "Right", "Top", "Bottom", "Add Viewport", "Delete Viewport", "Copy", "Cut", "Paste", "Delete", "Reset origin" })
+			{
+				MenuItem<SBMenuItem_Style6>(items, text);
+			}
 			menu.openOn = SBPopupListRoot.OpenOn.Manual;
 			menu.position = SBPopupListRoot.Position.Mouse;
 		}

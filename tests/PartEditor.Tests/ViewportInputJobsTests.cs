@@ -93,7 +93,7 @@ public class ViewportInputJobsTests
 		Editor editor = Editor.Started;
 		editor.Reset();
 		editor.Run("move 640 400 " + Viewport, "press right 640 400 " + Viewport, "release 640 400");
-		Assert.Contains("name \"Top\"", editor.Screen());
+		Assert.Contains("Text \"Top\"", editor.Screen());
 
 		editor.Run("click " + Viewport + "/ParentPanelGo/PopUpList(Clone)/Scroll View/FlowLayout/Top");
 		Assert.DoesNotContain("PopUpList(Clone)", editor.Screen());
