@@ -137,8 +137,8 @@ namespace PartEditor.Player
 		/// demand: the viewport's brick control (it takes the viewport's hovers and presses, which the
 		/// tools work through), its pane's corners (a zoom to fit measures the pane by them) and its
 		/// menus, the import window's tab bar lists its three tabs, the preferences window has its
-		/// general and shortcut pages, the windows' galleries, search boxes and image items, and the
-		/// gizmo's handles. Set on the loaded placeholder prefabs, which every copy carries.
+		/// general and shortcut pages and its length units, the windows' galleries, search boxes and image
+		/// items, and the gizmo's handles. Set on the loaded placeholder prefabs, which every copy carries.
 		/// </summary>
 		static void PrefabContents()
 		{
@@ -175,6 +175,7 @@ namespace PartEditor.Player
 			ViewportRightClickMenu(viewport);
 			OpenCustomPartsGallery();
 			ActionPaletteHandles();
+			LengthUnitItems(preferencesWindow);
 		}
 
 		/// <summary>
@@ -314,6 +315,17 @@ namespace PartEditor.Player
 			}
 			menu.openOn = SBPopupListRoot.OpenOn.Manual;
 			menu.position = SBPopupListRoot.Position.Mouse;
+		}
+
+		/// <summary>
+		/// The preferences' length unit drop-down lists the units by the text the General page matches
+		/// them with (LengthExtenstions.UnitStringToSelection).
+		/// </summary>
+		static void LengthUnitItems(GameObject preferencesWindow)
+		{
+			SBPopupListRoot units = Child(preferencesWindow, "Contents/General/LengthUnit/PanelforDropDownMenu/DropDownMenu").GetComponent<SBPopupListRoot>();
+			units.subItems.AddRange(new[] { "studs", "millimeters", "inches", "LDU" });
+			units.menuItemPrefabName = "Prefabs/PopUpList/MenuItem";
 		}
 
 		// The menu bar's menus from left to right: each its title, then its items' texts.
