@@ -3,7 +3,8 @@
 // Commands (one a line; blank lines and lines starting with '#' are skipped):
 //   key CHORD             a key chord held for one frame, then released: e.g. "key ctrl+s", "key shift+ctrl+z", "key delete".
 //                         Modifiers: shift, ctrl, alt, cmd. A key is a KeyCode name (any case), a letter or a digit.
-//   click PATH            a click on the active object at PATH (e.g. "click UI Root/Panel/Button").
+//   click PATH            a click on the active object at PATH (e.g. "click UI Root/Panel/Button"); a step NAME#N names
+//                         the Nth active object of that name among its siblings, counting from 1 (e.g. "UI Root/Panel/Item#2").
 //   press [BUTTON] X Y PATH  a mouse button (left, right or middle; left when not given) goes down at screen position X Y
 //                         (pixels from the bottom left) over the object at PATH.
 //   drag X Y              the pressed mouse moves to X Y.
@@ -23,6 +24,7 @@ using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
@@ -257,11 +259,32 @@ namespace UnityEngine
 		static GameObject Target(string path)
 		{
 			Placeholders.MakeNone = true;
-			GameObject go = GameObject.Find(path);
+			GameObject go = Find(path);
 			Placeholders.MakeNone = false;
 			if ((object)go == null)
 				Debug.LogError("No active object at " + path);
 			return go;
+		}
+
+		// A step "NAME#N" of a path names the Nth active child of that name (counting from 1), where siblings share a name.
+		static GameObject Find(string path)
+		{
+			Match step = Regex.Match(path, @"^(.*)/([^/]*)#(\d+)(/.*)?$");
+			if (!step.Success)
+				return GameObject.Find(path);
+			GameObject parent = Find(step.Groups[1].Value);
+			if ((object)parent == null)
+				return null;
+			int n = int.Parse(step.Groups[3].Value, CultureInfo.InvariantCulture);
+			foreach (Transform child in parent.transform.m_children)
+			{
+				if (child.m_gameObject.m_name == step.Groups[2].Value && child.m_gameObject.activeInHierarchy && --n == 0)
+				{
+					Transform t = child.Find(step.Groups[4].Value);
+					return (object)t != null && t.m_gameObject.activeInHierarchy ? t.m_gameObject : null;
+				}
+			}
+			return null;
 		}
 
 		static Vector2 ParsePoint(string[] parts)
