@@ -137,8 +137,8 @@ namespace PartEditor.Player
 		/// demand: the viewport's brick control (it takes the viewport's hovers and presses, which the
 		/// tools work through), its pane's corners (a zoom to fit measures the pane by them) and its
 		/// menus, the import window's tab bar lists its three tabs, the preferences window has its
-		/// general and shortcut pages, and the windows' galleries, search boxes and image items. Set on
-		/// the loaded placeholder prefabs, which every copy carries.
+		/// general and shortcut pages and its length units, the windows' galleries, search boxes and image
+		/// items, and the gizmo's handles. Set on the loaded placeholder prefabs, which every copy carries.
 		/// </summary>
 		static void PrefabContents()
 		{
@@ -176,6 +176,8 @@ namespace PartEditor.Player
 			OpenCustomPartsGallery();
 			CustomConnTypes();
 			MinifigImageItems();
+			ActionPaletteHandles();
+			LengthUnitItems(preferencesWindow);
 		}
 
 		/// <summary>
@@ -329,17 +331,33 @@ namespace PartEditor.Player
 		}
 
 		/// <summary>
-		/// The viewport's right-click menu lists the items its handler (Viewport's
-		/// OnPopUpMenuItemWithHistorySelected) takes; the brick control shows it at the pointer on a
+		/// The viewport's right-click menu is its own list of the items its handler (Viewport's
+		/// OnPopUpMenuItemWithHistorySelected) takes, menu bar entries, with the component that disables
+		/// Delete Viewport while one viewport is left; the brick control shows it at the pointer on a
 		/// right click, so the list does not open on a click of its own.
 		/// </summary>
 		static void ViewportRightClickMenu(GameObject viewport)
 		{
 			SBPopupListRoot menu = viewport.GetComponent<SBPopupListRoot>();
-			menu.subItems.AddRange(new[] { "Front", "Back", "Left", "Right", "Top", "Bottom", "Add Viewport", "Delete Viewport", "Copy", "Cut", "Paste", "Delete", "Reset origin" });
-			menu.menuItemPrefabName = "Prefabs/PopUpList/MenuItem";
+			menu.popUpListPrefabName = "Prefabs/Viewport/PopUpList";
+			GameObject items = MenuList(menu.popUpListPrefabName, typeof(PopUpListForViewportViewport));
+			foreach (string text in new[] { "Front", "Back", "Left", "Right", "Top", "Bottom", "Add Viewport", "Delete Viewport", "Copy", "Cut", "Paste", "Delete", "Reset origin" })
+			{
+				MenuItem<SBMenuItem_Style6>(items, text);
+			}
 			menu.openOn = SBPopupListRoot.OpenOn.Manual;
 			menu.position = SBPopupListRoot.Position.Mouse;
+		}
+
+		/// <summary>
+		/// The preferences' length unit drop-down lists the units by the text the General page matches
+		/// them with (LengthExtenstions.UnitStringToSelection).
+		/// </summary>
+		static void LengthUnitItems(GameObject preferencesWindow)
+		{
+			SBPopupListRoot units = Child(preferencesWindow, "Contents/General/LengthUnit/PanelforDropDownMenu/DropDownMenu").GetComponent<SBPopupListRoot>();
+			units.subItems.AddRange(new[] { "studs", "millimeters", "inches", "LDU" });
+			units.menuItemPrefabName = "Prefabs/PopUpList/MenuItem";
 		}
 
 		// The menu bar's menus from left to right: each its title, then its items' texts.
@@ -418,6 +436,42 @@ namespace PartEditor.Player
 		{
 			GameObject window = (GameObject)Resources.Load("Prefabs/Windows/OpenCustomParts_Main");
 			Child(window, "Gallery/ScrollView").AddComponent<OpenCustomParts_GalleryPanel>();
+		}
+
+		/// <summary>
+		/// The gizmo's handles, which ActionPalette hit-tests on its own layer: a box each, a slider's from its
+		/// base at its pivot outward, and the rotation's dragging regions flat in the circle's plane, the finer
+		/// step's region inside the coarser one's and a little nearer, so it is hit first.
+		/// </summary>
+		static void ActionPaletteHandles()
+		{
+			GameObject control = (GameObject)Resources.Load("Prefabs/ActionPalette/Action Palette Control");
+			foreach (string name in new[] { "CenterCube", "Rotate_X", "Rotate_Y", "Rotate_Z" })
+			{
+				Handle(control, name);
+			}
+			for (int i = 0; i < 9; i++)
+			{
+				Handle(control, "Scale" + i);
+			}
+			foreach (string name in new[] { "Slider_X", "Slider_Y", "Slider_Z" })
+			{
+				Handle(control, name).center = Vector3.up * 0.5f;
+			}
+			string region = "DraggingRegionForRotation";
+			string[] regions = { region, region + "/" + region + " 5", region + "/" + region + " 22.5" };
+			for (int i = 0; i < regions.Length; i++)
+			{
+				Handle(control, regions[i]).size = new Vector3(1f - i / 4f, i / 100f, 1f - i / 4f);
+			}
+		}
+
+		// A handle of the gizmo: its box, on the layer the gizmo hit-tests.
+		static BoxCollider Handle(GameObject control, string path)
+		{
+			GameObject handle = Child(control, path);
+			handle.layer = LayerMask.NameToLayer("ActionPalette");
+			return handle.AddComponent<BoxCollider>();
 		}
 
 		// A placeholder's child by name or path, made as the engine stand-in makes a missing one.
