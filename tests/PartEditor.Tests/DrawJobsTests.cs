@@ -128,6 +128,9 @@ public class DrawJobsTests
 				Assert.Equal(count, brick.Model.ChildList.Count());
 				Assert.All(brick.Model.ChildList, c => Assert.Equal(name, c.FileName));
 				Assert.All(brick.Model.ChildList, c => Assert.Equal(PEModel.ModelTypeT.BottomTube, c.Model.ModelType));
+				// Each is inside the brick: under its top, over its bottom face, within its sides.
+				Assert.All(brick.Model.ChildList, c => Assert.True(c.MinPoint.y >= brick.MinPoint.y && c.MaxPoint.y <= brick.MaxPoint.y + 0.01f
+					&& c.MinPoint.x >= brick.MinPoint.x && c.MaxPoint.x <= brick.MaxPoint.x && c.MinPoint.z >= brick.MinPoint.z && c.MaxPoint.z <= brick.MaxPoint.z, c.MinPoint + " " + c.MaxPoint));
 
 				editor.Run("key ctrl+z");
 				Assert.Empty(brick.Model.ChildList);

@@ -46,27 +46,6 @@ public class ToolPlacementTests
 	}
 
 	[Fact]
-	public void BottomTubesLandInsideTheBrickBottom()
-	{
-		PEPart brick = StartWithBrick(out Editor editor);
-		Vector3 min = brick.MinPoint, max = brick.MaxPoint;
-		editor.Run("menu Bottom");
-		try
-		{
-			editor.Run("click UI Root/ToolBar/Shape/Bottom", "click UI Root/SubToolBar/Container/Tube");
-			Draw(editor, new Vector3(10f, 0f, 10f), At(new Vector3(10f, 0f, 10f)));
-			Assert.Equal(4, brick.Model.ChildList.Count(c => c.FileName == "_bottom_tube.part"));
-			// Each tube is inside the brick: under its top, over its bottom face, within its sides.
-			Assert.All(brick.Model.ChildList, c => Assert.True(c.MinPoint.y >= min.y && c.MaxPoint.y <= max.y + 0.01f
-				&& c.MinPoint.x >= min.x && c.MaxPoint.x <= max.x && c.MinPoint.z >= min.z && c.MaxPoint.z <= max.z, c.MinPoint + " " + c.MaxPoint));
-		}
-		finally
-		{
-			editor.Run("key v", "menu Perspective", "frames 2");
-		}
-	}
-
-	[Fact]
 	public void TheToolsPreviewPartIsNotSavedAndComesBack()
 	{
 		StartWithBrick(out Editor editor);
