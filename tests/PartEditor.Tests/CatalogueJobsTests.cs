@@ -61,4 +61,20 @@ public class CatalogueJobsTests
 		editor.WaitFor(() => Parts.Length == 1);
 		Assert.StartsWith("3005.dat", Parts[0].FileName);
 	}
+
+	[Fact]
+	public void AConnectivityChosenInTheAccessoryWindowIsDrawn()
+	{
+		Editor editor = Editor.Started;
+		editor.Reset();
+		editor.Run("click UI Root/MainBar/ModeTab/Connectivity", "click UI Root/ToolBar/Conn/Accessory", "click UI Root/SubToolBar/Container/More");
+		UnityEngine.Transform grid = UnityEngine.GameObject.Find(Accessory + "/Contents/Gallery/Panel/Grid").transform;
+		editor.WaitFor(() => grid.Cast<UnityEngine.Transform>().Any(tile => tile.name == "_axleOpen.part"));
+		editor.Run("click " + Accessory + "/Contents/Gallery/Panel/Grid/_axleOpen.part", "click " + Accessory + "/Contents/Insert");
+		Assert.DoesNotContain("AccessoryWindow", editor.Screen());
+
+		editor.Run("move 640 400 UI Root/Viewports/Viewport", "press 640 400 UI Root/Viewports/Viewport", "release 640 400");
+		Assert.Contains(Parts.SelectMany(p => p.Model.ChildList.Concat(new[] { p })), p => (p.Model as PEModelConnectivity)?.Connectivity.ConnType == PhysicalT.Axle);
+		editor.Run("click UI Root/MainBar/ModeTab/Shape");
+	}
 }
