@@ -291,12 +291,12 @@ public class DragPart : MonoBehaviour
                 if (m_partGO == null) return;
 
                 Vector3 globalCenterPoint = m_part.Center;
-                // Connectivity models are anchored at the centre of their base (the bounds' largest
-                // y, y pointing down), moved into world space, instead of the part centre.
+                // Connectivity models are anchored at the bottom centre of the model bounds, moved
+                // into world space, instead of the part centre.
                 if (m_part.Model.IsConnectivity || m_part.Model.IsConnectivityContainerForRepeat)
                 {
                     globalCenterPoint = m_part.Model.Center;
-                    globalCenterPoint.y = m_part.Model.MaxPoint.y;
+                    globalCenterPoint.y = m_part.Model.MinPoint.y;
                     globalCenterPoint = m_part.GlobalTransformMatrix.MultiplyPoint(globalCenterPoint);
                 }
                 

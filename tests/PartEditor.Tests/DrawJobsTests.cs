@@ -201,7 +201,8 @@ public class DrawJobsTests
 		Assert.All(studs, s => Assert.Equal(PhysicalT.Stud, ((PEModelConnectivity)s.Model.ChildAt(0).Model).Connectivity.ConnType));
 		// A 2 x 2 grid, one stud (20) apart, over the brick's top.
 		Assert.Equal(new[] { 20f, 20f }, new[] { studs.Max(x => x.Center.x) - studs.Min(x => x.Center.x), studs.Max(x => x.Center.z) - studs.Min(x => x.Center.z) });
-		Assert.All(studs, x => Assert.InRange(x.Center.y, brick.MinPoint.y - 4f, brick.MinPoint.y + 4f));
+		// Each stud's base (its stud centre) is on the brick's top.
+		Assert.All(studs, x => Assert.Equal(brick.MinPoint.y, x.GlobalPosition.y, 3));
 		editor.Run("key ctrl+z");
 		Assert.Same(brick, Parts.Single());
 
@@ -213,8 +214,19 @@ public class DrawJobsTests
 		Connectivity axle = ((PEModelConnectivity)group.Model.ChildAt(1).Model).Connectivity;
 		Assert.Equal(PhysicalT.Axle, axle.ConnType);
 		Assert.True(axle.Length > 24f, axle.Length.ToString());
+		// It runs from the top face down into the brick, the way the pointer went.
+		Assert.Equal(top.y, group.Model.ChildAt(1).MinPoint.y, 3);
+		Assert.Equal(top.y + axle.Length, group.Model.ChildAt(1).MaxPoint.y, 3);
 		editor.Run("key ctrl+z");
 		Assert.Same(brick, Parts.Single());
+
+		// A hole clicked on the top goes into the brick from its top face.
+		Choose(editor, null, ToolModeT.Conn, ToolSubModeT.Hole);
+		Draw(editor, top, At(top));
+		PEPart hole = Parts.Single().Model.ChildAt(1);
+		Assert.Equal(top.y, hole.MinPoint.y, 3);
+		Assert.Equal(top.y + 20f, hole.MaxPoint.y, 3);
+		editor.Run("key ctrl+z");
 
 		editor.Run("click UI Root/MainBar/ModeTab/Shape");
 		Assert.Equal(ToolModeT.Shape, ToolManager.Instance.Mode);

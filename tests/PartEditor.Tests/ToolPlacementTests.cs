@@ -110,19 +110,6 @@ public class ToolPlacementTests
 	}
 
 	[Fact]
-	public void ConnectivityStudsSitOnTheBrickTop()
-	{
-		StartWithBrick(out Editor editor);
-		editor.Run("click UI Root/MainBar/ModeTab/Connectivity", "move 5 795 UI Root/ToolBar", "key o", "click UI Root/SubToolBar/Container/Stud");
-		Draw(editor, new Vector3(0f, -24f, 0f), At(new Vector3(0f, -24f, 0f)));
-		PEPart conn = Parts.Single().Model.ChildAt(1).Model.ChildAt(0).Model.ChildAt(0);
-		Assert.True(conn.Model.IsConnectivity);
-		// Its base on the top (y -24); its 1 x 1 cell (origin at the cell's corner) centred on the stud at 0, 0.
-		Near(new Vector3(-10f, -24f, -10f), conn.GlobalPosition);
-		editor.Run("key v", "click UI Root/MainBar/ModeTab/Shape");
-	}
-
-	[Fact]
 	public void TheConnectivityBrickToolDrawsAnAxleTheCappingBarCaps()
 	{
 		StartWithBrick(out Editor editor);
