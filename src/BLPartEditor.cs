@@ -1338,7 +1338,7 @@ public class BLPartEditor {
         while (!updateFinish)// just in case 	works with a chain of parents
         {
             updateFinish = true;
-            foreach (PEPart partChecked in SetOfParentsToAdded) {
+            foreach (PEPart partChecked in new List<PEPart>(SetOfParentsToAdded)) {
                 bool isPartInRemoveList = true;
                 foreach (PEPart childOfPartChecked in partChecked.Model.ChildList) {
                     if (!partList.Contains(childOfPartChecked)) {
@@ -1362,9 +1362,7 @@ public class BLPartEditor {
                 if (partChecked.ParentPart != null && partChecked.ParentPart.Model.HasMesh == false
                      && !SetOfParentsToAdded.Contains(partChecked.ParentPart)) {
                     if (donotRemoveSet == null || !donotRemoveSet.Contains(partChecked.ParentPart)) {
-                        // This only checks membership and adds nothing, so grandparents are never
-                        // queued here.
-                        SetOfParentsToAdded.Contains(partChecked.ParentPart);
+                        SetOfParentsToAdded.Add(partChecked.ParentPart);
                     }
                 }
                 updateFinish = false;

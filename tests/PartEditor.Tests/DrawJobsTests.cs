@@ -233,6 +233,27 @@ public class DrawJobsTests
 	}
 
 	[Fact]
+	public void AConnectivityStudDeletedBeforeASaveIsGoneAndADrawnRowReopens()
+	{
+		Editor editor = Start();
+		DrawBrick(editor);
+		editor.Run("click UI Root/MainBar/ModeTab/Connectivity");
+		Choose(editor, "o", ToolModeT.Conn);
+		editor.Run("click UI Root/SubToolBar/Container/Stud");
+		// A row of two studs, then one stud on its own, which is deleted.
+		Draw(editor, new Vector3(0f, -24f, 0f), At(new Vector3(20f, -24f, 0f)));
+		Vector3 single = new Vector3(20f, -24f, 20f);
+		Draw(editor, single, At(single));
+		editor.Run("key v", "move " + At(single) + " " + Viewport, "press " + At(single) + " " + Viewport, "release " + At(single), "key delete");
+
+		string path = System.IO.Path.Combine(Editor.WorkFolder, "connstuds.part");
+		editor.Run("key shift+ctrl+s", "answer " + path, "frames 5", "key ctrl+n", "answer " + path, "menu Open");
+		editor.WaitForOpened(path);
+		Assert.Equal(new[] { 2 }, Parts.Single().Model.ChildList.Skip(1).Select(c => c.Model.ChildCount));
+		editor.Run("click UI Root/MainBar/ModeTab/Shape");
+	}
+
+	[Fact]
 	public void TheCustomConnectivityWindowAddsAConnectivityTheStatusBarDescribes()
 	{
 		Editor editor = Start();
