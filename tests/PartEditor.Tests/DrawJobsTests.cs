@@ -143,6 +143,50 @@ public class DrawJobsTests
 	}
 
 	[Fact]
+	public void TheToolsPreviewPartIsNotSavedAndComesBack()
+	{
+		Editor editor = Start();
+		DrawBrick(editor);
+		editor.Run("move 5 795 UI Root/ToolBar", "key o");
+		editor.Run("move " + At(new Vector3(0f, -24f, 0f)) + " " + Viewport, "move " + At(new Vector3(1f, -24f, 1f)) + " " + Viewport);
+		PEPart preview = DragPart.DraggingDragPart.Part;
+		Assert.Contains(preview, BLPartEditor.Instance.LoadedModel.ChildList);
+
+		Assert.DoesNotContain(editor.SaveAs("preview.part"), l => l.EndsWith("_stud.part"));
+		editor.Run("move " + At(new Vector3(0f, -24f, 0f)) + " " + Viewport, "frames 2");
+		Assert.Contains(preview, BLPartEditor.Instance.LoadedModel.ChildList);
+
+		// A save to the file's known name, then the tool put away: no preview part is left in the model.
+		editor.Run("key ctrl+s", "frames 2", "key v", "frames 2");
+		Assert.DoesNotContain(preview, BLPartEditor.Instance.LoadedModel.ChildList);
+	}
+
+	[Fact]
+	public void StudsLandOnTheBrickTopOnTheGridAndARowReadsBackAsDrawn()
+	{
+		Editor editor = Start();
+		PEPart brick = DrawBrick(editor);
+		editor.Run("move 5 795 UI Root/ToolBar", "key o", "click UI Root/SubToolBar/Container/Stud");
+		// The pointer over the top near the brick's stud position at 20, 0 (the stud, lifted onto the top along the
+		// pointer's ray, comes nearer to it): its centre, not its edge, snaps there.
+		Draw(editor, new Vector3(14f, -24f, -3f), At(new Vector3(40f, -24f, 0f)));
+		PEPart row = Parts.Single(p => p != brick);
+		editor.Run("key v");
+		// Two studs, on the brick's top at 20 and 40 along x, read back from the file (its z points the other way).
+		string saved = string.Join("\n", editor.SaveAs("studs.part"));
+		Assert.Contains("0 PE_SCALE 2.0000 1.0000 1.0000\n1 16 20.0000 -24.0000 0.0000 ", saved);
+		Near(new Vector3(15f, -28f, -5f), row.MinPoint);
+		Near(new Vector3(45f, -24f, 5f), row.MaxPoint);
+
+		string path = System.IO.Path.Combine(Editor.WorkFolder, "studs.part");
+		editor.Run("key ctrl+n", "answer " + path, "menu Open");
+		editor.WaitFor(() => BLPartEditor.Instance.LoadedPEFile.Path == path && BLPartEditor.Instance.LoadedModel != null
+			&& Parts.Length == 2 && Parts.All(p => p.Drawable != null));
+		Near(row.MinPoint, Parts[1].MinPoint);
+		Near(row.MaxPoint, Parts[1].MaxPoint);
+	}
+
+	[Fact]
 	public void TheHoleToolCutsAHoleThroughTheBrickUnderThePointer()
 	{
 		Editor editor = Start();
@@ -220,6 +264,16 @@ public class DrawJobsTests
 		Assert.Equal(top.y + 20f, hole.MaxPoint.y, 3);
 		editor.Run("key ctrl+z");
 
+		// The brick tool draws an axle too: while it is drawn it is the sole part selected, and the capping bar caps
+		// its end.
+		Choose(editor, "m", ToolModeT.Conn);
+		Assert.Contains("Label \"Draw Axle\"", editor.Screen());
+		editor.Run("move " + At(top) + " " + Viewport, "press " + At(top) + " " + Viewport, "drag " + At(top, -30f));
+		Assert.Contains("    Capped\n", editor.Screen());
+		editor.Run("click UI Root/SubToolBar/Capped/End/Value", "release " + At(top, -30f));
+		Assert.True(((Axle)Parts.Select(p => p.Model).OfType<PEModelConnectivity>().Single().Connectivity).IsEndCapped);
+		editor.Run("key v");
+
 		editor.Run("click UI Root/MainBar/ModeTab/Shape");
 		Assert.Equal(ToolModeT.Shape, ToolManager.Instance.Mode);
 	}
@@ -238,9 +292,9 @@ public class DrawJobsTests
 		Draw(editor, single, At(single));
 		editor.Run("key v", "move " + At(single) + " " + Viewport, "press " + At(single) + " " + Viewport, "release " + At(single), "key delete");
 
-		string path = System.IO.Path.Combine(Editor.WorkFolder, "connstuds.part");
-		editor.Run("key shift+ctrl+s", "answer " + path, "frames 5", "key ctrl+n", "answer " + path, "menu Open");
-		editor.WaitForOpened(path);
+		editor.SaveAs("connstuds.part");
+		editor.Run("key ctrl+n");
+		editor.Open(System.IO.Path.Combine(Editor.WorkFolder, "connstuds.part"));
 		Assert.Equal(new[] { 2 }, Parts.Single().Model.ChildList.Skip(1).Select(c => c.Model.ChildCount));
 		editor.Run("click UI Root/MainBar/ModeTab/Shape");
 	}
