@@ -365,24 +365,12 @@ public class TriangleSelectManager : ToolBase
 
 	public void FlipSelectedTriangle()
 	{
-		if (m_selectedTr == null || m_selectedTriangleIndex < 0)
-		{
-			return;
-		}
-		Drawable selectedDrawable = m_selectedTr.GetComponent<Drawable>();
-		if (selectedDrawable == null || selectedDrawable.Part == null)
-		{
-			return;
-		}
-		PEPart part = selectedDrawable.Part;
-		// The edit goes on a copy with its own mesh so the shared mesh of the original part is
-		// left as it was; ReplacePart then swaps the copy in.
-		PEPart newPart = part.Copy(null);
-		newPart.Model.CreateIndependentMesh();
+		PEPart part;
+		PEPart newPart;
 		Mesh face;
 		Mesh backFace;
 		int meshTriangleIndex;
-		if (!FindMeshAndTriangle(newPart, m_selectedTriangleIndex, out face, out backFace, out meshTriangleIndex))
+		if (!CopySelectedPart(out part, out newPart, out face, out backFace, out meshTriangleIndex))
 		{
 			return;
 		}
@@ -413,24 +401,12 @@ public class TriangleSelectManager : ToolBase
 
 	public void DeleteSelectedTriangle()
 	{
-		if (m_selectedTr == null || m_selectedTriangleIndex < 0)
-		{
-			return;
-		}
-		Drawable selectedDrawable = m_selectedTr.GetComponent<Drawable>();
-		if (selectedDrawable == null || selectedDrawable.Part == null)
-		{
-			return;
-		}
-		PEPart part = selectedDrawable.Part;
-		// As in FlipSelectedTriangle, the edit goes on a copy with its own mesh, swapped in by
-		// ReplacePart as one undo step.
-		PEPart newPart = part.Copy(null);
-		newPart.Model.CreateIndependentMesh();
+		PEPart part;
+		PEPart newPart;
 		Mesh face;
 		Mesh backFace;
 		int meshTriangleIndex;
-		if (!FindMeshAndTriangle(newPart, m_selectedTriangleIndex, out face, out backFace, out meshTriangleIndex))
+		if (!CopySelectedPart(out part, out newPart, out face, out backFace, out meshTriangleIndex))
 		{
 			return;
 		}
@@ -449,6 +425,32 @@ public class TriangleSelectManager : ToolBase
 		List<int> triangles = new List<int>(mesh.triangles);
 		triangles.RemoveRange(start, 3);
 		mesh.triangles = triangles.ToArray();
+	}
+
+	// The edit goes on a copy of the selected triangle's part with its own mesh, so the shared mesh
+	// of the original part is left as it was; ReplacePart then swaps the copy in, as one undo step.
+	// Gives the part, the copy, the copy's meshes and the triangle's start index in the face mesh;
+	// false when no triangle is selected or it is not found.
+	bool CopySelectedPart(out PEPart part, out PEPart newPart, out Mesh face, out Mesh backFace, out int meshTriangleIndex)
+	{
+		part = null;
+		newPart = null;
+		face = null;
+		backFace = null;
+		meshTriangleIndex = -1;
+		if (m_selectedTr == null || m_selectedTriangleIndex < 0)
+		{
+			return false;
+		}
+		Drawable selectedDrawable = m_selectedTr.GetComponent<Drawable>();
+		if (selectedDrawable == null || selectedDrawable.Part == null)
+		{
+			return false;
+		}
+		part = selectedDrawable.Part;
+		newPart = part.Copy(null);
+		newPart.Model.CreateIndependentMesh();
+		return FindMeshAndTriangle(newPart, m_selectedTriangleIndex, out face, out backFace, out meshTriangleIndex);
 	}
 
 	bool FindMeshAndTriangle(PEPart part, int triangleIndex, out Mesh face, out Mesh backFace, out int meshTriangleIndex)
