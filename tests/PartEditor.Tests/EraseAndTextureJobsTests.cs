@@ -55,6 +55,15 @@ public class EraseAndTextureJobsTests
 		return TopParts.Single(p => p.FileName == fileName);
 	}
 
+	// An image from the decal button, put down where it follows the pointer to, on the tiles' top.
+	static void PlaceImage(Editor editor, string fileName)
+	{
+		editor.Run("click UI Root/ToolBar/Shape/Decal", "answer " + WritePng(fileName, 8, 8));
+		editor.WaitFor(() => DecalManager.Instance.IsOn);
+		FollowPointer(editor, fileName, new Vector3(0f, -8f, 0f));
+		editor.Run("press " + At(new Vector3(0f, -8f, 0f)) + " " + Viewport, "release " + At(new Vector3(0f, -8f, 0f)));
+	}
+
 	static float ModelVolume { get { return TopParts.Sum(p => Editor.Volume(p)); } }
 
 	static int EdgeIndices(PEPart part)
@@ -193,10 +202,7 @@ public class EraseAndTextureJobsTests
 	public void EscapeTakesAPlacedImageUpAndThenEndsTheDecalToolWithoutAnUndoStep()
 	{
 		Editor editor = StartWith("sample2.part", 1);
-		editor.Run("click UI Root/ToolBar/Shape/Decal", "answer " + WritePng("escape.png", 8, 8));
-		editor.WaitFor(() => DecalManager.Instance.IsOn);
-		FollowPointer(editor, "escape.png", new Vector3(0f, -8f, 0f));
-		editor.Run("press " + At(new Vector3(0f, -8f, 0f)) + " " + Viewport, "release " + At(new Vector3(0f, -8f, 0f)));
+		PlaceImage(editor, "escape.png");
 		Assert.False(DecalManager.Instance.IsBaseState);
 
 		// Taken up, the image follows the pointer again.
@@ -214,10 +220,7 @@ public class EraseAndTextureJobsTests
 	public void EscapeTwiceWithoutAPointerMoveLeavesNoImageInTheModel()
 	{
 		Editor editor = StartWith("sample2.part", 1);
-		editor.Run("click UI Root/ToolBar/Shape/Decal", "answer " + WritePng("twice.png", 8, 8));
-		editor.WaitFor(() => DecalManager.Instance.IsOn);
-		FollowPointer(editor, "twice.png", new Vector3(0f, -8f, 0f));
-		editor.Run("press " + At(new Vector3(0f, -8f, 0f)) + " " + Viewport, "release " + At(new Vector3(0f, -8f, 0f)));
+		PlaceImage(editor, "twice.png");
 		editor.Run("key escape", "key escape", "frames 2");
 		Assert.Equal(new[] { "sample2.part" }, TopParts.Select(p => p.FileName));
 	}

@@ -1,13 +1,12 @@
 using System.IO;
 using System.Linq;
 using Xunit;
+using static Editor;
 
 public class FileFaultsTests
 {
 	const string Overlay = "UI Root/PanelForOverlay";
 	const string ImportWindow = Overlay + "/Import_Main(Clone)";
-
-	static PEPart[] TopParts { get { return BLPartEditor.Instance.LoadedModel.ChildList.Where(p => !p.IsRemoved).ToArray(); } }
 
 	// The import window inserts the chosen file into the model.
 	static void Import(Editor editor, string path)
@@ -41,7 +40,7 @@ public class FileFaultsTests
 		editor.Run("frames 1", "click " + Overlay + "/WelcomeWindow(Clone)/OK");
 		Assert.DoesNotContain("WelcomeWindow(Clone)", editor.Screen());
 		Assert.DoesNotContain("WizardStartWindow(Clone)", editor.Screen());
-		Assert.Empty(TopParts);
+		Assert.Empty(Parts);
 
 		Preferences.Instance.BLPartEditorConfig.OpenCreateNew = before;
 	}
@@ -57,12 +56,12 @@ public class FileFaultsTests
 		File.WriteAllLines(b, new[] { "0 FILE b.ldr", "1 16 0 0 0 1 0 0 0 1 0 0 0 1 sub.ldr", "0 NOFILE", "0 FILE sub.ldr", "1 4 0 0 0 1 0 0 0 1 0 0 0 1 3005.dat", "0 NOFILE" });
 
 		editor.Run("answer " + a, "menu Open");
-		editor.WaitFor(() => BLPartEditor.Instance.LoadedPEFile.Path == a && TopParts.Length == 1 && TopParts.All(PEModelLibrary.Instance.IsPartLoaded));
+		editor.WaitFor(() => BLPartEditor.Instance.LoadedPEFile.Path == a && Parts.Length == 1 && Parts.All(PEModelLibrary.Instance.IsPartLoaded));
 		Import(editor, b);
-		editor.WaitFor(() => TopParts.Length == 2 && TopParts.All(PEModelLibrary.Instance.IsPartLoaded));
+		editor.WaitFor(() => Parts.Length == 2 && Parts.All(PEModelLibrary.Instance.IsPartLoaded));
 
-		PEPart aBrick = TopParts[0].Model.ChildList.Single();
-		PEPart bBrick = TopParts[1].Model.ChildList.Single().Model.ChildList.Single();
+		PEPart aBrick = Parts[0].Model.ChildList.Single();
+		PEPart bBrick = Parts[1].Model.ChildList.Single().Model.ChildList.Single();
 		Assert.Equal(new[] { "3001.dat", "3005.dat" }, new[] { aBrick.FileName, bBrick.FileName });
 		Assert.Equal(new[] { 1, 4 }, new[] { aBrick.ColorCode, bBrick.ColorCode });
 	}
@@ -73,7 +72,7 @@ public class FileFaultsTests
 		Editor editor = Editor.Started;
 		editor.Reset();
 		Import(editor, Path.Combine(Editor.HostFolder, "Sample", "sample1.part"));
-		editor.WaitFor(() => TopParts.Length == 1);
+		editor.WaitFor(() => Parts.Length == 1);
 
 		editor.Run("menu Exit", "frames 2", "answer", "click " + Overlay + "/SaveNoCancelMessageDialog(Clone)/Panel/Yes", "frames 5");
 		string path = Path.Combine(Editor.WorkFolder, "after-exit.part");

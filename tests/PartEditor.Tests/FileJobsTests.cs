@@ -13,8 +13,6 @@ public class FileJobsTests
 
 	static BLPartEditor Loaded { get { return BLPartEditor.Instance; } }
 
-	static List<PEPart> TopParts { get { return Loaded.LoadedModel.ChildList.Where(p => !p.IsRemoved).ToList(); } }
-
 	static string Write(string name, params string[] lines)
 	{
 		string path = Path.Combine(Editor.WorkFolder, name);
@@ -29,7 +27,7 @@ public class FileJobsTests
 		editor.Reset();
 
 		editor.Open(Path.Combine(Editor.HostFolder, "Sample", "sample1.part"));
-		Assert.Equal(new[] { "3001.dat", "3005.dat", "3005.dat" }, TopParts.Select(p => p.FileName));
+		Assert.Equal(new[] { "3001.dat", "3005.dat", "3005.dat" }, Parts.Select(p => p.FileName));
 
 		string mpd = Write("open.mpd",
 			"0 FILE open.ldr", "0 Name: open.ldr",
@@ -40,8 +38,8 @@ public class FileJobsTests
 			"1 1 0 0 0 1 0 0 0 1 0 0 0 1 3001.dat",
 			"0 NOFILE");
 		editor.Open(mpd);
-		Assert.Equal(2, TopParts.Count);
-		PEPart top = TopParts[1];
+		Assert.Equal(2, Parts.Length);
+		PEPart top = Parts[1];
 		Assert.Equal("3001.dat", top.Model.ChildList.Single().FileName);
 		Assert.Equal(1, top.Model.ChildList.Single().ColorCode);
 		Near(new Vector3(80f, 28f, 40f), top.Size);
@@ -49,13 +47,13 @@ public class FileJobsTests
 
 		// A .dat file opens as one part.
 		editor.Open(Path.Combine(Editor.HostFolder, "ldraw", "parts", "3005.dat"));
-		Near(new Vector3(20f, 28f, 20f), TopParts.Single().Size);
+		Near(new Vector3(20f, 28f, 20f), Parts.Single().Size);
 		Assert.False(Loaded.IsLoadedFileChanged);
 
 		// A path that is not there is told and leaves the model open.
 		editor.Run("answer " + Path.Combine(Editor.WorkFolder, "missing.part"), "menu Open");
 		Assert.Contains("Can not open model", editor.Screen());
-		Assert.Single(TopParts);
+		Assert.Single(Parts);
 	}
 
 	[Fact]
@@ -71,7 +69,7 @@ public class FileJobsTests
 		editor.Run("click " + ImportWindow + "/Bottom/Insert");
 
 		Assert.DoesNotContain("Import_Main(Clone)", editor.Screen());
-		PEPart part = TopParts.Single();
+		PEPart part = Parts.Single();
 		Near(new Vector3(40f, 0f, 40f), part.Size);
 		Mesh mesh = part.Model.MeshFace;
 		Vector3[] v = mesh.vertices;
@@ -88,8 +86,8 @@ public class FileJobsTests
 
 		// Imported through the menu handler, a file comes in as one part.
 		MenuHandler.Current.ImportFile(Path.Combine(Editor.HostFolder, "Sample", "sample1.part"));
-		editor.WaitFor(() => TopParts.Count == 2);
-		Assert.Equal(3, TopParts[1].Model.ChildList.Count());
+		editor.WaitFor(() => Parts.Length == 2);
+		Assert.Equal(3, Parts[1].Model.ChildList.Count());
 		Assert.True(Loaded.IsLoadedFileChanged);
 	}
 
@@ -152,7 +150,7 @@ public class FileJobsTests
 		Editor editor = Editor.Started;
 		editor.Reset();
 		MenuHandler.Current.ImportFile(Path.Combine(Editor.HostFolder, "Sample", "sample1.part"));
-		editor.WaitFor(() => TopParts.Count == 1);
+		editor.WaitFor(() => Parts.Length == 1);
 		// Unmodified, the quit would go through and end the program the other tests share.
 		Assert.True(Loaded.IsLoadedFileChanged);
 		const string prompt = Overlay + "/SaveNoCancelMessageDialog(Clone)";
@@ -163,6 +161,6 @@ public class FileJobsTests
 		editor.Run("click " + prompt + "/Panel/Cancel");
 		Assert.DoesNotContain("SaveNoCancelMessageDialog(Clone)", editor.Screen());
 		Assert.False(GameWorld.Current.IsOnExitRoutine);
-		Assert.Single(TopParts);
+		Assert.Single(Parts);
 	}
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using Ionic.Zip;
 using UnityEngine;
 using Xunit;
+using static Editor;
 
 public class LddAndTextureJobsTests
 {
@@ -12,8 +13,6 @@ public class LddAndTextureJobsTests
 	const string EditTexWindow = Overlay + "/EditTexWindow(Clone)";
 
 	static BLPartEditor Loaded { get { return BLPartEditor.Instance; } }
-
-	static List<PEPart> TopParts { get { return Loaded.LoadedModel.ChildList.Where(p => !p.IsRemoved).ToList(); } }
 
 	static string[] Bricks(PEModel model)
 	{
@@ -26,6 +25,15 @@ public class LddAndTextureJobsTests
 		string path = Path.Combine(Editor.WorkFolder, "deco.png");
 		File.WriteAllBytes(path, image.EncodeToPNG());
 		return path;
+	}
+
+	// Texture edit of the model's only part, with an image placed on its textured version.
+	static void TexEdit(Editor editor)
+	{
+		editor.Run(EditJobsTests.Click(Parts.Single().Center), "click UI Root/SubToolBar/Select/TexEdit", "frames 30");
+		editor.Run("answer " + WritePng(), "click " + EditTexWindow + "/Body/Images/3005tex(Clone)/Item");
+		editor.WaitFor(() => editor.Screen().Contains("TexturePanel"));
+		editor.Run("click " + EditTexWindow + "/Bottom/Main");
 	}
 
 	[Fact]
@@ -58,8 +66,8 @@ public class LddAndTextureJobsTests
 		editor.Run("click UI Root/MainBar/Import", "answer " + lxf, "click " + ImportWindow + "/File/FileInfo/Choose/Choose");
 		editor.WaitFor(() => editor.Screen().Contains("FileName \"two.lxf\""));
 		editor.Run("click " + ImportWindow + "/File/Size/FixedSizeOn/RadioButton", "click " + ImportWindow + "/Bottom/Insert");
-		Assert.Equal(3, TopParts.Count);
-		Assert.Equal(bricks, Bricks(TopParts[2].Model));
+		Assert.Equal(3, Parts.Length);
+		Assert.Equal(bricks, Bricks(Parts[2].Model));
 	}
 
 	[Fact]
@@ -78,7 +86,7 @@ public class LddAndTextureJobsTests
 		editor.WaitFor(() => editor.Screen().Contains("TexturePanel"));
 		editor.Run("click " + ImportWindow + "/Bottom/Insert");
 		Assert.DoesNotContain("Import_Main(Clone)", editor.Screen());
-		PEPart part = TopParts.Single();
+		PEPart part = Parts.Single();
 		Assert.Equal("3005tex.dat", part.FileName);
 		Assert.NotNull(part.Model.Atlas);
 		Assert.Contains(editor.SaveAs("deco.part"), l => l.StartsWith("0 PE_TEX_INFO "));
@@ -98,8 +106,8 @@ public class LddAndTextureJobsTests
 		editor.Run("answer " + WritePng(), "click " + wizard + "/Body/Images/Container/Face");
 		editor.WaitFor(() => editor.Screen().Contains("TexturePanel"));
 		editor.Run("click " + wizard + "/Bottom/Sub");
-		Assert.Equal(7, TopParts.Count);
-		Assert.NotNull(TopParts.Single(p => p.FileName == "3626tex.dat").Model.Atlas);
+		Assert.Equal(7, Parts.Length);
+		Assert.NotNull(Parts.Single(p => p.FileName == "3626tex.dat").Model.Atlas);
 		Assert.Contains(editor.SaveAs("minifig.part"), l => l.StartsWith("0 PE_TEX_INFO "));
 	}
 
@@ -109,19 +117,16 @@ public class LddAndTextureJobsTests
 		Editor editor = Editor.Started;
 		editor.Reset();
 		editor.Open(Path.Combine(Editor.HostFolder, "ldraw", "parts", "3001.dat"));
-		editor.Run(EditJobsTests.Click(TopParts.Single().Center), "click UI Root/SubToolBar/Select/TexEdit", "frames 2");
+		editor.Run(EditJobsTests.Click(Parts.Single().Center), "click UI Root/SubToolBar/Select/TexEdit", "frames 2");
 		Assert.Single(SelectionManager.Instance.SelectingList);
 		Assert.DoesNotContain("EditTexWindow(Clone)", editor.Screen());
 
 		string plain = Path.Combine(Editor.WorkFolder, "plain.part");
 		File.WriteAllLines(plain, new[] { "0 FILE plain.part", "1 16 0 0 0 1 0 0 0 1 0 0 0 1 3005tex.dat", "0 NOFILE" });
 		editor.Open(plain);
-		editor.Run(EditJobsTests.Click(TopParts.Single().Center), "click UI Root/SubToolBar/Select/TexEdit", "frames 30");
-		editor.Run("answer " + WritePng(), "click " + EditTexWindow + "/Body/Images/3005tex(Clone)/Item");
-		editor.WaitFor(() => editor.Screen().Contains("TexturePanel"));
-		editor.Run("click " + EditTexWindow + "/Bottom/Main");
+		TexEdit(editor);
 		Assert.DoesNotContain("EditTexWindow(Clone)", editor.Screen());
-		Assert.NotNull(TopParts.Single().Model.Atlas);
+		Assert.NotNull(Parts.Single().Model.Atlas);
 		Assert.Contains(editor.SaveAs("edited.part"), l => l.StartsWith("0 PE_TEX_INFO "));
 	}
 
@@ -133,10 +138,7 @@ public class LddAndTextureJobsTests
 		string yellow = Path.Combine(Editor.WorkFolder, "yellow.part");
 		File.WriteAllLines(yellow, new[] { "0 FILE yellow.part", "1 14 0 0 0 1 0 0 0 1 0 0 0 1 3005.dat", "0 NOFILE" });
 		editor.Open(yellow);
-		editor.Run(EditJobsTests.Click(TopParts.Single().Center), "click UI Root/SubToolBar/Select/TexEdit", "frames 30");
-		editor.Run("answer " + WritePng(), "click " + EditTexWindow + "/Body/Images/3005tex(Clone)/Item");
-		editor.WaitFor(() => editor.Screen().Contains("TexturePanel"));
-		editor.Run("click " + EditTexWindow + "/Bottom/Main");
+		TexEdit(editor);
 		Assert.Equal(new[] { "3005tex.dat 14" }, Bricks(Loaded.LoadedModel));
 	}
 }

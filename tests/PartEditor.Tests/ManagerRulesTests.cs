@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static Editor;
 
 /// <summary>
 /// The managers the jobs rest on: the host folder, its part list and version, and the sign-in.
@@ -9,8 +10,6 @@ using Xunit;
 public class ManagerRulesTests
 {
 	const string LogIn = "UI Root/PanelForOverlay/LogInDialog(Clone)/Panel/";
-
-	static PEPart[] TopParts { get { return BLPartEditor.Instance.LoadedModel.ChildList.Where(p => !p.IsRemoved).ToArray(); } }
 
 	[Fact]
 	public void TheFirstStartAsksForTheHostFolder()
@@ -24,14 +23,14 @@ public class ManagerRulesTests
 		Editor editor = Editor.Started;
 		editor.Reset();
 		MenuHandler.Current.ImportFile(Path.Combine(Editor.HostFolder, "Sample", "sample1.part"));
-		editor.WaitFor(() => TopParts.Length == 1);
-		SelectionManager.Instance.AddToSelection(TopParts[0]);
+		editor.WaitFor(() => Parts.Length == 1);
+		SelectionManager.Instance.AddToSelection(Parts[0]);
 		editor.Run("frames 2");
 		Assert.Contains("Label \"Sample 1: Bricks\"", editor.Screen());
 
 		editor.Run("menu Ungroup");
 		SelectionManager.Instance.ClearSelection();
-		SelectionManager.Instance.AddToSelection(TopParts.First(p => p.FileName == "3005.dat"));
+		SelectionManager.Instance.AddToSelection(Parts.First(p => p.FileName == "3005.dat"));
 		editor.Run("frames 2");
 		Assert.Contains("Label \"3005 Brick 1 x 1\"", editor.Screen());
 	}

@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static Editor;
 
 /// <summary>
 /// The widget rules the jobs rest on, driven where a person would click or type.
@@ -10,16 +11,14 @@ public class WidgetRulesTests
 {
 	const string SizeField = "UI Root/StatusBar/Container/Size/";
 
-	static PEPart[] TopParts { get { return BLPartEditor.Instance.LoadedModel.ChildList.Where(p => !p.IsRemoved).ToArray(); } }
-
 	// Sample 1 ungrouped: a 2 x 4 brick at the origin and two 1 x 1 bricks.
 	static PEPart ImportSampleAndSelectTheBigBrick(Editor editor)
 	{
 		editor.Reset();
 		MenuHandler.Current.UngroupNextImportedFile = true;
 		MenuHandler.Current.ImportFile(Path.Combine(Editor.HostFolder, "Sample", "sample1.part"));
-		editor.WaitFor(() => TopParts.Length == 3);
-		PEPart brick = TopParts.Single(p => p.FileName == "3001.dat");
+		editor.WaitFor(() => Parts.Length == 3);
+		PEPart brick = Parts.Single(p => p.FileName == "3001.dat");
 		SelectionManager.Instance.AddToSelection(brick);
 		editor.Run("frames 2");
 		return brick;
@@ -70,8 +69,8 @@ public class WidgetRulesTests
 		File.WriteAllText(path, "0 Off the grid\n1 4 3 -5 7 1 0 0 0 1 0 0 0 1 3005.dat\n");
 		MenuHandler.Current.UngroupNextImportedFile = true;
 		MenuHandler.Current.ImportFile(path);
-		editor.WaitFor(() => TopParts.Length == 1);
-		PEPart part = TopParts[0];
+		editor.WaitFor(() => Parts.Length == 1);
+		PEPart part = Parts[0];
 		SelectionManager.Instance.AddToSelection(part);
 		editor.Run("frames 2", "click " + snap);
 		Assert.True((part.Position - new Vector3(0f, -8f, -10f)).magnitude < 0.01f, part.Position.ToString("F3"));
