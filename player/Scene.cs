@@ -109,6 +109,37 @@ namespace PartEditor.Player
 			managers.AddComponent<PEMeshGenerator>();
 			managers.AddComponent<LDrawMeshGenerator>();
 			MainLoopPump();
+			PopUpListTags();
+		}
+
+		/// <summary>
+		/// The pop-up lists and their items carry the tag their prefabs held: a list closes on a release
+		/// over an object of another tag, and holds the shortcuts while it is open.
+		/// </summary>
+		static void PopUpListTags()
+		{
+			System.Collections.Generic.List<string> names = new System.Collections.Generic.List<string> { "Prefabs/PopUpList/PopUpList", "Prefabs/Viewport/PopUpList", "Prefabs/MenuBar/Export" };
+			foreach (string[] menu in s_menus)
+			{
+				names.Add("Prefabs/MenuBar/" + menu[0]);
+			}
+			foreach (string item in new[] { "MenuItem", "MenuItem_Style1", "MenuItem_Style4", "MenuItem_Style6", "Separator", "Separator2" })
+			{
+				names.Add("Prefabs/PopUpList/" + item);
+			}
+			foreach (string name in names)
+			{
+				Tag(((GameObject)Resources.Load(name)).transform);
+			}
+		}
+
+		static void Tag(Transform t)
+		{
+			t.gameObject.tag = "PopUpList";
+			for (int i = 0; i < t.childCount; i++)
+			{
+				Tag(t.GetChild(i));
+			}
 		}
 
 		/// <summary>

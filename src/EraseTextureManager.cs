@@ -262,6 +262,8 @@ public class EraseTextureManager : ToolBase
         {
             // 何も消さなかった
             Cancel();
+            // Its drawable goes only at the frame's end: the drag restarted now waits for the new one.
+            m_eraser.Drawable = null;
             DragPart.StartMove(m_eraser, m_eraser, false, m_mode, m_subMode, true, false, null);
         }
         // Forgetting the clones commits the stroke, so a later Cancel will not undo it.

@@ -4,13 +4,18 @@ using UnityEngine;
 /// <summary>
 /// Orbits the camera it sits on around a target (see CameraOrbit for the angles). Dragging with the
 /// right button over its viewport turns the view; with the middle button, or the left button while
-/// Space is held, it pans. ZoomDistance is the distance in CameraOrbit.DistanceUnit.
-/// onChangeRotation fires only when the user turns the view; onChangeZoom and onChangePosition when
-/// the distance or the target change; onSetTransform every time the camera is moved. The control set
-/// as Followed copies this one's view after every change and takes no input of its own.
+/// Space is held, it pans. ZoomDistance is the distance in CameraOrbit.DistanceUnit, kept within
+/// MinZoomDistance and MaxZoomDistance. onChangeRotation fires only when the user turns the view;
+/// onChangeZoom and onChangePosition when the distance or the target change; onSetTransform every
+/// time the camera is moved. The control set as Followed copies this one's view after every change
+/// and takes no input of its own.
 /// </summary>
 public class OrbitControl : MonoBehaviour
 {
+	public const float MinZoomDistance = 0.01f;
+
+	public const float MaxZoomDistance = 100f;
+
 	/// <summary>
 	/// World units a pan moves per pixel, for each world unit of camera distance.
 	/// </summary>
@@ -66,7 +71,7 @@ public class OrbitControl : MonoBehaviour
 		get { return m_zoomDistance; }
 		set
 		{
-			m_zoomDistance = value;
+			m_zoomDistance = Mathf.Clamp(value, MinZoomDistance, MaxZoomDistance);
 			ApplyTransform();
 			if (onChangeZoom != null)
 			{
@@ -135,7 +140,7 @@ public class OrbitControl : MonoBehaviour
 		m_theta = info.theta;
 		m_fai = info.fai;
 		m_targetPos = info.targetPos;
-		m_zoomDistance = info.zoomDistance / CameraOrbit.DistanceUnit;
+		m_zoomDistance = Mathf.Clamp(info.zoomDistance / CameraOrbit.DistanceUnit, MinZoomDistance, MaxZoomDistance);
 		ApplyTransform();
 		if (notifyRotation && onChangeRotation != null)
 		{

@@ -30,16 +30,18 @@ public class ControlJobsTests
 	}
 
 	[Fact]
-	public void WithOneViewportTheMenusDeleteViewportDoesNothingAndTheViewsStillWork()
+	public void WithOneViewportTheMenusDeleteViewportDoesNothingAndAPressOnTheViewportClosesTheMenu()
 	{
 		Editor editor = Editor.Started;
 		editor.Reset();
 		string items = Viewport + "/ParentPanelGo/PopUpList(Clone)/Scroll View/FlowLayout/";
 		string log = ViewportInputJobsTests.Logged(editor, "move 640 400 " + Viewport, "press right 640 400 " + Viewport, "release 640 400",
-			"click " + items + "Delete Viewport", "click " + items + "Front", "key ctrl+0");
+			"click " + items + "Delete Viewport", "press 300 300 " + Viewport, "release 300 300");
 		Assert.DoesNotContain("Exception", log);
 		Assert.Single(ViewportsManager.Instance.ViewportList);
 		Assert.DoesNotContain("PopUpList(Clone)", editor.Screen());
+		// The closed menu no longer holds the shortcuts.
+		Assert.Empty(UICamera.filterEventNotifyByTag);
 	}
 
 	[Fact]

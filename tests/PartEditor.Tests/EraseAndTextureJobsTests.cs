@@ -226,7 +226,7 @@ public class EraseAndTextureJobsTests
 	}
 
 	[Fact]
-	public void ATextureEraserStrokeThatErasesNothingLeavesThePartAndNoUndoStep()
+	public void ATextureEraserStrokeThatErasesNothingLeavesThePartNoUndoStepAndNoEraser()
 	{
 		Editor editor = StartWith("sample3.part", 1);
 		PEPart brick = TopParts.Single();
@@ -239,5 +239,8 @@ public class EraseAndTextureJobsTests
 		editor.Run("release " + At(new Vector3(0f, 0f, 5f)));
 		Assert.Contains(brick, TopParts);
 		Assert.True(UndoRedoManager.Instance.IsEmpty_Undo);
+		// The select tool takes the restarted eraser out of the model.
+		editor.Run("key v", "frames 2");
+		Assert.Equal(new[] { brick }, TopParts);
 	}
 }

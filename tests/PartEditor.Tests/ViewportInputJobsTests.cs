@@ -41,7 +41,7 @@ public class ViewportInputJobsTests
 	}
 
 	[Fact]
-	public void ZoomInAndZoomToFitSizeTheSideViewsPicture()
+	public void ZoomInAndZoomToFitSizeTheSideViewsPictureAndFitAfterZoomingFarOut()
 	{
 		Editor editor = Editor.Started;
 		editor.Reset();
@@ -57,6 +57,17 @@ public class ViewportInputJobsTests
 		Assert.Equal(0.8f * size, camera.orthographicSize, 3);
 
 		editor.Run("menu Zoom to Fit");
+		AssertFits(camera);
+
+		// In perspective the fit comes back from far out too: the zoom distance has its bounds.
+		editor.Run("menu Perspective");
+		editor.Run(Enumerable.Repeat("key ctrl+minus", 40).ToArray());
+		editor.Run("key ctrl+0");
+		AssertFits(camera);
+	}
+
+	static void AssertFits(Camera camera)
+	{
 		Vector3[] corners = BLPartEditor.Instance.LoadedModel.BoundsVertices.Select(v => camera.WorldToScreenPoint(v)).ToArray();
 		Assert.All(corners, p => Assert.True(p.x >= 0f && p.x <= Screen.width && p.y >= 0f && p.y <= Screen.height, p.ToString()));
 		float width = corners.Max(p => p.x) - corners.Min(p => p.x);
