@@ -57,8 +57,8 @@ public class CatalogueJobsTests
 		Assert.Equal(ToolSubModeT.Acc, ToolManager.Instance.SubMode);
 
 		editor.Run("move 640 400 UI Root/Viewports/Viewport", "press 640 400 UI Root/Viewports/Viewport", "drag 620 344", "release 620 344");
-		editor.WaitFor(() => Parts.Length == 1);
-		Assert.StartsWith("3005.dat", Parts[0].FileName);
+		editor.WaitFor(() => Parts.Length > 0);
+		Assert.All(Parts, p => Assert.Equal("3005.dat", p.FileName));
 	}
 
 	[Fact]

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -90,23 +91,34 @@ public class DrawJobsTests
 			Draw(editor, new Vector3(0f, 0f, 200f + 60f * i), At(new Vector3(45f, 0f, 200f + 60f * i)));
 		}
 
-		string[] names = { "_stud.part", "_studhollow.part", "_axleopen.part", "_cliphorizontal.part", "_handle.part", "_pin.part" };
-		int[] counts = { 12, 3, 3, 3, 3, 3 };
-		Assert.Equal(names.Select(n => n + "_repeatingGroup"), Parts.Select(p => p.FileName));
+		// The studs' files hold their repeat unit, so a row stays one repeating group; an accessory's
+		// file holds none, so its copies are parts of their own.
+		string[] names = { "_stud.part", "_studhollow.part" };
+		int[] counts = { 12, 3 };
+		Assert.Equal(names.Select(n => n + "_repeatingGroup"), Parts.Take(2).Select(p => p.FileName));
 		for (int i = 0; i < names.Length; i++)
 		{
-			PEPart group = Parts[i];
-			Assert.Equal(counts[i], group.Model.ChildList.Count(c => c.FileName == names[i]));
-			Assert.Equal(i < 2 ? PEModel.ModelTypeT.Stud : PEModel.ModelTypeT.Accessory, group.Model.ModelType);
-			// What was drawn is the model's own, not the tool's preview.
-			Assert.True(SelectionManager.Instance.IsSelectable(group), group.FileName);
+			Assert.Equal(counts[i], Parts[i].Model.ChildList.Count(c => c.FileName == names[i]));
+			Assert.Equal(PEModel.ModelTypeT.Stud, Parts[i].Model.ModelType);
 		}
+		string[] files = { "_axleopen.part", "_cliphorizontal.part", "_handle.part", "_pin.part" };
+		Assert.Equal(files.SelectMany(f => Enumerable.Repeat(f, 3)), Parts.Skip(2).Select(p => p.FileName));
+		// What was drawn is the model's own, not the tool's preview.
+		Assert.All(Parts, p => Assert.True(SelectionManager.Instance.IsSelectable(p), p.FileName));
 		// The hollow studs grew the way the pointer went (towards -z), from the pressed stud.
 		Assert.True(Parts[1].MaxPoint.z < 10f && Parts[1].MinPoint.z < -40f);
 
+		// One undo takes the last row away.
 		editor.Run("key ctrl+z");
-		Assert.Equal(5, Parts.Length);
+		Assert.Equal(11, Parts.Length);
 		Assert.DoesNotContain(Parts, p => p.FileName.StartsWith("_pin"));
+
+		// Saved and opened again, the model holds the same parts.
+		editor.SaveAs("repeats.part");
+		editor.Run("menu New");
+		editor.Open(Path.Combine(WorkFolder, "repeats.part"));
+		Assert.Equal(11, Parts.Length);
+		Assert.Equal(12, Parts[0].Model.ChildList.Count(c => c.FileName == names[0]));
 	}
 
 	[Fact]
