@@ -213,6 +213,13 @@ public class DrawJobsTests
 		Assert.Equal(40f * 24f * 40f, Editor.Volume(brick), 1);
 	}
 
+	// A stud or Base's direction, its y, is (0, 1, 0) in the world, and its attaching point is at the height given.
+	static void Attached(PEPart conn, float y)
+	{
+		Near(Vector3.up, conn.GlobalTransformMatrix.MultiplyVector(Vector3.up));
+		Assert.Equal(y, conn.GetAttachingPoint(0, true, false).y, 3);
+	}
+
 	[Fact]
 	public void TheConnectivityModeDrawsStudsOnAPartAndStretchesAnAxle()
 	{
@@ -237,9 +244,37 @@ public class DrawJobsTests
 		Assert.All(studs, s => Assert.Equal(PhysicalT.Stud, ((PEModelConnectivity)s.Model.ChildAt(0).Model).Connectivity.ConnType));
 		// A 2 x 2 grid, one stud (20) apart, over the brick's top.
 		Assert.Equal(new[] { 20f, 20f }, new[] { studs.Max(x => x.Center.x) - studs.Min(x => x.Center.x), studs.Max(x => x.Center.z) - studs.Min(x => x.Center.z) });
-		// Each stud's base (its stud centre) is on the brick's top.
-		Assert.All(studs, x => Assert.Equal(brick.MinPoint.y, x.GlobalPosition.y, 3));
+		// Each stud points along y (0, 1, 0), as the holes do; the tool puts the bounds' least y (the stud's far end)
+		// on the face, so its attaching point is 4 under the top face.
+		Assert.All(studs, s => Attached(s.Model.ChildAt(0), top.y + 4f));
 		editor.Run("key ctrl+z");
+		Assert.Same(brick, Parts.Single());
+
+		// A Base clicked on the bottom face points the same way, its attaching point 4 under that face.
+		Choose(editor, null, ToolModeT.Conn, ToolSubModeT.Bottom);
+		Vector3 under = new Vector3(0f, brick.MaxPoint.y, 0f);
+		editor.Run("click UI Root/SubToolBar/Container/Base", "menu Bottom");
+		try
+		{
+			Draw(editor, under, At(under));
+		}
+		finally
+		{
+			editor.Run("menu Perspective");
+			ViewportsManager.Instance.CurrentViewport.OrbitControl.reset();
+		}
+		Attached(Parts.Single().Model.ChildAt(1).Model.ChildAt(0).Model.ChildAt(0), under.y + 4f);
+		editor.Run("key ctrl+z");
+
+		// A Base and a stud clicked at one stud centre of the top pair up: the exported connectivity holds neither.
+		Vector3 spot = new Vector3(0f, top.y, 0f);
+		Draw(editor, spot, At(spot));
+		Choose(editor, "o", ToolModeT.Conn);
+		Draw(editor, spot, At(spot));
+		string conn = System.IO.Path.Combine(WorkFolder, "onespot.conn");
+		editor.Run("key v", "answer " + conn, "menu Export As Conn");
+		Assert.Empty(System.IO.File.ReadAllBytes(conn));
+		editor.Run("key ctrl+z", "key ctrl+z");
 		Assert.Same(brick, Parts.Single());
 
 		// An axle is stretched to the length dragged, not repeated.
