@@ -283,9 +283,9 @@ public class DrawJobsTests
 		Draw(editor, spot, At(spot));
 		Choose(editor, "o", ToolModeT.Conn);
 		Draw(editor, spot, At(spot));
-		string conn = System.IO.Path.Combine(WorkFolder, "onespot.conn");
+		string conn = Path.Combine(WorkFolder, "onespot.conn");
 		editor.Run("key v", "answer " + conn, "menu Export As Conn");
-		Assert.Empty(System.IO.File.ReadAllBytes(conn));
+		Assert.Empty(File.ReadAllBytes(conn));
 		editor.Run("key ctrl+z", "key ctrl+z");
 		Assert.Same(brick, Parts.Single());
 
