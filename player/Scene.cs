@@ -113,23 +113,15 @@ namespace PartEditor.Player
 		}
 
 		/// <summary>
-		/// The pop-up lists and their items carry the tag their prefabs held: a list closes on a release
-		/// over an object of another tag, and holds the shortcuts while it is open.
+		/// The kit's pop-up list and item prefabs carry the tag their prefabs held, as the lists and items
+		/// built here do (MenuList, MenuItem): a list closes on a release over an object of another tag,
+		/// and holds the shortcuts while it is open.
 		/// </summary>
 		static void PopUpListTags()
 		{
-			System.Collections.Generic.List<string> names = new System.Collections.Generic.List<string> { "Prefabs/PopUpList/PopUpList", "Prefabs/Viewport/PopUpList", "Prefabs/MenuBar/Export" };
-			foreach (string[] menu in s_menus)
+			foreach (string name in new[] { "PopUpList", "MenuItem", "MenuItem_Style1", "MenuItem_Style4", "MenuItem_Style6", "Separator", "Separator2" })
 			{
-				names.Add("Prefabs/MenuBar/" + menu[0]);
-			}
-			foreach (string item in new[] { "MenuItem", "MenuItem_Style1", "MenuItem_Style4", "MenuItem_Style6", "Separator", "Separator2" })
-			{
-				names.Add("Prefabs/PopUpList/" + item);
-			}
-			foreach (string name in names)
-			{
-				Tag(((GameObject)Resources.Load(name)).transform);
+				Tag(((GameObject)Resources.Load("Prefabs/PopUpList/" + name)).transform);
 			}
 		}
 
@@ -436,9 +428,9 @@ namespace PartEditor.Player
 			Child((GameObject)Resources.Load("Prefabs/PopUpList/PopUpList"), "Scroll View/FlowLayout");
 		}
 
-		// A menu's list prefab and the FlowLayout of its items. On a placeholder the list's SBPopUpList
-		// finds its items under Scroll View/FlowLayout, so the component that finds them under
-		// FlowLayout sits on Scroll View.
+		// A menu's list prefab, tagged as a pop-up list, and the FlowLayout of its items. On a
+		// placeholder the list's SBPopUpList finds its items under Scroll View/FlowLayout, so the
+		// component that finds them under FlowLayout sits on Scroll View.
 		static GameObject MenuList(string prefabName, System.Type states)
 		{
 			GameObject list = (GameObject)Resources.Load(prefabName);
@@ -448,15 +440,18 @@ namespace PartEditor.Player
 			{
 				scrollView.AddComponent(states);
 			}
-			return Child(scrollView, "FlowLayout");
+			GameObject items = Child(scrollView, "FlowLayout");
+			Tag(list.transform);
+			return items;
 		}
 
-		// A menu item named by its text, which its label shows.
+		// A menu item named by its text, which its label shows, tagged as its list is.
 		static void MenuItem<T>(GameObject items, string text) where T : SBMenuItem
 		{
 			GameObject item = Child(items, text);
 			Child(item, "Text").GetComponent<UILabel>().text = text;
 			item.AddComponent<T>();
+			Tag(item.transform);
 		}
 
 		/// <summary>
