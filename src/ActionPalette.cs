@@ -1399,12 +1399,12 @@ public class ActionPalette : MonoBehaviour
         {
             if (m_state == ActionPaletteStateT.RotationX)
             {
-                derivative = string.IsNullOrEmpty(m_rotationDegreeLabelZ.text) ? 0f : float.Parse(m_rotationDegreeLabelX.text);
+                derivative = string.IsNullOrEmpty(m_rotationDegreeLabelX.text) ? 0f : float.Parse(m_rotationDegreeLabelX.text);
                 this.rotateTargetBricks(-this.extractDegree() + derivative);
             }
             else if (m_state == ActionPaletteStateT.RotationY)
             {
-                derivative = string.IsNullOrEmpty(m_rotationDegreeLabelZ.text) ? 0f : float.Parse(m_rotationDegreeLabelY.text);
+                derivative = string.IsNullOrEmpty(m_rotationDegreeLabelY.text) ? 0f : float.Parse(m_rotationDegreeLabelY.text);
                 this.rotateTargetBricks(this.extractDegree() - derivative);
             }
             else if (m_state == ActionPaletteStateT.RotationZ)
@@ -1417,7 +1417,7 @@ public class ActionPalette : MonoBehaviour
         catch
         {
             derivative = 0f;
-            this.rotateTargetBricks(this.extractDegree() - derivative);
+            this.rotateTargetBricks(m_state == ActionPaletteStateT.RotationY ? this.extractDegree() - derivative : -this.extractDegree() + derivative);
             this.confirmUpdateTargetBricks(false);
         }
     }
