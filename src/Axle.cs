@@ -79,8 +79,7 @@ public class Axle : Connectivity {
 		isGrabbing = br.ReadBoolean();
 		isRequrireGrabbing = br.ReadBoolean();
 
-		// In binary form HalfCross counts as a cross type, but the text parser below does not
-		// treat it as one.
+		// HalfCross counts as a cross type, in binary form and in the text parser below alike.
 		if(subType == (int)AxleT.Cross ||
 			subType == (int)AxleT.HalfCross ||
 			subType == (int)AxleT.TiltHalfCross) {
@@ -105,7 +104,7 @@ public class Axle : Connectivity {
 		isGrabbing		= ( int.Parse(tokens[paramStartIndex + 3]) == 1 );
 		isRequrireGrabbing = ( int.Parse(tokens[paramStartIndex + 4]) == 1 );
 		
-		if(subType == (int)AxleT.Cross || subType == (int)AxleT.TiltHalfCross) {
+		if(subType == (int)AxleT.Cross || subType == (int)AxleT.HalfCross || subType == (int)AxleT.TiltHalfCross) {
 			isCrossType = true;
 		} else {
 			isCrossType = false;
@@ -138,6 +137,7 @@ public class Axle : Connectivity {
                 
 			case AxleT.AxleSocket:
 				if (otherAxle == AxleT.Axle ||
+					otherAxle == AxleT.AxleWidthGuard ||
 					otherAxle == AxleT.Bar ||
 					otherAxle == AxleT.BarWithPinSocket) {
 					return true;
@@ -189,6 +189,7 @@ public class Axle : Connectivity {
 
             case AxleT.RoundHole:
                 if (otherAxle == AxleT.Axle ||
+                    otherAxle == AxleT.AxleWidthGuard ||
                     otherAxle == AxleT.BarForRoundHole ||
                     otherAxle == AxleT.TechnicPin ||
                     otherAxle == AxleT.TechnicPinWOHole) {
