@@ -286,7 +286,7 @@ public class BLPartEditor {
             if(importCallback == null) {
                 // A file from the custom-part window, or any .dat path, is collapsed into a single
                 // part before it replaces the loaded file.
-                if(byOpenCustomPartWindow || path.ToLower().EndsWith(".dat")) {
+                if(peFile != null && (byOpenCustomPartWindow || path.ToLower().EndsWith(".dat"))) {
                     peFile.MakeOnePart(byOpenCustomPartWindow);
                 }
                 if(peFile != null && peFile.ActiveModel != null) {
