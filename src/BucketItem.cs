@@ -26,8 +26,7 @@ public class BucketItem
     public string ModelFileName
     {
         get { return modelFileName; }
-        // The hash is refreshed only here, not when ColorCode changes, so set ColorCode before
-        // ModelFileName or the cached hash uses the old colour.
+        // The hash is refreshed here and also when ColorCode changes.
         set { modelFileName = value;
             updateHashCode();
         }
@@ -155,10 +154,10 @@ public class BucketItem
         if (numberList == null)
         {
             numberList = new List<int>();
-            // Keeps the dimension numbers in order, e.g. "Brick 1 x 2 x 3" gives [1, 2] then 3 is
-            // lost because the two-part pattern is tried first and matches "1 x 2"; only the
+            // Keeps the dimension numbers in order, e.g. "Brick 1 x 2 x 3" gives [1, 2, 3]; the
+            // three-part pattern is tried first so it is not cut short at "1 x 2"; only the
             // numbers each match covers are added.
-            MatchCollection numberList2DMatches = Regex.Matches(Description, @"\d+ x \d+|\d+ x \d+ x \d+");
+            MatchCollection numberList2DMatches = Regex.Matches(Description, @"\d+ x \d+ x \d+|\d+ x \d+");
             int tempKey;
             foreach (Match m in numberList2DMatches)
             {
@@ -177,7 +176,9 @@ public class BucketItem
     public int ColorCode
     {
         get { return colorCode; }
-        set { colorCode = value; }
+        set { colorCode = value;
+            updateHashCode();
+        }
     }
 
     public BucketItem()
