@@ -201,9 +201,9 @@ public class ColliderGenerator : VolumeAnalyzer
 					for(int j=0; j<3; j++)
 						size[j] *= bounds.size[j];
 					box.Size = size;
-					// The bounds center is added in world space without rotation, and the scale is
+					// The bounds center is transformed by the part matrix, and the scale is
 					// kept in Size rather than in the matrix.
-					box.TransformMatrix = Matrix4x4.TRS(pos + bounds.center, rot, Vector3.one);
+					box.TransformMatrix = Matrix4x4.TRS(matList[i].MultiplyPoint3x4(bounds.center), rot, Vector3.one);
 					m_colliderList.Add(box);
 				}
 			}
@@ -501,10 +501,10 @@ public class ColliderGenerator : VolumeAnalyzer
 					bottomXYIndex = bottomXRow;
 					for(int z=0; z<=size.z+1; z++)
 					{
-						// Convert index to non-negative value.
-						int axIdx = Mathf.Max(0, Mathf.FloorToInt(bottomXYIndex.x));
-						int ayIdx = Mathf.Max(0, Mathf.FloorToInt(bottomXYIndex.y));
-						int azIdx = Mathf.Max(0, Mathf.FloorToInt(bottomXYIndex.z));
+						// Clamp index into the cell grid.
+						int axIdx = Mathf.Min(m_cellCount.x - 1, Mathf.Max(0, Mathf.FloorToInt(bottomXYIndex.x)));
+						int ayIdx = Mathf.Min(m_cellCount.y - 1, Mathf.Max(0, Mathf.FloorToInt(bottomXYIndex.y)));
+						int azIdx = Mathf.Min(m_cellCount.z - 1, Mathf.Max(0, Mathf.FloorToInt(bottomXYIndex.z)));
 						
 						m_cellType3d[axIdx, ayIdx, azIdx] = VolumeAnalyzer.CellTypeT.Filled;
 						bottomXYIndex += dir[2];
