@@ -521,7 +521,8 @@ public abstract class Connectivity : IConnectivity,IPhysics
 		// Turns the part so that this point's axis, as currently rotated by the parent, lines up
 		// with the target's axis, then moves it so the point lands on the target's position.
 		Quaternion rot = 
-			Quaternion.FromToRotation(Matrix4x4Util.getQuaternionFromTransformMatrix(parentPartTransform)*LocalDirectionVector, direction);
+			Quaternion.FromToRotation(Matrix4x4Util.getQuaternionFromTransformMatrix(parentPartTransform)*LocalDirectionVector, direction)
+			* Matrix4x4Util.getQuaternionFromTransformMatrix(parentPartTransform);
 		Matrix4x4 newTransform = Matrix4x4.TRS(toConn.Position-rot*LocalPosition,rot,Vector3.one);
 		// As in Ball, the result is a change to apply to the current parent transform.
 		newTransform = newTransform*parentPartTransform.inverse;
