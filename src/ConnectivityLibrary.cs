@@ -173,7 +173,7 @@ public class ConnectivityLibrary{
 		string file_name = GetKeyFromFileName(modelFileName);
         // Files on disk win over the cache and are read again on every call. A cached null means
         // the file was looked up and nothing was found.
-        if (!file_name.EndsWith(".conn")) return null;
+        if (!file_name.EndsWith(".conn", StringComparison.OrdinalIgnoreCase)) return null;
 
         m_realtimeLoadingPaths[0] = PEModelLibrary.Instance.GetCurrentPath();
         foreach (var path in m_realtimeLoadingPaths)
@@ -244,7 +244,7 @@ public class ConnectivityLibrary{
 
         // Naming mapping
         string file_name = GetKeyFromFileName(modelFileName);
-        if (!file_name.EndsWith(".conn")) return true;
+        if (!file_name.EndsWith(".conn", StringComparison.OrdinalIgnoreCase)) return true;
         //file name is valid
 
         m_realtimeLoadingPaths[0] = PEModelLibrary.Instance.GetCurrentPath();
@@ -256,15 +256,22 @@ public class ConnectivityLibrary{
             }
         }
 
-        if (m_loadedConnectivityMap.ContainsKey(file_name))
+        lock (syncRoot)
         {
-            return true;
+            if (m_loadedConnectivityMap.ContainsKey(file_name))
+            {
+                return true;
+            }
         }
         //if not find in loadedConnectivity and path search
         String path2 = null;
         if (m_nameToPathMap.TryGetValue(file_name, out path2))
         {
-            m_loadedConnectivityMap.Add(file_name, LoadConnListFromPath(path2));
+            List<IConnectivity> loaded = LoadConnListFromPath(path2);
+            lock (syncRoot)
+            {
+                m_loadedConnectivityMap[file_name] = loaded;
+            }
             return true;
         }
 
