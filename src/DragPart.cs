@@ -164,6 +164,7 @@ public class DragPart : MonoBehaviour
             yield return null;
         }
         m_partGO = m_part.Drawable.gameObject;
+        m_part.Drawable.SetIgnoreRayCast(true, true);
         SelectionManager.Instance.ClearSelection();
         SelectionManager.Instance.AddToSelection(m_part);
     }
