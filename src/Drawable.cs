@@ -152,7 +152,7 @@ public class Drawable : MonoBehaviour {
 
             if (part != null) {
                 if (forRenderTexture) {
-                    drawable.DrawTextureModelForRenderTexture(part, false, false);
+                    drawable.DrawTextureModelForRenderTexture(part, false, isInverted);
                     drawable.OnUpdatePartTransform();
                 } else {
                     drawable.Draw(part, addToGameWorld, isInverted);
@@ -663,10 +663,10 @@ public class Drawable : MonoBehaviour {
             }
             combInstance.transform = ancestorMatrix;
 
-            // A chunk is flushed before this mesh is added, so one combined mesh stays under
-            // MaxNumVertex (65000, inside 16-bit index range). A single mesh already over the
-            // limit is still added alone after the flush.
-            if (faceVertexCount + combInstance.mesh.vertexCount >= MaxNumVertex) {
+            // Outside the collider pass, a chunk is flushed before this mesh is added, so one
+            // combined mesh stays under MaxNumVertex (65000, inside 16-bit index range). A single
+            // mesh already over the limit is still added alone after the flush.
+            if (!forCombinedMesh && faceVertexCount + combInstance.mesh.vertexCount >= MaxNumVertex) {
                 CreateDrawableToFlushCombinedMesh(colorCode, combinedFaceList, ref faceVertexCount, combinedColorFaceList,
                       ref colorFaceVertexCount, edgeVertexList, edgeIndexList);
             }
