@@ -207,9 +207,9 @@ public class EraseBrickManager : ToolBase
 		normal.Normalize();
 		for (int axis = 0; axis < 3; axis++)
 		{
-			// Moves the centre half a box along the normal so the box sits on the surface rather
-			// than straddling it.
-			m_basePoint[axis] = point[axis] + normal[axis] * m_halfSizeUnit[axis];
+			// Moves the centre half a box against the normal so the box sits just inside the surface
+			// rather than straddling it.
+			m_basePoint[axis] = point[axis] - normal[axis] * m_halfSizeUnit[axis];
 		}
 		m_nearPoint = m_basePoint - m_halfSizeUnit;
 		m_farPoint = m_basePoint + m_halfSizeUnit;
