@@ -43,9 +43,9 @@ public class ExportStudioWindow : MonoBehaviour
             GetBLItemNoAndDesc(part, out blItemNo, out desc);
         }
 
-        // Placeholder item numbers from unsaved models are replaced with the value last used in
-        // this session, or left blank.
-        if (!blItemNo.StartsWith("UntitledModel"))
+        // Missing item numbers and placeholder ones from unsaved models are replaced with the value
+        // last used in this session, or left blank.
+        if (!string.IsNullOrEmpty(blItemNo) && !blItemNo.StartsWith("UntitledModel"))
         {
             exportStudioWindow.DefaultBLItemNo = blItemNo;
         }
