@@ -291,7 +291,7 @@ public class GalleryPanel : MonoBehaviour
 
         // Content height is rows times item size plus title space. For example, 20 items, 4
         // columns, 42 px of titles: 5 * 94 + 42 = 512.
-        float totalHeight = this.numOfItem * 1.0f / numOfColumn * mItemWidth + curOffset;
+        float totalHeight = Mathf.CeilToInt(this.numOfItem * 1.0f / numOfColumn) * mItemWidth + curOffset;
         // The bar size never goes under 5 % so the bar stays usable for long lists.
         verticalScrollBar.barSize = Mathf.Max((float)scrollViewWidget.height / totalHeight, 0.05f);
         // Scroll value is the scrolled distance over the scrollable range. If the content fits,
@@ -618,10 +618,10 @@ public class GalleryPanel : MonoBehaviour
 
             if (this.sw.ElapsedMilliseconds - this.prevSearchTime >= 200)
             {
-                BucketLibrary.Instance.updateCachedSearchResult(BuildingPaletteSearch.Instance.SearchKeyword);
-                // The flag is cleared after the search, so a keystroke during the search sets it
+                // The flag is cleared before the search, so a keystroke during the search sets it
                 // again and starts one more run.
                 this.mIsNeedtoUpdateSearch = false;
+                BucketLibrary.Instance.updateCachedSearchResult(BuildingPaletteSearch.Instance.SearchKeyword);
             }
         }
     }
@@ -867,7 +867,7 @@ public class GalleryPanel : MonoBehaviour
             curOffset = this.m_LastOffset;
         }
 
-        float totalHeight = this.numOfItem * 1.0f / numOfColumn * mItemWidth + curOffset;
+        float totalHeight = Mathf.CeilToInt(this.numOfItem * 1.0f / numOfColumn) * mItemWidth + curOffset;
         // Maps the scroll value to clip offset. The panel is moved the opposite way so the content
         // scrolls under a fixed clip area.
         uiPanel.clipOffset = new Vector2(0, -verticalScrollBar.value * (totalHeight - scrollViewWidget.height));
