@@ -109,7 +109,7 @@ public class GridManager
 			neighborRefPoints.Add(new RefPoint());
 			Vector3 sizeRemainder = part.OriginalModelSize - part.OriginalModelSize.Round(GridUnit);
 			Vector3 fixedPoint = part.GlobalTransformMatrix.MultiplyPoint3x4(part.Model.GetPoint(fixedVector)) - refMatrix.MultiplyVector(sizeRemainder);
-			neighborRefPoints[0].PositionInRefWorld = inverseRefMatrix.MultiplyPoint3x4(fixedPoint);
+			neighborRefPoints[neighborRefPoints.Count - 1].PositionInRefWorld = inverseRefMatrix.MultiplyPoint3x4(fixedPoint);
 		}
 		AdjustedInfo adjustedInfo = new AdjustedInfo();
 		// Axes that may not scale are pre-marked so CaculateDiffVector leaves them untouched.
@@ -171,7 +171,7 @@ public class GridManager
 				Vector3 planePoint = center;
 				planePoint[k] = movedRefPoint[k];
 				planePoint = refMatrix.MultiplyPoint3x4(planePoint);
-				Vector3 guideOffset = refMatrix.MultiplyPoint3x4(axisVector);
+				Vector3 guideOffset = refMatrix.MultiplyVector(axisVector);
 				DrawGuideLine(new Plane(normal, planePoint), refMatrix, adjustedInfo, min, max, guideOffset, k);
 			}
 		}
@@ -517,7 +517,7 @@ public class GridManager
 		Vector3 offset = inverseModelMatrix.MultiplyPoint3x4(globalFixedPoint) - fixedPoint;
 		foreach (RefPoint item in result)
 		{
-			item.PositionInRefWorld = part.AncestorMatrix.MultiplyPoint3x4(item.PositionInModel + offset);
+			item.PositionInRefWorld = item.PositionInModel + offset;
 		}
 		return result;
 	}
@@ -557,10 +557,10 @@ public class GridManager
 						}
 						float diff = adjustedValue - movingPartRefPoint.PositionInRefWorld[i];
 						float distance = Mathf.Abs(diff);
-						// A candidate only wins with a strictly lower level and a distance at
-						// least minImprovement shorter than the current best, so a first match
-						// only needs to be finite and later ones must clearly improve.
-						if (expansionLevel < bestExpansionLevel && !(distance >= bestDistance - minImprovement))
+						// A candidate wins with a strictly lower level, or with the same level and a
+						// distance at least minImprovement shorter than the current best, so a first
+						// match always wins and later ones must clearly improve.
+						if (expansionLevel < bestExpansionLevel || (expansionLevel == bestExpansionLevel && !(distance >= bestDistance - minImprovement)))
 						{
 							adjustedInfo.RefWorldPosition[i] = adjustedValue;
 							adjustedInfo.RefPoints[i] = neighborPartRefPoint;
