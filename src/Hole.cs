@@ -45,7 +45,7 @@ public class Hole : Connectivity {
     public Hole() {
         this.height = 0;
         this.width = 0;
-        this.matrixItem = new MatrixItem[0, 0];
+        this.matrixItem = new MatrixItem[1, 1] { { new MatrixItem(this) } };
     }
 
     public Hole(string line) {
