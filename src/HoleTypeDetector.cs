@@ -553,7 +553,7 @@ public class HoleTypeDetector
     {
         // The model name comes from replacing ".conn" with ".dat". Substring then removes those
         // four characters to get the bare item number for the mapping lookups.
-        string datName = fileName.Replace(".conn", ".dat");
+        string datName = fileName.Substring(0, fileName.Length - ".conn".Length) + ".dat";
         if (!PEModelLibrary.Instance.IsModelLoaded(datName, true))
         {
             return null;
