@@ -283,7 +283,7 @@ public class LDrawFile {
         while (toDealModels.Count != 0) {
             LDrawModel model = toDealModels[0];
             toDealModels.RemoveAt(0);
-            if (!modelsSet.Contains(model)) {
+            if (model != null && !modelsSet.Contains(model)) {
                 foreach (LDrawStep step in model.Steps) {
                     foreach (LDrawPrimitive primitive in step.SubPrimitives) {
                         if (primitive is LDrawPart) {
