@@ -132,16 +132,16 @@ public class LDrawPathLibrary
 		if (File.Exists(CachedLibraryFile))
 		{
 			string[] cachedData = File.ReadAllLines(CachedLibraryFile, System.Text.Encoding.UTF8);
-			// The first line is a header and is skipped for entries; a file with no lines would
-			// throw here.
-			string endRevDate = cachedData[0].Trim();
+			// The first line is a header and is skipped for entries; a file with no lines has
+			// no header and no entries.
+			string endRevDate = cachedData.Length > 0 ? cachedData[0].Trim() : "";
 
 			for (int i = 1; i < cachedData.Length; i++)
 			{
 				string[] lineContent = cachedData[i].Split('\t');
 				if (lineContent.Length >= 2)
 				{
-					tempName = lineContent[0];
+					tempName = lineContent[0].ToLower();
 					string cachedPath = lineContent[1].Replace("\\","/");
 					string ldrawPartType = lineContent.Length > 2 ? lineContent[2] : "";
 
@@ -218,8 +218,8 @@ public class LDrawPathLibrary
 	{
 		string fileName = LDrawPathLibrary.extractFileNameFromPath (partName);
 		PathType pathType;
-		// Unlike getPartPath this does not lower-case the name, so a mixed-case name returns None.
-		if (nameToPathTypeMap.TryGetValue (fileName, out pathType))
+		// Lookup is case-insensitive because map keys were lower-cased when added.
+		if (nameToPathTypeMap.TryGetValue (fileName.ToLower (), out pathType))
 		{
 			return pathType;
 		}
