@@ -66,10 +66,17 @@ public class LDrawTriangle : LDrawPrimitive
     public override void invert()
     {
         // Swapping the first and last corners flips the winding and keeps vertices[1] in place.
-        // UVs are not swapped.
+        // UVs are swapped with them.
         var tmp = vertices[2];
         vertices[2] = vertices[0];
         vertices[0] = tmp;
+
+        if (m_hasUV)
+        {
+            var tmpUV = m_uvs[2];
+            m_uvs[2] = m_uvs[0];
+            m_uvs[0] = tmpUV;
+        }
     }
 
     public override void writeToBuilder(bool withBLId, System.Text.StringBuilder stringBuilder)
