@@ -67,9 +67,13 @@ public class LogInDialog : MonoBehaviour {
         if (PriviNexManager.Instance.login(usernameTextInput.value, passworldTextInput.value, null)) {
             // Save username if success to Log In
             Preferences.Instance.PriviNexConfig.UserId = usernameTextInput.value;
-            // The password is stored even when keep-logged-in is off; init only reads it back when
-            // the flag is set.
-            SecurityPlayerPrefs.SetString("password", passworldTextInput.value);
+            // The password is stored only when keep-logged-in is on; otherwise any saved one is
+            // cleared.
+            if (Preferences.Instance.PriviNexConfig.IsKeepLoggedIn) {
+                SecurityPlayerPrefs.SetString("password", passworldTextInput.value);
+            } else {
+                SecurityPlayerPrefs.SetString("password", "");
+            }
 
             // Callbacks run before Destroy, so they still see current pointing at this dialog.
             if (onSuccessLogIn != null) {
