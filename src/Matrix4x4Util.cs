@@ -388,6 +388,10 @@ public class Matrix4x4Util
 				Quaternion q = Quaternion.FromToRotation(modelUp, targetUp);
 				return Matrix4x4.TRS(Vector3.zero, q, Vector3.one);
 			}
+			if (Vector3.Dot(axis, axis2) < 0f)
+			{
+				num *= -1f;
+			}
 			Quaternion q2 = Quaternion.AngleAxis(num, axis2);
 			return Matrix4x4.TRS(Vector3.zero, q2, Vector3.one);
 		}
