@@ -43,7 +43,7 @@ public class PEClip : PEPuncher
         // Only parts reaching into the box are collected; cutting is done on copies, so the source
         // parts are never modified.
         CollectSrcPartsForClip(srcPartList, punchInfo.Min, punchInfo.Max, srcToClone, cloneToNodeDic, atlasToIndex);
-        if (srcToClone.Count == 0 || cloneToNodeDic.Count == 0)
+        if (srcToClone.Count == 0)
         {
             onFinalize(null, null);
             return;
