@@ -3164,6 +3164,7 @@ public class PEModel : IBLModel
 			{
 				int index = j * basePoints.Length + k;
 				topPoints[index].x = basePoints[j].x;
+				topPoints[index].y = basePoints[j].y;
 				topPoints[index].z = basePoints[k].z;
 			}
 		}
