@@ -106,8 +106,8 @@ public class PEModelFromLDraw : PEModelFromList
             v1.refVertexIndexList.Add(1);
         } else if (primitive is LDrawTriangle) {
 
-            // The colour check counts faces in colorFaceList, not vertices.
-            if ((faceVertexList.Count + 3) > MaxNumOfVertices || ((colorFaceList.Count + 3) > MaxNumOfVertices)) {
+            // The colour check counts vertices in colorVertexList.
+            if ((faceVertexList.Count + 3) > MaxNumOfVertices || ((colorVertexList.Count + 3) > MaxNumOfVertices)) {
                 CreateDividedModel(model, dividedModelCount, faceVertexList, faceList, colorVertexList, colorFaceList, edgeVertexList, edgeList, useNormal: false, modelHasUV);
                 hasUV = false;
                 dividedModelCount = dividedModelCount + 1;
@@ -162,7 +162,7 @@ public class PEModelFromLDraw : PEModelFromList
             v2.refVertexIndexList.Add(2);
         }
         else if (primitive is LDrawQuad) {
-            if ((faceVertexList.Count + 4) > MaxNumOfVertices || ((colorFaceList.Count + 4) > MaxNumOfVertices)) {
+            if ((faceVertexList.Count + 4) > MaxNumOfVertices || ((colorVertexList.Count + 4) > MaxNumOfVertices)) {
                 CreateDividedModel(model, dividedModelCount, faceVertexList, faceList, colorVertexList, colorFaceList, edgeVertexList, edgeList, useNormal: false, modelHasUV);
                 hasUV = false;
                 dividedModelCount = dividedModelCount + 1;
