@@ -393,7 +393,7 @@ public class PEModelFromList
         for (int i = 0; i < maxLoopCount; i++)
         {
             bool needToParseModel = false;
-            if (i * 3 + 2 < faceIndexList.Count && faceVertexList.Count + 3 > MaxNumOfVertices)
+            if (i * 3 + 2 < faceIndexList.Count && (faceVertexList.Count + 3 > MaxNumOfVertices || colorVertexList.Count + 3 > MaxNumOfVertices))
             {
                 needToParseModel = true;
             }
