@@ -79,6 +79,18 @@ public class PEModelFromObj : PEModelFromList
                             hasParseError = true;
                             break;
                         }
+                        if (tempVIndex < -1)
+                        {
+                            tempVIndex += tempFaceVector3List.Count + 1;
+                        }
+                        if (tempUVIndex < -1)
+                        {
+                            tempUVIndex += tempFaceUVList.Count + 1;
+                        }
+                        if (tempNormalIndex < -1)
+                        {
+                            tempNormalIndex += tempFaceNormalList.Count + 1;
+                        }
                         tempVector3Indexes[i] = faceDataList.Count;
                         faceDataList.Add(new FaceData(tempVIndex, tempUVIndex, tempNormalIndex, faceIndexList.Count));
                         faceDataVector3List.Add(tempFaceVector3List[tempVIndex]);
