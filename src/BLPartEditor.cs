@@ -871,7 +871,7 @@ public class BLPartEditor {
         window.onSubmit += (string name) => {
             CreateGroup(name, partList, true);
         };
-        window.textChecker = PEModelLibrary.Instance.IsNewFileName;
+        window.textChecker = name => PEModelLibrary.Instance.IsNewFileName(name) && !PEModelLibrary.Instance.RealtimeModelToPathDic.ContainsKey(name.ToLower());
     }
 
     /// <summary>

@@ -220,7 +220,7 @@ public class PEModelLibrary
                 Matrix4x4 shearMat;
                 if (part.IsShearedPart(out shearMat))
                 {
-                    part.Model = GetShearedModel(part.FileName, shearMat);
+                    part.Model = GetShearedModel(part.FileName, shearMat, isConverdedPart);
                 }
                 else
                 {
@@ -411,6 +411,11 @@ public class PEModelLibrary
 
     public PEModel GetShearedModel(string modelName, Matrix4x4 scaleShearMatrix)
     {
+        return GetShearedModel(modelName, scaleShearMatrix, false);
+    }
+
+    private PEModel GetShearedModel(string modelName, Matrix4x4 scaleShearMatrix, bool onlyBuiltIn)
+    {
         string key = modelName.ToLower();
 
         // 小数点以下の丸め（これでハッシュを使い剪断行列から切り替えが可能）
@@ -424,7 +429,7 @@ public class PEModelLibrary
                 scaleShearMatrix[i, j] = (float) Math.Round((scaleShearMatrix[i, j] * CAST)) / CAST;
             }
         }
-        RelatedPEModel relatedModel = GetRelatedPEModel(key, false);
+        RelatedPEModel relatedModel = GetRelatedPEModel(key, onlyBuiltIn);
         if (relatedModel == null)
         {
             Debug.LogError("No Related Modele for " + key);
