@@ -318,6 +318,8 @@ public class PEModelTexture : PEModel
     public override void CreateMeshes()
     {
         LoadTexture();
+        if (m_tex == null)
+            return;
         CreateMeshWithLoadedTexture();
     }
     /// <summary>   Writes to builder the given string builder.   </summary>
