@@ -87,8 +87,12 @@ public class PEOutliner
                 // The old edge mesh is local, so it is moved into global space to match the new
                 // vertices. The whole list is moved back by the inverse matrix when the mesh is
                 // rebuilt.
+                int indexOffset = vertexList.Count;
                 vertexList.AddRange(p.Model.MeshEdge.vertices.CreateTransformedArray(p.GlobalTransformMatrix));
-                indexList.AddRange(p.Model.MeshEdge.GetIndices(0));
+                foreach (int oldIndex in p.Model.MeshEdge.GetIndices(0))
+                {
+                    indexList.Add(oldIndex + indexOffset);
+                }
             }
 
             // Remove duplicates after merging, since old and new edges can share end points.
