@@ -94,7 +94,7 @@ public PEPart Copy(Dictionary<PEPart, PEPart> replacingChildDic = null)
 
 		// Carries the modified state into the copy by running ModelModified, which also resets the
 		// copy's PE scale and invalidates its descendants.
-		if (newPart.Model.IsModified) {//same as PEModel.Copy()
+		if (newPart.Model != null && newPart.Model.IsModified) {//same as PEModel.Copy()
 			newPart.ModelModified();
 		}
 
@@ -1020,7 +1020,9 @@ public void TransformModified()
             PEPart headPart = queue.Dequeue();
             foreach (PEPart part in headPart.Model.ChildList) {
                 if (part.Model.IsBody) {
-                    if (part.Model.TryGetAttachingOffset(targetId, out attachingOffset)) {
+                    Vector3 partOffset;
+                    if (part.Model.TryGetAttachingOffset(targetId, out partOffset)) {
+                        attachingOffset = partOffset;
                         defaultPart = part;
                         found = true;
                     } else if (defaultPart == null) {
@@ -1414,14 +1416,14 @@ public static int IndexCompare(PEPart x, PEPart y)
 
                         for (int i = 0; i < 3; i++) {
                             Vector3 testAxis = Vector3.zero;
-                            testAxis[axis] = 1;
+                            testAxis[i] = 1;
 
                             float offset = currentPart.Model.RepeatInfo.Offset[i];//corner margined
                             // The unit size on an axis is the largest repeat offset seen at this
                             // level; axes that stay at zero or below fall back to the original
                             // model size.
-                            if (offset > unitSize[axis]) {
-                                unitSize[axis] = offset;
+                            if (offset > unitSize[i]) {
+                                unitSize[i] = offset;
                             }
 
                             // The axis is mapped through the accumulated ancestor matrix and
