@@ -547,7 +547,7 @@ public class PEScaler {
 		if(part.Model.IsConnectivity) {
 			// A connector within MinSize + 4 of the dragged face moves with it as a whole instead
 			// of being deformed.
-			if(globalPlane.GetDistanceToPoint(part.Center) < PEScaler.MinSize + 
+			if(Mathf.Abs(globalPlane.GetDistanceToPoint(part.Center)) < PEScaler.MinSize + 
 					4.000f) {
 				Matrix4x4 matrix = part.AncestorMatrix;
 				matrix = matrix.inverse;
@@ -660,10 +660,9 @@ public class PEScaler {
 			Vector3 globalPoint;
 			globalPoint = globalMatrix.MultiplyPoint3x4(srcVertices[i]);
 
-			// Only vertices within MinSize of the face move. The distance is signed, so vertices
-			// behind the plane also count; a tight tolerance keeps nearby geometry from being
-			// picked up.
-			if(globalPlane.GetDistanceToPoint(globalPoint) < 
+			// Only vertices within MinSize of the face move, on either side of the plane; a
+			// tight tolerance keeps nearby geometry from being picked up.
+			if(Mathf.Abs(globalPlane.GetDistanceToPoint(globalPoint)) < 
 					PEScaler.MinSize) {
 				// if by epsilont error, a model is considered to scale, it may
 				// be regarded as a ring and extended whenever you touch it
