@@ -324,14 +324,14 @@ public class PEStudHoleHandler
         }
 
         // Parts that are not on tubes duplicate on position and orientation alone. A tube part and
-        // a non-tube part are never duplicates here.
+        // a non-tube part also duplicate on position and orientation alone.
         if (!a.ParentPart.Model.IsStudBottomTube && !b.ParentPart.Model.IsStudBottomTube)
         {
             return true;
         }
         else if (a.ParentPart.Model.IsStudBottomTube != b.ParentPart.Model.IsStudBottomTube)
         {
-            return false;
+            return true;
         }
 
         /// else: both StudBottomTube ...
