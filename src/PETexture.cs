@@ -213,7 +213,7 @@ public class PETexture {
 	/// </summary>
 	public void UpdateColors (Color[] targetColors, int targetWidth, int startX, int startY, int fromX, int toX, int fromY, int toY) {
 		var pixels = m_texture.GetPixels ();
-		for (int y = fromY; y < toY; y++) {
+		for (int y = fromY; y <= toY; y++) {
 			int idx = y * m_texture.width + fromX;
 			int idxColors = (startY+y) * targetWidth + (startX + fromX);
 			for (int x = fromX; x <= toX; x++) {
