@@ -954,10 +954,13 @@ public class PETextureInfo {
 
     const string prefix = "0 PE_TEX_PATH";
     if (line.StartsWith(prefix, System.StringComparison.Ordinal)) {
-      // Skips the prefix and the following space. A line that lacks the prefix is parsed whole.
-      line = line.Substring(prefix.Length + 1);
+      // Skips the prefix; Trim removes the following space. A line that lacks the prefix is parsed whole.
+      line = line.Substring(prefix.Length);
     }
     line = line.Trim();
+    if (line.Length == 0) {
+      return new int[0];
+    }
     try {
       string[] pathStrArray = line.Split(' ');
       int[] path = new int[pathStrArray.Length];
