@@ -274,6 +274,7 @@ public class RenderTextureWorld : MonoBehaviour
 
 			targetTexture.SetPixels(targetPixels);
 			targetTexture.Apply();
+			GameObject.Destroy(scaledTexture);
 		}
 		
 		rt.Release();
