@@ -129,7 +129,7 @@ public class SBMenuItem_Style6 : SBMenuItem
 					if (subItem.IsOpenWindow)
 					{
 						gameObject.GetComponent<SBMenuItem_Style6>().isOpenDialog = true;
-						gameObject.GetComponent<SBMenuItem_Style6>().OriginalText = subItem.Text + "...";
+						gameObject.GetComponent<SBMenuItem_Style6>().OriginalText = subItem.Text;
 					}
 					else
 						gameObject.GetComponent<SBMenuItem_Style6>().OriginalText = subItem.Text;
