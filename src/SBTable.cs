@@ -75,6 +75,7 @@ public class SBTable : MonoBehaviour
   {
     this.headerDataList.Clear();
     this.rowDataList.Clear();
+    this.mLastColumnLeftAnchorOffset = 0;
     this.m_isNeedRebuildAll = true;
   }
 
@@ -126,7 +127,7 @@ public class SBTable : MonoBehaviour
       else
         transform = childList[index1];
       // Every visible slot is destroyed and rebuilt from its prefab on each redraw. Row objects
-      // are appended to rowList on every redraw and never removed from it.
+      // are appended to rowList on every redraw, and destroyed ones are dropped after the loop.
       if (index2 < this.rowDataList.Count)
       {
         if ((UnityEngine.Object) transform != (UnityEngine.Object) null)
@@ -189,19 +190,21 @@ public class SBTable : MonoBehaviour
       if ((UnityEngine.Object) transform != (UnityEngine.Object) null)
         transform.GetComponent<UIWidget>().SetRect(0.0f, (float) (-index2 * this.rowHeight + num8), (float) this.scrollViewWidget.width, (float) this.rowHeight);
     }
+    this.rowList.RemoveAll((Predicate<SBTable_Row>) (row => (UnityEngine.Object) row == (UnityEngine.Object) null));
     this.uiScrollViewForBody.InvalidateBounds();
     if (!((UnityEngine.Object) this.verticalScrollBar != (UnityEngine.Object) null))
       return;
     // The value is the scroll fraction. When the content is no taller than the view the divisor is
     // zero or negative.
-    this.verticalScrollBar.value = -this.uiPanel.clipOffset.y / (this.m_totalHeight - (float) this.scrollViewWidget.height);
+    if ((double) this.m_totalHeight > (double) this.scrollViewWidget.height)
+      this.verticalScrollBar.value = -this.uiPanel.clipOffset.y / (this.m_totalHeight - (float) this.scrollViewWidget.height);
     if ((double) this.verticalScrollBar.barSize > 0.999000012874603)
       this.verticalScrollBar.gameObject.SetActive(false);
     else
       this.verticalScrollBar.gameObject.SetActive(true);
-    // When fewer rows exist than fit on screen, scrolling is reset to the top and the bar is made
+    // When all rows fit within the view, scrolling is reset to the top and the bar is made
     // full.
-    if (this.rowDataList.Count >= maxRowCountPerScreen)
+    if ((double) this.m_totalHeight > (double) this.scrollViewWidget.height)
       return;
     this.uiPanel.clipOffset = Vector2.zero;
     this.uiPanel.transform.localPosition = Vector3.zero;
@@ -401,8 +404,8 @@ public class SBTable : MonoBehaviour
   /// </summary>
   public void updateScrollPosForRow(SBTable_Row table_row)
   {
-    float num1 = (float) this.rowList.IndexOf(table_row);
-    int count = this.rowList.Count;
+    float num1 = (float) int.Parse(table_row.name);
+    int count = this.rowDataList.Count;
     float num2 = this.uiScrollViewForBody.panel.height / (float) table_row.CellList[0].CellData.Height;
     float num3 = this.uiScrollViewForBody.verticalScrollBar.value * ((float) count - num2);
     if ((double) num1 < (double) num3)
