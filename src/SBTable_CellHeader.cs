@@ -21,7 +21,7 @@ public class SBTable_CellHeader : MonoBehaviour
 		set
 		{
 			mHeaderData = value;
-			if (uiWidget == null)
+			if (uiWidget == null || mLabel == null)
 			{
 				getChildComponents();
 			}
