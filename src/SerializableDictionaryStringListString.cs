@@ -22,6 +22,8 @@ public class SerializableDictionaryStringListString : ISerializationCallbackRece
     {
         values.Clear();
         keys.Clear();
+        if (numOfValues == null || numOfValues.Length < dictionary.Count)
+            numOfValues = new int[dictionary.Count];
         int i = 0;
         int j = 0;
         foreach (KeyValuePair<string, List<string>> kvp in dictionary)
