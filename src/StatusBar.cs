@@ -195,7 +195,7 @@ public class StatusBar : MonoBehaviour {
         // The part's y scale is folded into the copy's length, and the copy's transform is reset.
         copyConn.Length = origConn.Length * origPart.Scale.y;
         copyConn.TransformMatrix = Matrix4x4.identity;
-        if (origConn.ConnType == PhysicalT.Stud)
+        if (origConn.ConnType == PhysicalT.Axle)
         {
             switch ((AxleT)origConn.SubType)
             {
