@@ -110,6 +110,8 @@ public class StatusBar_Size : VectorInput
             newLocalSize) < 0.1f)
         {
             // Update nothing
+            m_newSize = m_oldSize;
+            SetLabel(m_oldSize, m_enabledByAxis);
             return;
         }
 
