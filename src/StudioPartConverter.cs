@@ -811,12 +811,12 @@ public class StudioPartConverter : ToolBase {
 		if ( globalConnInfo != null ) {
 			Connectivity conn = ConnFromPEFile.GetFirstConnectivity( newChild.Model, newChild.TransformMatrix );
 			if ( ( conn != null ) && ( Vector3.Dot( globalConnInfo.Direction, conn.DirectionVector ) > ( 1.0f - EpsRate ) ) ) {
-				float theta = Vector3.Angle( conn.DirectionVector, globalConnInfo.Direction );
+				float theta = Vector3.SignedAngle( conn.FrontDirectionVector, globalConnInfo.Front, conn.DirectionVector );
 				// Reduces the angle to the range 0 to less than 90, since stud grids are symmetric
 				// under quarter turns.
 				theta -= Mathf.Floor( theta / 90.0f ) * 90.0f;
 				Quaternion qTemp = Quaternion.identity;
-				if ( theta > 0.0f ) {
+				if ( theta > 0.1f && theta < 89.9f ) {
 					qTemp = Quaternion.AngleAxis( theta, conn.DirectionVector );
 				}
 
