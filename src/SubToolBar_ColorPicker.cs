@@ -6,6 +6,10 @@ public class SubToolBar_ColorPicker : MonoBehaviour
 	{
 		Debug.Log("OnClick");
 		// Sets a fixed colour code on the sole selected part.
-		SelectionManager.Instance.GetSolePartSelected().ColorCode = 46;
+		var part = SelectionManager.Instance.GetSolePartSelected();
+		if (part != null)
+		{
+			part.ColorCode = 46;
+		}
 	}
 }
