@@ -65,7 +65,7 @@ public class ToolBase
             axis = modelAxis;
             Vector3 moveDirecLocalPart = Vector3.zero;
             moveDirecLocalPart[modelAxis] = 1f;
-            direction = part.GlobalTransformMatrix.MultiplyVector(moveDirecLocalPart);
+            direction = part.GlobalTransformMatrix.MultiplyVector(moveDirecLocalPart).normalized;
         }
     }
 
