@@ -178,7 +178,7 @@ public class TriangleSelectManager : ToolBase
 
 		foreach (PhaseT p in System.Enum.GetValues(typeof(PhaseT)))
 		{
-			if (phase == p.ToString())
+			if (string.Equals(phase, p.ToString(), System.StringComparison.OrdinalIgnoreCase))
 			{
 				m_phase = p;
 				return;
