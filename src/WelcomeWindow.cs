@@ -71,6 +71,7 @@ public class WelcomeWindow : MonoBehaviour
         int actualCount = 0;
 
         List<string> toRemove = new List<string>();
+        List<int> removedIndices = new List<int>();
         for (int i = 0; i < count; i++)
         {
             // Walks from the newest entry backwards. With count 6, i=0 reads index 5.
@@ -95,7 +96,7 @@ public class WelcomeWindow : MonoBehaviour
                 {
                     eventListener.onClick += delegate
                     {
-                        OnRecentClicked(index);
+                        OnRecentClicked(index - removedIndices.Count(r => r < index));
                     };
                     eventListener.onHover += delegate (GameObject obj, bool value)
                     {
@@ -107,6 +108,7 @@ public class WelcomeWindow : MonoBehaviour
             catch
             {
                 toRemove.Add(path);
+                removedIndices.Add(index);
                 continue;
             }
 
