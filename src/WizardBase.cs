@@ -126,7 +126,10 @@ public class WizardBase : MonoBehaviour
     void OnScrollPreview(GameObject go, float delta)
     {
         // m_cameraInfo is null until the first RenderModel call.
-        m_cameraInfo.OnScroll(delta);
+        if (m_cameraInfo != null)
+        {
+            m_cameraInfo.OnScroll(delta);
+        }
     }
 
 	void OnKey(GameObject obj, KeyCode code)
