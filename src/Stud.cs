@@ -54,7 +54,7 @@ public class Stud : Connectivity
     public Stud() : base()
     {
         height = 0; width = 0;
-        matrixItem = new MatrixItem[0, 0];
+        matrixItem = new MatrixItem[1, 1] { { new MatrixItem(this) } };
     }
 
     public Stud(string line)
