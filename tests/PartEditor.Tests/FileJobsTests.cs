@@ -84,10 +84,18 @@ public class FileJobsTests
 		}
 		Assert.Equal(40f * 40f - 40f * 30f / 2f, area, 3);
 
+		// Negative indices count back from the last vertex read.
+		string relative = Write("relative.obj", "v 0 0 0", "v 0 0 20", "v 30 0 0", "f -3 -2 -1");
+		editor.Run("click UI Root/MainBar/Import", "click " + ImportWindow + "/File/FileInfo/Choose/Choose", "answer " + relative);
+		editor.WaitFor(() => editor.Screen().Contains("FileName \"relative.obj\""));
+		editor.Run("click " + ImportWindow + "/Bottom/Insert");
+		Assert.Equal(2, Parts.Length);
+		Near(new Vector3(30f, 0f, 20f), Parts[1].Size);
+
 		// Imported through the menu handler, a file comes in as one part.
 		MenuHandler.Current.ImportFile(Path.Combine(Editor.HostFolder, "Sample", "sample1.part"));
-		editor.WaitFor(() => Parts.Length == 2);
-		Assert.Equal(3, Parts[1].Model.ChildList.Count());
+		editor.WaitFor(() => Parts.Length == 3);
+		Assert.Equal(3, Parts[2].Model.ChildList.Count());
 		Assert.True(Loaded.IsLoadedFileChanged);
 	}
 

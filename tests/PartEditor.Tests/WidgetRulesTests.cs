@@ -54,6 +54,10 @@ public class WidgetRulesTests
 
 		editor.Run("menu Undo");
 		AssertSize(new Vector3(80f, 28f, 40f), brick);
+
+		// A size within a tenth of the part's own changes nothing, and the field shows the size again.
+		editor.Run("type " + SizeField + "X = 4.004");
+		Assert.Equal("4", GameObject.Find(SizeField + "X").GetComponent<UIInput>().value);
 	}
 
 	[Fact]
