@@ -137,6 +137,22 @@ public class EraseAndTextureJobsTests
 	}
 
 	[Fact]
+	public void TheClipEraserRemovesAPartWhollyInsideItsBox()
+	{
+		// The 2 x 2 brick of sample 3 alone; with Surface and Wall off the eraser clips. Pressed on a stud's top,
+		// the 60 high box reaches below the brick, and the drag stretches it past the brick's far corner.
+		Editor editor = StartWith("sample3.part", 1);
+		ChooseEraser(editor);
+		editor.Run("click UI Root/SubToolBar/EraseOption/Surface/Value", "type UI Root/SubToolBar/Size/Y = 3");
+		Assert.Equal(EraseBrickManager.TypeT.Clip, EraseBrickManager.Instance.GetEraseType());
+		DragOver(editor, new Vector3(10f, -4f, 10f), new Vector3(-10f, 26f, -10f), new Vector3(-30f, 26f, -30f));
+		Assert.Empty(TopParts);
+
+		editor.Run("key ctrl+z");
+		Assert.Single(TopParts);
+	}
+
+	[Fact]
 	public void TheLineEraserErasesTheOutlineUnderThePointerAndUndoPutsItBack()
 	{
 		Editor editor = StartWith("sample3.part", 1);
