@@ -30,7 +30,12 @@ public class Editor
 	Editor()
 	{
 		Directory.CreateDirectory(WorkFolder);
-		Program.Configure(Path.Combine(WorkFolder, "data"));
+		string data = Path.Combine(WorkFolder, "data");
+		// The host's cache of part paths as an interrupted write leaves it, empty: the parts are found
+		// without it.
+		Directory.CreateDirectory(data);
+		File.WriteAllText(Path.Combine(data, "cachedLibraryPath.txt"), "");
+		Program.Configure(data);
 		Scene.Build();
 		MenuCommand.Register();
 		for (int i = 0; i < Program.StartFrames; i++)
