@@ -22,15 +22,15 @@ public class Import_Main : MonoBehaviour
 		gameObject.transform.SetParent(GameObject.Find("PanelForOverlay").transform);
 		gameObject.transform.localScale = Vector3.one;
 		gameObject.transform.localPosition = Vector3.zero;
-		UIDragObject component = gameObject.transform.Find("Title").GetComponent<UIDragObject>();
-		component.restrictWithinPanel = true;
-		component.contentRect = gameObject.GetComponent<UIWidget>();
-		component.panelRegion = UIRoot.list[0].GetComponent<UIPanel>();
+		UIDragObject dragObject = gameObject.transform.Find("Title").GetComponent<UIDragObject>();
+		dragObject.restrictWithinPanel = true;
+		dragObject.contentRect = gameObject.GetComponent<UIWidget>();
+		dragObject.panelRegion = UIRoot.list[0].GetComponent<UIPanel>();
 		PanelForOverlay.ShowShadow();
-		Import_Main component2 = gameObject.GetComponent<Import_Main>();
-		component2.m_startTab = startTab;
-		component2.onInsert = callback;
-		return component2;
+		Import_Main window = gameObject.GetComponent<Import_Main>();
+		window.m_startTab = startTab;
+		window.onInsert = callback;
+		return window;
 	}
 
 	/// <summary>
@@ -62,27 +62,27 @@ public class Import_Main : MonoBehaviour
 				}
 				else
 				{
-					PEPart pepart = this.m_filePanel.Part;
-					Vector3 vector = this.m_filePanel.Scale * Vector3.one;
-					pepart.TransformMatrix = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, vector);
+					PEPart part = this.m_filePanel.Part;
+					Vector3 scale = this.m_filePanel.Scale * Vector3.one;
+					part.TransformMatrix = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, scale);
 					// Only a confirmed fixed-size import saves its scale as the default for the
 					// next import.
 					Preferences.Instance.BLPartEditorConfig.ImportScale = this.m_filePanel.Scale;
-					if (pepart.Model is PEModelTexture)
+					if (part.Model is PEModelTexture)
 					{
 						// Textures keep a Y scale of 1 because they have no height.
-						vector.y = 1f;
-						pepart.TransformMatrix = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, vector);
+						scale.y = 1f;
+						part.TransformMatrix = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, scale);
 					}
 					else
 					{
-						pepart = pepart.CreateTransformedMeshPart();
+						part = part.CreateTransformedMeshPart();
 						if (this.m_filePanel.IsOutlineGeneratingNeeded)
 						{
-							pepart = PEOutliner.GenerateOutlines(pepart);
+							part = PEOutliner.GenerateOutlines(part);
 						}
 					}
-					BLPartEditor.Instance.AddPartAtEmptySpace(pepart, true);
+					BLPartEditor.Instance.AddPartAtEmptySpace(part, true);
 				}
 			}
 			// The file tab closes even when no file was loaded, and onInsert still runs.
