@@ -78,18 +78,18 @@ public class Import_File : MonoBehaviour
 		}
 		// Files with these extensions start with outline generation off. Every other extension
 		// starts with it on.
-		string[] array = new string[] { ".ldr", ".mpd", ".lxf", ".lxfml", ".dat", ".png", ".part" };
-		string text = fileName.ToLower();
-		bool flag = true;
-		foreach (string str in array)
+		string[] noOutlineExtensions = new string[] { ".ldr", ".mpd", ".lxf", ".lxfml", ".dat", ".png", ".part" };
+		string lowerFileName = fileName.ToLower();
+		bool isOutlineNeeded = true;
+		foreach (string extension in noOutlineExtensions)
 		{
-			if (text.EndsWith(str))
+			if (lowerFileName.EndsWith(extension))
 			{
-				flag = false;
+				isOutlineNeeded = false;
 				break;
 			}
 		}
-		if (flag)
+		if (isOutlineNeeded)
 		{
 			this.m_createOutline.spriteName = "checkbox-on";
 		}
@@ -126,49 +126,49 @@ public class Import_File : MonoBehaviour
 		{
 			this.m_labelFixedSizeOn.ambigiousFont = BLPartEditor.FontBold;
 			this.m_labelFixedSizeOff.ambigiousFont = BLPartEditor.FontRegular;
-			SBButtonColor[] components = this.m_scaleTr.GetComponents<SBButtonColor>();
-			for (int i = 0; i < components.Length; i++)
+			SBButtonColor[] scaleButtons = this.m_scaleTr.GetComponents<SBButtonColor>();
+			for (int i = 0; i < scaleButtons.Length; i++)
 			{
-				components[i].SetState(SBButtonColor.State.Normal, false);
+				scaleButtons[i].SetState(SBButtonColor.State.Normal, false);
 			}
-			SBButtonColor[] components2 = this.m_dimensionTr.GetComponents<SBButtonColor>();
-			for (int j = 0; j < components2.Length; j++)
+			SBButtonColor[] dimensionButtons = this.m_dimensionTr.GetComponents<SBButtonColor>();
+			for (int i = 0; i < dimensionButtons.Length; i++)
 			{
-				components2[j].SetState(SBButtonColor.State.Normal, false);
+				dimensionButtons[i].SetState(SBButtonColor.State.Normal, false);
 			}
 			this.m_scaleBox.enabled = true;
-			for (int k = 0; k < this.m_sizeBox.Length; k++)
+			for (int i = 0; i < this.m_sizeBox.Length; i++)
 			{
-				this.m_sizeBox[k].enabled = true;
+				this.m_sizeBox[i].enabled = true;
 			}
 		}
 		else
 		{
 			this.m_labelFixedSizeOn.ambigiousFont = BLPartEditor.FontRegular;
 			this.m_labelFixedSizeOff.ambigiousFont = BLPartEditor.FontBold;
-			SBButtonColor[] components3 = this.m_scaleTr.GetComponents<SBButtonColor>();
-			for (int l = 0; l < components3.Length; l++)
+			SBButtonColor[] scaleButtons = this.m_scaleTr.GetComponents<SBButtonColor>();
+			for (int i = 0; i < scaleButtons.Length; i++)
 			{
-				components3[l].SetState(SBButtonColor.State.Disabled, false);
+				scaleButtons[i].SetState(SBButtonColor.State.Disabled, false);
 			}
-			SBButtonColor[] components4 = this.m_dimensionTr.GetComponents<SBButtonColor>();
-			for (int m = 0; m < components4.Length; m++)
+			SBButtonColor[] dimensionButtons = this.m_dimensionTr.GetComponents<SBButtonColor>();
+			for (int i = 0; i < dimensionButtons.Length; i++)
 			{
-				components4[m].SetState(SBButtonColor.State.Disabled, false);
+				dimensionButtons[i].SetState(SBButtonColor.State.Disabled, false);
 			}
 			this.m_scaleBox.enabled = false;
-			for (int n = 0; n < this.m_sizeBox.Length; n++)
+			for (int i = 0; i < this.m_sizeBox.Length; i++)
 			{
-				this.m_sizeBox[n].enabled = false;
+				this.m_sizeBox[i].enabled = false;
 			}
 		}
 		Vector3 unitFromLDU = this.m_lengthUnit.GetUnitFromLDU(this.m_size);
-		for (int num = 0; num < 3; num++)
+		for (int i = 0; i < 3; i++)
 		{
 			// The float is cast to int, so -1 matches no axis and all three fields are refreshed.
-			if (num != (int)axis)
+			if (i != (int)axis)
 			{
-				this.m_sizeInput[num].Set(unitFromLDU[num].ToString(), false);
+				this.m_sizeInput[i].Set(unitFromLDU[i].ToString(), false);
 			}
 		}
 		if (axis != 3f)
@@ -209,10 +209,10 @@ public class Import_File : MonoBehaviour
 		this.m_pngSize = this.m_pngGO.transform.Find("Size").GetComponent<UILabel>();
 		this.m_sizeInput = new UIInput[3];
 		this.m_sizeBox = new BoxCollider[3];
-		string[] array = new string[] { "XValue", "YValue", "ZValue" };
+		string[] inputNames = new string[] { "XValue", "YValue", "ZValue" };
 		for (int i = 0; i < 3; i++)
 		{
-			this.m_sizeInput[i] = this.m_dimensionTr.Find(array[i]).GetComponent<UIInput>();
+			this.m_sizeInput[i] = this.m_dimensionTr.Find(inputNames[i]).GetComponent<UIInput>();
 			this.m_sizeBox[i] = this.m_sizeInput[i].transform.GetComponent<BoxCollider>();
 		}
 		this.m_unitLabelWithNoHeight = this.m_dimensionTr.Find("Unit").GetComponent<UILabel>();
@@ -257,13 +257,13 @@ public class Import_File : MonoBehaviour
 		{
 			ProgressBox.Instance(true, true);
 		}
-		string text = Path.GetFileName(BLPartEditor.Instance.LoadedPEFile.Path);
-		string text2 = Path.GetFileName(partFile.Path);
+		string openFileName = Path.GetFileName(BLPartEditor.Instance.LoadedPEFile.Path);
+		string importFileName = Path.GetFileName(partFile.Path);
 		// The name is changed when it clashes with the file currently open in the editor, so the
 		// import is not mistaken for that file.
-		if (text == text2)
+		if (openFileName == importFileName)
 		{
-			partFile.Path = PEModelLibrary.Instance.NewFileName(text2);
+			partFile.Path = PEModelLibrary.Instance.NewFileName(importFileName);
 		}
 		while (true)
 		{
@@ -272,34 +272,34 @@ public class Import_File : MonoBehaviour
 				ProgressBox.current.Complete();
 				yield break;
 			}
-			int num = 0;
-			int num2 = 0;
-			bool flag = true;
+			int partCount = 0;
+			int loadedCount = 0;
+			bool isAllLoaded = true;
 			// While the model itself is not loaded, progress shows 0 of 1 because the number of
 			// children is not known yet.
 			if (!PEModelLibrary.Instance.IsModelLoaded(partFile.ActiveModel.FileName, false))
 			{
-				num = 1;
-				num2 = 0;
-				flag = false;
+				partCount = 1;
+				loadedCount = 0;
+				isAllLoaded = false;
 			}
 			else
 			{
-				foreach (PEPart pepart in partFile.ActiveModel.ChildList)
+				foreach (PEPart child in partFile.ActiveModel.ChildList)
 				{
-					num++;
-					if (PEModelLibrary.Instance.IsPartLoaded(pepart))
+					partCount++;
+					if (PEModelLibrary.Instance.IsPartLoaded(child))
 					{
-						num2++;
+						loadedCount++;
 					}
 					else
 					{
-						flag = false;
+						isAllLoaded = false;
 					}
 				}
 			}
-			ProgressBox.current.setProgressInfo(num2, num);
-			if (flag)
+			ProgressBox.current.setProgressInfo(loadedCount, partCount);
+			if (isAllLoaded)
 			{
 				break;
 			}
@@ -314,8 +314,8 @@ public class Import_File : MonoBehaviour
 		this.m_openedGO.SetActive(true);
 		this.m_chooseGO.SetActive(false);
 		// The type is read from the displayed name, which SetValue set from the file path.
-		string text3 = this.m_fileName.text.ToLower();
-		if (text3.EndsWith(".dat") || text3.EndsWith(".ldr") || text3.EndsWith(".part"))
+		string lowerFileName = this.m_fileName.text.ToLower();
+		if (lowerFileName.EndsWith(".dat") || lowerFileName.EndsWith(".ldr") || lowerFileName.EndsWith(".part"))
 		{
 			this.m_ldrawGO.SetActive(true);
 			if (string.IsNullOrEmpty(this.m_part.Model.Author))
@@ -328,7 +328,7 @@ public class Import_File : MonoBehaviour
 			}
 			if (string.IsNullOrEmpty(this.m_part.Model.Description))
 			{
-				this.m_ldrawDesc.text = text3;
+				this.m_ldrawDesc.text = lowerFileName;
 			}
 			else
 			{
@@ -337,17 +337,17 @@ public class Import_File : MonoBehaviour
 			// LDraw-type files always import at scale 1 and never show the size section.
 			this.m_scale = 1f;
 		}
-		else if (text3.EndsWith(".png"))
+		else if (lowerFileName.EndsWith(".png"))
 		{
-			PEModelTexture pemodelTexture = this.m_part.Model as PEModelTexture;
-			if (pemodelTexture != null)
+			PEModelTexture textureModel = this.m_part.Model as PEModelTexture;
+			if (textureModel != null)
 			{
 				this.m_pngGO.SetActive(true);
 				this.m_pngSize.text = string.Concat(new string[]
 				{
-					pemodelTexture.Tex.Texture.width.ToString(),
+					textureModel.Tex.Texture.width.ToString(),
 					" X ",
-					pemodelTexture.Tex.Texture.height.ToString(),
+					textureModel.Tex.Texture.height.ToString(),
 					" px"
 				});
 			}
@@ -400,17 +400,17 @@ public class Import_File : MonoBehaviour
 		});
 		EventDelegate.Add(this.m_scaleInput.onChange, delegate
 		{
-			float num;
-			if (float.TryParse(this.m_scaleInput.value, out num))
+			float scale;
+			if (float.TryParse(this.m_scaleInput.value, out scale))
 			{
 				// The field shows a percentage, so an input of 150 means scale 1.5. A parsed zero
 				// is ignored and nothing is refreshed.
-				num *= 0.01f;
-				if (num == 0f)
+				scale *= 0.01f;
+				if (scale == 0f)
 				{
 					return;
 				}
-				this.m_scale = num;
+				this.m_scale = scale;
 				this.m_size = Vector3Util.Round(this.m_scale * this.m_origSize, this.m_roundVector);
 			}
 			this.UpdateContents(3f);
@@ -420,20 +420,20 @@ public class Import_File : MonoBehaviour
 			int axis = i;
 			EventDelegate.Add(this.m_sizeInput[axis].onChange, delegate
 			{
-				float num2;
-				if (float.TryParse(this.m_sizeInput[axis].value, out num2))
+				float size;
+				if (float.TryParse(this.m_sizeInput[axis].value, out size))
 				{
 					// Skipped when the original axis is zero (which would divide by zero) or when
 					// the input is zero (which would give a zero scale).
-					if (this.m_origSize[axis] == 0f || num2 == 0f)
+					if (this.m_origSize[axis] == 0f || size == 0f)
 					{
 						return;
 					}
 					// The value is converted from display units to LDU, then one axis sets a
 					// uniform scale. For example, typing 40 LDU on an axis of 20 gives scale 2,
 					// and all axes double.
-					num2 = LengthExtenstions.UnitValue(this.m_lengthUnit) * num2;
-					this.m_scale = num2 / this.m_origSize[axis];
+					size = LengthExtenstions.UnitValue(this.m_lengthUnit) * size;
+					this.m_scale = size / this.m_origSize[axis];
 					this.m_size = Vector3Util.Round(this.m_scale * this.m_origSize, this.m_roundVector);
 				}
 				this.UpdateContents((float)axis);
