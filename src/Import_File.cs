@@ -436,7 +436,7 @@ public class Import_File : MonoBehaviour
 					this.m_scale = size / this.m_origSize[axis];
 					this.m_size = Vector3Util.Round(this.m_scale * this.m_origSize, this.m_roundVector);
 				}
-				this.UpdateContents((float)axis);
+				this.UpdateContents(axis);
 			});
 		}
 		this.m_createOutline.transform.GetComponent<UIEventListener>().onClick += delegate(GameObject item)
