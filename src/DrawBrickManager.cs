@@ -231,26 +231,26 @@ public class DrawBrickManager : ToolBase
 		{
 			Vector3 center = DragPart.DraggingDragPart.Part.Center;
 			center.y = DragPart.DraggingDragPart.Part.MaxPoint.y;
-			Vector3 vector = point - center;
+			Vector3 offset = point - center;
 			Matrix4x4 transformMatrix = DragPart.DraggingDragPart.Part.TransformMatrix;
-			transformMatrix.SetColumn(3, DragPart.DraggingDragPart.Part.Position + vector);
+			transformMatrix.SetColumn(3, DragPart.DraggingDragPart.Part.Position + offset);
 			transformMatrix[3, 3] = 1f;
 			BLPartEditor.Instance.UpdatePartTransform(DragPart.DraggingDragPart.Part, transformMatrix, false);
 		}
 		else
 		{
-			Vector3 vector2 = point;
-			Vector3 vector3 = point;
-			vector2.x -= m_unitSizeHalf.x;
+			Vector3 min = point;
+			Vector3 max = point;
+			min.x -= m_unitSizeHalf.x;
 			// The preview box hangs one unit below the snapped point, matching the vertical extent
 			// used while dragging.
-			vector2.y -= m_unitSize.y;
-			vector2.z -= m_unitSizeHalf.z;
-			vector3.x += m_unitSizeHalf.x;
-			vector3.z += m_unitSizeHalf.z;
-			Vector3[] p = ToolBase.GetDrawBox(Matrix4x4.identity, vector2, vector3);
+			min.y -= m_unitSize.y;
+			min.z -= m_unitSizeHalf.z;
+			max.x += m_unitSizeHalf.x;
+			max.z += m_unitSizeHalf.z;
+			Vector3[] corners = ToolBase.GetDrawBox(Matrix4x4.identity, min, max);
 			BoundBoxes_drawLines.ClearGlobalBoxes();
-			BoundBoxes_drawLines.AddGlobalBoxes(0, p, Color.cyan);
+			BoundBoxes_drawLines.AddGlobalBoxes(0, corners, Color.cyan);
 		}
 	}
 
@@ -280,11 +280,11 @@ public class DrawBrickManager : ToolBase
 		if (WithBrick)
 		{
 			m_matrix = m_currentElement.Part.TransformMatrix;
-			Vector3 vector = m_matrix.GetColumn(3);
-			Vector3 vector2 = m_unitSizeHalf;
-			vector2.y = 0f;
-			vector += m_matrix.MultiplyVector(vector2);
-			m_matrix.SetColumn(3, vector);
+			Vector3 position = m_matrix.GetColumn(3);
+			Vector3 halfFootprint = m_unitSizeHalf;
+			halfFootprint.y = 0f;
+			position += m_matrix.MultiplyVector(halfFootprint);
+			m_matrix.SetColumn(3, position);
 			m_matrix[3, 3] = 1f;
 		}
 		else
@@ -325,16 +325,16 @@ public class DrawBrickManager : ToolBase
 		{
 			// The corners may be stored in either order; min/max gives the real box before the
 			// size is taken.
-			Vector3 vector = Vector3.Min(m_nearPoint, m_farPoint);
-			Vector3 vector2 = Vector3.Max(m_nearPoint, m_farPoint);
-			PEPart pEPart = InstantiatePart(currentElement, vector2 - vector);
-			pEPart.TransformMatrix = m_matrix;
-			vector = m_matrix.MultiplyPoint3x4(vector);
+			Vector3 min = Vector3.Min(m_nearPoint, m_farPoint);
+			Vector3 max = Vector3.Max(m_nearPoint, m_farPoint);
+			PEPart part = InstantiatePart(currentElement, max - min);
+			part.TransformMatrix = m_matrix;
+			min = m_matrix.MultiplyPoint3x4(min);
 			// Shifts the new part so its model minimum lines up with the drawn box's minimum
 			// corner.
-			Vector3 vector3 = vector - m_matrix.MultiplyPoint3x4(pEPart.Model.MinPoint);
-			pEPart.GlobalPosition += vector3;
-			BLPartEditor.Instance.AddPart(pEPart, true);
+			Vector3 offset = min - m_matrix.MultiplyPoint3x4(part.Model.MinPoint);
+			part.GlobalPosition += offset;
+			BLPartEditor.Instance.AddPart(part, true);
 		}
 	}
 
@@ -426,11 +426,11 @@ public class DrawBrickManager : ToolBase
 
 	public int GetNumberOfElements(DrawModeTypeT mainType)
 	{
-		if (!m_elementDic.TryGetValue(mainType, out List<Element> value))
+		if (!m_elementDic.TryGetValue(mainType, out List<Element> elements))
 		{
 			return 0;
 		}
-		return value.Count;
+		return elements.Count;
 	}
 
 	public void SetHeight(float value)
@@ -439,12 +439,12 @@ public class DrawBrickManager : ToolBase
 		{
 			m_currentElement = GetToolElement();
 		}
-		float y = m_currentElement.Part.Model.MinSize.y;
+		float minHeight = m_currentElement.Part.Model.MinSize.y;
 		// Heights below the model's minimum are clamped, and the flag makes the next mouse move
 		// report the clamped value through onHeightChange.
-		if (value < y)
+		if (value < minHeight)
 		{
-			value = y;
+			value = minHeight;
 			m_heightChanged = true;
 		}
 		m_unitSize.y = value;
@@ -457,13 +457,13 @@ public class DrawBrickManager : ToolBase
 
 	private string DrawBrickFileName(Element elm, Vector3 size, out Vector3 scale)
 	{
-		float num = 100f;
+		float roundFactor = 100f;
 		scale = Vector3.zero;
 		// Scales are rounded to two decimals, so sizes that differ by less than 0.005 units share
 		// one file name. Example: size x 1.6 on a model 0.8 wide gives scale 2.
-		scale.x = Mathf.Round(num * size.x / elm.Part.Model.Size.x) / num;
-		scale.y = Mathf.Round(num * size.y / elm.Part.Model.Size.y) / num;
-		scale.z = Mathf.Round(num * size.z / elm.Part.Model.Size.z) / num;
+		scale.x = Mathf.Round(roundFactor * size.x / elm.Part.Model.Size.x) / roundFactor;
+		scale.y = Mathf.Round(roundFactor * size.y / elm.Part.Model.Size.y) / roundFactor;
+		scale.z = Mathf.Round(roundFactor * size.z / elm.Part.Model.Size.z) / roundFactor;
 		// The name is laid out as x, then z, then y, followed by the template file name.
 		return scale.x.ToString() + "x" + scale.z.ToString() + "x" + scale.y + elm.Part.FileName;
 	}
@@ -475,23 +475,23 @@ public class DrawBrickManager : ToolBase
 		foreach (KeyValuePair<DrawModeTypeT, List<Element>> item in m_elementDic)
 		{
 			drawMode = item.Key;
-			List<Element> value = item.Value;
-			for (int i = 0; i < value.Count; i++)
+			List<Element> elements = item.Value;
+			for (int i = 0; i < elements.Count; i++)
 			{
-				string text = DrawBrickFileName(value[i], size, out var _);
+				string prefix = DrawBrickFileName(elements[i], size, out var _);
 				// The first element whose name prefix matches decides the result; a suffix that is
 				// not a plain integer makes it false without trying other elements.
-				if (fileName.StartsWith(text))
+				if (fileName.StartsWith(prefix))
 				{
 					drawIndex = i;
-					if (fileName == text)
+					if (fileName == prefix)
 					{
 						return true;
 					}
-					string text2 = fileName.Substring(text.Length);
+					string suffix = fileName.Substring(prefix.Length);
 					// The round trip rejects suffixes such as "+1" or "01" that int.TryParse would
 					// still accept.
-					if (int.TryParse(text2, out int number) && number.ToString() == text2)
+					if (int.TryParse(suffix, out int number) && number.ToString() == suffix)
 					{
 						return true;
 					}
@@ -527,40 +527,40 @@ public class DrawBrickManager : ToolBase
 
 	private PEPart InstantiatePart(Element elm, Vector3 size)
 	{
-		string text = DrawBrickFileName(elm, size, out Vector3 scale);
+		string fileName = DrawBrickFileName(elm, size, out Vector3 scale);
 		// If a model with this name is already in the library it is copied instead of scaling the
 		// template again.
-		PEModel model = PEModelLibrary.Instance.GetModel(text, false);
+		PEModel model = PEModelLibrary.Instance.GetModel(fileName, false);
 		if (model != null)
 		{
-			PEPart pEPart = new PEPart();
-			text = BLPartEditor.Instance.NewCustomFileName(text);
-			pEPart.FileName = text;
-			pEPart.Model = model.Copy();
-			pEPart.Model.FileName = text;
-			pEPart.Instantiate();
-			return pEPart;
+			PEPart part = new PEPart();
+			fileName = BLPartEditor.Instance.NewCustomFileName(fileName);
+			part.FileName = fileName;
+			part.Model = model.Copy();
+			part.Model.FileName = fileName;
+			part.Instantiate();
+			return part;
 		}
-		PEPart pEPart2 = elm.Part.Copy();
-		pEPart2.TransformMatrix = Matrix4x4.identity;
-		pEPart2.Instantiate();
-		PEScaler.PEScaleWithSize(pEPart2, size);
-		pEPart2.PEScale = Vector3.one;
-		pEPart2.Model.FileName = BLPartEditor.Instance.NewCustomFileName(text);
-		pEPart2.Model.DescHelper = PartDescHelper.Create(pEPart2.Model.Description, scale.x.ToString() + " x " + scale.z);
-		pEPart2.Model.Description = pEPart2.Model.DescHelper.Description();
-		pEPart2.Model.SourceType = PEModel.SourceTypeT.Custom;
-		pEPart2.FileName = pEPart2.Model.FileName;
-		PERepeatInfo.ReplaceRepeatingPart(pEPart2);
-		PEStudHoleHandler.MoveOrphanConnectivityToBody(pEPart2);
-		PEStudHoleHandler.RemoveDuplicates(pEPart2);
+		PEPart scaledPart = elm.Part.Copy();
+		scaledPart.TransformMatrix = Matrix4x4.identity;
+		scaledPart.Instantiate();
+		PEScaler.PEScaleWithSize(scaledPart, size);
+		scaledPart.PEScale = Vector3.one;
+		scaledPart.Model.FileName = BLPartEditor.Instance.NewCustomFileName(fileName);
+		scaledPart.Model.DescHelper = PartDescHelper.Create(scaledPart.Model.Description, scale.x.ToString() + " x " + scale.z);
+		scaledPart.Model.Description = scaledPart.Model.DescHelper.Description();
+		scaledPart.Model.SourceType = PEModel.SourceTypeT.Custom;
+		scaledPart.FileName = scaledPart.Model.FileName;
+		PERepeatInfo.ReplaceRepeatingPart(scaledPart);
+		PEStudHoleHandler.MoveOrphanConnectivityToBody(scaledPart);
+		PEStudHoleHandler.RemoveDuplicates(scaledPart);
 		// The library keeps a copy under the first generated name, and the returned part is
 		// renamed again so it does not share that name.
-		PEModelLibrary.Instance.AddModel(pEPart2.Model.Copy(), false);
-		text = BLPartEditor.Instance.NewCustomFileName(text);
-		pEPart2.FileName = text;
-		pEPart2.Model.FileName = text;
-		return pEPart2;
+		PEModelLibrary.Instance.AddModel(scaledPart.Model.Copy(), false);
+		fileName = BLPartEditor.Instance.NewCustomFileName(fileName);
+		scaledPart.FileName = fileName;
+		scaledPart.Model.FileName = fileName;
+		return scaledPart;
 	}
 
 	public Vector3 GetSize(int index)
@@ -576,25 +576,25 @@ public class DrawBrickManager : ToolBase
 
 	private Element GetElement(DrawModeTypeT mainType, int index)
 	{
-		if (!m_elementDic.TryGetValue(mainType, out List<Element> value))
+		if (!m_elementDic.TryGetValue(mainType, out List<Element> elements))
 		{
 			return null;
 		}
-		if (index >= 0 && index < value.Count)
+		if (index >= 0 && index < elements.Count)
 		{
-			return value[index];
+			return elements[index];
 		}
 		return null;
 	}
 
 	private void AddElement(Element elm)
 	{
-		if (!m_elementDic.TryGetValue(elm.MainType, out List<Element> value))
+		if (!m_elementDic.TryGetValue(elm.MainType, out List<Element> elements))
 		{
-			value = new List<Element>();
-			m_elementDic.Add(elm.MainType, value);
+			elements = new List<Element>();
+			m_elementDic.Add(elm.MainType, elements);
 		}
-		value.Add(elm);
+		elements.Add(elm);
 		m_elementList.Add(elm);
 		// Keys are lowercase so SetBrick can match without regard to case; when two elements share
 		// a file name, the first one added is kept.
@@ -620,7 +620,7 @@ public class DrawBrickManager : ToolBase
 		// Work in the drawing frame so the snapping and min/max below stay axis aligned when
 		// m_matrix is rotated.
 		point = m_inverseMatrix.MultiplyPoint3x4(point);
-		int[] array = new int[2]
+		int[] horizontalAxes = new int[2]
 		{
 			0,
 			2
@@ -628,42 +628,42 @@ public class DrawBrickManager : ToolBase
 		// The drag point is snapped to whole unit sizes measured from the start brick's center.
 		// Example: unit x 0.8, center x 0, cursor x 2.0 gives Round(2.4 to 0.8)=2.4, minus 0.4 =
 		// 2.0.
-		Vector3 vector = Vector3Util.Round(point + m_unitSizeHalf - m_centerOfOriginBrick, m_unitSize) - m_unitSizeHalf;
-		int[] array2 = array;
-		foreach (int num in array2)
+		Vector3 extent = Vector3Util.Round(point + m_unitSizeHalf - m_centerOfOriginBrick, m_unitSize) - m_unitSizeHalf;
+		int[] array2 = horizontalAxes;
+		foreach (int axis in array2)
 		{
 			// At least half a unit on each horizontal axis, so a click with no drag still yields
 			// one full brick rather than a zero-size box.
-			vector[num] = Mathf.Max(Mathf.Abs(vector[num]), m_unitSizeHalf[num]);
+			extent[axis] = Mathf.Max(Mathf.Abs(extent[axis]), m_unitSizeHalf[axis]);
 			// The near edge stays on the start brick's far side, so the drawn area always includes
 			// the start brick whichever way the user drags.
-			if (point[num] > m_centerOfOriginBrick[num])
+			if (point[axis] > m_centerOfOriginBrick[axis])
 			{
-				m_farPoint[num] = m_centerOfOriginBrick[num] + vector[num];
-				m_nearPoint[num] = m_centerOfOriginBrick[num] - m_unitSizeHalf[num];
+				m_farPoint[axis] = m_centerOfOriginBrick[axis] + extent[axis];
+				m_nearPoint[axis] = m_centerOfOriginBrick[axis] - m_unitSizeHalf[axis];
 			}
 			else
 			{
-				m_farPoint[num] = m_centerOfOriginBrick[num] - vector[num];
-				m_nearPoint[num] = m_centerOfOriginBrick[num] + m_unitSizeHalf[num];
+				m_farPoint[axis] = m_centerOfOriginBrick[axis] - extent[axis];
+				m_nearPoint[axis] = m_centerOfOriginBrick[axis] + m_unitSizeHalf[axis];
 			}
 		}
 		// The height is fixed to one unit below the start point; dragging only changes x and z.
 		m_farPoint.y = m_centerOfOriginBrick.y - m_unitSize.y;
 		m_nearPoint.y = m_centerOfOriginBrick.y;
-		Vector3 vector2 = Vector3.Min(m_nearPoint, m_farPoint);
-		Vector3 vector3 = Vector3.Max(m_nearPoint, m_farPoint);
-		Vector3 vector4 = vector3 - vector2;
-		float x = m_unitSize.x;
+		Vector3 min = Vector3.Min(m_nearPoint, m_farPoint);
+		Vector3 max = Vector3.Max(m_nearPoint, m_farPoint);
+		Vector3 size = max - min;
+		float unit = m_unitSize.x;
 		// Both axes are divided by the x unit, so the tooltip counts studs on the assumption that
 		// the x and z units are equal.
-		UITooltip.Show($"{vector4.x / x:#0.#} x {vector4.z / x:#0.#} " + m_currentElement.Name.ToLower());
-		Vector3[] p = ToolBase.GetDrawBox(m_matrix, vector2, vector3);
+		UITooltip.Show($"{size.x / unit:#0.#} x {size.z / unit:#0.#} " + m_currentElement.Name.ToLower());
+		Vector3[] corners = ToolBase.GetDrawBox(m_matrix, min, max);
 		BoundBoxes_drawLines.ClearGlobalBoxes();
-		BoundBoxes_drawLines.AddGlobalBoxes(0, p, Color.magenta);
+		BoundBoxes_drawLines.AddGlobalBoxes(0, corners, Color.magenta);
 		if (base.onSizeChange != null)
 		{
-			base.onSizeChange(vector3 - vector2);
+			base.onSizeChange(max - min);
 		}
 	}
 
@@ -674,9 +674,9 @@ public class DrawBrickManager : ToolBase
 		{
 			return m_defaultElement;
 		}
-		if (m_detailToElementDic.TryGetValue(detail, out Element value))
+		if (m_detailToElementDic.TryGetValue(detail, out Element element))
 		{
-			return value;
+			return element;
 		}
 		return m_defaultElement;
 	}
