@@ -212,7 +212,7 @@ public class DrawBrickManager : ToolBase
 				this.onHeightChange(m_unitSize.y);
 			}
 		}
-		if (WithBrick && ((UnityEngine.Object)DragPart.DraggingDragPart == (UnityEngine.Object)null || DragPart.DraggingDragPart.Part == null))
+		if (WithBrick && (DragPart.DraggingDragPart == null || DragPart.DraggingDragPart.Part == null))
 		{
 			return;
 		}
