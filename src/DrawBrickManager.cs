@@ -99,13 +99,10 @@ public class DrawBrickManager : ToolBase
 		m_ceilingOffset = Vector3.up * 0.01f;
 		// Infinity marks "no last point", and SetHeight uses it to skip redrawing the preview.
 		m_lastPoint = float.PositiveInfinity * Vector3.one;
-		DrawModeTypeT type = DrawModeTypeT.Brick;
-		m_defaultElement = new Element(type, "Brick", "_drawBrick.part", "Drag to draw bricks", "br-brick", "3005.dat");
+		m_defaultElement = new Element(DrawModeTypeT.Brick, "Brick", "_drawBrick.part", "Drag to draw bricks", "br-brick", "3005.dat");
 		AddElement(m_defaultElement);
-		type = DrawModeTypeT.Plate;
-		AddElement(new Element(type, "Plate", "_drawPlate.part", "Drag to draw plates", "br-plate", "3024.dat"));
-		type = DrawModeTypeT.Tile;
-		AddElement(new Element(type, "Tile with groove", "_drawTile.part", "Drag to draw tiles", "br-tile", "3070b.dat"));
+		AddElement(new Element(DrawModeTypeT.Plate, "Plate", "_drawPlate.part", "Drag to draw plates", "br-plate", "3024.dat"));
+		AddElement(new Element(DrawModeTypeT.Tile, "Tile with groove", "_drawTile.part", "Drag to draw tiles", "br-tile", "3070b.dat"));
 		foreach (Element element in m_elementList)
 		{
 			m_elementToLoadModelList.AddLast(element);
@@ -629,8 +626,7 @@ public class DrawBrickManager : ToolBase
 		// Example: unit x 0.8, center x 0, cursor x 2.0 gives Round(2.4 to 0.8)=2.4, minus 0.4 =
 		// 2.0.
 		Vector3 extent = Vector3Util.Round(point + m_unitSizeHalf - m_centerOfOriginBrick, m_unitSize) - m_unitSizeHalf;
-		int[] array2 = horizontalAxes;
-		foreach (int axis in array2)
+		foreach (int axis in horizontalAxes)
 		{
 			// At least half a unit on each horizontal axis, so a click with no drag still yields
 			// one full brick rather than a zero-size box.
