@@ -223,7 +223,7 @@ public class DrawBrickManager : ToolBase
 		// Only the horizontal part of the normal is used, so the preview is never pushed up or
 		// down.
 		normal.y = 0f;
-		point = CalculateCenterPoint(point + 0.1f * normal);
+		point = CalculateCenterPoint(point + NormalFactor * normal);
 		if (WithBrick)
 		{
 			Vector3 center = DragPart.DraggingDragPart.Part.Center;
@@ -293,7 +293,7 @@ public class DrawBrickManager : ToolBase
 		normal.y = 0f;
 		// The point is nudged 0.1 along the horizontal surface normal so a click on a side face
 		// lands outside the face before rounding.
-		m_centerOfOriginBrick = m_inverseMatrix.MultiplyPoint3x4(CalculateCenterPoint(point + 0.1f * normal));
+		m_centerOfOriginBrick = m_inverseMatrix.MultiplyPoint3x4(CalculateCenterPoint(point + NormalFactor * normal));
 		UpdateDrawBox(point);
 	}
 
