@@ -73,8 +73,8 @@ public class DrawBottomManager : ToolBase
 		{
 			while (enumerator.MoveNext())
 			{
-				DrawBottomManager.Element current = (DrawBottomManager.Element)enumerator.Current;
-				this.m_elementToLoadModelList.AddLast(current);
+				DrawBottomManager.Element element = (DrawBottomManager.Element)enumerator.Current;
+				this.m_elementToLoadModelList.AddLast(element);
 			}
 		}
 	}
@@ -121,11 +121,11 @@ public class DrawBottomManager : ToolBase
 		// The move step is capped at half the smaller footprint side, so snapping can still place
 		// the feature in half-footprint steps; e.g. footprint 2 with a step of 4 gives a step of
 		// 1.
-		float num = Mathf.Min(this.m_minSize.x, this.m_minSize.z);
-		if (num * 0.5f < this.m_moveUnit.x)
+		float minSide = Mathf.Min(this.m_minSize.x, this.m_minSize.z);
+		if (minSide * 0.5f < this.m_moveUnit.x)
 		{
-			this.m_moveUnit.x = num * 0.5f;
-			this.m_moveUnit.z = num * 0.5f;
+			this.m_moveUnit.x = minSide * 0.5f;
+			this.m_moveUnit.z = minSide * 0.5f;
 		}
 	}
 
@@ -179,53 +179,53 @@ public class DrawBottomManager : ToolBase
 		Ray ray = camera.ScreenPointToRay(Input.mousePosition);
 		Vector3 direction = ray.direction;
 		this.UpdatePart(part);
-		Matrix4x4 transformMatrix = this.m_bottomPart.TransformMatrix;
-		Vector3 vector = Vector3.zero;
-		Matrix4x4 matrix4x = Matrix4x4.identity;
+		Matrix4x4 originalMatrix = this.m_bottomPart.TransformMatrix;
+		Vector3 bestTopCenter = Vector3.zero;
+		Matrix4x4 bestMatrix = Matrix4x4.identity;
 		if (KeyboardShortCutManager.Current.GetKey(KeyboardShortcutItemT.Drag_AutoRotate))
 		{
 			// With auto-rotate held, each of the three axes is tried as the up direction and the
 			// one needing the smallest adjustment distance wins; the transform is restored after
 			// every trial.
-			float num = float.PositiveInfinity;
+			float bestDistance = float.PositiveInfinity;
 			for (int i = 0; i < 3; i++)
 			{
 				Vector3 normalVector = this.GetNormalVector(i, direction);
 				this.m_bottomPart.TransformMatrix = GridManager.GetMatrixForUp(this.m_bottomPart, normalVector, true);
-				float num2;
-				Vector3 topCenter = this.GetTopCenter(point, i, surfaceNormal, ray, out num2);
-				if (num2 < num)
+				float adjustDistance;
+				Vector3 topCenter = this.GetTopCenter(point, i, surfaceNormal, ray, out adjustDistance);
+				if (adjustDistance < bestDistance)
 				{
-					vector = topCenter;
-					matrix4x = this.m_bottomPart.TransformMatrix;
-					num = num2;
+					bestTopCenter = topCenter;
+					bestMatrix = this.m_bottomPart.TransformMatrix;
+					bestDistance = adjustDistance;
 				}
-				this.m_bottomPart.TransformMatrix = transformMatrix;
+				this.m_bottomPart.TransformMatrix = originalMatrix;
 			}
 		}
 		else
 		{
-			Vector3 v = this.m_bottomPart.GlobalTransformMatrix.MultiplyVector(this.m_bottomPart.Model.UpVector).normalized;
-			int normalAxis = Vector3Util.MaxAxis(v);
-			float num3;
-			vector = this.GetTopCenter(point, normalAxis, surfaceNormal, ray, out num3);
-			matrix4x = this.m_bottomPart.TransformMatrix;
-			this.m_bottomPart.TransformMatrix = transformMatrix;
+			Vector3 upVector = this.m_bottomPart.GlobalTransformMatrix.MultiplyVector(this.m_bottomPart.Model.UpVector).normalized;
+			int normalAxis = Vector3Util.MaxAxis(upVector);
+			float adjustDistance;
+			bestTopCenter = this.GetTopCenter(point, normalAxis, surfaceNormal, ray, out adjustDistance);
+			bestMatrix = this.m_bottomPart.TransformMatrix;
+			this.m_bottomPart.TransformMatrix = originalMatrix;
 		}
 		// The chosen orientation is applied first so the top centre below is measured in that
 		// orientation.
-		this.m_bottomPart.TransformMatrix = matrix4x;
-		Vector3 vector2 = this.m_bottomPart.Model.Center;
-		vector2.y = this.m_bottomPart.Model.MaxPoint.y;
-		vector2 = this.m_bottomPart.TransformMatrix.MultiplyPoint3x4(vector2);
+		this.m_bottomPart.TransformMatrix = bestMatrix;
+		Vector3 currentTopCenter = this.m_bottomPart.Model.Center;
+		currentTopCenter.y = this.m_bottomPart.Model.MaxPoint.y;
+		currentTopCenter = this.m_bottomPart.TransformMatrix.MultiplyPoint3x4(currentTopCenter);
 		// The offset moves the preview's top-centre onto the chosen snapped point while keeping
 		// its rotation.
-		Vector3 vector3 = vector - vector2;
-		Matrix4x4 transformMatrix2 = this.m_bottomPart.TransformMatrix;
-		transformMatrix2.SetColumn(3, this.m_bottomPart.Position + vector3);
+		Vector3 offset = bestTopCenter - currentTopCenter;
+		Matrix4x4 newMatrix = this.m_bottomPart.TransformMatrix;
+		newMatrix.SetColumn(3, this.m_bottomPart.Position + offset);
 		// SetColumn writes the whole column, so w is forced back to 1 for a valid affine matrix.
-		transformMatrix2[3, 3] = 1f;
-		BLPartEditor.Instance.UpdatePartTransform(this.m_bottomPart, transformMatrix2, false);
+		newMatrix[3, 3] = 1f;
+		BLPartEditor.Instance.UpdatePartTransform(this.m_bottomPart, newMatrix, false);
 	}
 
 	private bool CheckNormalAxis(Vector3 point, Vector3 center, int normalAxis, Vector3 cameraDir)
@@ -236,14 +236,14 @@ public class DrawBottomManager : ToolBase
 		}
 		Plane plane = new Plane(this.GetNormalVector(normalAxis, cameraDir), center);
 		Ray ray = new Ray(point + cameraDir, -cameraDir);
-		float num;
-		plane.Raycast(ray, out num);
-		Vector3 point2 = ray.GetPoint(num);
-		int num2 = (normalAxis + 1) % 3;
-		int num3 = (normalAxis + 2) % 3;
+		float enter;
+		plane.Raycast(ray, out enter);
+		Vector3 projectedPoint = ray.GetPoint(enter);
+		int axis1 = (normalAxis + 1) % 3;
+		int axis2 = (normalAxis + 2) % 3;
 		// The point counts as on this axis only if its projection lies within one grid unit of the
 		// centre on both other axes.
-		return Mathf.Abs(center[num2] - point2[num2]) <= this.m_unitSize[num2] && Mathf.Abs(center[num3] - point2[num3]) <= this.m_unitSize[num3];
+		return Mathf.Abs(center[axis1] - projectedPoint[axis1]) <= this.m_unitSize[axis1] && Mathf.Abs(center[axis2] - projectedPoint[axis2]) <= this.m_unitSize[axis2];
 	}
 
 	private void UpdatePart(PEPart part)
@@ -302,26 +302,26 @@ public class DrawBottomManager : ToolBase
 	private Vector3 GetTopCenter(Vector3 point, int normalAxis, Vector3 surfaceNormal, Ray cameraRay, out float adjustDistance)
 	{
 		Vector3 direction = cameraRay.direction;
-		Vector3 vector = this.GetCenterWithoutTop(point, normalAxis);
-		Vector3 normalAxis2 = this.GetNormalVector(normalAxis, direction);
-		vector[normalAxis] = this.GetTopY(vector, normalAxis, normalAxis2);
-		float num = point[normalAxis];
-		Vector3 vector2 = point;
+		Vector3 center = this.GetCenterWithoutTop(point, normalAxis);
+		Vector3 normalVector = this.GetNormalVector(normalAxis, direction);
+		center[normalAxis] = this.GetTopY(center, normalAxis, normalVector);
+		float hitHeight = point[normalAxis];
+		Vector3 facePoint = point;
 		// Only when the view is not close to edge-on to the face is the pointer ray re-projected
 		// onto the face plane; otherwise the surface hit point is used as is.
-		if (Mathf.Abs(Vector3.Dot(direction, normalAxis2)) > 0.2f)
+		if (Mathf.Abs(Vector3.Dot(direction, normalVector)) > 0.2f)
 		{
-			Plane plane = new Plane(normalAxis2, vector);
-			float num2;
-			plane.Raycast(cameraRay, out num2);
-			vector2 = cameraRay.GetPoint(num2);
+			Plane plane = new Plane(normalVector, center);
+			float enter;
+			plane.Raycast(cameraRay, out enter);
+			facePoint = cameraRay.GetPoint(enter);
 		}
-		Vector3 centerWithoutTop = this.GetCenterWithoutTop(vector2, normalAxis);
-		point[normalAxis] = vector2[normalAxis];
-		adjustDistance = Vector3.Distance(point, vector2);
+		Vector3 centerWithoutTop = this.GetCenterWithoutTop(facePoint, normalAxis);
+		point[normalAxis] = facePoint[normalAxis];
+		adjustDistance = Vector3.Distance(point, facePoint);
 		// A face pointing along the chosen up axis is preferred by lowering its distance by the
 		// preview height.
-		if (Vector3.Dot(surfaceNormal, normalAxis2) > 0.99f)
+		if (Vector3.Dot(surfaceNormal, normalVector) > 0.99f)
 		{
 			adjustDistance -= this.m_bottomPart.Model.Size.y;
 		}
@@ -339,9 +339,9 @@ public class DrawBottomManager : ToolBase
 		}
 		// If the snapped top lies within 1 of the original hit height it is pushed one preview
 		// height into the face, against its normal.
-		if (Mathf.Abs(centerWithoutTop[normalAxis] - num) < 1f)
+		if (Mathf.Abs(centerWithoutTop[normalAxis] - hitHeight) < 1f)
 		{
-			centerWithoutTop[normalAxis] -= this.m_bottomPart.Model.Size.y * normalAxis2[normalAxis];
+			centerWithoutTop[normalAxis] -= this.m_bottomPart.Model.Size.y * normalVector[normalAxis];
 		}
 		return centerWithoutTop;
 	}
@@ -352,47 +352,47 @@ public class DrawBottomManager : ToolBase
 		{
 			return 0f;
 		}
-		float num = 1f;
-		float num2 = 0.1f;
+		float inset = 1f;
+		float edgeTolerance = 0.1f;
 		for (int i = 0; i < 3; i++)
 		{
 			// Points within 0.1 of the target's bounds are moved 1 inward so the probe rays land
 			// on the part rather than graze its edge.
 			if (i != normalAxis)
 			{
-				if (Mathf.Abs(center[i] - this.m_targetPart.MinPoint[i]) < num2)
+				if (Mathf.Abs(center[i] - this.m_targetPart.MinPoint[i]) < edgeTolerance)
 				{
-					center[i] += num;
+					center[i] += inset;
 				}
-				else if (Mathf.Abs(center[i] - this.m_targetPart.MaxPoint[i]) < num2)
+				else if (Mathf.Abs(center[i] - this.m_targetPart.MaxPoint[i]) < edgeTolerance)
 				{
-					center[i] -= num;
+					center[i] -= inset;
 				}
 			}
 		}
 		// Probe counts are the preview size in half units, giving a grid of (n+1) by (m+1) rays
 		// across the footprint.
-		int num3 = Mathf.RoundToInt(this.m_bottomPart.Model.Size.x / this.m_unitSizeHalf.x);
-		int num4 = Mathf.RoundToInt(this.m_bottomPart.Model.Size.z / this.m_unitSizeHalf.z);
-		Vector3 vector = new Vector3(this.m_unitSizeHalf.x - num, 0f, 0f);
-		vector = this.m_bottomPart.GlobalTransformMatrix.MultiplyVector(vector);
-		Vector3 vector2 = new Vector3(0f, 0f, this.m_unitSizeHalf.x - num);
-		vector2 = this.m_bottomPart.GlobalTransformMatrix.MultiplyVector(vector2);
-		Vector3 vector3 = center - 0.5f * (float)num3 * vector - 0.5f * (float)num4 * vector2;
-		float num5 = float.PositiveInfinity;
+		int countX = Mathf.RoundToInt(this.m_bottomPart.Model.Size.x / this.m_unitSizeHalf.x);
+		int countZ = Mathf.RoundToInt(this.m_bottomPart.Model.Size.z / this.m_unitSizeHalf.z);
+		Vector3 stepX = new Vector3(this.m_unitSizeHalf.x - inset, 0f, 0f);
+		stepX = this.m_bottomPart.GlobalTransformMatrix.MultiplyVector(stepX);
+		Vector3 stepZ = new Vector3(0f, 0f, this.m_unitSizeHalf.x - inset);
+		stepZ = this.m_bottomPart.GlobalTransformMatrix.MultiplyVector(stepZ);
+		Vector3 start = center - 0.5f * (float)countX * stepX - 0.5f * (float)countZ * stepZ;
+		float nearestDistance = float.PositiveInfinity;
 		float result = center[normalAxis];
-		for (int j = 0; j < num3 + 1; j++)
+		for (int j = 0; j < countX + 1; j++)
 		{
-			for (int k = 0; k < num4 + 1; k++)
+			for (int k = 0; k < countZ + 1; k++)
 			{
 				// Each ray starts one target-size above along the normal and fires back down; the
 				// nearest hit sets the top height, and with no hit the centre's own coordinate is
 				// kept.
-				Vector3 point = vector3 + (float)j * vector + (float)k * vector2 + normalVector * this.m_targetPart.Size[normalAxis];
+				Vector3 point = start + (float)j * stepX + (float)k * stepZ + normalVector * this.m_targetPart.Size[normalAxis];
 				RaycastHit raycastHit;
-				if (Physics.Raycast(new Ray(point, -normalVector), out raycastHit, float.PositiveInfinity, BLPartEditor.LayerMaskDefaultAndBody) && raycastHit.distance < num5)
+				if (Physics.Raycast(new Ray(point, -normalVector), out raycastHit, float.PositiveInfinity, BLPartEditor.LayerMaskDefaultAndBody) && raycastHit.distance < nearestDistance)
 				{
-					num5 = raycastHit.distance;
+					nearestDistance = raycastHit.distance;
 					result = raycastHit.point[normalAxis];
 				}
 			}
@@ -420,95 +420,95 @@ public class DrawBottomManager : ToolBase
 		{
 			return this.m_matrix.MultiplyPoint3x4(this.m_topCenterInMatrix);
 		}
-		float num;
-		this.m_plane.Raycast(ray, out num);
-		return ray.GetPoint(num);
+		float enter;
+		this.m_plane.Raycast(ray, out enter);
+		return ray.GetPoint(enter);
 	}
 
 	private void UpdateDrawBox(Vector3 point)
 	{
 		this.m_farPoint = this.m_topCenterInMatrix;
 		this.m_nearPoint = this.m_topCenterInMatrix;
-		Vector3 vector = this.m_inverseMatrix.MultiplyPoint3x4(point);
+		Vector3 localPoint = this.m_inverseMatrix.MultiplyPoint3x4(point);
 		for (int i = 0; i < 3; i++)
 		{
 			if (i != this.m_normalAxis)
 			{
-				float num = vector[i];
-				float num2 = 0f;
+				float coord = localPoint[i];
+				float snapOffset = 0f;
 				// A minimum size that is an odd number of grid units is centred on a half unit, so
 				// the snap is offset by half a unit; e.g. minSize 3 with unit 1 snaps to
 				// ...,-0.5,0.5,1.5.
 				if (Mathf.RoundToInt(this.m_minSize[i] / this.m_unitSize[i]) % 2 == 1)
 				{
-					num2 = this.m_unitSizeHalf[i];
+					snapOffset = this.m_unitSizeHalf[i];
 				}
-				float num3 = Mathf.Abs(Mathf.Round((num - num2) / this.m_unitSize[i]) * this.m_unitSize[i] + num2 - this.m_topCenterInMatrix[i]);
+				float extent = Mathf.Abs(Mathf.Round((coord - snapOffset) / this.m_unitSize[i]) * this.m_unitSize[i] + snapOffset - this.m_topCenterInMatrix[i]);
 				// The box never shrinks below the preview footprint, so a drag back onto the start
 				// point still yields one feature.
-				num3 = Mathf.Max(num3, this.m_minSize[i] * 0.5f);
+				extent = Mathf.Max(extent, this.m_minSize[i] * 0.5f);
 				// The near edge stays at the preview's own edge on the side opposite the drag, so
 				// the box grows from the preview in the drag direction only.
-				if (num > this.m_topCenterInMatrix[i])
+				if (coord > this.m_topCenterInMatrix[i])
 				{
-					this.m_farPoint[i] = this.m_topCenterInMatrix[i] + num3;
+					this.m_farPoint[i] = this.m_topCenterInMatrix[i] + extent;
 					this.m_nearPoint[i] = this.m_topCenterInMatrix[i] - this.m_minSize[i] * 0.5f;
 				}
 				else
 				{
-					this.m_farPoint[i] = this.m_topCenterInMatrix[i] - num3;
+					this.m_farPoint[i] = this.m_topCenterInMatrix[i] - extent;
 					this.m_nearPoint[i] = this.m_topCenterInMatrix[i] + this.m_minSize[i] * 0.5f;
 				}
 			}
 		}
 		// Both corners are lifted 0.1 along the plane normal so the outline is drawn just above
 		// the surface rather than inside it.
-		Vector3 vector2 = Vector3.Min(this.m_nearPoint, this.m_farPoint) + 0.1f * this.m_plane.normal;
-		Vector3 vector3 = Vector3.Max(this.m_nearPoint, this.m_farPoint) + 0.1f * this.m_plane.normal;
-		Vector3[] array = new Vector3[4];
-		int num4 = (this.m_normalAxis + 1) % 3;
-		int num5 = (this.m_normalAxis + 2) % 3;
-		int num6 = 0;
-		array[num6++] = this.m_matrix.MultiplyPoint3x4(vector2);
-		Vector3 nearPoint = vector2;
-		nearPoint[num4] = vector2[num4];
-		nearPoint[num5] = vector3[num5];
-		array[num6++] = this.m_matrix.MultiplyPoint3x4(nearPoint);
-		array[num6++] = this.m_matrix.MultiplyPoint3x4(vector3);
-		Vector3 nearPoint2 = vector2;
-		nearPoint2[num4] = vector3[num4];
-		nearPoint2[num5] = vector2[num5];
-		array[num6++] = this.m_matrix.MultiplyPoint3x4(nearPoint2);
+		Vector3 min = Vector3.Min(this.m_nearPoint, this.m_farPoint) + 0.1f * this.m_plane.normal;
+		Vector3 max = Vector3.Max(this.m_nearPoint, this.m_farPoint) + 0.1f * this.m_plane.normal;
+		Vector3[] corners = new Vector3[4];
+		int axis1 = (this.m_normalAxis + 1) % 3;
+		int axis2 = (this.m_normalAxis + 2) % 3;
+		int index = 0;
+		corners[index++] = this.m_matrix.MultiplyPoint3x4(min);
+		Vector3 secondCorner = min;
+		secondCorner[axis1] = min[axis1];
+		secondCorner[axis2] = max[axis2];
+		corners[index++] = this.m_matrix.MultiplyPoint3x4(secondCorner);
+		corners[index++] = this.m_matrix.MultiplyPoint3x4(max);
+		Vector3 fourthCorner = min;
+		fourthCorner[axis1] = max[axis1];
+		fourthCorner[axis2] = min[axis2];
+		corners[index++] = this.m_matrix.MultiplyPoint3x4(fourthCorner);
 		BoundBoxes_drawLines.ClearGlobalBoxes(0);
-		BoundBoxes_drawLines.AddGlobalBoxes(0, array, Color.magenta);
+		BoundBoxes_drawLines.AddGlobalBoxes(0, corners, Color.magenta);
 		if (this.onSizeChange != null)
 		{
-			this.onSizeChange(vector3 - vector2);
+			this.onSizeChange(max - min);
 		}
 	}
 
 	private void Finish()
 	{
-		PEPart pEPart = this.CreateNewPart();
-		PERepeatInfo.ReplaceRepeatingPart(pEPart);
+		PEPart newPart = this.CreateNewPart();
+		PERepeatInfo.ReplaceRepeatingPart(newPart);
 		// With a non-default element, a result made only of connectivity children is dropped and
 		// the tool returns to positioning without adding anything.
 		if (this.m_bottomPart != this.m_defaultElement.Part)
 		{
-			bool flag = false;
-			using (IEnumerator<PEPart> enumerator = pEPart.Model.ChildList.GetEnumerator())
+			bool hasGeometry = false;
+			using (IEnumerator<PEPart> enumerator = newPart.Model.ChildList.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
-					PEPart current = enumerator.Current;
-					if (!current.Model.IsConnectivity)
+					PEPart child = enumerator.Current;
+					if (!child.Model.IsConnectivity)
 					{
-						flag = true;
+						hasGeometry = true;
 						break;
 					}
 				}
 			}
-			if (!flag)
+			if (!hasGeometry)
 			{
 				this.m_targetPart = null;
 				this.m_phase = DrawBottomManager.PhaseT.Positioning;
@@ -520,31 +520,31 @@ public class DrawBottomManager : ToolBase
 				return;
 			}
 		}
-		PEStudHoleHandler.RemoveDuplicates(pEPart);
+		PEStudHoleHandler.RemoveDuplicates(newPart);
 		// With no target the new part is added as a standalone part; otherwise its children are
 		// split into connectivity items and geometry that is first fitted in height.
 		if (this.m_targetPart == null)
 		{
-			BLPartEditor.Instance.AddPart(pEPart, true);
-			pEPart.Model.ModelType = PEModel.ModelTypeT.Part;
+			BLPartEditor.Instance.AddPart(newPart, true);
+			newPart.Model.ModelType = PEModel.ModelTypeT.Part;
 		}
 		else
 		{
-			List<PEPart> list = new List<PEPart>();
-			List<PEPart> list2 = new List<PEPart>();
-			foreach (PEPart current2 in pEPart.Model.ChildList)
+			List<PEPart> connPartList = new List<PEPart>();
+			List<PEPart> noConnPartList = new List<PEPart>();
+			foreach (PEPart child in newPart.Model.ChildList)
 			{
-				if (current2.Model.IsConnectivity)
+				if (child.Model.IsConnectivity)
 				{
-					list.Add(current2);
+					connPartList.Add(child);
 				}
 				else
 				{
-					this.ScaleHeight(current2);
-					list2.Add(current2);
+					this.ScaleHeight(child);
+					noConnPartList.Add(child);
 				}
 			}
-			this.AddParts(list, list2);
+			this.AddParts(connPartList, noConnPartList);
 		}
 		this.m_targetPart = null;
 		this.m_phase = DrawBottomManager.PhaseT.Positioning;
@@ -557,118 +557,118 @@ public class DrawBottomManager : ToolBase
 
 	private PEPart CreateNewPart()
 	{
-		Vector3 vector = Vector3.Min(this.m_nearPoint, this.m_farPoint);
-		Vector3 vector2 = Vector3.Max(this.m_nearPoint, this.m_farPoint);
-		Vector3 vector3 = vector2 - vector;
-		vector3.y = this.m_bottomPart.Model.Size.y;
+		Vector3 min = Vector3.Min(this.m_nearPoint, this.m_farPoint);
+		Vector3 max = Vector3.Max(this.m_nearPoint, this.m_farPoint);
+		Vector3 size = max - min;
+		size.y = this.m_bottomPart.Model.Size.y;
 		// The far corner is kept fixed: after scaling, the part is shifted so its max point lands
 		// back on it.
-		Vector3 vector4 = this.m_matrix.MultiplyPoint3x4(vector2);
-		PEPart pEPart = this.m_bottomPart.Copy(null);
-		pEPart.TransformMatrix = this.m_matrix;
-		pEPart.Instantiate();
-		PEScaler.PEScaleWithSize(pEPart, vector3);
-		Vector3 vector5 = pEPart.TransformMatrix.MultiplyPoint3x4(pEPart.Model.MaxPoint);
-		Vector3 vector6 = vector4 - vector5;
-		pEPart.Position += vector6;
-		return pEPart;
+		Vector3 farCorner = this.m_matrix.MultiplyPoint3x4(max);
+		PEPart part = this.m_bottomPart.Copy(null);
+		part.TransformMatrix = this.m_matrix;
+		part.Instantiate();
+		PEScaler.PEScaleWithSize(part, size);
+		Vector3 scaledMax = part.TransformMatrix.MultiplyPoint3x4(part.Model.MaxPoint);
+		Vector3 offset = farCorner - scaledMax;
+		part.Position += offset;
+		return part;
 	}
 
 	private void ScaleHeight(PEPart part)
 	{
 		// Top points are all set to the model's top height so every ray starts from the same
 		// plane.
-		Vector3[] array = part.Model.CreateTopPoints();
-		for (int i = 0; i < array.Length; i++)
+		Vector3[] topPoints = part.Model.CreateTopPoints();
+		for (int i = 0; i < topPoints.Length; i++)
 		{
-			array[i].y = part.Model.MaxPoint.y;
+			topPoints[i].y = part.Model.MaxPoint.y;
 		}
-		Vector3 vector = part.Model.Size;
+		Vector3 size = part.Model.Size;
 		Vector3 direction = part.GlobalTransformMatrix.MultiplyVector(-Vector3.up).normalized;
-		float num = -1f;
-		bool flag = true;
-		bool flag2 = false;
-		Vector3[] array2 = array;
+		float farthestDistance = -1f;
+		bool allHitsNear = true;
+		bool anyHit = false;
+		Vector3[] array2 = topPoints;
 		for (int j = 0; j < array2.Length; j++)
 		{
-			Vector3 vector2 = array2[j];
-			Vector3 origin = part.GlobalTransformMatrix.MultiplyPoint3x4(vector2);
+			Vector3 topPoint = array2[j];
+			Vector3 origin = part.GlobalTransformMatrix.MultiplyPoint3x4(topPoint);
 			RaycastHit raycastHit;
 			// Rays start one unit behind the top point so geometry touching the top is still hit.
 			if (Physics.Raycast(new Ray(origin - direction, direction), out raycastHit, float.PositiveInfinity, BLPartEditor.LayerMaskDefaultAndBody))
 			{
-				flag2 = true;
+				anyHit = true;
 				if (raycastHit.distance >= 1f + this.m_margin)
 				{
-					flag = false;
+					allHitsNear = false;
 					// The geometry is stretched to the farthest hit beyond its height plus 1; if
 					// every hit was closer than 1.1 and something was hit, it is shifted down by
 					// its height instead.
-					if (raycastHit.distance > vector.y + 1f && raycastHit.distance > num)
+					if (raycastHit.distance > size.y + 1f && raycastHit.distance > farthestDistance)
 					{
-						num = raycastHit.distance;
+						farthestDistance = raycastHit.distance;
 					}
 				}
 			}
 		}
-		flag &= flag2;
-		if (num > 0f)
+		allHitsNear &= anyHit;
+		if (farthestDistance > 0f)
 		{
-			vector.y = num - 1f;
-			Vector3 vector3 = part.Model.Center;
-			vector3.y = part.Model.MaxPoint.y;
+			size.y = farthestDistance - 1f;
+			Vector3 topCenter = part.Model.Center;
+			topCenter.y = part.Model.MaxPoint.y;
 			// The top centre is recorded before and after scaling so the part can be moved back
 			// and keep its top in place.
-			Vector3 lhs = part.GlobalTransformMatrix.MultiplyPoint3x4(vector3);
-			PEScaler.PEScaleWithSize(part, vector);
-			vector3.y = part.Model.MaxPoint.y;
-			Vector3 rhs = part.GlobalTransformMatrix.MultiplyPoint3x4(vector3);
-			Vector3 vector4 = lhs - rhs;
-			part.GlobalPosition += vector4;
+			Vector3 topBefore = part.GlobalTransformMatrix.MultiplyPoint3x4(topCenter);
+			PEScaler.PEScaleWithSize(part, size);
+			topCenter.y = part.Model.MaxPoint.y;
+			Vector3 topAfter = part.GlobalTransformMatrix.MultiplyPoint3x4(topCenter);
+			Vector3 shift = topBefore - topAfter;
+			part.GlobalPosition += shift;
 		}
-		else if (flag)
+		else if (allHitsNear)
 		{
-			part.GlobalPosition -= direction * vector.y;
+			part.GlobalPosition -= direction * size.y;
 		}
 	}
 
 	private void AddParts(List<PEPart> connPartList, List<PEPart> noConnPartList)
 	{
-		bool flag = false;
-		List<PEPart> list = PEStudHoleHandler.CollectAndCreateBodyList(this.m_targetPart);
-		foreach (PEPart current in connPartList)
+		bool withPrevious = false;
+		List<PEPart> bodyList = PEStudHoleHandler.CollectAndCreateBodyList(this.m_targetPart);
+		foreach (PEPart connPart in connPartList)
 		{
-			bool flag2 = false;
-			foreach (PEPart current2 in list)
+			bool isAttached = false;
+			foreach (PEPart body in bodyList)
 			{
-				if (PEPart.RoughIntersect(current, current2))
+				if (PEPart.RoughIntersect(connPart, body))
 				{
 					// A connectivity item touching a body is re-parented under that body with its
 					// world pose kept; items touching no body go to the target with the geometry.
-					current.TransformMatrix = current2.GlobalTransformMatrix.inverse * current.GlobalTransformMatrix;
-					current.IsTemp = true;
-					current.ParentPart.Model.RemoveChild(current);
+					connPart.TransformMatrix = body.GlobalTransformMatrix.inverse * connPart.GlobalTransformMatrix;
+					connPart.IsTemp = true;
+					connPart.ParentPart.Model.RemoveChild(connPart);
 					// The flag is passed as false only for the first attachment and true
 					// afterwards.
-					BLPartEditor.Instance.AddPart(current2, current, true, flag);
-					flag2 = true;
-					flag = true;
+					BLPartEditor.Instance.AddPart(body, connPart, true, withPrevious);
+					isAttached = true;
+					withPrevious = true;
 				}
 			}
-			if (!flag2)
+			if (!isAttached)
 			{
-				noConnPartList.Add(current);
+				noConnPartList.Add(connPart);
 			}
 		}
 		Matrix4x4 inverse = this.m_targetPart.GlobalTransformMatrix.inverse;
-		foreach (PEPart current3 in noConnPartList)
+		foreach (PEPart part in noConnPartList)
 		{
 			// Children are re-expressed in the target's local space before being detached from the
 			// temporary part, so their world pose is kept.
-			current3.TransformMatrix = inverse * current3.GlobalTransformMatrix;
-			current3.ParentPart.Model.RemoveChild(current3);
+			part.TransformMatrix = inverse * part.GlobalTransformMatrix;
+			part.ParentPart.Model.RemoveChild(part);
 		}
-		BLPartEditor.Instance.AddParts(this.m_targetPart, noConnPartList, true, flag);
+		BLPartEditor.Instance.AddParts(this.m_targetPart, noConnPartList, true, withPrevious);
 	}
 
 	public void Cancel()
@@ -732,10 +732,10 @@ public class DrawBottomManager : ToolBase
 		{
 			while (enumerator.MoveNext())
 			{
-				DrawBottomManager.Element current = (DrawBottomManager.Element)enumerator.Current;
-				if (detail.Equals(current.Part.FileName))
+				DrawBottomManager.Element element = (DrawBottomManager.Element)enumerator.Current;
+				if (detail.Equals(element.Part.FileName))
 				{
-					return current;
+					return element;
 				}
 			}
 		}
