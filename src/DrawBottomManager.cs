@@ -378,7 +378,7 @@ public class DrawBottomManager : ToolBase
 		stepX = this.m_bottomPart.GlobalTransformMatrix.MultiplyVector(stepX);
 		Vector3 stepZ = new Vector3(0f, 0f, this.m_unitSizeHalf.x - inset);
 		stepZ = this.m_bottomPart.GlobalTransformMatrix.MultiplyVector(stepZ);
-		Vector3 start = center - 0.5f * (float)countX * stepX - 0.5f * (float)countZ * stepZ;
+		Vector3 start = center - 0.5f * countX * stepX - 0.5f * countZ * stepZ;
 		float nearestDistance = float.PositiveInfinity;
 		float result = center[normalAxis];
 		for (int j = 0; j < countX + 1; j++)
@@ -388,7 +388,7 @@ public class DrawBottomManager : ToolBase
 				// Each ray starts one target-size above along the normal and fires back down; the
 				// nearest hit sets the top height, and with no hit the centre's own coordinate is
 				// kept.
-				Vector3 point = start + (float)j * stepX + (float)k * stepZ + normalVector * this.m_targetPart.Size[normalAxis];
+				Vector3 point = start + j * stepX + k * stepZ + normalVector * this.m_targetPart.Size[normalAxis];
 				RaycastHit raycastHit;
 				if (Physics.Raycast(new Ray(point, -normalVector), out raycastHit, float.PositiveInfinity, BLPartEditor.LayerMaskDefaultAndBody) && raycastHit.distance < nearestDistance)
 				{
