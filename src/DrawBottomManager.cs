@@ -83,8 +83,7 @@ public class DrawBottomManager : ToolBase
 	{
 		get
 		{
-			object obj = DrawBottomManager.s_syncRoot;
-			lock (obj)
+			lock (DrawBottomManager.s_syncRoot)
 			{
 				if (DrawBottomManager.s_instance == null)
 				{
@@ -588,10 +587,9 @@ public class DrawBottomManager : ToolBase
 		float farthestDistance = -1f;
 		bool allHitsNear = true;
 		bool anyHit = false;
-		Vector3[] array2 = topPoints;
-		for (int j = 0; j < array2.Length; j++)
+		for (int j = 0; j < topPoints.Length; j++)
 		{
-			Vector3 topPoint = array2[j];
+			Vector3 topPoint = topPoints[j];
 			Vector3 origin = part.GlobalTransformMatrix.MultiplyPoint3x4(topPoint);
 			RaycastHit raycastHit;
 			// Rays start one unit behind the top point so geometry touching the top is still hit.
