@@ -97,14 +97,14 @@ public class SBTable : MonoBehaviour
     this.m_scrollViewHeight = this.scrollViewWidget.height;
     // Rows fully visible, e.g. height 250 and rowHeight 40 give 6; the ceiling gives 7, and the
     // pool holds 7 + 2 = 9 rows.
-    int maxRowCountPerScreen = Mathf.FloorToInt((float) this.m_scrollViewHeight * 1f / (float) this.rowHeight);
-    int num1 = Mathf.CeilToInt((float) this.m_scrollViewHeight * 1f / (float) this.rowHeight);
+    int maxRowCountPerScreen = Mathf.FloorToInt(this.m_scrollViewHeight * 1f / this.rowHeight);
+    int num1 = Mathf.CeilToInt(this.m_scrollViewHeight * 1f / this.rowHeight);
     if (num1 < 1)
       num1 = 1;
     int num2 = num1 + 2;
     // First data row in view, one row early so a partly scrolled-off row stays drawn; negative
     // values clamp to 0.
-    int num3 = (int) (-(double) this.uiPanel.clipOffset.y) / this.rowHeight - 1;
+    int num3 = (int) (-this.uiPanel.clipOffset.y) / this.rowHeight - 1;
     int num4 = Mathf.Max(num3, 0);
     int num5 = num4 + this.rowDataList.Count - 1;
     int num6 = Mathf.Min(Mathf.Min(num5, this.rowDataList.Count - 1), num4 + num2 - 1);
@@ -123,16 +123,16 @@ public class SBTable : MonoBehaviour
       else if (index2 > num6 && index2 - num2 >= 0)
         index2 -= num2;
       if (index1 >= childList.Count)
-        transform = (Transform) null;
+        transform = null;
       else
         transform = childList[index1];
       // Every visible slot is destroyed and rebuilt from its prefab on each redraw. Row objects
       // are appended to rowList on every redraw, and destroyed ones are dropped after the loop.
       if (index2 < this.rowDataList.Count)
       {
-        if ((UnityEngine.Object) transform != (UnityEngine.Object) null)
-          UnityEngine.Object.DestroyImmediate((UnityEngine.Object) transform.gameObject);
-        GameObject gameObject = UnityEngine.Object.Instantiate((UnityEngine.Object) Resources.Load("UI Elements/Table/Row")) as GameObject;
+        if (transform != null)
+          UnityEngine.Object.DestroyImmediate(transform.gameObject);
+        GameObject gameObject = UnityEngine.Object.Instantiate(Resources.Load("UI Elements/Table/Row")) as GameObject;
         SBTable_Row component = gameObject.GetComponent<SBTable_Row>();
         this.rowList.Add(component);
         component.onClick = new SBTable_Row.SBTable_RowDelegate(this.OnClickRow);
@@ -180,31 +180,31 @@ public class SBTable : MonoBehaviour
         transform = gameObject.transform;
         // The row object is named by its data index and placed at its slot's sibling position, so
         // slot order matches GetChildList order on the next redraw.
-        transform.name = index2.ToString() ?? "";
+        transform.name = index2.ToString();
         transform.SetSiblingIndex(index1);
         this.currentVisibleRow.Add(component);
       }
-      else if ((UnityEngine.Object) transform != (UnityEngine.Object) null)
-        UnityEngine.Object.DestroyImmediate((UnityEngine.Object) transform.gameObject);
+      else if (transform != null)
+        UnityEngine.Object.DestroyImmediate(transform.gameObject);
       // Row n is placed at y = -(n+1) * rowHeight, e.g. row 3 at rowHeight 40 goes to -160.
-      if ((UnityEngine.Object) transform != (UnityEngine.Object) null)
-        transform.GetComponent<UIWidget>().SetRect(0.0f, (float) (-index2 * this.rowHeight + num8), (float) this.scrollViewWidget.width, (float) this.rowHeight);
+      if (transform != null)
+        transform.GetComponent<UIWidget>().SetRect(0.0f, -index2 * this.rowHeight + num8, this.scrollViewWidget.width, this.rowHeight);
     }
-    this.rowList.RemoveAll((Predicate<SBTable_Row>) (row => (UnityEngine.Object) row == (UnityEngine.Object) null));
+    this.rowList.RemoveAll(row => row == null);
     this.uiScrollViewForBody.InvalidateBounds();
-    if (!((UnityEngine.Object) this.verticalScrollBar != (UnityEngine.Object) null))
+    if (this.verticalScrollBar == null)
       return;
     // The value is the scroll fraction. When the content is no taller than the view the divisor is
     // zero or negative.
-    if ((double) this.m_totalHeight > (double) this.scrollViewWidget.height)
-      this.verticalScrollBar.value = -this.uiPanel.clipOffset.y / (this.m_totalHeight - (float) this.scrollViewWidget.height);
+    if (this.m_totalHeight > this.scrollViewWidget.height)
+      this.verticalScrollBar.value = -this.uiPanel.clipOffset.y / (this.m_totalHeight - this.scrollViewWidget.height);
     if ((double) this.verticalScrollBar.barSize > 0.999000012874603)
       this.verticalScrollBar.gameObject.SetActive(false);
     else
       this.verticalScrollBar.gameObject.SetActive(true);
     // When all rows fit within the view, scrolling is reset to the top and the bar is made
     // full.
-    if ((double) this.m_totalHeight > (double) this.scrollViewWidget.height)
+    if (this.m_totalHeight > this.scrollViewWidget.height)
       return;
     this.uiPanel.clipOffset = Vector2.zero;
     this.uiPanel.transform.localPosition = Vector3.zero;
@@ -224,7 +224,7 @@ public class SBTable : MonoBehaviour
     cellData.Alignment = this.headerDataList[columnIndex].Alignment;
     cellData.Height = this.rowHeight;
     // An image cell without a texture gets one rendered from its Part.
-    if ((UnityEngine.Object) cellData.Texture == (UnityEngine.Object) null)
+    if (cellData.Texture == null)
       cellData.Texture = RenderTextureGenerator.makeTexture(cellData.Part);
     component.CellData = cellData;
     return gameObject;
@@ -392,7 +392,7 @@ public class SBTable : MonoBehaviour
 
   public void updateScrollPos()
   {
-    if (!((UnityEngine.Object) this.uiScrollViewForBody != (UnityEngine.Object) null))
+    if (this.uiScrollViewForBody == null)
       return;
     this.uiScrollViewForBody.UpdatePosition();
   }
@@ -404,20 +404,20 @@ public class SBTable : MonoBehaviour
   /// </summary>
   public void updateScrollPosForRow(SBTable_Row table_row)
   {
-    float num1 = (float) int.Parse(table_row.name);
+    float num1 = int.Parse(table_row.name);
     int count = this.rowDataList.Count;
-    float num2 = this.uiScrollViewForBody.panel.height / (float) table_row.CellList[0].CellData.Height;
-    float num3 = this.uiScrollViewForBody.verticalScrollBar.value * ((float) count - num2);
-    if ((double) num1 < (double) num3)
+    float num2 = this.uiScrollViewForBody.panel.height / table_row.CellList[0].CellData.Height;
+    float num3 = this.uiScrollViewForBody.verticalScrollBar.value * (count - num2);
+    if (num1 < num3)
     {
-      float num4 = num1 / ((float) count - num2);
+      float num4 = num1 / (count - num2);
       this.uiScrollViewForBody.SetDragAmount(0.0f, num4, false);
     }
     else
     {
       if ((double) num1 <= (double) num3 + (double) num2 - 1.0)
         return;
-      float num4 = (num1 - num2 + 1f) / ((float) count - num2);
+      float num4 = (num1 - num2 + 1f) / (count - num2);
       this.uiScrollViewForBody.SetDragAmount(0.0f, num4, false);
     }
   }
@@ -436,7 +436,7 @@ public class SBTable : MonoBehaviour
     this.bodyFlowLayout.sorting = UIFlow.Sorting.Custom;
     if (cellHeader.CellType == SBTable.CellType.Number)
     {
-      this.rowDataList.Sort((Comparison<List<SBTable_CellData>>) ((x, y) =>
+      this.rowDataList.Sort((x, y) =>
       {
         double valueForSorting1 = x[key].ValueForSorting;
         double valueForSorting2 = y[key].ValueForSorting;
@@ -445,10 +445,10 @@ public class SBTable : MonoBehaviour
         if (valueForSorting1 == valueForSorting2)
           return 0;
         return (isSortedIncr ? 1 : -1) * -1;
-      }));
+      });
     }
     else
-      this.rowDataList.Sort((Comparison<List<SBTable_CellData>>) ((x, y) => (isSortedIncr ? 1 : -1) * string.Compare(x[key].Text, y[key].Text)));
+      this.rowDataList.Sort((x, y) => (isSortedIncr ? 1 : -1) * string.Compare(x[key].Text, y[key].Text));
     this.m_isNeedToRecalucateItemIndex = true;
   }
 
@@ -456,7 +456,7 @@ public class SBTable : MonoBehaviour
   {
     List<Transform> childList = this.bodyFlowLayout.GetChildList();
     for (int index = 0; index < childList.Count; ++index)
-      UnityEngine.Object.DestroyImmediate((UnityEngine.Object) childList[index].gameObject);
+      UnityEngine.Object.DestroyImmediate(childList[index].gameObject);
   }
 
   private void ReBuildAll()
@@ -469,19 +469,19 @@ public class SBTable : MonoBehaviour
   {
     // Total height is rows times rowHeight. The bar size is the visible fraction, never below 5%
     // so the bar stays grabbable.
-    this.m_totalHeight = (float) this.rowDataList.Count * (float) this.rowHeight;
-    if ((UnityEngine.Object) this.verticalScrollBar != (UnityEngine.Object) null)
-      this.verticalScrollBar.barSize = Mathf.Max((float) this.scrollViewWidget.height / this.m_totalHeight, 0.05f);
+    this.m_totalHeight = (float) this.rowDataList.Count * this.rowHeight;
+    if (this.verticalScrollBar != null)
+      this.verticalScrollBar.barSize = Mathf.Max(this.scrollViewWidget.height / this.m_totalHeight, 0.05f);
     this.m_isNeedReDrawAll = true;
   }
 
   private void OnScrollViewMove()
   {
-    if ((double) this.uiScrollViewForBody.GetComponent<UIPanel>().height > (double) this.m_totalHeight)
+    if (this.uiScrollViewForBody.GetComponent<UIPanel>().height > this.m_totalHeight)
     {
       this.uiPanel.clipOffset = Vector2.zero;
       this.uiPanel.transform.localPosition = Vector3.zero;
-      if ((UnityEngine.Object) this.verticalScrollBar != (UnityEngine.Object) null)
+      if (this.verticalScrollBar != null)
       {
         this.verticalScrollBar.barSize = 1f;
         this.verticalScrollBar.value = 0.0f;
@@ -492,11 +492,11 @@ public class SBTable : MonoBehaviour
 
   private void OnHandleVerticalScrollBarValueChanged()
   {
-    if ((UnityEngine.Object) this.verticalScrollBar == (UnityEngine.Object) null)
+    if (this.verticalScrollBar == null)
       return;
     // This is the inverse of the mapping in RedrawAll: value 0.5 with 1000 total and 250 view sets
     // the offset to -375. The panel moves the opposite way so content stays aligned.
-    this.uiPanel.clipOffset = new Vector2(0.0f, -this.verticalScrollBar.value * (this.m_totalHeight - (float) this.scrollViewWidget.height));
+    this.uiPanel.clipOffset = new Vector2(0.0f, -this.verticalScrollBar.value * (this.m_totalHeight - this.scrollViewWidget.height));
     this.uiPanel.transform.localPosition = new Vector3(0.0f, -this.uiPanel.clipOffset.y, 0.0f);
     this.m_isNeedReDrawAll = true;
   }
@@ -513,11 +513,11 @@ public class SBTable : MonoBehaviour
   private void initEventHandler()
   {
     this.uiScrollViewForBody.onMomentumMove += new UIScrollView.OnDragNotification(this.OnScrollViewMove);
-    if ((UnityEngine.Object) this.verticalScrollBar != (UnityEngine.Object) null)
+    if (this.verticalScrollBar != null)
       EventDelegate.Add(this.verticalScrollBar.onChange, new EventDelegate.Callback(this.OnHandleVerticalScrollBarValueChanged));
     // The lambda is never unsubscribed, so the manager keeps this table referenced after it is
     // destroyed.
-    ScreenSizeManager.Instance.onScreenSizeChanged += (ScreenSizeManager.VoidDelegate) (() => this.m_isNeedReDrawAll = true);
+    ScreenSizeManager.Instance.onScreenSizeChanged += () => this.m_isNeedReDrawAll = true;
   }
 
   private void Start()
