@@ -98,97 +98,97 @@ public class SBTable : MonoBehaviour
     // Rows fully visible, e.g. height 250 and rowHeight 40 give 6; the ceiling gives 7, and the
     // pool holds 7 + 2 = 9 rows.
     int maxRowCountPerScreen = Mathf.FloorToInt(this.m_scrollViewHeight * 1f / this.rowHeight);
-    int num1 = Mathf.CeilToInt(this.m_scrollViewHeight * 1f / this.rowHeight);
-    if (num1 < 1)
-      num1 = 1;
-    int num2 = num1 + 2;
+    int visibleRowCount = Mathf.CeilToInt(this.m_scrollViewHeight * 1f / this.rowHeight);
+    if (visibleRowCount < 1)
+      visibleRowCount = 1;
+    int poolSize = visibleRowCount + 2;
     // First data row in view, one row early so a partly scrolled-off row stays drawn; negative
     // values clamp to 0.
-    int num3 = (int) (-this.uiPanel.clipOffset.y) / this.rowHeight - 1;
-    int num4 = Mathf.Max(num3, 0);
-    int num5 = num4 + this.rowDataList.Count - 1;
-    int num6 = Mathf.Min(Mathf.Min(num5, this.rowDataList.Count - 1), num4 + num2 - 1);
+    int firstRowIndexUnclamped = (int) (-this.uiPanel.clipOffset.y) / this.rowHeight - 1;
+    int firstRowIndex = Mathf.Max(firstRowIndexUnclamped, 0);
+    int lastRowIndexUnclamped = firstRowIndex + this.rowDataList.Count - 1;
+    int lastRowIndex = Mathf.Min(Mathf.Min(lastRowIndexUnclamped, this.rowDataList.Count - 1), firstRowIndex + poolSize - 1);
     // Slot i holds the row whose index is congruent to i modulo the pool size, so a row keeps its
     // slot while scrolling. With a pool of 9 and a first row of 12, the base is 9 and slots 0..2
     // are moved up to rows 18..20.
-    int num7 = num4 / num2 * num2;
-    int num8 = -this.rowHeight;
+    int slotBaseIndex = firstRowIndex / poolSize * poolSize;
+    int rowTopOffset = -this.rowHeight;
     List<Transform> childList = this.bodyFlowLayout.GetChildList();
-    Transform transform;
-    for (int index1 = 0; index1 <= num2 - 1; ++index1)
+    Transform rowTransform;
+    for (int slotIndex = 0; slotIndex <= poolSize - 1; ++slotIndex)
     {
-      int index2 = num7 + index1;
-      if (index2 < num4 && index2 + num2 < this.rowDataList.Count)
-        index2 += num2;
-      else if (index2 > num6 && index2 - num2 >= 0)
-        index2 -= num2;
-      if (index1 >= childList.Count)
-        transform = null;
+      int rowIndex = slotBaseIndex + slotIndex;
+      if (rowIndex < firstRowIndex && rowIndex + poolSize < this.rowDataList.Count)
+        rowIndex += poolSize;
+      else if (rowIndex > lastRowIndex && rowIndex - poolSize >= 0)
+        rowIndex -= poolSize;
+      if (slotIndex >= childList.Count)
+        rowTransform = null;
       else
-        transform = childList[index1];
+        rowTransform = childList[slotIndex];
       // Every visible slot is destroyed and rebuilt from its prefab on each redraw. Row objects
       // are appended to rowList on every redraw, and destroyed ones are dropped after the loop.
-      if (index2 < this.rowDataList.Count)
+      if (rowIndex < this.rowDataList.Count)
       {
-        if (transform != null)
-          UnityEngine.Object.DestroyImmediate(transform.gameObject);
-        GameObject gameObject = UnityEngine.Object.Instantiate(Resources.Load("UI Elements/Table/Row")) as GameObject;
-        SBTable_Row component = gameObject.GetComponent<SBTable_Row>();
-        this.rowList.Add(component);
-        component.onClick = new SBTable_Row.SBTable_RowDelegate(this.OnClickRow);
-        component.onDoubleClick = new SBTable_Row.SBTable_RowDelegate(this.OnDoubleClickRow);
-        UIWidget uiWidget1 = gameObject.GetComponent<UIWidget>();
-        gameObject.transform.SetParent(this.trsFlowLayout);
-        gameObject.transform.localScale = Vector3.one;
-        gameObject.transform.localPosition = Vector3.zero;
-        uiWidget1.height = this.rowHeight;
-        uiWidget1.leftAnchor.target = this.trsScrollView;
-        uiWidget1.leftAnchor.absolute = 0;
-        uiWidget1.rightAnchor.target = this.trsScrollView;
-        uiWidget1.rightAnchor.absolute = 0;
-        uiWidget1.UpdateAnchors();
-        gameObject.transform.Find("SpriteForSelection").GetComponent<UISprite>().color = this.selectingColor;
-        List<SBTable_CellData> sbTableCellDataList = this.rowDataList[index2];
-        for (int index3 = 0; index3 < sbTableCellDataList.Count; ++index3)
+        if (rowTransform != null)
+          UnityEngine.Object.DestroyImmediate(rowTransform.gameObject);
+        GameObject rowObject = UnityEngine.Object.Instantiate(Resources.Load("UI Elements/Table/Row")) as GameObject;
+        SBTable_Row row = rowObject.GetComponent<SBTable_Row>();
+        this.rowList.Add(row);
+        row.onClick = new SBTable_Row.SBTable_RowDelegate(this.OnClickRow);
+        row.onDoubleClick = new SBTable_Row.SBTable_RowDelegate(this.OnDoubleClickRow);
+        UIWidget rowWidget = rowObject.GetComponent<UIWidget>();
+        rowObject.transform.SetParent(this.trsFlowLayout);
+        rowObject.transform.localScale = Vector3.one;
+        rowObject.transform.localPosition = Vector3.zero;
+        rowWidget.height = this.rowHeight;
+        rowWidget.leftAnchor.target = this.trsScrollView;
+        rowWidget.leftAnchor.absolute = 0;
+        rowWidget.rightAnchor.target = this.trsScrollView;
+        rowWidget.rightAnchor.absolute = 0;
+        rowWidget.UpdateAnchors();
+        rowObject.transform.Find("SpriteForSelection").GetComponent<UISprite>().color = this.selectingColor;
+        List<SBTable_CellData> cellDataList = this.rowDataList[rowIndex];
+        for (int columnIndex = 0; columnIndex < cellDataList.Count; ++columnIndex)
         {
-          SBTable_CellData sbTableCellData = sbTableCellDataList[index3];
-          GameObject gameObject1;
-          if (sbTableCellData.CellType == SBTable.CellType.Image)
-            gameObject1 = this.addCell_Image(gameObject, index3, sbTableCellData);
-          else if (sbTableCellData.CellType == SBTable.CellType.TextWithIcon)
-            gameObject1 = this.addCell_TextWithIcon(gameObject, index3, sbTableCellData);
-          else if (sbTableCellData.CellType == SBTable.CellType.ForColorInModelInfo)
-            gameObject1 = this.addCell_ForColorInModelInfo(gameObject, index3, sbTableCellData);
-          else if (sbTableCellData.CellType == SBTable.CellType.Link)
-            gameObject1 = this.addCell_Link(gameObject, index3, sbTableCellData);
+          SBTable_CellData cellData = cellDataList[columnIndex];
+          GameObject cellObject;
+          if (cellData.CellType == SBTable.CellType.Image)
+            cellObject = this.addCell_Image(rowObject, columnIndex, cellData);
+          else if (cellData.CellType == SBTable.CellType.TextWithIcon)
+            cellObject = this.addCell_TextWithIcon(rowObject, columnIndex, cellData);
+          else if (cellData.CellType == SBTable.CellType.ForColorInModelInfo)
+            cellObject = this.addCell_ForColorInModelInfo(rowObject, columnIndex, cellData);
+          else if (cellData.CellType == SBTable.CellType.Link)
+            cellObject = this.addCell_Link(rowObject, columnIndex, cellData);
           else
-            gameObject1 = this.addCell_Text(gameObject, index3, sbTableCellData);
-          UIWidget uiWidget2 = gameObject1.GetComponent<UIWidget>();
+            cellObject = this.addCell_Text(rowObject, columnIndex, cellData);
+          UIWidget cellWidget = cellObject.GetComponent<UIWidget>();
           // Only the last column stretches: its left edge sits at the summed width of the columns
           // before it, and its right edge follows the row.
-          if (index3 == sbTableCellDataList.Count - 1)
+          if (columnIndex == cellDataList.Count - 1)
           {
-            uiWidget2.SetAnchor(gameObject);
-            uiWidget2.rightAnchor.absolute = 0;
-            uiWidget2.leftAnchor.absolute = this.mLastColumnLeftAnchorOffset;
-            uiWidget2.topAnchor.absolute = 0;
-            uiWidget2.bottomAnchor.absolute = 0;
+            cellWidget.SetAnchor(rowObject);
+            cellWidget.rightAnchor.absolute = 0;
+            cellWidget.leftAnchor.absolute = this.mLastColumnLeftAnchorOffset;
+            cellWidget.topAnchor.absolute = 0;
+            cellWidget.bottomAnchor.absolute = 0;
           }
-          uiWidget2.UpdateAnchors();
-          component.CellList.Add(gameObject1.GetComponent<SBTable_ICell>());
+          cellWidget.UpdateAnchors();
+          row.CellList.Add(cellObject.GetComponent<SBTable_ICell>());
         }
-        transform = gameObject.transform;
+        rowTransform = rowObject.transform;
         // The row object is named by its data index and placed at its slot's sibling position, so
         // slot order matches GetChildList order on the next redraw.
-        transform.name = index2.ToString();
-        transform.SetSiblingIndex(index1);
-        this.currentVisibleRow.Add(component);
+        rowTransform.name = rowIndex.ToString();
+        rowTransform.SetSiblingIndex(slotIndex);
+        this.currentVisibleRow.Add(row);
       }
-      else if (transform != null)
-        UnityEngine.Object.DestroyImmediate(transform.gameObject);
+      else if (rowTransform != null)
+        UnityEngine.Object.DestroyImmediate(rowTransform.gameObject);
       // Row n is placed at y = -(n+1) * rowHeight, e.g. row 3 at rowHeight 40 goes to -160.
-      if (transform != null)
-        transform.GetComponent<UIWidget>().SetRect(0.0f, -index2 * this.rowHeight + num8, this.scrollViewWidget.width, this.rowHeight);
+      if (rowTransform != null)
+        rowTransform.GetComponent<UIWidget>().SetRect(0.0f, -rowIndex * this.rowHeight + rowTopOffset, this.scrollViewWidget.width, this.rowHeight);
     }
     this.rowList.RemoveAll(row => row == null);
     this.uiScrollViewForBody.InvalidateBounds();
@@ -404,21 +404,21 @@ public class SBTable : MonoBehaviour
   /// </summary>
   public void updateScrollPosForRow(SBTable_Row table_row)
   {
-    float num1 = int.Parse(table_row.name);
+    float rowIndex = int.Parse(table_row.name);
     int count = this.rowDataList.Count;
-    float num2 = this.uiScrollViewForBody.panel.height / table_row.CellList[0].CellData.Height;
-    float num3 = this.uiScrollViewForBody.verticalScrollBar.value * (count - num2);
-    if (num1 < num3)
+    float visibleRowCount = this.uiScrollViewForBody.panel.height / table_row.CellList[0].CellData.Height;
+    float topRowIndex = this.uiScrollViewForBody.verticalScrollBar.value * (count - visibleRowCount);
+    if (rowIndex < topRowIndex)
     {
-      float num4 = num1 / (count - num2);
-      this.uiScrollViewForBody.SetDragAmount(0.0f, num4, false);
+      float dragAmount = rowIndex / (count - visibleRowCount);
+      this.uiScrollViewForBody.SetDragAmount(0.0f, dragAmount, false);
     }
     else
     {
-      if ((double) num1 <= (double) num3 + (double) num2 - 1.0)
+      if ((double) rowIndex <= (double) topRowIndex + (double) visibleRowCount - 1.0)
         return;
-      float num4 = (num1 - num2 + 1f) / (count - num2);
-      this.uiScrollViewForBody.SetDragAmount(0.0f, num4, false);
+      float dragAmount = (rowIndex - visibleRowCount + 1f) / (count - visibleRowCount);
+      this.uiScrollViewForBody.SetDragAmount(0.0f, dragAmount, false);
     }
   }
 
