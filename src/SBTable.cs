@@ -359,9 +359,7 @@ public class SBTable : MonoBehaviour
           component.enableButton();
           component.onClick += new SBTable_CellHeader.CellHeaderDelegate(this.OnClickHeader);
         }
-        SBTable_CellHeaderData headerData = component.HeaderData;
-        List<SBTable_CellHeaderData> headerDataList = this.headerDataList;
-        if (headerData == headerDataList[headerDataList.Count - 1])
+        if (component.HeaderData == this.headerDataList[this.headerDataList.Count - 1])
         {
           UIWidget uiWidget = child.GetComponent<UIWidget>();
           uiWidget.SetAnchor(this.trsHeader);
