@@ -22,7 +22,7 @@ public class SBTabControl : MonoBehaviour
     this.ActivedTabIndex = -1;
     for (int index = 0; index < this.m_tabButtonList.Count; ++index)
     {
-      if ((Object) _btn == (Object) this.m_tabButtonList[index])
+      if (_btn == this.m_tabButtonList[index])
         this.ActivedTabIndex = index;
     }
     this.SetActiveTab(this.ActivedTabIndex, true);
@@ -34,10 +34,10 @@ public class SBTabControl : MonoBehaviour
     {
       // NGUI resolves "OnClickTab" by name, so renaming that method silently breaks every tab.
       // Calling this twice adds a second handler to each button.
-      EventDelegate tab = new EventDelegate((MonoBehaviour) this, "OnClickTab");
+      EventDelegate tab = new EventDelegate(this, "OnClickTab");
       EventDelegate.Parameter parameter = new EventDelegate.Parameter();
-      parameter.obj = (UnityEngine.Object) tabButton;
-      parameter.expectedType = ((object) tabButton).GetType();
+      parameter.obj = tabButton;
+      parameter.expectedType = tabButton.GetType();
       tab.parameters[0] = parameter;
       EventDelegate.Add(tabButton.onClick, tab);
     }
