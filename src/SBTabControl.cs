@@ -34,12 +34,12 @@ public class SBTabControl : MonoBehaviour
     {
       // NGUI resolves "OnClickTab" by name, so renaming that method silently breaks every tab.
       // Calling this twice adds a second handler to each button.
-      EventDelegate tab = new EventDelegate(this, "OnClickTab");
+      EventDelegate clickDelegate = new EventDelegate(this, "OnClickTab");
       EventDelegate.Parameter parameter = new EventDelegate.Parameter();
       parameter.obj = tabButton;
       parameter.expectedType = tabButton.GetType();
-      tab.parameters[0] = parameter;
-      EventDelegate.Add(tabButton.onClick, tab);
+      clickDelegate.parameters[0] = parameter;
+      EventDelegate.Add(tabButton.onClick, clickDelegate);
     }
   }
 
@@ -47,37 +47,37 @@ public class SBTabControl : MonoBehaviour
   {
     // The loop runs to the longer of the button and content lists. Sub-content beyond both lengths
     // is never touched.
-    for (int index1 = 0; index1 < this.m_tabButtonList.Count || index1 < this.m_ContentList.Count; ++index1)
+    for (int tabIndex = 0; tabIndex < this.m_tabButtonList.Count || tabIndex < this.m_ContentList.Count; ++tabIndex)
     {
-      if (index1 == index)
+      if (tabIndex == index)
       {
-        if (index1 < this.m_ContentList.Count)
-          this.m_ContentList[index1].SetActive(true);
-        if (index1 < this.m_SubContentList.Count)
-          this.m_SubContentList[index1].SetActive(true);
-        if (index1 < this.m_tabButtonList.Count)
+        if (tabIndex < this.m_ContentList.Count)
+          this.m_ContentList[tabIndex].SetActive(true);
+        if (tabIndex < this.m_SubContentList.Count)
+          this.m_SubContentList[tabIndex].SetActive(true);
+        if (tabIndex < this.m_tabButtonList.Count)
         {
           // With m_disablePressedTab the selected button is disabled so it can't be clicked again;
           // otherwise only its colour marks it.
           if (this.m_disablePressedTab)
-            this.m_tabButtonList[index1].isEnabled = false;
+            this.m_tabButtonList[tabIndex].isEnabled = false;
           else
-            this.m_tabButtonList[index1].defaultColor = this.m_tabButtonList[index1].pressed;
+            this.m_tabButtonList[tabIndex].defaultColor = this.m_tabButtonList[tabIndex].pressed;
         }
-        this.ActivedTabIndex = index1;
+        this.ActivedTabIndex = tabIndex;
       }
       else
       {
-        if (index1 < this.m_ContentList.Count)
-          this.m_ContentList[index1].SetActive(false);
-        if (index1 < this.m_SubContentList.Count)
-          this.m_SubContentList[index1].SetActive(false);
-        if (index1 < this.m_tabButtonList.Count)
+        if (tabIndex < this.m_ContentList.Count)
+          this.m_ContentList[tabIndex].SetActive(false);
+        if (tabIndex < this.m_SubContentList.Count)
+          this.m_SubContentList[tabIndex].SetActive(false);
+        if (tabIndex < this.m_tabButtonList.Count)
         {
           if (this.m_disablePressedTab)
-            this.m_tabButtonList[index1].isEnabled = true;
+            this.m_tabButtonList[tabIndex].isEnabled = true;
           else
-            this.m_tabButtonList[index1].defaultColor = this.m_tabButtonList[index1].disabledColor;
+            this.m_tabButtonList[tabIndex].defaultColor = this.m_tabButtonList[tabIndex].disabledColor;
         }
       }
     }
