@@ -48,7 +48,7 @@ public class SBMenuItem_Style4 : SBMenuItem
 		SBPopUpList component = null;
         // An empty prefab name means the list is built from subItems; with no subItems nothing
         // opens.
-        if (!(this.subPopUpListPreFabName != ""))
+        if (this.subPopUpListPreFabName == "")
         {
             if (this.subItems.Count == 0)
                 return;
@@ -58,7 +58,7 @@ public class SBMenuItem_Style4 : SBMenuItem
             component.mWidth = width;
             foreach (SBMenuItemInfo subItem in this.subItems)
             {
-                GameObject gameObject = (GameObject)null;
+                GameObject gameObject = null;
                 if (subItem.IsSeparator)
                 {
                     gameObject = UnityEngine.Object.Instantiate<GameObject>((GameObject)Resources.Load("Prefabs/PopUpList/Separator2"));
@@ -78,7 +78,7 @@ public class SBMenuItem_Style4 : SBMenuItem
                 // goes under whichever matches.
                 if (this.mChild.transform.GetChild(0).name == "FlowLayout")
                     gameObject.transform.SetParent(this.mChild.transform.GetChild(0));
-                else if ((UnityEngine.Object)this.mChild.transform.GetChild(0).GetChild(0) != (UnityEngine.Object)null && this.mChild.transform.GetChild(0).GetChild(0).name == "FlowLayout")
+                else if (this.mChild.transform.GetChild(0).GetChild(0) != null && this.mChild.transform.GetChild(0).GetChild(0).name == "FlowLayout")
                     gameObject.transform.SetParent(this.mChild.transform.GetChild(0).GetChild(0));
                 // SetParent keeps the world transform, so the local scale is reset to match the
                 // list.
