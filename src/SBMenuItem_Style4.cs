@@ -45,7 +45,7 @@ public class SBMenuItem_Style4 : SBMenuItem
 		// Only one child list exists at a time; calling again while it is open does nothing.
 		if (this.mChild != null)
 			return;
-		SBPopUpList component = null;
+		SBPopUpList popUpList = null;
         // An empty prefab name means the list is built from subItems; with no subItems nothing
         // opens.
         if (this.subPopUpListPreFabName == "")
@@ -53,36 +53,36 @@ public class SBMenuItem_Style4 : SBMenuItem
             if (this.subItems.Count == 0)
                 return;
             this.mChild = UnityEngine.Object.Instantiate<GameObject>((GameObject)Resources.Load(this.defaultPrefabName));
-            component = this.mChild.GetComponent<SBPopUpList>();
+            popUpList = this.mChild.GetComponent<SBPopUpList>();
             int width = this.transform.GetComponent<UIWidget>().width;
-            component.mWidth = width;
+            popUpList.mWidth = width;
             foreach (SBMenuItemInfo subItem in this.subItems)
             {
-                GameObject gameObject = null;
+                GameObject entryObject = null;
                 if (subItem.IsSeparator)
                 {
-                    gameObject = UnityEngine.Object.Instantiate<GameObject>((GameObject)Resources.Load("Prefabs/PopUpList/Separator2"));
-                    gameObject.GetComponent<UIWidget>().width = width;
-                    gameObject.GetComponent<UIWidget>().depth = 101;
+                    entryObject = UnityEngine.Object.Instantiate<GameObject>((GameObject)Resources.Load("Prefabs/PopUpList/Separator2"));
+                    entryObject.GetComponent<UIWidget>().width = width;
+                    entryObject.GetComponent<UIWidget>().depth = 101;
                 }
                 else
                 {
-                    gameObject = UnityEngine.Object.Instantiate<GameObject>((GameObject)Resources.Load("Prefabs/PopUpList/MenuItem_Style4"));
-                    SBMenuItem_Style4 menuItem = gameObject.GetComponent<SBMenuItem_Style4>();
+                    entryObject = UnityEngine.Object.Instantiate<GameObject>((GameObject)Resources.Load("Prefabs/PopUpList/MenuItem_Style4"));
+                    SBMenuItem_Style4 menuItem = entryObject.GetComponent<SBMenuItem_Style4>();
                     menuItem.OriginalText = subItem.Text;
                     menuItem.MainText = subItem.Text;
-                    gameObject.name = subItem.Text;
-                    gameObject.GetComponent<UIWidget>().width = width;
+                    entryObject.name = subItem.Text;
+                    entryObject.GetComponent<UIWidget>().width = width;
                 }
                 // The FlowLayout may be the list's first child or one level deeper; the new entry
                 // goes under whichever matches.
                 if (this.mChild.transform.GetChild(0).name == "FlowLayout")
-                    gameObject.transform.SetParent(this.mChild.transform.GetChild(0));
+                    entryObject.transform.SetParent(this.mChild.transform.GetChild(0));
                 else if (this.mChild.transform.GetChild(0).GetChild(0) != null && this.mChild.transform.GetChild(0).GetChild(0).name == "FlowLayout")
-                    gameObject.transform.SetParent(this.mChild.transform.GetChild(0).GetChild(0));
+                    entryObject.transform.SetParent(this.mChild.transform.GetChild(0).GetChild(0));
                 // SetParent keeps the world transform, so the local scale is reset to match the
                 // list.
-                gameObject.transform.localScale = Vector3.one;
+                entryObject.transform.localScale = Vector3.one;
             }
             // Lay out the entries only after all of them are attached.
             this.mChild.GetComponentInChildren<UIFlow>().Reposition();
@@ -90,30 +90,30 @@ public class SBMenuItem_Style4 : SBMenuItem
         else
         {
             this.mChild = UnityEngine.Object.Instantiate<GameObject>((GameObject)Resources.Load(this.subPopUpListPreFabName));
-            component = this.mChild.GetComponent<SBPopUpList>();
+            popUpList = this.mChild.GetComponent<SBPopUpList>();
         }
-        UIWidget component1 = this.transform.GetComponent<UIWidget>();
+        UIWidget itemWidget = this.transform.GetComponent<UIWidget>();
         // Parent to this item first so its localCorners, given in its own space, can be used
         // directly as localPosition. The later move to the overlay panel keeps the resulting world
         // position. Any other Position leaves localPosition as instantiated.
         this.mChild.transform.SetParent(this.transform);
         this.mChild.transform.localScale = Vector3.one;
         if (this.position == SBMenuItem.Position.RightBottom)
-            this.mChild.transform.localPosition = component1.localCorners[3];
+            this.mChild.transform.localPosition = itemWidget.localCorners[3];
         else if (this.position == SBMenuItem.Position.LeftTop)
-            this.mChild.transform.localPosition = component1.localCorners[2];
+            this.mChild.transform.localPosition = itemWidget.localCorners[2];
         else if (this.position == SBMenuItem.Position.LeftBottom)
-            this.mChild.transform.localPosition = component1.localCorners[0];
+            this.mChild.transform.localPosition = itemWidget.localCorners[0];
         this.mChild.transform.SetParent(GameObject.Find("PanelForOverlay").transform);
         // Clicks on sub-items are forwarded to this item's handlers.
-        component.onClickItem += new SBPopUpList.SBMenuItemDelegate(this.OnClickSubItem);
-        component.onClickItemWithHistory += new SBPopUpList.SBMenuItemListDelegate(this.OnClickSubItemWithHistory);
+        popUpList.onClickItem += new SBPopUpList.SBMenuItemDelegate(this.OnClickSubItem);
+        popUpList.onClickItemWithHistory += new SBPopUpList.SBMenuItemListDelegate(this.OnClickSubItemWithHistory);
     }
 
 	public override void enable()
 	{
-        foreach (UIWidget componentsInChild in this.GetComponentsInChildren<UILabel>())
-            componentsInChild.color = Color.black;
+        foreach (UIWidget uiLabel in this.GetComponentsInChildren<UILabel>())
+            uiLabel.color = Color.black;
         this.GetComponent<BoxCollider>().enabled = true;
     }
 
