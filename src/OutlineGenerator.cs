@@ -26,14 +26,14 @@ public class OutlineGenerator
 		set
 		{
 			this.m_sensitivity = value;
-			if (this.m_sensitivity < 0f)
+			if (this.m_sensitivity < MinSensitivity)
 			{
-				this.m_sensitivity = 0f;
+				this.m_sensitivity = MinSensitivity;
 				return;
 			}
-			if (this.m_sensitivity > 1f)
+			if (this.m_sensitivity > MaxSensitivity)
 			{
-				this.m_sensitivity = 1f;
+				this.m_sensitivity = MaxSensitivity;
 			}
 		}
 	}
@@ -369,7 +369,7 @@ public class OutlineGenerator
 
 	public const float BaseSensitivity = 0.71f;
 
-	private float m_sensitivity = 0.71f;
+	private float m_sensitivity = BaseSensitivity;
 
 	private class OutlineEdge : EdgeBase
 	{
