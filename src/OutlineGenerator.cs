@@ -65,9 +65,9 @@ public class OutlineGenerator
 		{
 			outlineEdge.Part = part;
 		}
-		Line value = new Line(outlineEdge);
-		value = this.m_lineSet.Add(value);
-		value.Add(outlineEdge);
+		Line line = new Line(outlineEdge);
+		line = this.m_lineSet.Add(line);
+		line.Add(outlineEdge);
 	}
 
 	/// <summary>
@@ -88,7 +88,7 @@ public class OutlineGenerator
 			PEPart part = (line.EdgeList[0] as OutlineGenerator.OutlineEdge).Part;
 			float endParam = line.EdgeList[0].LineParameters[1];
 			Vector3 endVertex = line.EdgeList[0].Vertices[1];
-			List<OutlineGenerator.ParamVertex> list = new List<OutlineGenerator.ParamVertex>();
+			List<OutlineGenerator.ParamVertex> outlines = new List<OutlineGenerator.ParamVertex>();
 			foreach (EdgeBase edgeBase in line.EdgeList)
 			{
 				OutlineGenerator.OutlineEdge outlineEdge = edgeBase as OutlineGenerator.OutlineEdge;
@@ -98,7 +98,7 @@ public class OutlineGenerator
 					{
 						if (this.IsOutline(linkedList, startParam, endParam))
 						{
-							this.AddOutline(list, part, startParam, startVertex, endParam, endVertex);
+							this.AddOutline(outlines, part, startParam, startVertex, endParam, endVertex);
 						}
 						// Edges ending at the closed span are dropped, and the next span starts at
 						// the earliest remaining end.
@@ -123,7 +123,7 @@ public class OutlineGenerator
 					{
 						if (this.IsOutline(linkedList, startParam, outlineEdge.LineParameters[0]))
 						{
-							this.AddOutline(list, part, startParam, startVertex, outlineEdge.LineParameters[0], outlineEdge.Vertices[0]);
+							this.AddOutline(outlines, part, startParam, startVertex, outlineEdge.LineParameters[0], outlineEdge.Vertices[0]);
 						}
 						while (linkedList.Count > 0 && linkedList.First.Value.LineParameters[1] < outlineEdge.LineParameters[0] + this.m_eps3)
 						{
@@ -145,27 +145,27 @@ public class OutlineGenerator
 			}
 			if (linkedList.Count > 0 && this.IsOutline(linkedList, startParam, endParam))
 			{
-				this.AddOutline(list, part, startParam, startVertex, endParam, endVertex);
+				this.AddOutline(outlines, part, startParam, startVertex, endParam, endVertex);
 			}
 			// Each part's index list refers to that part's vertex list, with two consecutive
 			// indices per segment.
-			foreach (OutlineGenerator.ParamVertex paramVertex in list)
+			foreach (OutlineGenerator.ParamVertex paramVertex in outlines)
 			{
-				List<Vector3> list2;
-				List<int> list3;
-				if (!partToVertexList.TryGetValue(paramVertex.part, out list2))
+				List<Vector3> vertexList;
+				List<int> indexList;
+				if (!partToVertexList.TryGetValue(paramVertex.part, out vertexList))
 				{
-					list2 = new List<Vector3>();
-					partToVertexList.Add(paramVertex.part, list2);
-					list3 = new List<int>();
-					partToIndexList.Add(paramVertex.part, list3);
+					vertexList = new List<Vector3>();
+					partToVertexList.Add(paramVertex.part, vertexList);
+					indexList = new List<int>();
+					partToIndexList.Add(paramVertex.part, indexList);
 				}
 				else
 				{
-					list3 = partToIndexList[paramVertex.part];
+					indexList = partToIndexList[paramVertex.part];
 				}
-				list3.Add(list2.Count);
-				list2.Add(paramVertex.vertex);
+				indexList.Add(vertexList.Count);
+				vertexList.Add(paramVertex.vertex);
 			}
 		}
 	}
@@ -175,10 +175,10 @@ public class OutlineGenerator
 	/// </summary>
 	public void GenerateOutlinesWithRemovingDuplication(List<Vector3> outlineVertexList, List<int> outlineIndexList)
 	{
-		Dictionary<PEPart, List<Vector3>> dictionary = new Dictionary<PEPart, List<Vector3>>();
-		Dictionary<PEPart, List<int>> dictionary2 = new Dictionary<PEPart, List<int>>();
-		dictionary.Add(OutlineGenerator.s_nullPart, outlineVertexList);
-		dictionary2.Add(OutlineGenerator.s_nullPart, outlineIndexList);
+		Dictionary<PEPart, List<Vector3>> partToVertexList = new Dictionary<PEPart, List<Vector3>>();
+		Dictionary<PEPart, List<int>> partToIndexList = new Dictionary<PEPart, List<int>>();
+		partToVertexList.Add(OutlineGenerator.s_nullPart, outlineVertexList);
+		partToIndexList.Add(OutlineGenerator.s_nullPart, outlineIndexList);
 		foreach (Line line in this.m_lineSet.GetHashSet())
 		{
 			foreach (EdgeBase edgeBase in line.EdgeList)
@@ -186,28 +186,28 @@ public class OutlineGenerator
 				(edgeBase as OutlineGenerator.OutlineEdge).Part = OutlineGenerator.s_nullPart;
 			}
 		}
-		this.GenerateOutlines(dictionary, dictionary2);
+		this.GenerateOutlines(partToVertexList, partToIndexList);
 		OutlineGenerator.RemoveDuplicatedVertices(outlineVertexList, outlineIndexList);
 	}
 
 	public static void RemoveDuplicatedVertices(List<Vector3> outlineVertexList, List<int> outlineIndexList)
 	{
-		List<Vertex> list = new List<Vertex>(outlineVertexList.Count);
-		List<Edge> list2 = new List<Edge>(outlineIndexList.Count / 2);
+		List<Vertex> vertices = new List<Vertex>(outlineVertexList.Count);
+		List<Edge> edges = new List<Edge>(outlineIndexList.Count / 2);
 		PEVertexPool.Reset();
 		PEEdgePool.Reset();
 		// An odd trailing index is ignored.
 		for (int i = 0; i < outlineIndexList.Count - 1; i += 2)
 		{
-			int count = list.Count;
+			int firstVertexIndex = vertices.Count;
 			Vector3 v = outlineVertexList[outlineIndexList[i]];
 			Vector3 v2 = outlineVertexList[outlineIndexList[i + 1]];
 			Vertex vertex = PEVertexPool.GenerateVertex(ref v, -1);
 			Vertex vertex2 = PEVertexPool.GenerateVertex(ref v2, -1);
-			list.Add(vertex);
-			list.Add(vertex2);
-			Edge edge = PEEdgePool.GenerateEdge(count, count + 1);
-			list2.Add(edge);
+			vertices.Add(vertex);
+			vertices.Add(vertex2);
+			Edge edge = PEEdgePool.GenerateEdge(firstVertexIndex, firstVertexIndex + 1);
+			edges.Add(edge);
 			vertex.refIMeshList.Add(edge);
 			vertex.refVertexIndexList.Add(0);
 			vertex2.refIMeshList.Add(edge);
@@ -216,49 +216,49 @@ public class OutlineGenerator
 		outlineVertexList.Clear();
 		outlineIndexList.Clear();
 		// Sorting makes equal vertices adjacent so that one forward pass can merge them.
-		list.Sort((Vertex x, Vertex y) => x.compare(ref y, 0.001f));
-		int j = list.Count;
+		vertices.Sort((Vertex x, Vertex y) => x.compare(ref y, 0.001f));
+		int j = vertices.Count;
 		int k;
 		for (k = 0; k < j; k++)
 		{
-			Vertex vertex3 = list[k];
-			if (vertex3.refVertexIndexList.Count != 0)
+			Vertex keptVertex = vertices[k];
+			if (keptVertex.refVertexIndexList.Count != 0)
 			{
 				for (int l = k + 1; l < j; l++)
 				{
-					if (!list[l].isEqual(ref vertex3, 0.001f))
+					if (!vertices[l].isEqual(ref keptVertex, 0.001f))
 					{
 						break;
 					}
-					vertex3.refIMeshList.AddRange(list[l].refIMeshList);
-					vertex3.refVertexIndexList.AddRange(list[l].refVertexIndexList);
-					list[l].refIMeshList.Clear();
-					list[l].refVertexIndexList.Clear();
+					keptVertex.refIMeshList.AddRange(vertices[l].refIMeshList);
+					keptVertex.refVertexIndexList.AddRange(vertices[l].refVertexIndexList);
+					vertices[l].refIMeshList.Clear();
+					vertices[l].refVertexIndexList.Clear();
 					// Resumes after the merged run; the loop increment moves past it.
 					k = l - 1;
 				}
 			}
 		}
-		list.RemoveAll((Vertex item) => item.refVertexIndexList.Count == 0);
-		j = list.Count;
+		vertices.RemoveAll((Vertex item) => item.refVertexIndexList.Count == 0);
+		j = vertices.Count;
 		for (k = 0; k < j; k++)
 		{
-			for (int m = 0; m < list[k].refIMeshList.Count; m++)
+			for (int m = 0; m < vertices[k].refIMeshList.Count; m++)
 			{
 				// Each edge is repointed to the surviving vertex's final index after compaction.
-				list[k].refIMeshList[m].ChangeVertexIndex(list[k].refVertexIndexList[m], k);
+				vertices[k].refIMeshList[m].ChangeVertexIndex(vertices[k].refVertexIndexList[m], k);
 			}
 		}
-		j = list.Count;
+		j = vertices.Count;
 		for (k = 0; k < j; k++)
 		{
-			outlineVertexList.Add(list[k].v);
+			outlineVertexList.Add(vertices[k].v);
 		}
-		j = list2.Count;
+		j = edges.Count;
 		for (k = 0; k < j; k++)
 		{
-			outlineIndexList.Add(list2[k].vertexIndexes[0]);
-			outlineIndexList.Add(list2[k].vertexIndexes[1]);
+			outlineIndexList.Add(edges[k].vertexIndexes[0]);
+			outlineIndexList.Add(edges[k].vertexIndexes[1]);
 		}
 	}
 
@@ -268,12 +268,12 @@ public class OutlineGenerator
 	/// </summary>
 	private void AddOutline(List<OutlineGenerator.ParamVertex> outlines, PEPart part, float startParam, Vector3 startVertex, float endParam, Vector3 endVertex)
 	{
-		int num = outlines.Count - 1;
-		if (num >= 0 && outlines[num].param > startParam - this.m_eps3)
+		int lastIndex = outlines.Count - 1;
+		if (lastIndex >= 0 && outlines[lastIndex].param > startParam - this.m_eps3)
 		{
-			PEPart part2 = outlines[num].part;
-			outlines.RemoveAt(num);
-			outlines.Add(new OutlineGenerator.ParamVertex(endParam, endVertex, part2));
+			PEPart lastPart = outlines[lastIndex].part;
+			outlines.RemoveAt(lastIndex);
+			outlines.Add(new OutlineGenerator.ParamVertex(endParam, endVertex, lastPart));
 			return;
 		}
 		outlines.Add(new OutlineGenerator.ParamVertex(startParam, startVertex, part));
@@ -298,7 +298,7 @@ public class OutlineGenerator
 		{
 			return false;
 		}
-		float num = -1f;
+		float maxFoldScore = -1f;
 		for (LinkedListNode<OutlineGenerator.OutlineEdge> linkedListNode = linkedList.First; linkedListNode != null; linkedListNode = linkedListNode.Next)
 		{
 			Vector3 faceNormal = linkedListNode.Value.FaceNormal;
@@ -312,24 +312,24 @@ public class OutlineGenerator
 				// Faces on the same side of the edge do not form a fold and are skipped.
 				if (!(Vector3.Dot(lhs, rhs) > 0f))
 				{
-					float num2 = Vector3.Dot(faceNormal, faceNormal2);
+					float foldScore = Vector3.Dot(faceNormal, faceNormal2);
 					Vector3 lhs2 = Vector3.Cross(faceNormal, faceNormal2);
 					if (Vector3.Dot(lhs, lhs2) > 0f)
 					{
-						num2 = 2f - num2;
+						foldScore = 2f - foldScore;
 					}
-					if (num2 > num)
+					if (foldScore > maxFoldScore)
 					{
-						num = num2;
+						maxFoldScore = foldScore;
 					}
 				}
 			}
 		}
-		if (num > 2f - this.m_sensitivity)
+		if (maxFoldScore > 2f - this.m_sensitivity)
 		{
 			return true;
 		}
-		return num <= this.m_sensitivity;
+		return maxFoldScore <= this.m_sensitivity;
 	}
 
 	/// <summary>
@@ -376,10 +376,10 @@ public class OutlineGenerator
 		public OutlineEdge(Vector3 vertex0, Vector3 vertex1, Vector3 faceNormal, float eps) : base(vertex0, vertex1, eps)
 		{
 			this.FaceNormal = faceNormal;
-			Vector3 vector = vertex1 - vertex0;
+			Vector3 edgeVector = vertex1 - vertex0;
 			// Points across the face away from the edge, perpendicular to both the edge and the
 			// normal.
-			this.FaceDirection = Vector3.Cross(faceNormal, vector).normalized;
+			this.FaceDirection = Vector3.Cross(faceNormal, edgeVector).normalized;
 		}
 
 		public Vector3 FaceNormal;
