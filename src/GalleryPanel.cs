@@ -310,11 +310,11 @@ public class GalleryPanel : MonoBehaviour
         }
 
         // make a center of grids
-        Vector2 vector2 = (Vector2)uiGridForBrickTexture.transform.localPosition;
+        Vector2 vector2 = uiGridForBrickTexture.transform.localPosition;
         vector2.y = this.scrollViewWidget.height / 2;
         uiGridForBrickTexture.transform.localPosition = vector2;
 
-        vector2 = (Vector2)uiGridForCategoryTitles.transform.localPosition;
+        vector2 = uiGridForCategoryTitles.transform.localPosition;
         vector2.y = this.scrollViewWidget.height / 2;
         uiGridForCategoryTitles.transform.localPosition = vector2;
 
