@@ -310,13 +310,13 @@ public class GalleryPanel : MonoBehaviour
         }
 
         // make a center of grids
-        Vector2 vector2 = uiGridForBrickTexture.transform.localPosition;
-        vector2.y = this.scrollViewWidget.height / 2;
-        uiGridForBrickTexture.transform.localPosition = vector2;
+        Vector2 gridPosition = uiGridForBrickTexture.transform.localPosition;
+        gridPosition.y = this.scrollViewWidget.height / 2;
+        uiGridForBrickTexture.transform.localPosition = gridPosition;
 
-        vector2 = uiGridForCategoryTitles.transform.localPosition;
-        vector2.y = this.scrollViewWidget.height / 2;
-        uiGridForCategoryTitles.transform.localPosition = vector2;
+        gridPosition = uiGridForCategoryTitles.transform.localPosition;
+        gridPosition.y = this.scrollViewWidget.height / 2;
+        uiGridForCategoryTitles.transform.localPosition = gridPosition;
 
         int visibleStartIndex = 0;
         int visibleEndIndex = 0;
