@@ -9,23 +9,23 @@ public class Matrix4x4Util
 	/// </summary>
 	public static Matrix4x4 GetRotationMatrixForNormalVector(Vector3 surfaceNormal)
 	{
-		Vector3 vector = Vector3.right;
+		Vector3 xAxis = Vector3.right;
 		// The helper axis must not be nearly parallel to the normal, or the cross product below
 		// collapses toward zero; past a dot of 0.9 the up axis is used instead.
-		if (Mathf.Abs(Vector3.Dot(vector, surfaceNormal)) > 0.9f)
+		if (Mathf.Abs(Vector3.Dot(xAxis, surfaceNormal)) > 0.9f)
 		{
-			vector = Vector3.up;
+			xAxis = Vector3.up;
 		}
-		Vector3 vector2 = surfaceNormal;
-		Vector3 vector3 = Vector3.Cross(vector, vector2).normalized;
+		Vector3 yAxis = surfaceNormal;
+		Vector3 zAxis = Vector3.Cross(xAxis, yAxis).normalized;
 		// Recomputing X from Y and Z makes the three columns mutually perpendicular even though
 		// the first helper axis was not.
-		vector = Vector3.Cross(vector2, vector3).normalized;
-		Matrix4x4 identity = Matrix4x4.identity;
-		identity.SetColumn(0, vector);
-		identity.SetColumn(1, vector2);
-		identity.SetColumn(2, vector3);
-		return identity;
+		xAxis = Vector3.Cross(yAxis, zAxis).normalized;
+		Matrix4x4 rotation = Matrix4x4.identity;
+		rotation.SetColumn(0, xAxis);
+		rotation.SetColumn(1, yAxis);
+		rotation.SetColumn(2, zAxis);
+		return rotation;
 	}
 
 	public static Matrix4x4 SetPosition(Matrix4x4 m, Vector3 newPosition)
@@ -43,14 +43,14 @@ public class Matrix4x4Util
 	/// </summary>
 	public static Matrix4x4 rotate(Matrix4x4 m1, Vector3 axis, float degree)
 	{
-		Matrix4x4 matrix4x = m1;
-		Vector3 vector = new Vector3(matrix4x.m03, matrix4x.m13, matrix4x.m23);
-		matrix4x.m03 = (matrix4x.m13 = (matrix4x.m23 = 0f));
-		matrix4x = Matrix4x4.TRS(Vector3.zero, Quaternion.AngleAxis(degree, axis), Vector3.one) * matrix4x;
-		matrix4x.m03 = vector.x;
-		matrix4x.m13 = vector.y;
-		matrix4x.m23 = vector.z;
-		return matrix4x;
+		Matrix4x4 result = m1;
+		Vector3 translation = new Vector3(result.m03, result.m13, result.m23);
+		result.m03 = (result.m13 = (result.m23 = 0f));
+		result = Matrix4x4.TRS(Vector3.zero, Quaternion.AngleAxis(degree, axis), Vector3.one) * result;
+		result.m03 = translation.x;
+		result.m13 = translation.y;
+		result.m23 = translation.z;
+		return result;
 	}
 
 	public static bool IsInverted(Matrix4x4 m)
@@ -91,24 +91,24 @@ public class Matrix4x4Util
 		// becomes 1 before translation is read.
 		if (m[3, 3] != 1f)
 		{
-			float num = 1f / m[3, 3];
+			float inverseW = 1f / m[3, 3];
 			for (int j = 0; j < 4; j++)
 			{
 				for (int k = 0; k < 4; k++)
 				{
-					m[j, k] *= num;
+					m[j, k] *= inverseW;
 				}
 			}
 		}
 		t = m.GetColumn(3);
 		m.SetColumn(3, Vector4.zero);
 		m[3, 3] = 1f;
-		Matrix4x4 matrix4x;
-		if (!Matrix4x4Util.QRDecomposition(m, out matrix4x, out scaleShear))
+		Matrix4x4 rotationMatrix;
+		if (!Matrix4x4Util.QRDecomposition(m, out rotationMatrix, out scaleShear))
 		{
 			return false;
 		}
-		r = Matrix4x4Util.getQuaternionFromTransformMatrix(matrix4x);
+		r = Matrix4x4Util.getQuaternionFromTransformMatrix(rotationMatrix);
 		return true;
 	}
 
@@ -121,14 +121,14 @@ public class Matrix4x4Util
 		t = Vector3.zero;
 		r = Quaternion.identity;
 		s = Vector3.one;
-		Matrix4x4 m2;
-		if (!Matrix4x4Util.GetTRSS(m, out t, out r, out m2))
+		Matrix4x4 scaleShear;
+		if (!Matrix4x4Util.GetTRSS(m, out t, out r, out scaleShear))
 		{
 			return false;
 		}
-		s.x = m2[0, 0];
-		s.y = m2[1, 1];
-		s.z = m2[2, 2];
+		s.x = scaleShear[0, 0];
+		s.y = scaleShear[1, 1];
+		s.z = scaleShear[2, 2];
 		return true;
 	}
 
@@ -138,29 +138,29 @@ public class Matrix4x4Util
 	/// </summary>
 	public static bool QRDecomposition(Matrix4x4 m, out Matrix4x4 q, out Matrix4x4 r)
 	{
-		Matrix4x4[] array = new Matrix4x4[3];
-		Matrix4x4 matrix4x = m;
+		Matrix4x4[] reflectors = new Matrix4x4[3];
+		Matrix4x4 reduced = m;
 		try
 		{
 			for (int i = 0; i < 3; i++)
 			{
-				matrix4x = Matrix4x4Util.GetLowerMatrix(matrix4x, i);
-				Vector4 column = matrix4x.GetColumn(i);
+				reduced = Matrix4x4Util.GetLowerMatrix(reduced, i);
+				Vector4 column = reduced.GetColumn(i);
 				float magnitude = column.magnitude;
-				Vector4 vector = Vector4.zero;
-				vector[i] = magnitude;
+				Vector4 target = Vector4.zero;
+				target[i] = magnitude;
 				// Reflecting the column onto magnitude times axis i zeroes the entries below the
 				// diagonal. If the column already equals that vector, the difference is zero and
 				// the reflector becomes the identity.
-				Vector4 vector2 = column - vector;
-				vector2 = vector2.normalized;
-				array[i] = Matrix4x4Util.GetHouseholderTransformation(vector2);
-				matrix4x = array[i] * matrix4x;
+				Vector4 householderVector = column - target;
+				householderVector = householderVector.normalized;
+				reflectors[i] = Matrix4x4Util.GetHouseholderTransformation(householderVector);
+				reduced = reflectors[i] * reduced;
 			}
-			q = array[0];
+			q = reflectors[0];
 			for (int j = 1; j < 3; j++)
 			{
-				q = array[j] * q;
+				q = reflectors[j] * q;
 			}
 			r = q * m;
 			q = q.transpose;
@@ -193,28 +193,28 @@ public class Matrix4x4Util
 	/// </summary>
 	private static Matrix4x4 GetLowerMatrix(Matrix4x4 x, int d)
 	{
-		Matrix4x4 identity = Matrix4x4.identity;
+		Matrix4x4 result = Matrix4x4.identity;
 		for (int i = d; i < 4; i++)
 		{
 			for (int j = d; j < 4; j++)
 			{
-				identity[i, j] = x[i, j];
+				result[i, j] = x[i, j];
 			}
 		}
-		return identity;
+		return result;
 	}
 
 	private static Matrix4x4 GetHouseholderTransformation(Vector4 u)
 	{
-		Matrix4x4 identity = Matrix4x4.identity;
+		Matrix4x4 result = Matrix4x4.identity;
 		for (int i = 0; i < 4; i++)
 		{
 			for (int j = 0; j < 4; j++)
 			{
-				identity[i, j] -= 2f * u[i] * u[j];
+				result[i, j] -= 2f * u[i] * u[j];
 			}
 		}
-		return identity;
+		return result;
 	}
 
 	/// <summary>
@@ -224,64 +224,64 @@ public class Matrix4x4Util
 	/// </summary>
 	public static bool CanFindRSMatrix(Vector3[] src, Vector3[] dst, out Matrix4x4 m)
 	{
-		float num = 0.001f;
+		float eps = 0.001f;
 		m = Matrix4x4.identity;
 		if (src.Length != dst.Length || src.Length < 3)
 		{
 			return false;
 		}
-		int num2 = src.Length;
-		int num3 = 0;
-		int num4 = 0;
-		int num5 = 0;
-		Vector3 normalized = src[num3].normalized;
-		Vector3 zero = Vector3.zero;
-		for (int i = 1; i < num2; i++)
+		int count = src.Length;
+		int firstIndex = 0;
+		int secondIndex = 0;
+		int thirdIndex = 0;
+		Vector3 firstDirection = src[firstIndex].normalized;
+		Vector3 normal = Vector3.zero;
+		for (int i = 1; i < count; i++)
 		{
 			// The second basis point is the first whose direction differs from the first point's,
 			// both as given and as negated.
-			if (num3 == num4)
+			if (firstIndex == secondIndex)
 			{
-				Vector3 normalized2 = src[i].normalized;
-				if (Vector3.Distance(normalized, normalized2) > num && Vector3.Distance(-1f * normalized, normalized2) > num)
+				Vector3 direction = src[i].normalized;
+				if (Vector3.Distance(firstDirection, direction) > eps && Vector3.Distance(-1f * firstDirection, direction) > eps)
 				{
-					num4 = i;
-					num5 = i;
-					zero = Vector3.Cross(normalized, normalized2).normalized;
+					secondIndex = i;
+					thirdIndex = i;
+					normal = Vector3.Cross(firstDirection, direction).normalized;
 				}
 			}
-			else if (Mathf.Abs(Vector3.Dot(zero, src[i].normalized)) > num)
+			else if (Mathf.Abs(Vector3.Dot(normal, src[i].normalized)) > eps)
 			{
-				num5 = i;
+				thirdIndex = i;
 				break;
 			}
 		}
-		if (num3 == num4)
+		if (firstIndex == secondIndex)
 		{
 			return false;
 		}
-		Matrix4x4 identity = Matrix4x4.identity;
-		Matrix4x4 identity2 = Matrix4x4.identity;
-		identity.SetColumn(0, src[num3]);
-		identity2.SetColumn(0, dst[num3]);
-		identity.SetColumn(1, src[num4]);
-		identity2.SetColumn(1, dst[num4]);
-		if (num4 == num5)
+		Matrix4x4 srcBasis = Matrix4x4.identity;
+		Matrix4x4 dstBasis = Matrix4x4.identity;
+		srcBasis.SetColumn(0, src[firstIndex]);
+		dstBasis.SetColumn(0, dst[firstIndex]);
+		srcBasis.SetColumn(1, src[secondIndex]);
+		dstBasis.SetColumn(1, dst[secondIndex]);
+		if (secondIndex == thirdIndex)
 		{
-			identity.SetColumn(2, zero);
-			identity2.SetColumn(2, zero);
+			srcBasis.SetColumn(2, normal);
+			dstBasis.SetColumn(2, normal);
 		}
 		else
 		{
-			identity.SetColumn(2, src[num5]);
-			identity2.SetColumn(2, dst[num5]);
+			srcBasis.SetColumn(2, src[thirdIndex]);
+			dstBasis.SetColumn(2, dst[thirdIndex]);
 		}
-		m = identity2 * identity.inverse;
+		m = dstBasis * srcBasis.inverse;
 		// The basis uses only three points, so every pair is checked afterwards.
-		for (int j = 0; j < num2; j++)
+		for (int j = 0; j < count; j++)
 		{
-			Vector3 b = m.MultiplyPoint3x4(src[j]);
-			if (Vector3.Distance(dst[j], b) > num)
+			Vector3 mapped = m.MultiplyPoint3x4(src[j]);
+			if (Vector3.Distance(dst[j], mapped) > eps)
 			{
 				return false;
 			}
@@ -295,13 +295,13 @@ public class Matrix4x4Util
 	/// </summary>
 	public static bool IsRightAngleTransform(Matrix4x4 m, float threshold = 0.001f)
 	{
-		Vector3 normalized = m.MultiplyVector(Vector3.up);
+		Vector3 up = m.MultiplyVector(Vector3.up);
 		for (int i = 0; i < 3; i++)
 		{
-			Vector3 zero = Vector3.zero;
-			zero[i] = 1f;
-			float num = Mathf.Abs(Vector3.Dot(normalized, zero));
-			if (num > threshold && Mathf.Abs(num - 1f) > threshold)
+			Vector3 axis = Vector3.zero;
+			axis[i] = 1f;
+			float dot = Mathf.Abs(Vector3.Dot(up, axis));
+			if (dot > threshold && Mathf.Abs(dot - 1f) > threshold)
 			{
 				return false;
 			}
@@ -325,25 +325,25 @@ public class Matrix4x4Util
 
 	public static bool HasSameUp(Matrix4x4 rMatrixA, Matrix4x4 rMatrixB, float eps = 0.001f)
 	{
-		Vector3 zero = Vector3.zero;
-		zero.y = -1f;
-		Vector3 lhs = rMatrixA.MultiplyVector(zero);
-		Vector3 rhs = rMatrixB.MultiplyVector(zero);
+		Vector3 down = Vector3.zero;
+		down.y = -1f;
+		Vector3 lhs = rMatrixA.MultiplyVector(down);
+		Vector3 rhs = rMatrixB.MultiplyVector(down);
 		return Mathf.Abs(Vector3.Dot(lhs, rhs) - 1f) < eps;
 	}
 
 	public static bool HasRightAngleFront(Matrix4x4 rMatrixA, Matrix4x4 rMatrixB, float eps = 0.001f)
 	{
-		Vector3 zero = Vector3.zero;
-		zero.z = 1f;
-		Vector3 lhs = rMatrixA.MultiplyVector(zero);
-		Vector3 rhs = rMatrixB.MultiplyVector(zero);
-		float num = Vector3.Dot(lhs, rhs);
-		if (Mathf.Abs(num) < eps)
+		Vector3 forward = Vector3.zero;
+		forward.z = 1f;
+		Vector3 lhs = rMatrixA.MultiplyVector(forward);
+		Vector3 rhs = rMatrixB.MultiplyVector(forward);
+		float dot = Vector3.Dot(lhs, rhs);
+		if (Mathf.Abs(dot) < eps)
 		{
 			return true;
 		}
-		if (Mathf.Abs(Mathf.Abs(num) - 1f) < eps)
+		if (Mathf.Abs(Mathf.Abs(dot) - 1f) < eps)
 		{
 			return true;
 		}
@@ -362,74 +362,74 @@ public class Matrix4x4Util
 		}
 		modelUp.Normalize();
 		targetUp.Normalize();
-		float num = Vector3.Angle(modelUp, targetUp);
+		float angle = Vector3.Angle(modelUp, targetUp);
 		Vector3 axis = Vector3.Cross(modelUp, targetUp);
-		Vector3 axis2 = axis;
+		Vector3 rotationAxis = axis;
 		// For near-parallel ups the cross product is unreliable, so the world axis least aligned
 		// with both vectors is used as the axis.
-		if (Vector3Util.ManhattanDistance(axis2, Vector3.zero) < 0.1)
+		if (Vector3Util.ManhattanDistance(rotationAxis, Vector3.zero) < 0.1)
 		{
-			float num2 = 2f;
+			float bestScore = 2f;
 			for (int i = 0; i < 3; i++)
 			{
-				Vector3 vector = Vector3.zero;
-				vector[i] = 1f;
-				float num3 = Mathf.Abs(Vector3.Dot(vector, modelUp)) + Mathf.Abs(Vector3.Dot(vector, targetUp));
-				if (num3 < num2)
+				Vector3 worldAxis = Vector3.zero;
+				worldAxis[i] = 1f;
+				float score = Mathf.Abs(Vector3.Dot(worldAxis, modelUp)) + Mathf.Abs(Vector3.Dot(worldAxis, targetUp));
+				if (score < bestScore)
 				{
-					axis2 = vector;
-					num2 = num3;
+					rotationAxis = worldAxis;
+					bestScore = score;
 				}
 			}
 			// No world axis is close enough to perpendicular (a score above 0.05), so the
 			// shortest-arc rotation is used.
-			if (num2 > 0.05f)
+			if (bestScore > 0.05f)
 			{
 				Quaternion q = Quaternion.FromToRotation(modelUp, targetUp);
 				return Matrix4x4.TRS(Vector3.zero, q, Vector3.one);
 			}
-			if (Vector3.Dot(axis, axis2) < 0f)
+			if (Vector3.Dot(axis, rotationAxis) < 0f)
 			{
-				num *= -1f;
+				angle *= -1f;
 			}
-			Quaternion q2 = Quaternion.AngleAxis(num, axis2);
+			Quaternion q2 = Quaternion.AngleAxis(angle, rotationAxis);
 			return Matrix4x4.TRS(Vector3.zero, q2, Vector3.one);
 		}
 		else
 		{
-			if (Vector3.Dot(axis, axis2) < 0f)
+			if (Vector3.Dot(axis, rotationAxis) < 0f)
 			{
-				num *= -1f;
+				angle *= -1f;
 			}
-			Quaternion quaternion = Quaternion.AngleAxis(num, axis2);
-			float num4 = Vector3.Dot(Vector3.up, targetUp);
+			Quaternion rotation = Quaternion.AngleAxis(angle, rotationAxis);
+			float upDot = Vector3.Dot(Vector3.up, targetUp);
 			// World up with its targetUp component removed; it is not normalized, but only the
 			// direction matters for Angle and Cross.
-			Vector3 normalized = Vector3.up - num4 * targetUp;
-			Vector3 vector2 = Vector3.zero;
-			float num5 = 0f;
+			Vector3 projectedUp = Vector3.up - upDot * targetUp;
+			Vector3 modelAxis = Vector3.zero;
+			float bestDot = 0f;
 			for (int j = 0; j < 3; j++)
 			{
-				Vector3 zero = Vector3.zero;
-				zero[j] = 1f;
+				Vector3 candidate = Vector3.zero;
+				candidate[j] = 1f;
 				// Picks the model axis that after the first rotation lies closest to world up,
 				// then twists about targetUp so that axis meets the projected up.
-				float num6 = Mathf.Abs(Vector3.Dot(Vector3.up, quaternion * zero));
-				if (num6 > num5)
+				float dot = Mathf.Abs(Vector3.Dot(Vector3.up, rotation * candidate));
+				if (dot > bestDot)
 				{
-					num5 = num6;
-					vector2 = zero;
+					bestDot = dot;
+					modelAxis = candidate;
 				}
 			}
-			vector2 = quaternion * vector2;
-			num = Vector3.Angle(vector2, normalized);
-			axis = Vector3.Cross(vector2, normalized);
+			modelAxis = rotation * modelAxis;
+			angle = Vector3.Angle(modelAxis, projectedUp);
+			axis = Vector3.Cross(modelAxis, projectedUp);
 			if (Vector3.Dot(axis, targetUp) < 0f)
 			{
-				num *= -1f;
+				angle *= -1f;
 			}
-			quaternion = Quaternion.AngleAxis(num, targetUp) * quaternion;
-			return Matrix4x4.TRS(Vector3.zero, quaternion, Vector3.one);
+			rotation = Quaternion.AngleAxis(angle, targetUp) * rotation;
+			return Matrix4x4.TRS(Vector3.zero, rotation, Vector3.one);
 		}
 	}
 
@@ -439,13 +439,13 @@ public class Matrix4x4Util
 	/// </summary>
 	public static bool EqualsWithinEps(Matrix4x4 a, Matrix4x4 b, float eps)
 	{
-		float num = 0f;
+		float sum = 0f;
 		for (int i = 0; i < 4; i++)
 		{
 			for (int j = 0; j < 4; j++)
 			{
-				num += Mathf.Abs(a[i, j] - b[i, j]);
-				if (num > eps)
+				sum += Mathf.Abs(a[i, j] - b[i, j]);
+				if (sum > eps)
 				{
 					return false;
 				}
