@@ -154,7 +154,7 @@ public class LDrawPart : LDrawPrimitive , IBLPart
     {
         get
         {
-            return (IBLModel)this.model;
+            return this.model;
         }
         set
         {
@@ -199,7 +199,7 @@ public class LDrawPart : LDrawPrimitive , IBLPart
     {
         get
         {
-            return (Vector3)this.transform.GetColumn(3);
+            return this.transform.GetColumn(3);
         }
         // Only the translation column is written, so rotation and scale stay as they were.
         set
@@ -300,7 +300,7 @@ public class LDrawPart : LDrawPrimitive , IBLPart
 
     private void clearTransformRelatedCache()
     {
-        this.cachedBoundsVertices = (Vector3[])null;
+        this.cachedBoundsVertices = null;
         this.isValidCachedLeftTopNearCorner = false;
         this.isValidCachedRightBottomFarCorner = false;
         this.m_isRotationScaleCacheValid = false;
@@ -401,7 +401,7 @@ public class LDrawPart : LDrawPrimitive , IBLPart
         if (withCache)
             this.revalCache();
         else
-            this.model = (LDrawModel)null;
+            this.model = null;
         this.IsRemoved = false;
         return true;
     }
@@ -410,7 +410,7 @@ public class LDrawPart : LDrawPrimitive , IBLPart
     private void OnModelModified()
     {
         // Dropping the model first forces revalCache to fetch the edited copy from the library.
-        this.model = (LDrawModel)null;
+        this.model = null;
         this.revalCache();
         if (this.onModelModified != null)
             this.onModelModified(this);
@@ -438,7 +438,7 @@ public class LDrawPart : LDrawPrimitive , IBLPart
         // An unknown path or a model not yet loaded leaves the model null; nothing is loaded here.
         if (string.IsNullOrEmpty(LDrawPathLibrary.Instance.getPartPath(this.partName)))
         {
-            this.model = (LDrawModel)null;
+            this.model = null;
         }
         else
         {
@@ -457,7 +457,7 @@ public class LDrawPart : LDrawPrimitive , IBLPart
                 }
             }
             else
-                this.model = (LDrawModel)null;
+                this.model = null;
         }
     }
 	
@@ -536,18 +536,18 @@ public class LDrawPart : LDrawPrimitive , IBLPart
         // plain part that is not optimized.
         if (this.Model == null)
         {
-            UnityEngine.Debug.Log((object)"Model is NUll");
-            return (Vector3[])null;
+            UnityEngine.Debug.Log("Model is NUll");
+            return null;
         }
         if (!this.Model.IsFullyLoaded)
         {
-            UnityEngine.Debug.Log((object)"Model is not Fully loaded");
-            return (Vector3[])null;
+            UnityEngine.Debug.Log("Model is not Fully loaded");
+            return null;
         }
         if (!this.Model.IsSubModel && !this.Model.IsOptimized)
         {
-            UnityEngine.Debug.Log((object)"Model is not optimized");
-            return (Vector3[])null;
+            UnityEngine.Debug.Log("Model is not optimized");
+            return null;
         }
         Vector3[] boundVertices = this.model.getBoundVertices();
         // Sized for the eight corners of a box; more than eight bound vertices would overflow the
@@ -594,6 +594,6 @@ public class LDrawPart : LDrawPrimitive , IBLPart
         // The same Z negations as in parsing are applied so the written line is in LDraw axes
         // again, with six decimals.
         Matrix4x4 transformMatrix = this.TransformMatrix;
-        stringBuilder.AppendFormat("1 {0} {1:f6} {2:f6} {3:f6} {4:f6} {5:f6} {6:f6} {7:f6} {8:f6} {9:f6} {10:f6} {11:f6} {12:f6} {13}", (object)colorCode, (object)transformMatrix.m03, (object)transformMatrix.m13, (object)-transformMatrix.m23, (object)transformMatrix.m00, (object)transformMatrix.m01, (object)-transformMatrix.m02, (object)transformMatrix.m10, (object)transformMatrix.m11, (object)-transformMatrix.m12, (object)-transformMatrix.m20, (object)-transformMatrix.m21, (object)transformMatrix.m22, (object)str);
+        stringBuilder.AppendFormat("1 {0} {1:f6} {2:f6} {3:f6} {4:f6} {5:f6} {6:f6} {7:f6} {8:f6} {9:f6} {10:f6} {11:f6} {12:f6} {13}", colorCode, transformMatrix.m03, transformMatrix.m13, -transformMatrix.m23, transformMatrix.m00, transformMatrix.m01, -transformMatrix.m02, transformMatrix.m10, transformMatrix.m11, -transformMatrix.m12, -transformMatrix.m20, -transformMatrix.m21, transformMatrix.m22, str);
     }
 }
