@@ -130,15 +130,15 @@ public class LDrawPart : LDrawPrimitive , IBLPart
             // switching, or it keeps calling back into this part.
             if (this.model != null && this.model.IsSubModel)
             {
-                this.model.onModelModified -= new LDrawModel.VoidDelegate(this.OnModelModified);
-                this.model.onModelRenamed -= new LDrawModel.VoidDelegate(this.OnModelRenamed);
+                this.model.onModelModified -= this.OnModelModified;
+                this.model.onModelRenamed -= this.OnModelRenamed;
                 this.model.deassignePart(this);
             }
             this.model = value;
             if (this.model != null && this.model.IsSubModel)
             {
-                this.model.onModelModified += new LDrawModel.VoidDelegate(this.OnModelModified);
-                this.model.onModelRenamed += new LDrawModel.VoidDelegate(this.OnModelRenamed);
+                this.model.onModelModified += this.OnModelModified;
+                this.model.onModelRenamed += this.OnModelRenamed;
                 this.model.assignPart(this);
             }
             // Bounds vertices depend on the model, so they are dropped whenever the model changes.
@@ -449,10 +449,10 @@ public class LDrawPart : LDrawPrimitive , IBLPart
                 {
                     // Unsubscribing before subscribing keeps exactly one handler even when this
                     // runs repeatedly for the same model.
-                    this.model.onModelModified -= new LDrawModel.VoidDelegate(this.OnModelModified);
-                    this.model.onModelModified += new LDrawModel.VoidDelegate(this.OnModelModified);
-                    this.model.onModelRenamed -= new LDrawModel.VoidDelegate(this.OnModelRenamed);
-                    this.model.onModelRenamed += new LDrawModel.VoidDelegate(this.OnModelRenamed);
+                    this.model.onModelModified -= this.OnModelModified;
+                    this.model.onModelModified += this.OnModelModified;
+                    this.model.onModelRenamed -= this.OnModelRenamed;
+                    this.model.onModelRenamed += this.OnModelRenamed;
                     this.model.assignPart(this);
                 }
             }
