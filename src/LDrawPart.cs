@@ -367,36 +367,36 @@ public class LDrawPart : LDrawPrimitive , IBLPart
     {
         if (line == null)
             return false;
-        string[] strArray = line.Split(new char[] { ' ' }, StringSplitOptions.None);
-        this.colorCode = StudioColor.parseColorCodeFromString(strArray[1]);
-        Matrix4x4 zero = Matrix4x4.zero;
+        string[] tokens = line.Split(new char[] { ' ' }, StringSplitOptions.None);
+        this.colorCode = StudioColor.parseColorCodeFromString(tokens[1]);
+        Matrix4x4 matrix = Matrix4x4.zero;
         // Only the position is rounded to 0.00001; the rotation terms are parsed as given.
-        zero.m03 = LDrawPrimitive.parseFloat(strArray[2], 0.00001f);
-        zero.m13 = LDrawPrimitive.parseFloat(strArray[3], 0.00001f);
-        zero.m23 = -LDrawPrimitive.parseFloat(strArray[4], 0.00001f);
-        zero.m00 = float.Parse(strArray[5]);
-        zero.m01 = float.Parse(strArray[6]);
-        zero.m02 = -float.Parse(strArray[7]);
-        zero.m10 = float.Parse(strArray[8]);
-        zero.m11 = float.Parse(strArray[9]);
-        zero.m12 = -float.Parse(strArray[10]);
-        zero.m20 = -float.Parse(strArray[11]);
-        zero.m21 = -float.Parse(strArray[12]);
-        zero.m22 = float.Parse(strArray[13]);
-        zero.m30 = 0.0f;
-        zero.m31 = 0.0f;
-        zero.m32 = 0.0f;
-        zero.m33 = 1f;
-        this.transform = zero;
+        matrix.m03 = LDrawPrimitive.parseFloat(tokens[2], 0.00001f);
+        matrix.m13 = LDrawPrimitive.parseFloat(tokens[3], 0.00001f);
+        matrix.m23 = -LDrawPrimitive.parseFloat(tokens[4], 0.00001f);
+        matrix.m00 = float.Parse(tokens[5]);
+        matrix.m01 = float.Parse(tokens[6]);
+        matrix.m02 = -float.Parse(tokens[7]);
+        matrix.m10 = float.Parse(tokens[8]);
+        matrix.m11 = float.Parse(tokens[9]);
+        matrix.m12 = -float.Parse(tokens[10]);
+        matrix.m20 = -float.Parse(tokens[11]);
+        matrix.m21 = -float.Parse(tokens[12]);
+        matrix.m22 = float.Parse(tokens[13]);
+        matrix.m30 = 0.0f;
+        matrix.m31 = 0.0f;
+        matrix.m32 = 0.0f;
+        matrix.m33 = 1f;
+        this.transform = matrix;
         this.partName = "";
         // Names may contain spaces, so all fields from index 14 on are rejoined with single spaces
         // and backslashes become forward slashes.
-        for (int index = 14; index < strArray.Length; ++index)
-            this.partName = this.partName + strArray[index].Replace('\\', '/') + " ";
+        for (int index = 14; index < tokens.Length; ++index)
+            this.partName = this.partName + tokens[index].Replace('\\', '/') + " ";
         this.partName = this.partName.Substring(0, this.partName.Length - 1);
         // This is the determinant of the 3x3 part; a negative value means a mirrored placement,
         // which toggles the inversion flag already set by INVERTNEXT.
-        if (zero.m00 * zero.m11 * zero.m22 + zero.m01 * zero.m12 * zero.m20 + zero.m02 * zero.m10 * zero.m21 - zero.m02 * zero.m11 * zero.m20 - zero.m01 * zero.m10 * zero.m22 - zero.m00 * zero.m12 * zero.m21 < 0.0f)
+        if (matrix.m00 * matrix.m11 * matrix.m22 + matrix.m01 * matrix.m12 * matrix.m20 + matrix.m02 * matrix.m10 * matrix.m21 - matrix.m02 * matrix.m11 * matrix.m20 - matrix.m01 * matrix.m10 * matrix.m22 - matrix.m00 * matrix.m12 * matrix.m21 < 0.0f)
             this.isInverted = !this.isInverted;
         if (withCache)
             this.revalCache();
@@ -478,8 +478,8 @@ public class LDrawPart : LDrawPrimitive , IBLPart
     public Vector3 getCenter()
     {
         Vector3 leftTopNearCorner = this.getLeftTopNearCorner();
-        Vector3 cornerWithNewTransform = this.getRightBottomFarCorner();
-        return (leftTopNearCorner + cornerWithNewTransform) / 2f;
+        Vector3 rightBottomFarCorner = this.getRightBottomFarCorner();
+        return (leftTopNearCorner + rightBottomFarCorner) / 2f;
     }
 	
     // bounds.min point
@@ -552,10 +552,10 @@ public class LDrawPart : LDrawPrimitive , IBLPart
         Vector3[] boundVertices = this.model.getBoundVertices();
         // Sized for the eight corners of a box; more than eight bound vertices would overflow the
         // array.
-        Vector3[] vector3Array = new Vector3[8];
+        Vector3[] transformedVertices = new Vector3[8];
         for (int index = 0; index < boundVertices.Length; ++index)
-            vector3Array[index] = newTransform.MultiplyPoint(boundVertices[index]);
-        return vector3Array;
+            transformedVertices[index] = newTransform.MultiplyPoint(boundVertices[index]);
+        return transformedVertices;
     }
 	
 	// force update subparts' color
@@ -577,23 +577,23 @@ public class LDrawPart : LDrawPrimitive , IBLPart
     public override void writeToBuilder(bool withBLId, StringBuilder stringBuilder)
     {
         int colorCode = this.colorCode;
-        string str = this.partName.ToLower();
+        string fileName = this.partName.ToLower();
         // With withBLId the colour and the .dat name are mapped to the shop's numbers; a name with
         // no mapping keeps its plain file name.
         if (withBLId)
         {
             colorCode = ColorLibrary.Instance.GetBLColorIdFromLDrawId(this.colorCode);
-            if (str.EndsWith(".dat"))
+            if (fileName.EndsWith(".dat"))
             {
-                str = LDrawPathLibrary.extractFileNameFromPath(str);
-                string idFromLdrawPath = PartIdInfoManager.Instance.GetBLItemNoFromLDraw(str);
+                fileName = LDrawPathLibrary.extractFileNameFromPath(fileName);
+                string idFromLdrawPath = PartIdInfoManager.Instance.GetBLItemNoFromLDraw(fileName);
                 if (!string.IsNullOrEmpty(idFromLdrawPath))
-                    str = idFromLdrawPath + ".dat";
+                    fileName = idFromLdrawPath + ".dat";
             }
         }
         // The same Z negations as in parsing are applied so the written line is in LDraw axes
         // again, with six decimals.
         Matrix4x4 transformMatrix = this.TransformMatrix;
-        stringBuilder.AppendFormat("1 {0} {1:f6} {2:f6} {3:f6} {4:f6} {5:f6} {6:f6} {7:f6} {8:f6} {9:f6} {10:f6} {11:f6} {12:f6} {13}", colorCode, transformMatrix.m03, transformMatrix.m13, -transformMatrix.m23, transformMatrix.m00, transformMatrix.m01, -transformMatrix.m02, transformMatrix.m10, transformMatrix.m11, -transformMatrix.m12, -transformMatrix.m20, -transformMatrix.m21, transformMatrix.m22, str);
+        stringBuilder.AppendFormat("1 {0} {1:f6} {2:f6} {3:f6} {4:f6} {5:f6} {6:f6} {7:f6} {8:f6} {9:f6} {10:f6} {11:f6} {12:f6} {13}", colorCode, transformMatrix.m03, transformMatrix.m13, -transformMatrix.m23, transformMatrix.m00, transformMatrix.m01, -transformMatrix.m02, transformMatrix.m10, transformMatrix.m11, -transformMatrix.m12, -transformMatrix.m20, -transformMatrix.m21, transformMatrix.m22, fileName);
     }
 }
