@@ -338,19 +338,19 @@ public class LDrawStep
           switch (this.stepRotationT)
           {
             case LDrawStep.StepRotationType.LDrawStepRotationNone:
-              stringBuilder.AppendFormat("0 {0}\r\n", (object) "STEP");
+              stringBuilder.AppendFormat("0 {0}\r\n", "STEP");
               break;
             case LDrawStep.StepRotationType.LDrawStepRotationRelative:
-              stringBuilder.AppendFormat("0 {0} {1:f3} {2:f3} {3:f3} {4}\r\n", (object) "ROTSTEP", (object) this.rotAngle.x, (object) this.rotAngle.y, (object) this.rotAngle.z, (object) "REL");
+              stringBuilder.AppendFormat("0 {0} {1:f3} {2:f3} {3:f3} {4}\r\n", "ROTSTEP", this.rotAngle.x, this.rotAngle.y, this.rotAngle.z, "REL");
               break;
             case LDrawStep.StepRotationType.LDrawStepRotationAbsolute:
-              stringBuilder.AppendFormat("0 {0} {1:f3} {2:f3} {3:f3} {4}\r\n", (object) "ROTSTEP", (object) this.rotAngle.x, (object) this.rotAngle.y, (object) this.rotAngle.z, (object) "ABS");
+              stringBuilder.AppendFormat("0 {0} {1:f3} {2:f3} {3:f3} {4}\r\n", "ROTSTEP", this.rotAngle.x, this.rotAngle.y, this.rotAngle.z, "ABS");
               break;
             case LDrawStep.StepRotationType.LDrawStepRotationAdditive:
-              stringBuilder.AppendFormat("0 {0} {1:f3} {2:f3} {3:f3} {4}\r\n", (object) "ROTSTEP", (object) this.rotAngle.x, (object) this.rotAngle.y, (object) this.rotAngle.z, (object) "ADD");
+              stringBuilder.AppendFormat("0 {0} {1:f3} {2:f3} {3:f3} {4}\r\n", "ROTSTEP", this.rotAngle.x, this.rotAngle.y, this.rotAngle.z, "ADD");
               break;
             case LDrawStep.StepRotationType.LDrawStepRotationEnd:
-              stringBuilder.AppendFormat("0 {0} {1}\r\n", (object) "ROTSTEP", (object) "END");
+              stringBuilder.AppendFormat("0 {0} {1}\r\n", "ROTSTEP", "END");
               break;
           }
         }
