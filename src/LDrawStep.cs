@@ -155,7 +155,7 @@ public class LDrawStep
   		public bool initWithLines(string[] strlines, Range range, bool withCache) 
   		{
   			bool _isToInvert = false;
-  			bool _inCCW = false;
+  			bool _inCW = false;
   			bool _beInversionNext = false;
             string line = null;
 
@@ -169,8 +169,8 @@ public class LDrawStep
 					
 					// Under CW certification the INVERTNEXT meaning flips, so a part is inverted
 					// when exactly one of the two applies.
-					_isToInvert = _inCCW ? (!_beInversionNext) : _beInversionNext;
-					if (_inCCW) {
+					_isToInvert = _inCW ? (!_beInversionNext) : _beInversionNext;
+					if (_inCW) {
 						if (_beInversionNext) {
 							_isToInvert = false;
 						}
@@ -183,10 +183,10 @@ public class LDrawStep
 					while (line.Contains("  "))
 						line = line.Replace("  ", " ");
 					if (line.StartsWith("0 BFC CERTIFY CW")) {
-						_inCCW = true;
+						_inCW = true;
 						this.isCertified = true;
 					} else if (line.StartsWith("0 BFC CERTIFY CCW")) {
-						_inCCW = false;
+						_inCW = false;
 						this.isCertified = true;
 					} else if (line.StartsWith("0 BFC INVERTNEXT")) {
 						_beInversionNext = true;
