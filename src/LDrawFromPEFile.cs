@@ -122,7 +122,7 @@ public class LDrawFromPEFile : ExporterOfPEFile
         if (colorCode == 16) {
             colorCode = parentColorCode;
         }
-        string colorCodeStr = colorCode.ToString() ?? "";
+        string colorCodeStr = colorCode.ToString();
         // This tests the part's own code, not the resolved one. Negative codes are written as a
         // direct colour, "0x2" followed by the RGB hex.
         if (part.ColorCode < 0) {
@@ -186,7 +186,7 @@ public class LDrawFromPEFile : ExporterOfPEFile
                     faceUVs = mesh.uv2;
                 }
 
-                var color_code = parentColorCode.ToString() ?? "";
+                var color_code = parentColorCode.ToString();
 
                 int triNum = indices.Length / 3;
 
@@ -221,7 +221,7 @@ public class LDrawFromPEFile : ExporterOfPEFile
                       }
                       else
                       {
-                          color_code = colID.ToString() ?? "";
+                          color_code = colID.ToString();
                       }
                   }
                   v0 = m.MultiplyPoint3x4(vetices[indices[3 * i]]);
