@@ -56,7 +56,7 @@ public class LDrawFromPEFile : ExporterOfPEFile
         // normalized model is written out with its texture atlas data and its geometry.
         if (asAssembly) {
             foreach (var part in file.ActiveModel.ChildList) {
-                WriteAssemblyToBuilder(stringBuilder, part, unifyMatrix, false, 16);
+                WriteAssemblyToBuilder(stringBuilder, part, unifyMatrix, false, BLPartEditor.InheritColorCode);
             }
         }
         else {
@@ -64,7 +64,7 @@ public class LDrawFromPEFile : ExporterOfPEFile
             PETextureAtlas.WriteToBuilder(m, unifyMatrix, false, stringBuilder);
 
             foreach (var part in m.ChildList) {
-                WriteLDrawToBuilder(stringBuilder, part, unifyMatrix, false, false, 16);
+                WriteLDrawToBuilder(stringBuilder, part, unifyMatrix, false, false, BLPartEditor.InheritColorCode);
             }
         }
     }
@@ -119,7 +119,7 @@ public class LDrawFromPEFile : ExporterOfPEFile
         var colorCode = part.ColorCode;
         // Code 16 is replaced by the parent's colour, so a part nested inside colour 4 is written
         // as 4.
-        if (colorCode == 16) {
+        if (colorCode == BLPartEditor.InheritColorCode) {
             colorCode = parentColorCode;
         }
         string colorCodeStr = colorCode.ToString();
@@ -139,7 +139,7 @@ public class LDrawFromPEFile : ExporterOfPEFile
     /// Writes a model's meshes as type-3 triangles and its edges as type-2 lines in the space given
     /// by m. When m mirrors space, the back-face meshes are chosen so the winding stays correct.
     /// </summary>
-    public static void WriteLDrawGeometryToBuilder(StringBuilder stringBuilder, PEModel model, Matrix4x4 m, bool isInverted, int parentColorCode = 16)
+    public static void WriteLDrawGeometryToBuilder(StringBuilder stringBuilder, PEModel model, Matrix4x4 m, bool isInverted, int parentColorCode = BLPartEditor.InheritColorCode)
     {
         bool isInvertedForMainMesh = isInverted;
 
@@ -263,7 +263,7 @@ public class LDrawFromPEFile : ExporterOfPEFile
                 var v1 = m.MultiplyPoint3x4(vertices[indices[2 * i + 1]]);
                 
                 // Edge lines always use colour 24, whatever colour the part has.
-                var color_code = 24;
+                var color_code = BLPartEditor.InheritEdgeCode;
 
                 stringBuilder.AppendFormat("2 {0} {1:f3} {2:f3} {3:f3} {4:f3} {5:f3} {6:f3}\r\n", 
                 color_code, v0.x, v0.y, -v0.z, v1.x, v1.y, -v1.z);
@@ -295,7 +295,7 @@ public class LDrawFromPEFile : ExporterOfPEFile
         if (IsRemainedAsPart(part))
         {
             var thisColorCode = part.ColorCode;
-            if(thisColorCode == 16) {
+            if(thisColorCode == BLPartEditor.InheritColorCode) {
               thisColorCode = parentColorCode;
             }
             WriteLDrawPartToBuilder(stringBuilder, part, ancestorMatrix, isInverted, toPEFile, thisColorCode);
@@ -309,7 +309,7 @@ public class LDrawFromPEFile : ExporterOfPEFile
             }
 
             var thisColorCode = part.ColorCode;
-            if(thisColorCode == 16) {
+            if(thisColorCode == BLPartEditor.InheritColorCode) {
               thisColorCode = parentColorCode;
             }
 
@@ -329,7 +329,7 @@ public class LDrawFromPEFile : ExporterOfPEFile
     private static void WriteAssemblyToBuilder(StringBuilder stringBuilder, PEPart part, Matrix4x4 ancestorMatrix, bool isInverted, int parentColorCode)
     {
         int colorCode = part.ColorCode;
-        if (colorCode == 16) {
+        if (colorCode == BLPartEditor.InheritColorCode) {
             colorCode = parentColorCode;
         }
 
