@@ -172,7 +172,7 @@ public class LDrawPart : LDrawPrimitive , IBLPart
         {
             // Colour 16 is the inherited colour in LDraw; it is reported as 19 here so callers get
             // a concrete code.
-            if (this.colorCode == 16)
+            if (this.colorCode == BLPartEditor.InheritColorCode)
                 return 19;
             return this.colorCode;
         }
