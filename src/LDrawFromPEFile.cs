@@ -345,8 +345,8 @@ public class LDrawFromPEFile : ExporterOfPEFile
                 isInverted = !isInverted;
             }
 
-            foreach (PEPart pemodel in part.Model.ChildList) {
-                WriteAssemblyToBuilder(stringBuilder, pemodel, global_mat, isInverted, colorCode);
+            foreach (PEPart child in part.Model.ChildList) {
+                WriteAssemblyToBuilder(stringBuilder, child, global_mat, isInverted, colorCode);
             }
         }
     } // WriteAssemblyToBuilder
