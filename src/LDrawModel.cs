@@ -945,7 +945,7 @@ public class LDrawModel : IBLModel
 
 		MeshLists lists = new MeshLists();
 		HashSet<LDrawModel> path = new HashSet<LDrawModel>();
-		Collect(this, Matrix4x4.identity, 16, false, lists, path, true);
+		Collect(this, Matrix4x4.identity, BLPartEditor.InheritColorCode, false, lists, path, true);
 
 		List<LDrawPart> dividedParts = null;
 		if (lists.faceVertices.Count > MaxNumVertex || lists.coloredVertices.Count > MaxNumVertex || lists.edgeVertices.Count > MaxNumVertex)
@@ -954,7 +954,7 @@ public class LDrawModel : IBLModel
 			// drawn each from its own model.
 			lists = new MeshLists();
 			path.Clear();
-			Collect(this, Matrix4x4.identity, 16, false, lists, path, false);
+			Collect(this, Matrix4x4.identity, BLPartEditor.InheritColorCode, false, lists, path, false);
 			dividedParts = new List<LDrawPart>();
 			foreach (LDrawPart part in SubLDrawPartsList)
 			{
@@ -1051,7 +1051,7 @@ public class LDrawModel : IBLModel
 					{
 						continue;
 					}
-					int partColor = part.ColorCode == 16 ? colorCode : part.ColorCode;
+					int partColor = part.ColorCode == BLPartEditor.InheritColorCode ? colorCode : part.ColorCode;
 					Collect(subModel, matrix * part.TransformMatrix, partColor, isInverted != part.IsInverted, lists, path, true);
 				}
 				else if (primitive is LDrawTriangle || primitive is LDrawQuad)
@@ -1084,8 +1084,8 @@ public class LDrawModel : IBLModel
 			uvs = triangle.UVs;
 		}
 
-		int faceColor = primitive.ColorCode == 16 ? colorCode : primitive.ColorCode;
-		bool isColored = faceColor != 16;
+		int faceColor = primitive.ColorCode == BLPartEditor.InheritColorCode ? colorCode : primitive.ColorCode;
+		bool isColored = faceColor != BLPartEditor.InheritColorCode;
 
 		List<Vector3> vertexList = isColored ? lists.coloredVertices : lists.faceVertices;
 		List<int> indexList = isColored ? lists.coloredIndices : lists.faceIndices;
