@@ -35,11 +35,11 @@ public class NearHashSet<TValue> where TValue : INearable
 
 	public bool TryGetValue(TValue value, out TValue inValue)
 	{
-		float[] aKey;
-		int key;
-		int key2;
-		this.GetKeys(value, out aKey, out key, out key2);
-		return this.TryGetValue(aKey, key, key2, out inValue);
+		float[] keys;
+		int key0;
+		int key1;
+		this.GetKeys(value, out keys, out key0, out key1);
+		return this.TryGetValue(keys, key0, key1, out inValue);
 	}
 
 	/// <summary>
@@ -48,16 +48,16 @@ public class NearHashSet<TValue> where TValue : INearable
 	/// </summary>
 	public TValue Add(TValue value)
 	{
-		float[] aKey;
-		int key;
-		int key2;
-		this.GetKeys(value, out aKey, out key, out key2);
+		float[] keys;
+		int key0;
+		int key1;
+		this.GetKeys(value, out keys, out key0, out key1);
 		TValue result = default(TValue);
-		if (this.TryGetValue(aKey, key, key2, out result))
+		if (this.TryGetValue(keys, key0, key1, out result))
 		{
 			return result;
 		}
-		this.AddWODuplicateCheck(value, key, key2);
+		this.AddWODuplicateCheck(value, key0, key1);
 		return value;
 	}
 
@@ -85,11 +85,11 @@ public class NearHashSet<TValue> where TValue : INearable
 		HashSet<TValue> hashSet = null;
 		if (this.m_dict.TryGetValue(key0, out hashSet))
 		{
-			foreach (TValue tvalue in hashSet)
+			foreach (TValue stored in hashSet)
 			{
-				if (this.EqualValues(keys, tvalue))
+				if (this.EqualValues(keys, stored))
 				{
-					inValue = tvalue;
+					inValue = stored;
 					return true;
 				}
 			}
@@ -99,11 +99,11 @@ public class NearHashSet<TValue> where TValue : INearable
 			hashSet = null;
 			if (this.m_dict.TryGetValue(key1, out hashSet))
 			{
-				foreach (TValue tvalue2 in hashSet)
+				foreach (TValue stored in hashSet)
 				{
-					if (this.EqualValues(keys, tvalue2))
+					if (this.EqualValues(keys, stored))
 					{
-						inValue = tvalue2;
+						inValue = stored;
 						return true;
 					}
 				}
@@ -112,14 +112,13 @@ public class NearHashSet<TValue> where TValue : INearable
 		return false;
 	}
 
-	private bool EqualValues(float[] aKey, TValue b)
+	private bool EqualValues(float[] keys, TValue b)
 	{
 		// Assumes every key array is at least as long as the query key.
-		float[] array = b.KeyArray();
-		int num = aKey.Length;
-		for (int i = 0; i < num; i++)
+		float[] otherKeys = b.KeyArray();
+		for (int i = 0; i < keys.Length; i++)
 		{
-			if (Mathf.Abs(aKey[i] - array[i]) > this.m_eps)
+			if (Mathf.Abs(keys[i] - otherKeys[i]) > this.m_eps)
 			{
 				return false;
 			}
@@ -130,15 +129,15 @@ public class NearHashSet<TValue> where TValue : INearable
 	private void GetKeys(TValue value, out float[] keys, out int key0, out int key1)
 	{
 		keys = value.KeyArray();
-		float num = 0f;
-		foreach (float num2 in keys)
+		float sum = 0f;
+		foreach (float key in keys)
 		{
-			num += num2;
+			sum += key;
 		}
-		key0 = Mathf.RoundToInt(num * this.m_roundCoeff);
+		key0 = Mathf.RoundToInt(sum * this.m_roundCoeff);
 		// The half-step shifted rounding gives the neighbouring bucket at the boundary; for a
 		// scaled sum of 3.4, key0 is 3 and key1 is 4.
-		key1 = Mathf.RoundToInt(num * this.m_roundCoeff + 0.5f);
+		key1 = Mathf.RoundToInt(sum * this.m_roundCoeff + 0.5f);
 	}
 
 	private void AddWODuplicateCheck(TValue value, int key0, int key1)
