@@ -122,54 +122,54 @@ public class SubToolBar_Main : MonoBehaviour
 	private void InitSubModeElement()
 	{
 		int left = 0;
-		PEModel.ModelTypeT[] array = new PEModel.ModelTypeT[3]
+		PEModel.ModelTypeT[] modelTypes = new PEModel.ModelTypeT[3]
 		{
 			PEModel.ModelTypeT.Stud,
 			PEModel.ModelTypeT.BottomTube,
 			PEModel.ModelTypeT.Accessory
 		};
-		string[] array2 = new string[3] { "Stud", "Bottoms", "Acc." };
-		string[] array3 = new string[3] { "Select studs only", "Select bottom components only", "Select accessories only" };
+		string[] names = new string[3] { "Stud", "Bottoms", "Acc." };
+		string[] descs = new string[3] { "Select studs only", "Select bottom components only", "Select accessories only" };
 		if (ToolManager.Instance.Mode == ToolModeT.Conn)
 		{
-			array3[1] = "Select bottom connectivities only";
+			descs[1] = "Select bottom connectivities only";
 		}
-		string[] array4 = new string[3] { "elm-stud", "elm-bottom", "elm-acc" };
-		for (int i = 0; i < array.Length; i++)
+		string[] iconSpriteNames = new string[3] { "elm-stud", "elm-bottom", "elm-acc" };
+		for (int i = 0; i < modelTypes.Length; i++)
 		{
 			// The detail is the lower-case enum name, for example "stud", and must match what the
 			// element tool expects.
-			left = SubToolBar_Button.Instantiate(m_mode, m_subMode, array[i].ToString().ToLower(), array2[i], array3[i], array4[i]).SetParent(m_containerWidget.transform, left);
+			left = SubToolBar_Button.Instantiate(m_mode, m_subMode, modelTypes[i].ToString().ToLower(), names[i], descs[i], iconSpriteNames[i]).SetParent(m_containerWidget.transform, left);
 		}
 		// With no detail yet, the first element type is picked so that one button shows as
 		// pressed.
 		if (string.IsNullOrEmpty(ToolManager.Instance.Detail))
 		{
-			ToolManager.Instance.SetDetail(m_mode, m_subMode, array[0].ToString().ToLower());
+			ToolManager.Instance.SetDetail(m_mode, m_subMode, modelTypes[0].ToString().ToLower());
 		}
 	}
 
 	private void InitEraser()
 	{
 		int left = 0;
-		ToolSubModeT[] array = new ToolSubModeT[3]
+		ToolSubModeT[] subModes = new ToolSubModeT[3]
 		{
 			ToolSubModeT.Eraser,
 			ToolSubModeT.LineEraser,
 			ToolSubModeT.TextureEraser
 		};
-		string[] array2 = new string[3] { "Shape", "Line", "Texture" };
-		string[] array3 = new string[3] { "Erase shapes", "Erase outlines", "Erase texture" };
-		string[] array4 = new string[3] { "era-shape", "era-outline", "era-texture" };
-		for (int i = 0; i < array.Length; i++)
+		string[] names = new string[3] { "Shape", "Line", "Texture" };
+		string[] descs = new string[3] { "Erase shapes", "Erase outlines", "Erase texture" };
+		string[] iconSpriteNames = new string[3] { "era-shape", "era-outline", "era-texture" };
+		for (int i = 0; i < subModes.Length; i++)
 		{
 			// Each eraser button has its own sub-mode, so a click switches the sub-mode as well as
 			// the detail.
-			left = SubToolBar_Button.Instantiate(m_mode, array[i], array2[i].ToLower(), array2[i], array3[i], array4[i]).SetParent(m_containerWidget.transform, left);
+			left = SubToolBar_Button.Instantiate(m_mode, subModes[i], names[i].ToLower(), names[i], descs[i], iconSpriteNames[i]).SetParent(m_containerWidget.transform, left);
 		}
 		if (string.IsNullOrEmpty(ToolManager.Instance.Detail))
 		{
-			ToolManager.Instance.SetDetail(m_mode, m_subMode, array2[0].ToLower());
+			ToolManager.Instance.SetDetail(m_mode, m_subMode, names[0].ToLower());
 		}
 	}
 
@@ -180,14 +180,14 @@ public class SubToolBar_Main : MonoBehaviour
 		{
 			return 0;
 		}
-		int num = 0;
-		int num2 = toolBase.ElementCount;
+		int left = 0;
+		int elementCount = toolBase.ElementCount;
 		// Without the internal new parts, Conn-mode Stud hides its last element.
 		if (!BLPartEditor.Instance.HasNewPartsInternal && m_mode == ToolModeT.Conn && m_subMode == ToolSubModeT.Stud)
 		{
-			num2--;
+			elementCount--;
 		}
-		for (int i = 0; i < num2; i++)
+		for (int i = 0; i < elementCount; i++)
 		{
 			string name = toolBase.GetName(i);
 			string partName = toolBase.GetPartName(i);
@@ -195,26 +195,26 @@ public class SubToolBar_Main : MonoBehaviour
 			string desc = toolBase.GetDesc(i);
 			if (!string.IsNullOrEmpty(iconSpriteName))
 			{
-				num = SubToolBar_Button.Instantiate(m_mode, m_subMode, partName, name, desc, iconSpriteName).SetParent(m_containerWidget.transform, num);
+				left = SubToolBar_Button.Instantiate(m_mode, m_subMode, partName, name, desc, iconSpriteName).SetParent(m_containerWidget.transform, left);
 			}
 		}
 		if (m_subMode == ToolSubModeT.Acc)
 		{
-			string desc2 = "More accessory components";
+			string moreDesc = "More accessory components";
 			if (m_mode == ToolModeT.Conn)
 			{
-				desc2 = "More accessory connectivities";
+				moreDesc = "More accessory connectivities";
 			}
 			// The null detail makes this button open the accessory window without changing the
 			// tool; it is reset to Normal at once so it never stays pressed.
-			SubToolBar_Button sub_button = SubToolBar_Button.Instantiate(m_mode, m_subMode, null, "More", desc2, "acc-more");
-			num = sub_button.SetParent(m_containerWidget.transform, num);
+			SubToolBar_Button sub_button = SubToolBar_Button.Instantiate(m_mode, m_subMode, null, "More", moreDesc, "acc-more");
+			left = sub_button.SetParent(m_containerWidget.transform, left);
 			sub_button.onClicked += delegate
 			{
 				sub_button.SetState(SBButtonColor.State.Normal, false);
 				AccessoryWindow.Instantiate();
 			};
 		}
-		return num;
+		return left;
 	}
 }
