@@ -23,13 +23,13 @@ public class SubToolBar_Position : VectorInput
 	private void Start()
 	{
 		Init();
-		string text = "Click to change between relative or absolute cooridinates";
+		string tooltip = "Click to change between relative or absolute cooridinates";
 		m_absoluteTr = base.transform.Find("Absolute");
 		EventDelegate.Add(m_absoluteTr.GetComponent<SBButton>().onClick, OnCoordinateChangeClicked);
-		m_absoluteTr.GetComponent<ToolBar_TooltipOnly>().TooltipStr = text;
+		m_absoluteTr.GetComponent<ToolBar_TooltipOnly>().TooltipStr = tooltip;
 		m_relativeTr = base.transform.Find("Relative");
 		EventDelegate.Add(m_relativeTr.GetComponent<SBButton>().onClick, OnCoordinateChangeClicked);
-		m_relativeTr.GetComponent<ToolBar_TooltipOnly>().TooltipStr = text;
+		m_relativeTr.GetComponent<ToolBar_TooltipOnly>().TooltipStr = tooltip;
 		Preferences.Instance.BLPartEditorConfig.onChangedLengthUnit += SetNeedUpdate;
 		onInputChanged += OnPositionChanged;
 	}
@@ -80,15 +80,15 @@ public class SubToolBar_Position : VectorInput
 			// The field shows y with its sign flipped, so it is flipped back before comparing with
 			// the part position.
 			value.y *= -1f;
-			Vector3 vector = PositionOfConnectivity(m_part);
-			Vector3 value2 = value - vector;
+			Vector3 currentPosition = PositionOfConnectivity(m_part);
+			Vector3 offset = value - currentPosition;
 			// Moves smaller than m_eps in Manhattan distance are ignored, so re-entering the shown
 			// value does not move the part.
-			if (!(Vector3Util.ManhattanDistance(value2, Vector3.zero) < m_eps))
+			if (!(Vector3Util.ManhattanDistance(offset, Vector3.zero) < m_eps))
 			{
 				// Primitive mode moves in voxel-width units.
 				bool voxelWidthUnit = ToolManager.Instance.SubMode == ToolSubModeT.Primitive;
-				BLPartEditor.Instance.TranslateSelectingParts(m_part, m_part.GlobalPosition + value2, voxelWidthUnit, true);
+				BLPartEditor.Instance.TranslateSelectingParts(m_part, m_part.GlobalPosition + offset, voxelWidthUnit, true);
 			}
 		}
 	}
@@ -131,9 +131,9 @@ public class SubToolBar_Position : VectorInput
 			SetLabel(Vector3.zero, false);
 			return;
 		}
-		Vector3 vector = PositionOfConnectivity(m_part);
-		vector.y *= -1f;
-		SetLabel(vector, true);
+		Vector3 position = PositionOfConnectivity(m_part);
+		position.y *= -1f;
+		SetLabel(position, true);
 	}
 
 	private Vector3 PositionOfConnectivity(PEPart part)
