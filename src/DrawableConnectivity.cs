@@ -521,13 +521,13 @@ public class DrawableConnectivity : Drawable
         float tubeInRadius = tubeOutRadius - 0.1f;
         float tubeHeight = 4f;
         {
-            Vector3 vector = new Vector3();
+            Vector3 position = new Vector3();
             for (int i = 0; i < height; i++)
             {
                 for (int j = 0; j < width; j++)
                 {
-                    int item = matrixItems[i, j].Altitude;
-                    switch (item)
+                    int altitude = matrixItems[i, j].Altitude;
+                    switch (altitude)
                     {
                         case 10:
                         case 20:
@@ -537,15 +537,15 @@ public class DrawableConnectivity : Drawable
                         default:
                             continue;
                     }
-                    vector.x = unit * j;
-                    vector.y = 0;
-                    vector.z = unit * i;
-                    if (!this.AddMesh(item, vector))
+                    position.x = unit * j;
+                    position.y = 0;
+                    position.z = unit * i;
+                    if (!this.AddMesh(altitude, position))
                     {
                         // The tube is centred half its height below the cell, so it hangs from y =
                         // 0 down to -(4 - 0.1).
-                        CreateTube(tubeOutRadius, tubeInRadius, tubeHeight - 0.1f, vector + new Vector3(0f, -(tubeHeight - 0.1f) / 2, 0f));
-                        CreateCylinder(tubeOutRadius, 0.1f, vector + new Vector3(0f, -(tubeHeight - 0.05f), 0f));
+                        CreateTube(tubeOutRadius, tubeInRadius, tubeHeight - 0.1f, position + new Vector3(0f, -(tubeHeight - 0.1f) / 2, 0f));
+                        CreateCylinder(tubeOutRadius, 0.1f, position + new Vector3(0f, -(tubeHeight - 0.05f), 0f));
                     }
                 }
             }
