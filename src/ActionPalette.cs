@@ -1911,8 +1911,8 @@ public class ActionPalette : MonoBehaviour
         if(IsDestroyed)
             return;
 
-        float num = this.m_targetCamera.WorldToScreenPoint(m_targetPosition).z / (275f * 2f);
-		float multiply_cameraZoom_ = Mathf.Sqrt(num);
+        float zoomDistance = this.m_targetCamera.WorldToScreenPoint(m_targetPosition).z / (275f * 2f);
+		float multiply_cameraZoom_ = Mathf.Sqrt(zoomDistance);
 
         Vector3 screenPosition = m_targetCamera.WorldToScreenPoint(m_targetPosition); 
         transform.position = m_uiCamera.ScreenToWorldPoint(screenPosition);
@@ -1925,17 +1925,17 @@ public class ActionPalette : MonoBehaviour
 
 		if(m_targetCamera == null) return;
 
-		if(num < 1)
-			num = 1;
+		if(zoomDistance < 1)
+			zoomDistance = 1;
         if(m_state != ActionPaletteStateT.None)
         {
             if(m_state == ActionPaletteStateT.Translation)
-                RepositionTranslationGuide(num);
+                RepositionTranslationGuide(zoomDistance);
             else if(m_state == ActionPaletteStateT.Rotation
                 || m_state == ActionPaletteStateT.RotationX
                 || m_state == ActionPaletteStateT.RotationY
                 || m_state == ActionPaletteStateT.RotationZ)
-                RepositionRotationGuide(num);
+                RepositionRotationGuide(zoomDistance);
         }
         UpdateScalePosition();
     }
