@@ -46,18 +46,18 @@ public class SubToolBar_Button : ToolBar_TooltipOnly
 	/// </summary>
 	public static SubToolBar_Button Instantiate(ToolModeT mode, ToolSubModeT subMode, string details, string name, string desc, string iconSpriteName)
 	{
-		GameObject gameObject = UnityEngine.Object.Instantiate(Resources.Load("Prefabs/Toolbar/SubToolBarButton")) as GameObject;
-		SubToolBar_Button component = gameObject.GetComponent<SubToolBar_Button>();
-		gameObject.transform.localScale = Vector3.one;
-		gameObject.transform.localPosition = Vector3.zero;
-		gameObject.name = name;
-		component.m_toolMode = mode;
-		component.m_toolSubMode = subMode;
-		component.m_details = details;
-		component.m_name = name;
-		component.m_iconName = iconSpriteName;
-		component.TooltipStr = desc;
-		return component;
+		GameObject go = UnityEngine.Object.Instantiate(Resources.Load("Prefabs/Toolbar/SubToolBarButton")) as GameObject;
+		SubToolBar_Button button = go.GetComponent<SubToolBar_Button>();
+		go.transform.localScale = Vector3.one;
+		go.transform.localPosition = Vector3.zero;
+		go.name = name;
+		button.m_toolMode = mode;
+		button.m_toolSubMode = subMode;
+		button.m_details = details;
+		button.m_name = name;
+		button.m_iconName = iconSpriteName;
+		button.TooltipStr = desc;
+		return button;
 	}
 
 	/// <summary>
@@ -67,9 +67,9 @@ public class SubToolBar_Button : ToolBar_TooltipOnly
 	public void SetState(SBButtonColor.State state, bool immediate)
 	{
 		SBButtonColor[] buttons = m_buttons;
-		foreach (SBButtonColor sBButtonColor in buttons)
+		foreach (SBButtonColor button in buttons)
 		{
-			sBButtonColor.SetState(state, immediate);
+			button.SetState(state, immediate);
 		}
 		// The bar is shown only for Pressed; Hover and Normal both hide it.
 		if (state == SBButtonColor.State.Pressed)
@@ -88,9 +88,9 @@ public class SubToolBar_Button : ToolBar_TooltipOnly
 	{
 		GetComponents();
 		SBButtonColor[] buttons = m_buttons;
-		foreach (SBButtonColor sBButtonColor in buttons)
+		foreach (SBButtonColor button in buttons)
 		{
-			sBButtonColor.m_buttonType = SBButtonColor.Type.Button;
+			button.m_buttonType = SBButtonColor.Type.Button;
 		}
 	}
 
@@ -139,19 +139,19 @@ public class SubToolBar_Button : ToolBar_TooltipOnly
 		{
 			if (ToolManager.Instance.Mode == m_toolMode && ToolManager.Instance.SubMode == m_toolSubMode)
 			{
-				string text = ToolManager.Instance.Detail;
+				string detail = ToolManager.Instance.Detail;
 				// With no detail chosen yet, the tool's first part name stands in, so the first
 				// button shows as pressed by default.
-				if (string.IsNullOrEmpty(text))
+				if (string.IsNullOrEmpty(detail))
 				{
 					ToolBase toolBase = ToolManager.Instance.GetToolBase(m_toolMode, m_toolSubMode);
 					if (toolBase != null)
 					{
-						text = toolBase.GetPartName(0);
+						detail = toolBase.GetPartName(0);
 					}
 				}
 				// The match ignores case, because the details are built with ToLower elsewhere.
-				if (text != null && m_details != null && m_details.ToLower() == text.ToLower())
+				if (detail != null && m_details != null && m_details.ToLower() == detail.ToLower())
 				{
 					SetState(SBButtonColor.State.Pressed, false);
 				}
@@ -206,17 +206,17 @@ public class SubToolBar_Button : ToolBar_TooltipOnly
 	public int SetParent(Transform parent, int left)
 	{
 		GetComponents();
-		UIWidget component = base.transform.GetComponent<UIWidget>();
-		int width = component.width;
+		UIWidget widget = base.transform.GetComponent<UIWidget>();
+		int width = widget.width;
 		base.transform.SetParent(parent);
 		base.transform.localScale = Vector3.one;
 		base.transform.localPosition = Vector3.zero;
 		// The anchors are resolved once at start, so the layout does not follow later parent
 		// resizes.
-		component.updateAnchors = UIRect.AnchorUpdate.OnStart;
-		component.leftAnchor.Set(parent, 0f, left);
-		component.rightAnchor.Set(parent, 0f, left + width);
-		component.ResetAndUpdateAnchors();
+		widget.updateAnchors = UIRect.AnchorUpdate.OnStart;
+		widget.leftAnchor.Set(parent, 0f, left);
+		widget.rightAnchor.Set(parent, 0f, left + width);
+		widget.ResetAndUpdateAnchors();
 		return left + width + 1;
 	}
 
@@ -228,8 +228,8 @@ public class SubToolBar_Button : ToolBar_TooltipOnly
 		m_label.text = m_name;
 		if (!string.IsNullOrEmpty(m_iconName))
 		{
-			UISprite component = base.transform.Find("Sprite").GetComponent<UISprite>();
-			component.spriteName = m_iconName;
+			UISprite sprite = base.transform.Find("Sprite").GetComponent<UISprite>();
+			sprite.spriteName = m_iconName;
 		}
 	}
 
