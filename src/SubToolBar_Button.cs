@@ -66,8 +66,7 @@ public class SubToolBar_Button : ToolBar_TooltipOnly
 	/// </summary>
 	public void SetState(SBButtonColor.State state, bool immediate)
 	{
-		SBButtonColor[] buttons = m_buttons;
-		foreach (SBButtonColor button in buttons)
+		foreach (SBButtonColor button in m_buttons)
 		{
 			button.SetState(state, immediate);
 		}
@@ -87,8 +86,7 @@ public class SubToolBar_Button : ToolBar_TooltipOnly
 	public void SetNormalEvent()
 	{
 		GetComponents();
-		SBButtonColor[] buttons = m_buttons;
-		foreach (SBButtonColor button in buttons)
+		foreach (SBButtonColor button in m_buttons)
 		{
 			button.m_buttonType = SBButtonColor.Type.Button;
 		}
@@ -176,7 +174,7 @@ public class SubToolBar_Button : ToolBar_TooltipOnly
 	{
 		// Detail changes for other modes are ignored, so buttons of other sub-toolbars keep their
 		// state.
-		if (!(m_toolMode != mode) && !(m_toolSubMode != subMode))
+		if (m_toolMode == mode && m_toolSubMode == subMode)
 		{
 			UpdateIcon();
 		}
