@@ -113,52 +113,52 @@ public class SBMenuItem_Style6 : SBMenuItem
 
 			foreach (SBMenuItemInfo subItem in this.subItems)
 			{
-				GameObject gameObject = (GameObject)null;
+				GameObject itemGo = (GameObject)null;
 				if (subItem.IsSeparator)
 				{
-					gameObject = UnityEngine.Object.Instantiate<GameObject>((GameObject)Resources.Load("Prefabs/PopUpList/Separator"));
-                    gameObject.GetComponent<UIWidget>().width = width;               
-                    gameObject.GetComponent<UIWidget>().depth = 101;
+					itemGo = UnityEngine.Object.Instantiate<GameObject>((GameObject)Resources.Load("Prefabs/PopUpList/Separator"));
+                    itemGo.GetComponent<UIWidget>().width = width;               
+                    itemGo.GetComponent<UIWidget>().depth = 101;
 				}
 				else
 				{
-					gameObject = UnityEngine.Object.Instantiate<GameObject>((GameObject)Resources.Load("Prefabs/PopUpList/MenuItem_Style6"));
-					gameObject.transform.Find("Text").GetComponent<UILabel>().text = subItem.Text;
-					gameObject.name = subItem.Text;
-					gameObject.GetComponent<UIWidget>().width = width;
+					itemGo = UnityEngine.Object.Instantiate<GameObject>((GameObject)Resources.Load("Prefabs/PopUpList/MenuItem_Style6"));
+					itemGo.transform.Find("Text").GetComponent<UILabel>().text = subItem.Text;
+					itemGo.name = subItem.Text;
+					itemGo.GetComponent<UIWidget>().width = width;
 					if (subItem.IsOpenWindow)
 					{
-						gameObject.GetComponent<SBMenuItem_Style6>().isOpenDialog = true;
-						gameObject.GetComponent<SBMenuItem_Style6>().OriginalText = subItem.Text;
+						itemGo.GetComponent<SBMenuItem_Style6>().isOpenDialog = true;
+						itemGo.GetComponent<SBMenuItem_Style6>().OriginalText = subItem.Text;
 					}
 					else
-						gameObject.GetComponent<SBMenuItem_Style6>().OriginalText = subItem.Text;
+						itemGo.GetComponent<SBMenuItem_Style6>().OriginalText = subItem.Text;
 					if (subItem.IsDisabled)
-						gameObject.GetComponent<SBMenuItem_Style6>().IsDisable = true;
+						itemGo.GetComponent<SBMenuItem_Style6>().IsDisable = true;
 					// Carries the definition's Value onto the created item.
-					gameObject.GetComponent<SBMenuItem_Style6>().mValue = subItem.Value;
+					itemGo.GetComponent<SBMenuItem_Style6>().mValue = subItem.Value;
 				}
 				if (this.mChild.transform.GetChild(0).name == "FlowLayout")
-					gameObject.transform.SetParent(this.mChild.transform.GetChild(0));
+					itemGo.transform.SetParent(this.mChild.transform.GetChild(0));
 				else if ((UnityEngine.Object)this.mChild.transform.GetChild(0).GetChild(0) != (UnityEngine.Object)null && this.mChild.transform.GetChild(0).GetChild(0).name == "FlowLayout")
-					gameObject.transform.SetParent(this.mChild.transform.GetChild(0).GetChild(0));
-				gameObject.transform.localScale = Vector3.one;
+					itemGo.transform.SetParent(this.mChild.transform.GetChild(0).GetChild(0));
+				itemGo.transform.localScale = Vector3.one;
 			}
 			this.mChild.GetComponentInChildren<UIFlow>().Reposition();
 		}
 		else
 			return;
-		UIWidget component = this.transform.GetComponent<UIWidget>();
+		UIWidget widget = this.transform.GetComponent<UIWidget>();
 		// localCorners are in this item's space, so the child is parented here to position it,
 		// then moved to the overlay panel, keeping its world position.
 		this.mChild.transform.SetParent(this.transform);
 		this.mChild.transform.localScale = Vector3.one;
 		if (this.position == SBMenuItem.Position.RightBottom)
-			this.mChild.transform.localPosition = component.localCorners[3];
+			this.mChild.transform.localPosition = widget.localCorners[3];
         else if (this.position == SBMenuItem.Position.LeftTop)
-            this.mChild.transform.localPosition = component.localCorners[2];
+            this.mChild.transform.localPosition = widget.localCorners[2];
         else if (this.position == SBMenuItem.Position.LeftBottom)
-            this.mChild.transform.localPosition = component.localCorners[0];
+            this.mChild.transform.localPosition = widget.localCorners[0];
         this.mChild.transform.SetParent(GameObject.Find("PanelForOverlay").transform);
         // The list prefab must carry SBPopUpList on its root object.
         SBPopUpList popUpList = this.mChild.GetComponent<SBPopUpList>();
