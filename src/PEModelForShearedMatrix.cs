@@ -110,8 +110,8 @@ public class PEModelForShearedMatrix : PEModelFromList
         // When the result is inverted, swapping the first and third index reverses the winding of
         // each triangle added at this level.
         if (inv) {
-            int num = faceIndexList.Count / 3;
-            for (int i = oriFaceIndexNum / 3; i < num; i++) {
+            int triangleCount = faceIndexList.Count / 3;
+            for (int i = oriFaceIndexNum / 3; i < triangleCount; i++) {
                 int index = faceIndexList[3 * i];
                 faceIndexList[3 * i] = faceIndexList[3 * i + 2];
                 faceIndexList[3 * i + 2] = index;
