@@ -68,10 +68,10 @@ public class PEModelFromObj : PEModelFromList
                 string[] tempStrs = currentLine.Trim().Split((new char[] { ' ' }), StringSplitOptions.RemoveEmptyEntries);
                 if (tempStrs.Length >= 4)
                 {
-                    int num = tempStrs.Length - 1;
-                    int[] tempVector3Indexes = new int[num];
+                    int cornerCount = tempStrs.Length - 1;
+                    int[] tempVector3Indexes = new int[cornerCount];
                     bool hasParseError = false;
-                    for (int i = 0; i < num; i++)
+                    for (int i = 0; i < cornerCount; i++)
                     {
                         int tempVIndex, tempUVIndex, tempNormalIndex;
                         if (!ParseFaceIndex(tempStrs[i + 1], out tempVIndex, out tempUVIndex, out tempNormalIndex))
