@@ -113,7 +113,7 @@ public class SBMenuItem_Style6 : SBMenuItem
 
 			foreach (SBMenuItemInfo subItem in this.subItems)
 			{
-				GameObject itemGo = (GameObject)null;
+				GameObject itemGo = null;
 				if (subItem.IsSeparator)
 				{
 					itemGo = UnityEngine.Object.Instantiate<GameObject>((GameObject)Resources.Load("Prefabs/PopUpList/Separator"));
@@ -140,7 +140,7 @@ public class SBMenuItem_Style6 : SBMenuItem
 				}
 				if (this.mChild.transform.GetChild(0).name == "FlowLayout")
 					itemGo.transform.SetParent(this.mChild.transform.GetChild(0));
-				else if ((UnityEngine.Object)this.mChild.transform.GetChild(0).GetChild(0) != (UnityEngine.Object)null && this.mChild.transform.GetChild(0).GetChild(0).name == "FlowLayout")
+				else if (this.mChild.transform.GetChild(0).GetChild(0) != null && this.mChild.transform.GetChild(0).GetChild(0).name == "FlowLayout")
 					itemGo.transform.SetParent(this.mChild.transform.GetChild(0).GetChild(0));
 				itemGo.transform.localScale = Vector3.one;
 			}
