@@ -569,18 +569,18 @@ public abstract class Connectivity : IConnectivity,IPhysics
 	public void parseBytes(BinaryReader br)
 	{
         subType = br.ReadInt16();
-        transformMatrix.m00 = (float)br.ReadSingle();
-        transformMatrix.m10 = (float)br.ReadSingle();
-        transformMatrix.m20 = (float)-br.ReadSingle();
-        transformMatrix.m01 = (float)br.ReadSingle();
-        transformMatrix.m11 = (float)br.ReadSingle();
-        transformMatrix.m21 = (float)-br.ReadSingle();
-        transformMatrix.m02 = (float)-br.ReadSingle();
-        transformMatrix.m12 = (float)-br.ReadSingle();
-        transformMatrix.m22 = (float)br.ReadSingle();
-        transformMatrix.m03 = (float)br.ReadSingle();
-        transformMatrix.m13 = (float)br.ReadSingle();
-        transformMatrix.m23 = (float)-br.ReadSingle();
+        transformMatrix.m00 = br.ReadSingle();
+        transformMatrix.m10 = br.ReadSingle();
+        transformMatrix.m20 = -br.ReadSingle();
+        transformMatrix.m01 = br.ReadSingle();
+        transformMatrix.m11 = br.ReadSingle();
+        transformMatrix.m21 = -br.ReadSingle();
+        transformMatrix.m02 = -br.ReadSingle();
+        transformMatrix.m12 = -br.ReadSingle();
+        transformMatrix.m22 = br.ReadSingle();
+        transformMatrix.m03 = br.ReadSingle();
+        transformMatrix.m13 = br.ReadSingle();
+        transformMatrix.m23 = -br.ReadSingle();
 	}
 	public string write(string details)
 	{
