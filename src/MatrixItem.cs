@@ -288,7 +288,7 @@ public class MatrixItem : IConnectivity
         }
         string[] data = line.Split(':');
         // Split never returns an empty array, so this branch is not reached.
-        if ((int)(data.Length) == 0)
+        if (data.Length == 0)
         {
             return 0;
         }
