@@ -19,8 +19,8 @@ public class RingMeshGenerator : MonoBehaviour
 		for (int i = 0; i < Slice; i++) {
 			// The angle step divides by Slice - 1, so the last point lands on the first: with
 			// Slice = 24, i = 23 gives 2π. Slice must be at least 2 or the step divides by zero.
-			verticeList1 [i] = new Vector3 ((float)(RingInnerRadius * Mathf.Cos (i * Mathf.PI * 2 / (Slice - 1))), 0, (float)(RingInnerRadius * Mathf.Sin (i * Mathf.PI * 2 / (Slice - 1))));
-			verticeList2 [i] = new Vector3 ((float)(RingOutterRadius * Mathf.Cos (i * Mathf.PI * 2 / (Slice - 1))), 0, (float)(RingOutterRadius * Mathf.Sin (i * Mathf.PI * 2 / (Slice - 1))));
+			verticeList1 [i] = new Vector3 (RingInnerRadius * Mathf.Cos (i * Mathf.PI * 2 / (Slice - 1)), 0, RingInnerRadius * Mathf.Sin (i * Mathf.PI * 2 / (Slice - 1)));
+			verticeList2 [i] = new Vector3 (RingOutterRadius * Mathf.Cos (i * Mathf.PI * 2 / (Slice - 1)), 0, RingOutterRadius * Mathf.Sin (i * Mathf.PI * 2 / (Slice - 1)));
 		}
 		Mesh mesh = gameObject.GetComponent<MeshFilter>().mesh;
 		mesh.Clear ();
