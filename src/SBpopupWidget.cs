@@ -44,9 +44,9 @@ public class SBpopupWidget : MonoBehaviour
   /// </summary>
   public void closeWidget(GameObject goContent)
   {
-    if (!((Object) this.mChild != (Object) null))
+    if (this.mChild == null)
       return;
-    Object.DestroyImmediate((Object) this.mChild);
+    Object.DestroyImmediate(this.mChild);
     this.isOpened = false;
   }
 
