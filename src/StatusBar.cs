@@ -221,7 +221,7 @@ public class StatusBar : MonoBehaviour {
                 case AxleT.Bar:
                     // These sub types come in adjacent even/odd pairs, so the partner is the other
                     // member of the pair. For example 6 becomes 7 and 7 becomes 6.
-                    copyConn.SubType = (((int)origConn.SubType) / 2) * 2 + (origConn.SubType % 2 == 0 ? 1 : 0);
+                    copyConn.SubType = (origConn.SubType / 2) * 2 + (origConn.SubType % 2 == 0 ? 1 : 0);
                     break;
                 case AxleT.AxleWidthGuard:
                     copyConn.SubType = (int)AxleT.RoundHole;
