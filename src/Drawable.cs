@@ -300,7 +300,7 @@ public class Drawable : MonoBehaviour {
 
         // A modelType of Unknown matches every part. Once a part matches, its children are passed
         // Unknown, so the whole subtree below a match is enabled.
-        bool doPass = (int)modelType == (int)PEModel.ModelTypeT.Unknown || modelType == part.Model.ModelType;
+        bool doPass = modelType == PEModel.ModelTypeT.Unknown || modelType == part.Model.ModelType;
 
         // Set color
         if (isLoaded) {
