@@ -78,6 +78,6 @@ public class LDrawQuad : LDrawPrimitive
             newColorCode = ColorLibrary.Instance.GetBLColorIdFromLDrawId(this.colorCode);
         // Written in reverse order with Z negated so a read-then-write round trip keeps the file's
         // order; only three decimals are kept.
-        stringBuilder.AppendFormat("4 {0} {1:f3} {2:f3} {3:f3} {4:f3} {5:f3} {6:f3} {7:f3} {8:f3} {9:f3} {10:f3} {11:f3} {12:f3}", (object)newColorCode, (object)this.vertices[3].x, (object)this.vertices[3].y, (object)-this.vertices[3].z, (object)this.vertices[2].x, (object)this.vertices[2].y, (object)-this.vertices[2].z, (object)this.vertices[1].x, (object)this.vertices[1].y, (object)-this.vertices[1].z, (object)this.vertices[0].x, (object)this.vertices[0].y, (object)-this.vertices[0].z);
+        stringBuilder.AppendFormat("4 {0} {1:f3} {2:f3} {3:f3} {4:f3} {5:f3} {6:f3} {7:f3} {8:f3} {9:f3} {10:f3} {11:f3} {12:f3}", newColorCode, this.vertices[3].x, this.vertices[3].y, -this.vertices[3].z, this.vertices[2].x, this.vertices[2].y, -this.vertices[2].z, this.vertices[1].x, this.vertices[1].y, -this.vertices[1].z, this.vertices[0].x, this.vertices[0].y, -this.vertices[0].z);
     }
 }
