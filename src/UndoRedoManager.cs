@@ -153,7 +153,7 @@ public class UndoRedoManager
 				{
 					EraseLineManager.Instance.Cancel();
 				}
-				bool flag;
+				bool withPrevious;
 				do
 				{
 					IUndoAction undoAction = undoActionList[undoActionList.Count - 1];
@@ -172,9 +172,9 @@ public class UndoRedoManager
 					}
 					// Keeps undoing while the step just undone was tied to the one before it. For
 					// steps A, then B with WithPrevious, one undo reverts B and then A.
-					flag = undoAction.WithPrevious && undoActionList.Count > 0;
+					withPrevious = undoAction.WithPrevious && undoActionList.Count > 0;
 				}
-				while (flag);
+				while (withPrevious);
 				if (onChanged != null)
 				{
 					onChanged();
@@ -195,7 +195,7 @@ public class UndoRedoManager
 			{
 				EraseLineManager.Instance.Cancel();
 			}
-			bool flag;
+			bool withPrevious;
 			do
 			{
 				IUndoAction undoAction = redoActionList[redoActionList.Count - 1];
@@ -213,9 +213,9 @@ public class UndoRedoManager
 				// Redo checks the next step instead of the one just run, because the tied step
 				// sits above its partner. After undoing A and B the redo list holds B then A, so
 				// redoing A goes on to B.
-				flag = redoActionList.Count > 0 && redoActionList[redoActionList.Count - 1].WithPrevious;
+				withPrevious = redoActionList.Count > 0 && redoActionList[redoActionList.Count - 1].WithPrevious;
 			}
-			while (flag);
+			while (withPrevious);
 			if (onChanged != null)
 			{
 				onChanged();
