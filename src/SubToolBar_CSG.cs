@@ -124,31 +124,31 @@ public class SubToolBar_CSG : ToolBar_TooltipOnly
 
 	private void UpdateButton()
 	{
-		string text = null;
+		string spriteName = null;
 		switch (m_opsType)
 		{
 		case PEBooleanOperator.OpsTypeT.Union:
-			text = "sel-union";
+			spriteName = "sel-union";
 			TooltipStr = "Click to unite";
 			break;
 		case PEBooleanOperator.OpsTypeT.Subtract:
-			text = "sel-subtract";
+			spriteName = "sel-subtract";
 			TooltipStr = "Click to subtract second selected object from first";
 			break;
 		case PEBooleanOperator.OpsTypeT.Intersect:
-			text = "sel-intersect";
+			spriteName = "sel-intersect";
 			TooltipStr = "Click to intersect";
 			break;
 		case PEBooleanOperator.OpsTypeT.ExclusiveOr:
-			text = "sel-difference";
+			spriteName = "sel-difference";
 			TooltipStr = "Click to exclude";
 			break;
 		}
 		// All four sprite states use the same icon, so the look depends on the button's tint only.
-		m_button.normalSprite = text;
-		m_button.hoverSprite = text;
-		m_button.pressedSprite = text;
-		m_button.disabledSprite = text;
+		m_button.normalSprite = spriteName;
+		m_button.hoverSprite = spriteName;
+		m_button.pressedSprite = spriteName;
+		m_button.disabledSprite = spriteName;
 	}
 
 	private void Start()
