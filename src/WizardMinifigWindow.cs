@@ -410,8 +410,8 @@ public class WizardMinifigWindow : WizardBase
                     StudioPartConverter.ConvertStudioPart(origPart);
 
                     // Need to move to the position that selected part has.
-                    Vector3 vector = childPart.TransformMatrix.MultiplyVector(childPart.Model.Center - origPart.Model.Center);
-                    origPart.Position += vector;
+                    Vector3 offset = childPart.TransformMatrix.MultiplyVector(childPart.Model.Center - origPart.Model.Center);
+                    origPart.Position += offset;
 
                     map.Add(childPart, origPart);
                     continue;
