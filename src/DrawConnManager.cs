@@ -54,10 +54,10 @@ public class DrawConnManager : DrawEtcManager
 		// Read before Cancel, which clears m_partForNext.
 		PEPart partForNext = base.m_partForNext;
 		Cancel();
-		PEPart pEPart;
+		PEPart toolPart;
 		if (partForNext != null)
 		{
-			pEPart = partForNext;
+			toolPart = partForNext;
 		}
 		else
 		{
@@ -65,28 +65,28 @@ public class DrawConnManager : DrawEtcManager
 			if (currentElement != null)
 			{
 				currentElement.Part.Instantiate();
-				pEPart = currentElement.Part.Copy();
+				toolPart = currentElement.Part.Copy();
 			}
 			else
 			{
 				string detail = ToolManager.Instance.GetDetail(ToolModeT.Conn, base.m_subMode);
 				Connectivity connectivity = PEModelConnectivity.CreateConn(detail);
-				pEPart = PEPart.CreateGroup(detail + "_group", null);
-				pEPart.AddConnectivity(connectivity, 0);
+				toolPart = PEPart.CreateGroup(detail + "_group", null);
+				toolPart.AddConnectivity(connectivity, 0);
 				// A connectivity group built from the detail string has exactly one child, the
 				// connectivity added just above.
-				PhysicalT connType = (pEPart.Model.ChildAt(0).Model as PEModelConnectivity).Connectivity.ConnType;
+				PhysicalT connType = (toolPart.Model.ChildAt(0).Model as PEModelConnectivity).Connectivity.ConnType;
 				if (connType == PhysicalT.Stud || connType == PhysicalT.Slider)
 				{
 					// Stud and slider connectivity is turned 90 degrees about x, so it is not left
 					// in the default orientation.
 					Matrix4x4 transformMatrix = Matrix4x4.TRS(Vector3.zero, Quaternion.AngleAxis(90f, Vector3.right), Vector3.one);
-					pEPart.TransformMatrix = transformMatrix;
+					toolPart.TransformMatrix = transformMatrix;
 				}
 			}
 		}
-		pEPart.IsForTool = true;
-		DragPart.StartMove(pEPart, pEPart, false, base.m_mode, base.m_subMode, true);
+		toolPart.IsForTool = true;
+		DragPart.StartMove(toolPart, toolPart, false, base.m_mode, base.m_subMode, true);
 		base.m_phase = PhaseT.Positioning;
 	}
 
@@ -124,8 +124,8 @@ public class DrawConnManager : DrawEtcManager
 			{
 				BoundBoxes_drawLines.AddGlobalBoxes(0, m_parentPart.BoundingBoxVertices, Color.magenta);
 			}
-			PEPart pEPart = part.Model.ChildAt(0);
-			switch ((pEPart.Model as PEModelConnectivity).Connectivity.ConnType)
+			PEPart connPart = part.Model.ChildAt(0);
+			switch ((connPart.Model as PEModelConnectivity).Connectivity.ConnType)
 			{
 			// Axle and slider connectivity is stretched in length; every other type is repeated
 			// instead.
@@ -134,7 +134,7 @@ public class DrawConnManager : DrawEtcManager
 				// A copy is kept so StartTool, called after scaling finishes, begins again with
 				// the same connectivity.
 				m_partForNext = part.Copy();
-				StartScale(camera, pEPart);
+				StartScale(camera, connPart);
 				break;
 			default:
 				StartRepeat(m_parentPart);
@@ -183,10 +183,10 @@ public class DrawConnManager : DrawEtcManager
 		// Only the length is carried over; the result has unit scale, so the new part is built the
 		// same way as any other connectivity part.
 		connectivity.Length = conn.Length * newScaleY;
-		PEPart pEPart = PEPart.CreateConnPart(connectivity);
+		PEPart newPart = PEPart.CreateConnPart(connectivity);
 		Matrix4x4 transformMatrix = Matrix4x4.TRS(newPosition, part.Rotation, Vector3.one);
-		pEPart.TransformMatrix = transformMatrix;
-		return pEPart;
+		newPart.TransformMatrix = transformMatrix;
+		return newPart;
 	}
 
 	private void CreateScaledConnPart()
