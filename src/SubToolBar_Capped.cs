@@ -97,15 +97,15 @@ public class SubToolBar_Capped : MonoBehaviour
 					slider.IsEndCapped = !slider.IsEndCapped;
 				}
 			}
-			PEPart pEPart = PEPart.CreateConnPart(connectivity);
-			pEPart.Model.FileName = solePartSelected.FileName;
-			pEPart.FileName = solePartSelected.FileName;
-			pEPart.TransformMatrix = solePartSelected.TransformMatrix;
+			PEPart newPart = PEPart.CreateConnPart(connectivity);
+			newPart.Model.FileName = solePartSelected.FileName;
+			newPart.FileName = solePartSelected.FileName;
+			newPart.TransformMatrix = solePartSelected.TransformMatrix;
 			// The old part leaves the selection when it is replaced, so the new one is selected
 			// again to keep the toolbar bound to it.
-			BLPartEditor.Instance.ReplacePart(solePartSelected, pEPart);
-			SelectionManager.Instance.AddToSelection(pEPart);
-			UpdateSprite(pEPart);
+			BLPartEditor.Instance.ReplacePart(solePartSelected, newPart);
+			SelectionManager.Instance.AddToSelection(newPart);
+			UpdateSprite(newPart);
 		}
 	}
 
