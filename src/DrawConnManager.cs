@@ -191,7 +191,7 @@ public class DrawConnManager : DrawEtcManager
 
 	private void CreateScaledConnPart()
 	{
-		if (BLPartEditor.Instance.LoadedModel == null || m_part == null || (UnityEngine.Object)m_part.Drawable == (UnityEngine.Object)null)
+		if (BLPartEditor.Instance.LoadedModel == null || m_part == null || m_part.Drawable == null)
 		{
 			return;
 		}
@@ -221,7 +221,7 @@ public class DrawConnManager : DrawEtcManager
 		m_partForNext = null;
 		// Only a part that still has a live drawable is removed, so cancelling twice does nothing
 		// further.
-		if (part != null && (UnityEngine.Object)part.Drawable != (UnityEngine.Object)null && !part.Drawable.IsDestroyed)
+		if (part != null && part.Drawable != null && !part.Drawable.IsDestroyed)
 		{
 			BLPartEditor.Instance.RemovePart(part, false, false);
 		}
