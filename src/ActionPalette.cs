@@ -1,5 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
+using Lost.CameraControl;
 
 public class ActionPalette : MonoBehaviour
 {
@@ -769,7 +770,7 @@ public class ActionPalette : MonoBehaviour
             {
                 // The gizmo size grows with the square root of the screen depth of the target. A
                 // depth of 550 gives 1 and a depth of 2200 gives 2.
-                float vz = Mathf.Sqrt(this.m_targetCamera.WorldToScreenPoint(m_targetPosition).z / (2f * 275f));
+                float vz = Mathf.Sqrt(this.m_targetCamera.WorldToScreenPoint(m_targetPosition).z / CameraOrbit.DistanceUnit);
                 float maxSize = float.NegativeInfinity;
                 for (int i = 0; i < 3; ++i)
                     if (part.Size[i] > maxSize)
@@ -1911,7 +1912,7 @@ public class ActionPalette : MonoBehaviour
         if(IsDestroyed)
             return;
 
-        float zoomDistance = this.m_targetCamera.WorldToScreenPoint(m_targetPosition).z / (275f * 2f);
+        float zoomDistance = this.m_targetCamera.WorldToScreenPoint(m_targetPosition).z / CameraOrbit.DistanceUnit;
 		float multiply_cameraZoom_ = Mathf.Sqrt(zoomDistance);
 
         Vector3 screenPosition = m_targetCamera.WorldToScreenPoint(m_targetPosition); 
