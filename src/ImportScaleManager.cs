@@ -339,7 +339,7 @@ public class ImportScaleManager : ToolBase
 				}
 				if (i == 1)
 				{
-					snapped += 4f;
+					snapped += StudHeight;
 					diff = Mathf.Abs(size[i] - snapped);
 					if (diff < bestDiff && diff < tolerance[i])
 					{
@@ -383,12 +383,12 @@ public class ImportScaleManager : ToolBase
 			y = Mathf.RoundToInt(size.y / this.m_unitSize.y);
 			hasYStudSize = false;
 		}
-		else if (Mathf.Abs(roundedY + 4f - size.y) < epsilon)
+		else if (Mathf.Abs(roundedY + StudHeight - size.y) < epsilon)
 		{
 			y = Mathf.RoundToInt(size.y / this.m_unitSize.y);
 			hasYStudSize = true;
 		}
-		else if (Mathf.Abs(roundedY + 4f - this.m_unitSize.y - size.y) < epsilon)
+		else if (Mathf.Abs(roundedY + StudHeight - this.m_unitSize.y - size.y) < epsilon)
 		{
 			// The size is (n-1) units plus the stud, so the count is reduced by one. For example,
 			// with a unit of 8, a size of 12 rounds to 16, and 16 + 4 - 8 = 12, which gives y = 1.
