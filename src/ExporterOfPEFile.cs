@@ -120,14 +120,14 @@ public class ExporterOfPEFile
                                 newIndex = uvList.Count;
                                 uvList.Add(uvs[i]);
                             }
-                            oldIndex2NewIndex.Add(i, newIndex != null ? (int)newIndex : -1);
+                            oldIndex2NewIndex.Add(i, newIndex != null ? (int)newIndex : InvalidUVIndex);
                         }
                         uvStart = uvs.Length;
                     }
                     end = vertexList.Count - vertexStart;
                     for (int i = uvStart; i < end; ++i)
                     {
-                        oldIndex2NewIndex.Add(i, -1);
+                        oldIndex2NewIndex.Add(i, InvalidUVIndex);
                     }
                     foreach (int index in mesh.triangles)
                     {
