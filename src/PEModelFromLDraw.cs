@@ -134,7 +134,7 @@ public class PEModelFromLDraw : PEModelFromList
             Face face;
 
             // Code 16 goes to the inherit mesh. Every other code goes to the vertex-coloured mesh.
-            if (primitive.ColorCode == 16) {
+            if (primitive.ColorCode == EmptyColorCode) {
                 oldFaceVertexCount = faceVertexList.Count;
                 faceVertexList.Add(v0);
                 faceVertexList.Add(v1);
@@ -185,7 +185,7 @@ public class PEModelFromLDraw : PEModelFromList
 
             Face f0, f1;
 
-            if (primitive.ColorCode == 16) {
+            if (primitive.ColorCode == EmptyColorCode) {
                 oldFaceVertexCount = faceVertexList.Count;
 
                 f0 = PEFacePool.GenerateFace(oldFaceVertexCount, oldFaceVertexCount + 1, oldFaceVertexCount + 2);
