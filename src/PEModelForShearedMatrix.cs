@@ -73,7 +73,7 @@ public class PEModelForShearedMatrix : PEModelFromList
             faceIndexList.AddRange(model.m_tempFaceIndexArray);
             for (int i = 0; i < model.m_tempFaceVertexArray.Length; ++i) {
                 // Plain faces are tagged with colour code 16 (inherit) for each vertex.
-                vertexColorCodeList.Add(16);
+                vertexColorCodeList.Add(EmptyColorCode);
             }
 
             for (int i = oriFaceIndexNum; i < faceIndexList.Count; ++i) {
