@@ -561,11 +561,11 @@ public class Accessory_Gallery : MonoBehaviour
         GameObject obj = null;
         RenderTexture renderTexture;
 
-        CameraControlInfo info2 = null;
+        CameraControlInfo cameraInfo = null;
 
         for (int j = 0; j < m_numOfImage; j++)
         {
-            info2 = null;
+            cameraInfo = null;
             Import_StudioGalleryItem item = m_itemList[j];
             UITexture uit = item.GetComponent<UITexture>();
             obj = uit.gameObject;
@@ -579,10 +579,10 @@ public class Accessory_Gallery : MonoBehaviour
                 continue;
             }
 
-            m_cameraTransformMap.TryGetValue(bItem, out info2);
+            m_cameraTransformMap.TryGetValue(bItem, out cameraInfo);
             // A cell is drawn only when it is new, when its view was rotated or marked changed, or
             // when the item asks for it; otherwise the copied texture stays.
-            if(info2 == null || info2.isChanged || item.IsNeedReDraw)
+            if(cameraInfo == null || cameraInfo.isChanged || item.IsNeedReDraw)
             {
                 bool isLDraw = bItem.ModelFileName.ToLower().EndsWith(".dat");
                 if (isLDraw)
@@ -609,13 +609,13 @@ public class Accessory_Gallery : MonoBehaviour
                     renderTexture = RenderTextureGenerator.generateRenderTexture(m_itemWidth, m_itemWidth, 8);
                     renderTexture.name = "RenderTexture for " + bItem.ModelName;
                     m_renderTextureMap.Add(bItem, renderTexture);
-                    if (info2 != null)
+                    if (cameraInfo != null)
                     {
-                        info2.isChanged = true;
+                        cameraInfo.isChanged = true;
                     }
                 }
 
-                if (info2 == null || info2.isChanged == true)
+                if (cameraInfo == null || cameraInfo.isChanged == true)
                 {
                     if (bItem.iPart == null)
                     {
@@ -649,13 +649,13 @@ public class Accessory_Gallery : MonoBehaviour
 
                     // The first render returns the camera info that later drags rotate; after that
                     // the same info is reused so the view is kept.
-                    if (info2 == null)
+                    if (cameraInfo == null)
                     {
-                        m_cameraTransformMap[bItem] = RenderTextureWorld.current.RenderToRenderTexture(bItem.iPart, info2, renderTexture, null, 0.15f);
+                        m_cameraTransformMap[bItem] = RenderTextureWorld.current.RenderToRenderTexture(bItem.iPart, cameraInfo, renderTexture, null, 0.15f);
                     }
                     else
                     {
-                        RenderTextureWorld.current.RenderToRenderTexture(bItem.iPart, info2, renderTexture, null, 0.15f);
+                        RenderTextureWorld.current.RenderToRenderTexture(bItem.iPart, cameraInfo, renderTexture, null, 0.15f);
                     }
                 }
                 // The pixels are copied into the Texture2D through RenderTexture.active, and the
