@@ -17,7 +17,7 @@ public class SubToolBar_Capped : MonoBehaviour
 	private void Init()
 	{
 		// Guards against binding the click handlers twice, since OnEnable can run before Start.
-		if (!(m_start != null))
+		if (m_start == null)
 		{
 			m_start = base.transform.Find("Start").Find("Value").GetComponent<UISprite>();
 			m_end = base.transform.Find("End").Find("Value").GetComponent<UISprite>();
