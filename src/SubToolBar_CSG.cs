@@ -107,7 +107,7 @@ public class SubToolBar_CSG : ToolBar_TooltipOnly
 			SetEnabled(enabled2);
 			break;
 		}
-		if (!(MenuHandler.Current == null))
+		if (MenuHandler.Current != null)
 		{
 			// The subtract preview is shown only while the pointer is over an enabled Subtract
 			// button; every other case clears it.
@@ -161,7 +161,7 @@ public class SubToolBar_CSG : ToolBar_TooltipOnly
 	private void OnHover(bool value)
 	{
 		m_isHover = value;
-		if (!(MenuHandler.Current == null) && m_opsType == PEBooleanOperator.OpsTypeT.Subtract)
+		if (MenuHandler.Current != null && m_opsType == PEBooleanOperator.OpsTypeT.Subtract)
 		{
 			if (value && IsEnabled())
 			{
@@ -176,7 +176,7 @@ public class SubToolBar_CSG : ToolBar_TooltipOnly
 
 	private void OnSelectionChange()
 	{
-		if (!(MenuHandler.Current == null) && m_opsType == PEBooleanOperator.OpsTypeT.Subtract && m_isHover)
+		if (MenuHandler.Current != null && m_opsType == PEBooleanOperator.OpsTypeT.Subtract && m_isHover)
 		{
 			MenuHandler.Current.UpdateTempSubtractPart();
 		}
