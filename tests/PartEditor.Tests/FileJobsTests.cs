@@ -61,12 +61,14 @@ public class FileJobsTests
 	{
 		Editor editor = Editor.Started;
 		editor.Reset();
+		void Import(string name, params string[] lines)
+		{
+			editor.Run("click UI Root/MainBar/Import", "click " + ImportWindow + "/File/FileInfo/Choose/Choose", "answer " + Write(name, lines));
+			editor.WaitFor(() => editor.Screen().Contains("FileName \"" + name + "\""));
+			editor.Run("click " + ImportWindow + "/Bottom/Insert");
+		}
 		// A square with a notch cut into one side; the face starts at a corner of the notch.
-		string obj = Write("notch.obj", "v 40 0 40", "v 20 0 10", "v 0 0 40", "v 0 0 0", "v 40 0 0", "f 1 2 3 4 5");
-
-		editor.Run("click UI Root/MainBar/Import", "click " + ImportWindow + "/File/FileInfo/Choose/Choose", "answer " + obj);
-		editor.WaitFor(() => editor.Screen().Contains("FileName \"notch.obj\""));
-		editor.Run("click " + ImportWindow + "/Bottom/Insert");
+		Import("notch.obj", "v 40 0 40", "v 20 0 10", "v 0 0 40", "v 0 0 0", "v 40 0 0", "f 1 2 3 4 5");
 
 		Assert.DoesNotContain("Import_Main(Clone)", editor.Screen());
 		PEPart part = Parts.Single();
@@ -85,10 +87,7 @@ public class FileJobsTests
 		Assert.Equal(40f * 40f - 40f * 30f / 2f, area, 3);
 
 		// Negative indices count back from the last vertex read.
-		string relative = Write("relative.obj", "v 0 0 0", "v 0 0 20", "v 30 0 0", "f -3 -2 -1");
-		editor.Run("click UI Root/MainBar/Import", "click " + ImportWindow + "/File/FileInfo/Choose/Choose", "answer " + relative);
-		editor.WaitFor(() => editor.Screen().Contains("FileName \"relative.obj\""));
-		editor.Run("click " + ImportWindow + "/Bottom/Insert");
+		Import("relative.obj", "v 0 0 0", "v 0 0 20", "v 30 0 0", "f -3 -2 -1");
 		Assert.Equal(2, Parts.Length);
 		Near(new Vector3(30f, 0f, 20f), Parts[1].Size);
 
