@@ -13,6 +13,8 @@ public class GeometryTests
 		Assert.False(Edge2d.isIntersecting(a, new Edge2d(new Vector2(1f, 0f), new Vector2(3f, 2f))));
 		Assert.False(Edge2d.isIntersecting(a, new Edge2d(new Vector2(1f, 1f), new Vector2(3f, 3f))));
 		Assert.False(Edge2d.isIntersecting(a, new Edge2d(new Vector2(3f, 0f), new Vector2(4f, -1f))));
+		// Collinear and apart, with coordinates that floats round.
+		Assert.False(Edge2d.isIntersecting(new Edge2d(new Vector2(0f, 0f), new Vector2(0.1f, 0.3f)), new Edge2d(new Vector2(0.3f, 0.9f), new Vector2(0.8f, 2.4f))));
 	}
 
 	[Fact]
