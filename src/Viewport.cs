@@ -516,10 +516,10 @@ public class Viewport : MonoBehaviour {
 			spriteName = "viewport-right";
 			break;
 		case CameraOrientationT.Top:
-			spriteName = "viewport-bottom";
+			spriteName = "viewport-top";
 			break;
 		case CameraOrientationT.Bottom:
-			spriteName = "viewport-top";
+			spriteName = "viewport-bottom";
 			break;
 		case CameraOrientationT.Free:
 			spriteName = "viewport-camera";

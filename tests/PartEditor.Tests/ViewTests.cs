@@ -53,5 +53,6 @@ public class ViewTests
 		Transform camera = ViewportsManager.Instance.CurrentViewport.OrbitControl.transform;
 		Assert.True((camera.forward - Vector3.up).magnitude < 0.001f);
 		Assert.Contains("targetLabel \"Top\"", editor.Screen());
+		Assert.Equal("viewport-top", GameObject.Find(dropDown + "/targetSprite").GetComponent<UISprite>().spriteName);
 	}
 }
