@@ -57,13 +57,14 @@ public abstract class Connectivity : IConnectivity,IPhysics
        // A truncated or corrupt stream ends the loop but keeps every point read before the
        // failure.
        try{ 
-            // Each record begins with a 16-bit type code; records of an unknown type still yield
-            // null without reading their body, so the stream loses sync.
+            // Each record begins with a 16-bit type code; the body of a record of an unknown type
+            // has no known length, so reading stops there rather than losing sync.
             while (br.BaseStream.Length != br.BaseStream.Position) {
                 IPhysics conn = parseConnectivity(br); 
-				if (conn != null) {
-					conns.Add(conn);
+				if (conn == null) {
+					break;
 				}
+				conns.Add(conn);
             }
         }catch(Exception ex){
             Debug.Log(ex);

@@ -121,7 +121,12 @@ public class FileJobsTests
 		Near(new Vector3(-10f, -24f, -10f), points.Aggregate((a, b) => Vector3.Min(a, b)));
 		Near(new Vector3(10f, 4f, 10f), points.Aggregate((a, b) => Vector3.Max(a, b)));
 		Assert.All(objLines.Where(l => l.StartsWith("f ")).SelectMany(l => l.Split(' ').Skip(1)), i => Assert.InRange(int.Parse(i.Split('/')[0]), 1, points.Length));
-		using (BinaryReader reader = new BinaryReader(File.OpenRead(conn)))
+		// A record of a type not known here ends the reading: its body, shaped as a 1 x 1 stud
+		// record, is not read as one.
+		byte[] unknownRecord = new byte[2 + 2 + 2 + 12 * 4 + 2 * 2 + 2 * 2];
+		unknownRecord[0] = 14;
+		unknownRecord[2] = (byte)PhysicalT.Stud;
+		using (BinaryReader reader = new BinaryReader(new MemoryStream(File.ReadAllBytes(conn).Concat(unknownRecord).ToArray())))
 		{
 			Assert.IsType<Stud>(Connectivity.parseConnectivities(reader).Single());
 		}
