@@ -93,10 +93,11 @@ public class GenerateOutlinesWindow : MonoBehaviour {
     // Use this for initialization
     private void Start() {
         GetComponents();
-        InitEventListener();
 
-        // Set Slider's value to default Sensitivity 
+        // Set Slider's value to default Sensitivity before listening to it, as the preview
+        // handler needs the camera info assigned below.
         m_sensitivityScroll.value = SensitivityToScrollValue(PEOutliner.Sensitivity);
+        InitEventListener();
 
         // UITexturePreview
         UIWidget texture_widget = m_preview.transform.GetComponent<UIWidget>();
